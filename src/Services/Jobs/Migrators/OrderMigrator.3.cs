@@ -1,0 +1,59 @@
+using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Domain;
+using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Extend;
+using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Identity;
+using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Import.Nop;
+using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Infrastructure;
+using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Logging;
+using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Serialization;
+using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Shopify;
+using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Shopify.Models;
+using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Tracking;
+using LinqToDB.Common;
+using LinqToDB.Data;
+using Nop.Data;
+using Nop.Services.Catalog;
+using Nop.Services.Customers;
+using Nop.Services.Directory;
+using Nop.Services.Discounts;
+using Nop.Services.Localization;
+using Nop.Services.Media;
+using Nop.Services.Orders;
+using Nop.Services.Plugins;
+using Nop.Services.Security;
+using Nop.Services.Tax;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.WebSockets;
+using System.Text.Json;
+using System.Threading.Tasks;
+
+namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Jobs.Migrators;
+
+/// <summary>
+/// Orders (REST or GraphQL bulk)
+/// </summary>
+public partial class OrderMigrator : EntityMigratorBase
+{
+    public override async Task ExtractAsync(MigrationContext context)
+    {
+        // Fail fast on a currency mismatch instead of importing orders in the
+        // wrong currency.
+        if (IsCurrencyBlocked(context))
+            throw new MigrationStepSkippedException(
+                $"Orders are blocked: the Nop store currency is still '{context.Shop?.CurrencyCode}' (a " +
+                "non-GBP source) — importing now would corrupt order totals. Fix it in Settings → Shop → Sync Now.");
+
+        await BeginExtractAsync(context);
+        var filter = MigrationSettingsService.BuildOrdersFilter(context.Settings);
+        var n = await ExtractWithFallbackAsync(context, ShouldUseBulk(context, MigrationStepType.Orders),
+            () => ExtractBulkFilesAsync(context, filter),
+            () => ExtractPagedAsync(context, "/orders.json", "orders", new Dictionary<string, object?> { ["status"] = string.IsNullOrEmpty(filter) ? null : filter }, 5,
+                (node, pos) => System.Threading.Tasks.Task.FromResult<IList<MigrationStaging>>(new List<MigrationStaging>
+                {
+                    NewRow(context, ShopifyEntityType.Order, ShopifyJson.Str(node, "id"), null, pos, node.GetRawText())
+                }), true));
+        await EndExtractAsync(context, n);
+    }
+}

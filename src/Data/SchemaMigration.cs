@@ -65,8 +65,8 @@ public class SchemaMigration : Migration
         if (!IndexExists(RunTable, "IX_ZENDATRA_ShopifyMigration_Run_RunType_Status"))
         {
             Create.Index("IX_ZENDATRA_ShopifyMigration_Run_RunType_Status").OnTable(RunTable)
-                .OnColumn(nameof(MigrationRun.RunType)).Ascending()
-                .OnColumn(nameof(MigrationRun.Status)).Ascending()
+                .OnColumn(nameof(MigrationRun.ModeId)).Ascending()
+                .OnColumn(nameof(MigrationRun.StatusId)).Ascending()
                 .WithOptions().NonClustered();
         }
 
@@ -80,57 +80,57 @@ public class SchemaMigration : Migration
         if (!IndexExists(StepTable, "IX_ZENDATRA_ShopifyMigration_Step_Unique"))
         {
             Create.Index("IX_ZENDATRA_ShopifyMigration_Step_Unique").OnTable(StepTable)
-                .OnColumn(nameof(MigrationStep.EntityType)).Ascending()
-                .OnColumn(nameof(MigrationStep.RunOrder)).Ascending()
+                .OnColumn(nameof(MigrationStep.StepTypeId)).Ascending()
+                .OnColumn(nameof(MigrationStep.RunId)).Ascending()
                 .WithOptions().Unique().WithOptions().NonClustered();
         }
 
         if (!IndexExists(StagingTable, "IX_ZENDATRA_ShopifyMigration_Staging_Run_Step_Action_Status"))
         {
             Create.Index("IX_ZENDATRA_ShopifyMigration_Staging_Run_Step_Action_Status").OnTable(StagingTable)
-                .OnColumn(nameof(MigrationStaging.MigrationRunId)).Ascending()
-                .OnColumn(nameof(MigrationStaging.MigrationStepId)).Ascending()
-                .OnColumn(nameof(MigrationStaging.Action)).Ascending()
-                .OnColumn(nameof(MigrationStaging.Status)).Ascending()
+                .OnColumn(nameof(MigrationStaging.RunId)).Ascending()
+                .OnColumn(nameof(MigrationStaging.StepTypeId)).Ascending()
+                .OnColumn(nameof(MigrationStaging.EntityTypeId)).Ascending()
+                .OnColumn(nameof(MigrationStaging.StatusId)).Ascending()
                 .WithOptions().NonClustered();
         }
 
         if (!IndexExists(StagingTable, "IX_ZENDATRA_ShopifyMigration_Staging_Entity"))
         {
             Create.Index("IX_ZENDATRA_ShopifyMigration_Staging_Entity").OnTable(StagingTable)
-                .OnColumn(nameof(MigrationStaging.EntityType)).Ascending()
-                .OnColumn(nameof(MigrationStaging.RunOrder)).Ascending()
+                .OnColumn(nameof(MigrationStaging.EntityTypeId)).Ascending()
+                .OnColumn(nameof(MigrationStaging.SortOrder)).Ascending()
                 .WithOptions().NonClustered();
         }
 
         if (!IndexExists(StagingTable, "IX_ZENDATRA_ShopifyMigration_Staging_SourceKey"))
         {
             Create.Index("IX_ZENDATRA_ShopifyMigration_Staging_SourceKey").OnTable(StagingTable)
-                .OnColumn(nameof(MigrationStaging.EntityType)).Ascending()
-                .OnColumn(nameof(MigrationStaging.SourceKey)).Ascending()
+                .OnColumn(nameof(MigrationStaging.EntityTypeId)).Ascending()
+                .OnColumn(nameof(MigrationStaging.ShopifyGid)).Ascending()
                 .WithOptions().NonClustered();
         }
 
         if (!IndexExists(MapTable, "IX_ZENDATRA_ShopifyMigration_Map_BusinessKey"))
         {
             Create.Index("IX_ZENDATRA_ShopifyMigration_Map_BusinessKey").OnTable(MapTable)
-                .OnColumn(nameof(MigrationMap.EntityType)).Ascending()
-                .OnColumn(nameof(MigrationMap.BusinessKey)).Ascending()
+                .OnColumn(nameof(MigrationMap.EntityTypeId)).Ascending()
+                .OnColumn(nameof(MigrationMap.ShopifyGid)).Ascending()
                 .WithOptions().Unique().WithOptions().NonClustered();
         }
 
         if (!IndexExists(MapTable, "IX_ZENDATRA_ShopifyMigration_Map_SourceId"))
         {
             Create.Index("IX_ZENDATRA_ShopifyMigration_Map_SourceId").OnTable(MapTable)
-                .OnColumn(nameof(MigrationMap.EntityType)).Ascending()
-                .OnColumn(nameof(MigrationMap.SourceId)).Ascending()
+                .OnColumn(nameof(MigrationMap.EntityTypeId)).Ascending()
+                .OnColumn(nameof(MigrationMap.ShopifyLegacyId)).Ascending()
                 .WithOptions().NonClustered();
         }
 
         if (!IndexExists(MapTable, "IX_ZENDATRA_ShopifyMigration_Map_NopEntityId"))
         {
             Create.Index("IX_ZENDATRA_ShopifyMigration_Map_NopEntityId").OnTable(MapTable)
-                .OnColumn(nameof(MigrationMap.EntityType)).Ascending()
+                .OnColumn(nameof(MigrationMap.EntityTypeId)).Ascending()
                 .OnColumn(nameof(MigrationMap.NopEntityName)).Ascending()
                 .OnColumn(nameof(MigrationMap.NopEntityId)).Ascending()
                 .WithOptions().NonClustered();
@@ -139,15 +139,15 @@ public class SchemaMigration : Migration
         if (!IndexExists(MapTable, "IX_ZENDATRA_ShopifyMigration_Map_MigrationRunId"))
         {
             Create.Index("IX_ZENDATRA_ShopifyMigration_Map_MigrationRunId").OnTable(MapTable)
-                .OnColumn(nameof(MigrationMap.MigrationRunId)).Ascending()
+                .OnColumn(nameof(MigrationMap.RunId)).Ascending()
                 .WithOptions().NonClustered();
         }
 
         if (!IndexExists(RedirectTable, "IX_ZENDATRA_ShopifyMigration_Redirect_OldPath"))
         {
             Create.Index("IX_ZENDATRA_ShopifyMigration_Redirect_OldPath").OnTable(RedirectTable)
-                .OnColumn(nameof(MigrationRedirect.EntityType)).Ascending()
-                .OnColumn(nameof(MigrationRedirect.OldPath)).Ascending()
+                .OnColumn(nameof(MigrationRedirect.StoreId)).Ascending()
+                .OnColumn(nameof(MigrationRedirect.SourcePathHash)).Ascending()
                 .WithOptions().Unique().WithOptions().NonClustered();
         }
 
@@ -161,8 +161,8 @@ public class SchemaMigration : Migration
         if (!IndexExists(LogTable, "IX_ZENDATRA_ShopifyMigration_Log_Run_Severity"))
         {
             Create.Index("IX_ZENDATRA_ShopifyMigration_Log_Run_Severity").OnTable(LogTable)
-                .OnColumn(nameof(MigrationLog.MigrationRunId)).Ascending()
-                .OnColumn(nameof(MigrationLog.Severity)).Ascending()
+                .OnColumn(nameof(MigrationLog.RunId)).Ascending()
+                .OnColumn(nameof(MigrationLog.LogLevelId)).Ascending()
                 .WithOptions().NonClustered();
         }
 

@@ -12,6 +12,7 @@ using Nop.Core.Infrastructure;
 using Nop.Data;
 using Nop.Data.Migrations;
 using Nop.Services.Configuration;
+using Nop.Services.Installation;
 
 namespace Nop.Web.Framework.Infrastructure.Extensions;
 
@@ -66,5 +67,6 @@ public static partial class ApplicationBuilderExtensions
 
         using var scope = application.ApplicationServices.CreateScope();
         scope.ServiceProvider.GetRequiredService<IMigrationManager>().ApplyUpMigration(new StandInSchemaMigration());
+        await scope.ServiceProvider.GetRequiredService<IInstallationService>().InstallRequiredDataAsync();
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Jobs;
 using Nop.Core.Caching;
 
 namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit;
@@ -47,7 +48,17 @@ public class ShopifyMigrationDefaults
     /// <summary>
     /// Gets the version pattern
     /// </summary>
-    public static string ApiVersionPattern => @"^\d{4}-(0[13]|0[79]|1[12])$";
+    public static string ApiVersionPattern => @"^\d{4}-(01|04|07|10)$";
+
+    /// <summary>
+    /// Gets the shop domain pattern: a handle or host name (optionally with a port), with an optional scheme and trailing slash
+    /// </summary>
+    public static string ShopDomainPattern => @"^(https?://)?[a-zA-Z0-9][a-zA-Z0-9.-]*(:\d+)?/?$";
+
+    /// <summary>
+    /// Gets the storefront path of the vendor index
+    /// </summary>
+    public static string VendorAllProductsRoute => "/vendor/all";
 
     /// <summary>
     /// Gets the OAuth 2.0 token endpoint
@@ -167,6 +178,41 @@ public class ShopifyMigrationDefaults
     public static TimeSpan BulkFileLifetime => TimeSpan.FromDays(6);
 
     #region Scopes
+
+    /// <summary>
+    /// Gets the locations scope
+    /// </summary>
+    public static string LocationsScope => "read_locations";
+
+    /// <summary>
+    /// Gets the products scope
+    /// </summary>
+    public static string ProductsReadScope => "read_products";
+
+    /// <summary>
+    /// Gets the inventory scope
+    /// </summary>
+    public static string InventoryScope => "read_inventory";
+
+    /// <summary>
+    /// Gets the customers scope
+    /// </summary>
+    public static string CustomersScope => "read_customers";
+
+    /// <summary>
+    /// Gets the discounts scope
+    /// </summary>
+    public static string DiscountsScope => "read_discounts";
+
+    /// <summary>
+    /// Gets the orders scope
+    /// </summary>
+    public static string OrdersScope => "read_orders";
+
+    /// <summary>
+    /// Gets the online store content scope
+    /// </summary>
+    public static string ContentScope => "read_content";
 
     /// <summary>
     /// Gets the navigation scope
@@ -461,6 +507,70 @@ public class ShopifyMigrationDefaults
     /// carries or two distinct values converge.
     /// </remarks>
     public static int NewSlugMaxLength => 200;
+
+    #region Migration keys
+
+    /// <summary>Gets the entity name of mapped blog records (comments and blogs)</summary>
+    public static string BlogIdKey => "BlogComment";
+
+    /// <summary>Gets the entity name of blog posts and their slugs</summary>
+    public static string BlogPostSlugKey => "BlogPost";
+
+    /// <summary>Gets the entity name of customers matched by e-mail</summary>
+    public static string CustomerEmailKey => "Customer";
+
+    /// <summary>Gets the entity name of gift cards</summary>
+    public static string EntityGiftCard => "GiftCard";
+
+    /// <summary>Gets the text of a true boolean metafield</summary>
+    public static string BooleanTrueText => "Yes";
+
+    /// <summary>Gets the text of a false boolean metafield</summary>
+    public static string BooleanFalseText => "No";
+
+    /// <summary>Gets the handle of the collection Shopify shows on the home page</summary>
+    public static string FrontpageCollectionHandle => "frontpage";
+
+    /// <summary>Gets the placeholder replaced by the product handle in the multi-variant SKU template</summary>
+    public static string HandlePlaceholder => "{handle}";
+
+    /// <summary>Gets the stock history message of inventory changes</summary>
+    public static string InventoryStockHistoryMessage => "Shopify migration: inventory";
+
+    /// <summary>Gets the handle of Shopify's main menu</summary>
+    public static string MainMenuHandle => "main-menu";
+
+    /// <summary>Gets the handle of Shopify's footer menu</summary>
+    public static string FooterMenuHandle => "footer";
+
+    /// <summary>Shopify menu item types</summary>
+    public const string MenuItemFrontpage = "FRONTPAGE";
+    public const string MenuItemSearch = "SEARCH";
+    public const string MenuItemAllCollections = "COLLECTIONS";
+    public const string MenuItemCatalog = "CATALOG";
+    public const string MenuItemBlog = "BLOG";
+    public const string MenuItemArticle = "ARTICLE";
+    public const string MenuItemCollection = "COLLECTION";
+    public const string MenuItemCollectionCreate = "COLLECTION_CREATE";
+    public const string MenuItemProduct = "PRODUCT";
+    public const string MenuItemPage = "PAGE";
+
+    /// <summary>Keys of the map's extra JSON for collections</summary>
+    public static class ExtraJsonKeys
+    {
+        public const string HandleAtImport = "handle";
+        public const string UpdatedAtAtImport = "updatedAt";
+        public const string AutomatedRuleSet = "automated";
+    }
+
+    /// <summary>Entity names of URL records</summary>
+    public static class UrlRecord
+    {
+        public const string Category = "Category";
+        public const string Picture = "Picture";
+    }
+
+    #endregion
 
     #region Tracking URL
 

@@ -108,7 +108,7 @@ public class MigrationSettingsService
   /// <summary>
   /// Loads plugin settings. <paramref name="storeId"/> is the store whose overrides apply; 0 is the shared configuration.
   /// </summary>
-  public virtual async Task<ShopifyMigrationSettings> LoadAsync(int storeId)
+  public virtual async Task<ShopifyMigrationSettings> LoadAsync(int storeId = 0)
   {
     return await _settingService.LoadSettingAsync<ShopifyMigrationSettings>(storeId);
   }
@@ -203,10 +203,10 @@ public class MigrationSettingsService
   {
     var terms = new List<string>();
     if (settings.OrdersFromDateUtc.HasValue)
-      terms.Add("created_at:>=" + settings.OrdersFromDateUtc.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + "T00:00:00Z");
+      terms.Add("created_at:>=" + settings.OrdersFromDateUtc.Value.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture));
 
     if (settings.OrdersToDateUtc.HasValue)
-      terms.Add("created_at:<=" + settings.OrdersToDateUtc.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + "T00:00:00Z");
+      terms.Add("created_at:<=" + settings.OrdersToDateUtc.Value.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture));
 
     if (!settings.ImportTestOrders)
       terms.Add("test:false");
@@ -265,7 +265,7 @@ public class MigrationSettingsService
   public virtual async Task<Shopify.ShopInfo> GetShopInfoAsync(ShopifyMigrationSettings settings, CancellationToken cancellationToken)
   {
     var data = await _client.QueryDataAsync(settings,
-        "{ shop { name email myshopifyDomain primaryDomain { host } plan { displayName } currencyCode weightUnit taxesIncluded customerAccountsVersion createdAt } appInstallation { accessScopes { handle } } publicApiVersions { handle supported } }",
+        Shopify.ShopifyQueries.Shop,
         null, true, cancellationToken);
     return Shopify.ShopInfo.Parse(data);
   }
@@ -279,10 +279,10 @@ public class MigrationSettingsService
     var counts = new List<ConnectionCountModel>();
     var orderFilter = BuildOrdersFilter(settings);
     var response = await _client.QueryAsync(settings,
-        "query($orderFilter: String) { locationsCount { count precision } collectionsCount { count precision } productsCount { count precision } productVariantsCount { count precision } customersCount { count precision } discountsCount { count precision } ordersCount(query: $orderFilter) { count precision } pagesCount { count precision } blogsCount { count precision } }",
+        Shopify.ShopifyQueries.Counts,
         new Dictionary<string, object>
         {
-          ["orderFilter"] = string.IsNullOrEmpty(orderFilter) ? null : orderFilter
+          ["ordersQuery"] = string.IsNullOrEmpty(orderFilter) ? null : orderFilter
         }, cancellationToken);
 
     if (!response.IsSuccess)
@@ -297,13 +297,13 @@ public class MigrationSettingsService
     counts.Add(ReadCount(response, "productsCount", MigrationStepType.Products, await GetStepNameAsync(MigrationStepType.Products), scopeMissing));
     counts.Add(ReadCount(response, "productVariantsCount", null, await _localizationService.GetResourceAsync("MelveVo.ShopifyMigrationToolkit.Fields.Connection.VariantsDescription"), scopeMissing));
     counts.Add(ReadCount(response, "customersCount", MigrationStepType.Customers, await GetStepNameAsync(MigrationStepType.Customers), scopeMissing));
-    counts.Add(ReadCount(response, "discountsCount", MigrationStepType.Discounts, await GetStepNameAsync(MigrationStepType.Discounts), scopeMissing));
+    counts.Add(ReadCount(response, "discountNodesCount", MigrationStepType.Discounts, await GetStepNameAsync(MigrationStepType.Discounts), scopeMissing));
     counts.Add(ReadCount(response, "ordersCount", MigrationStepType.Orders, await GetStepNameAsync(MigrationStepType.Orders), scopeMissing));
     counts.Add(ReadCount(response, "pagesCount", MigrationStepType.Pages, await GetStepNameAsync(MigrationStepType.Pages), scopeMissing));
     counts.Add(ReadCount(response, "blogsCount", MigrationStepType.Blogs, await GetStepNameAsync(MigrationStepType.Blogs), scopeMissing));
 
-    counts.Add(await ReadOptionalCountAsync(settings, "{ giftCardsCount { count precision } }", "giftCardsCount", MigrationStepType.GiftCards, cancellationToken));
-    counts.Add(await ReadOptionalCountAsync(settings, "{ redirects: urlRedirectsCount { count precision } }", "redirects", MigrationStepType.Redirects, cancellationToken));
+    counts.Add(await ReadOptionalCountAsync(settings, Shopify.ShopifyQueries.GiftCardsCount, "giftCardsCount", MigrationStepType.GiftCards, cancellationToken));
+    counts.Add(await ReadOptionalCountAsync(settings, Shopify.ShopifyQueries.UrlRedirectsCount, "urlRedirectsCount", MigrationStepType.Redirects, cancellationToken));
 
     return counts;
   }
@@ -363,11 +363,11 @@ public class MigrationSettingsService
     result.GrantedScopes = shop.GrantedScopes.OrderBy(scope => scope).ToList();
     result.MissingRequiredScopes = ShopifyMigrationDefaults.RequiredScopes.Where(scope => !shop.HasScope(scope)).ToList();
     result.MissingRecommendedScopes = ShopifyMigrationDefaults.RecommendedScopes.Where(scope => !shop.HasScope(scope)).ToList();
-    result.SupportedVersions = shop.ApiVersions.Where(version => version.Supported && !string.IsNullOrEmpty(version.Version) && version.Version != "unstable")
-        .Select(version => version.Version).ToList();
+    result.SupportedVersions = shop.ApiVersions.Where(version => version.Supported && !string.IsNullOrEmpty(version.Handle) && version.Handle != "unstable")
+        .Select(version => version.Handle).ToList();
 
     if (shop.ApiVersions.Any())
-      result.ApiVersionSupported = shop.ApiVersions.Any(version => version.Version == result.ApiVersion && version.Supported);
+      result.ApiVersionSupported = shop.ApiVersions.Any(version => version.Handle == result.ApiVersion && version.Supported);
 
     if (result.ApiVersionSupported == false)
       result.Warnings.Add(string.Format(await _localizationService.GetResourceAsync("MelveVo.ShopifyMigrationToolkit.Warning.VersionNotSupported"), result.ApiVersion, string.Join(", ", result.SupportedVersions)));
@@ -399,7 +399,7 @@ public class MigrationSettingsService
             {
               ["query"] = "created_at:<" + DateTime.UtcNow.AddDays(-61).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)
             }, true, cancellationToken);
-        var total = Shopify.ShopifyJson.Int(probe, "orders.edges");
+        var total = Shopify.ShopifyJson.Nodes(probe, "orders.edges").Count;
         if (total > 0 && Shopify.ShopifyJson.Nodes(probe, "orders.edges").Any())
           result.AllOrdersReadable = true;
         else if (!shop.HasScope(ShopifyMigrationDefaults.AllOrdersScope))
@@ -423,7 +423,7 @@ public class MigrationSettingsService
       var node = customerProbe.Data.ValueKind != JsonValueKind.Object
           ? default
           : Shopify.ShopifyJson.Nodes(customerProbe.Data, "customers.edges").FirstOrDefault();
-      if (node.ValueKind == JsonValueKind.Object && Shopify.ShopifyJson.Int(node, "id") > 0 && string.IsNullOrEmpty(Shopify.ShopifyJson.Str(node, "email")))
+      if (node.ValueKind == JsonValueKind.Object && !string.IsNullOrEmpty(Shopify.ShopifyJson.Str(node, "id")) && string.IsNullOrEmpty(Shopify.ShopifyJson.Str(node, "email")))
         result.PiiRedacted = true;
 
       if (customerProbe.Errors.Any(error => error.Message?.Contains("PII", StringComparison.OrdinalIgnoreCase) == true))

@@ -79,25 +79,25 @@ public class AddressHelper
     /// </summary>
     public virtual async Task<Address> BuildAsync(
         JsonElement address,
-        string email,
-        string fallbackName,
-        Func<string, string, Task> warn)
+        string email = null,
+        string fallbackName = null,
+        Func<string, string, Task> warnOnce = null)
     {
-        var countryCode = ShopifyJson.Str(address, "country_code") ?? ShopifyJson.Str(address, "country");
+        var countryCode = ShopifyJson.Str(address, "countryCodeV2") ?? ShopifyJson.Str(address, "countryCode") ?? ShopifyJson.Str(address, "country");
         var country = await GetCountryAsync(countryCode);
 
-        if (country is null && !string.IsNullOrEmpty(countryCode) && warn is not null)
+        if (country is null && !string.IsNullOrEmpty(countryCode) && warnOnce is not null)
         {
-            await warn($"Shopify address country cannot be resolved: {countryCode}",
+            await warnOnce($"Shopify address country cannot be resolved: {countryCode}",
                 $"Country '{countryCode}' was not found in nopCommerce.");
         }
 
         var stateProvince = country is null
             ? null
-            : await GetStateAsync(country.Id, ShopifyJson.Str(address, "province_code"), ShopifyJson.Str(address, "province"));
+            : await GetStateAsync(country.Id, ShopifyJson.Str(address, "provinceCode"), ShopifyJson.Str(address, "province"));
 
-        var firstName = ShopifyJson.Str(address, "first_name");
-        var lastName = ShopifyJson.Str(address, "last_name");
+        var firstName = ShopifyJson.Str(address, "firstName");
+        var lastName = ShopifyJson.Str(address, "lastName");
 
         if (string.IsNullOrWhiteSpace(firstName) && string.IsNullOrWhiteSpace(lastName))
         {

@@ -17,7 +17,7 @@ public static partial class HtmlHelper
     [GeneratedRegex(@"<[^>]+>", RegexOptions.Compiled)]
     private static partial Regex TagRegex();
 
-    [GeneratedRegex(@"\s+", RegexOptions.Compiled)]
+    [GeneratedRegex(@"[ \t]+", RegexOptions.Compiled)]
     private static partial Regex WhitespaceRegex();
 
     [GeneratedRegex(@"</\s*p[^>]*>", RegexOptions.Compiled)]
@@ -48,10 +48,10 @@ public static partial class HtmlHelper
 
         var text = ScriptStyleRegex().Replace(html, string.Empty);
         text = BreakRegex().Replace(text, "\n");
+        text = ParagraphCloseRegex().Replace(text, "\n");
         text = TagRegex().Replace(text, string.Empty);
         text = WebUtility.HtmlDecode(text);
         text = WhitespaceRegex().Replace(text, " ");
-        text = ParagraphCloseRegex().Replace(text, "\n");
 
         return text.Trim();
     }

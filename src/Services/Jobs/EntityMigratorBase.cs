@@ -83,7 +83,7 @@ public abstract class EntityMigratorBase : IEntityMigrator
         var step = context.Step;
         int threshold = context.Settings.FailOnErrorThresholdPercent;
 
-        if (threshold >= 100 || step.Processed < ShopifyMigrationDefaults.ErrorThresholdMinimumProcessed)
+        if (threshold <= 0 || threshold >= 100 || step.Processed < ShopifyMigrationDefaults.ErrorThresholdMinimumProcessed)
             return;
 
         var failurePercent = (decimal)step.Failed * 100 / step.Processed;
@@ -100,7 +100,7 @@ public abstract class EntityMigratorBase : IEntityMigrator
         string message,
         string? details = null,
         ShopifyEntityType? entityType = null,
-        string? gid = null,
+        string? shopifyGid = null,
         int nopEntityId = 0) =>
         _services.LogService.LogAsync(
             context.Settings,
@@ -110,11 +110,11 @@ public abstract class EntityMigratorBase : IEntityMigrator
             message,
             details,
             entityType,
-            gid,
+            shopifyGid,
             nopEntityId);
 
     protected Task WarnAsync(MigrationContext context, string message, ShopifyEntityType? entityType = null, string? gid = null, int nopEntityId = 0) =>
-        LogAsync(context, MigrationLogLevel.Warning, message, entityType: entityType, gid: gid, nopEntityId: nopEntityId);
+        LogAsync(context, MigrationLogLevel.Warning, message, entityType: entityType, shopifyGid: gid, nopEntityId: nopEntityId);
 
     /// <summary>Logs a warning only once per step run.</summary>
     protected async Task WarnOnceAsync(MigrationContext context, string key, string message)
@@ -208,9 +208,10 @@ public abstract class EntityMigratorBase : IEntityMigrator
         MigrationContext context,
         string bulkQuery,
         Func<JsonElement, string, string?, (ShopifyEntityType Type, string? Gid)> classify,
-        string phase,
+        string? phase = null,
         ShopifyEntityType[]? phaseTypes = null)
     {
+        phase ??= StepType.ToString();
         var step = context.Step;
         var settings = context.Settings;
         var ct = context.CancellationToken;
@@ -346,9 +347,9 @@ public abstract class EntityMigratorBase : IEntityMigrator
         MigrationContext context,
         string query,
         string connectionPath,
-        IDictionary<string, object?> variables,
-        int pageSize,
-        Func<JsonElement, int, Task<IList<MigrationStaging>>> flatten,
+        IDictionary<string, object?> variables = null,
+        int pageSize = 100,
+        Func<JsonElement, int, Task<IList<MigrationStaging>>> flatten = null,
         bool allowPartialErrors = false)
     {
         var step = context.Step;
@@ -427,7 +428,7 @@ public abstract class EntityMigratorBase : IEntityMigrator
         {
             //  Paging was rejected even at the smallest page size. Export the same data in
             //  bulk instead of failing the step.
-            await LogAsync(context, MigrationLogLevel.Info, "Bulk export was too expensive; paging instead.");
+            await LogAsync(context, MigrationLogLevel.Info, "Paging was too expensive; exporting in bulk instead.");
 
             await _services.StagingService.DeleteStepAsync(context.Run.Id, context.Step.StepType);
             context.Step.Extracted = 0;

@@ -42,8 +42,8 @@ namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Jobs
             {
                 MigrationStepType.Locations => settings.ImportLocations,
                 MigrationStepType.Collections => settings.ImportCollections,
-                MigrationStepType.Vendors => settings.ImportProducts && settings.VendorMode != MetadataImportMode.Skip,
-                MigrationStepType.ProductTypes => settings.ImportProducts && settings.ProductTypeMode != MetadataImportMode.Skip,
+                MigrationStepType.Vendors => settings.ImportProducts && settings.VendorMode != VendorMode.None,
+                MigrationStepType.ProductTypes => settings.ImportProducts && settings.ProductTypeMode != ProductTypeMode.Disabled,
                 MigrationStepType.Products => settings.ImportProducts,
                 MigrationStepType.Inventory => settings.ImportInventory && !settings.ImportProducts,
                 MigrationStepType.Customers => settings.ImportCustomers,

@@ -47,7 +47,7 @@ public class ShopInfo
             Name = ShopifyJson.Str(shop, "name"),
             Email = ShopifyJson.Str(shop, "contactEmail") ?? ShopifyJson.Str(shop, "email"),
             MyshopifyDomain = ShopifyJson.Str(shop, "myshopifyDomain"),
-            PrimaryDomainHost = ShopifyJson.Str(shop, "primaryDomainHost"),
+            PrimaryDomainHost = ShopifyJson.Str(shop, "primaryDomain.host"),
             CurrencyCode = ShopifyJson.Str(shop, "currencyCode"),
             WeightUnit = ShopifyJson.Str(shop, "weightUnit"),
             TaxesIncluded = ShopifyJson.Bool(shop, "taxesIncluded"),
@@ -55,20 +55,20 @@ public class ShopInfo
             IanaTimezone = ShopifyJson.Str(shop, "ianaTimezone"),
             OrderNumberFormatPrefix = ShopifyJson.Str(shop, "orderNumberFormatPrefix") ?? "#",
             OrderNumberFormatSuffix = ShopifyJson.Str(shop, "orderNumberFormatSuffix") ?? string.Empty,
-            PlanName = ShopifyJson.Str(shop, "plan_displayName"),
-            CustomerAccountsVersion = ShopifyJson.Str(shop, "customerAccounts"),
-            CountryCode = ShopifyJson.Str(shop, "countryCode"),
+            PlanName = ShopifyJson.Str(shop, "plan.publicDisplayName"),
+            CustomerAccountsVersion = ShopifyJson.Str(shop, "customerAccountsV2.customerAccountsVersion"),
+            CountryCode = ShopifyJson.Str(shop, "shopAddress.countryCodeV2"),
             CreatedAtUtc = ShopifyJson.Date(shop, "createdAt")
         };
 
-        foreach (var a in ShopifyJson.Arr(data, "app.installation.accessScopes"))
+        foreach (var a in ShopifyJson.Arr(data, "currentAppInstallation.accessScopes"))
         {
             var h = ShopifyJson.Str(a, "handle");
             if (!string.IsNullOrEmpty(h))
                 info.GrantedScopes.Add(h);
         }
 
-        foreach (var v in ShopifyJson.Arr(data, "version.supportedApiVersions"))
+        foreach (var v in ShopifyJson.Arr(data, "publicApiVersions"))
             info.ApiVersions.Add((ShopifyJson.Str(v, "handle"), ShopifyJson.Bool(v, "supported")));
 
         return info;

@@ -149,8 +149,8 @@ public class ShopifyBulkOperationService(
             {
                 ["q"] = bulkQuery
             }, false, cancellationToken);
-            var userErrors = ShopifyJson.Arr(data, "userErrors").Select(error => ShopifyJson.Str(error, "message")).Where(message => !string.IsNullOrEmpty(message)).ToList();
-            var created = ShopifyJson.Str(data, "id");
+            var userErrors = ShopifyJson.Arr(data, "bulkOperationRunQuery.userErrors").Select(error => ShopifyJson.Str(error, "message")).Where(message => !string.IsNullOrEmpty(message)).ToList();
+            var created = ShopifyJson.Str(data, "bulkOperationRunQuery.bulkOperation.id");
             if (!userErrors.Any() && !string.IsNullOrEmpty(created))
                 return created;
 

@@ -44,8 +44,17 @@ public partial interface IStaticCacheManager
     Task ClearAsync();
 }
 
-/// <summary>Memory cache with removal by prefix.</summary>
-public partial class MemoryCacheManager : IStaticCacheManager
+/// <summary>Locks shared by the application's instances, kept alive by a heartbeat while their task runs.</summary>
+public partial interface ILocker
+{
+    /// <summary>Runs the action under the lock, renewing the lock every heartbeat interval; does nothing while another holds the lock.</summary>
+    Task RunWithHeartbeatAsync(string key, TimeSpan expirationTime, TimeSpan heartbeatInterval, Func<CancellationToken, Task> action, CancellationTokenSource cancellationTokenSource = default);
+
+    Task<bool> IsTaskRunningAsync(string key);
+}
+
+/// <summary>Memory cache with removal by prefix; its entries also serve as locks.</summary>
+public partial class MemoryCacheManager : IStaticCacheManager, ILocker
 {
     protected readonly IMemoryCache _memoryCache;
     protected readonly ConcurrentDictionary<string, byte> _keys = new();
@@ -116,4 +125,45 @@ public partial class MemoryCacheManager : IStaticCacheManager
     }
 
     public Task ClearAsync() => RemoveByPrefixAsync(string.Empty);
+}
+
+    public async Task RunWithHeartbeatAsync(string key, TimeSpan expirationTime, TimeSpan heartbeatInterval, Func<CancellationToken, Task> action, CancellationTokenSource cancellationTokenSource = default)
+    {
+        var owner = Guid.NewGuid();
+        lock (_keys)
+        {
+            if (_memoryCache.TryGetValue(key, out _))
+                return;
+
+            _memoryCache.Set(key, owner, expirationTime);
+        }
+
+        using var heartbeatStop = new CancellationTokenSource();
+        var heartbeat = Task.Run(async () =>
+        {
+            while (!heartbeatStop.IsCancellationRequested)
+            {
+                await Task.Delay(heartbeatInterval, heartbeatStop.Token).ContinueWith(_ => { });
+                if (!heartbeatStop.IsCancellationRequested)
+                    _memoryCache.Set(key, owner, expirationTime);
+            }
+        });
+
+        try
+        {
+            await action(cancellationTokenSource?.Token ?? CancellationToken.None);
+        }
+        finally
+        {
+            heartbeatStop.Cancel();
+            await heartbeat;
+            lock (_keys)
+            {
+                if (_memoryCache.TryGetValue(key, out Guid current) && current == owner)
+                    _memoryCache.Remove(key);
+            }
+        }
+    }
+
+    public Task<bool> IsTaskRunningAsync(string key) => Task.FromResult(_memoryCache.TryGetValue(key, out _));
 }

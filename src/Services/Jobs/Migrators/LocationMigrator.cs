@@ -56,7 +56,7 @@ Shopify Location ID: {{ShopifyJson.Long(json, "legacyResourceId") ?? ShopifyGid.
 Active: {{isActive}}
 Pickup: {{ShopifyJson.Bool(json, "isPickupEnabled", false)}}
 Local Delivery: {{ShopifyJson.Bool(json, "isLocalDeliveryEnabled", false)}}
-""" + (ShopifyJson.Bool(json, "isFulfillmentService", false) ? "\nImported as a non-fulfillment location; manual nopCommerce/ERP handoff may be required." + ShopifyJson.Str(json, "fulfillmentServiceName") : string.Empty);
+""" + (ShopifyJson.Bool(json, "isFulfillmentService", false) ? "\nImported as a non-fulfillment location; manual nopCommerce/ERP handoff may be required." + ShopifyJson.Str(json, "fulfillmentService.serviceName") : string.Empty);
         var address = await _services.AddressHelper.BuildAsync(ShopifyJson.Get(json, "address").GetValueOrDefault(), warnOnce: (key, message) => WarnOnceAsync(context, key, message));
         address.FirstName = null;
         address.LastName = null;
@@ -107,7 +107,7 @@ Local Delivery: {{ShopifyJson.Bool(json, "isLocalDeliveryEnabled", false)}}
             ["isPickupEnabled"] = ShopifyJson.Bool(json, "isPickupEnabled", false), ["isLocalDeliveryEnabled"] = ShopifyJson.Bool(json, "isLocalDeliveryEnabled", false),
             ["isFulfillmentService"] = ShopifyJson.Bool(json, "isFulfillmentService", false)
         };
-        await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Location, row.ShopifyGid, nameof(Warehouse), warehouse.Id, context.Run.Id, createdByPlugin, contentHash: hash, jsonSnapshot: mapJson.ToJsonString());
+        await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Location, row.ShopifyGid, nameof(Warehouse), warehouse.Id, context.Run.Id, createdByPlugin, contentHash: hash, extraJson: mapJson.ToJsonString());
         return result;
     }
 
@@ -116,8 +116,8 @@ Local Delivery: {{ShopifyJson.Bool(json, "isLocalDeliveryEnabled", false)}}
     public override async Task ExtractAsync(MigrationContext context)
     {
         await BeginExtractAsync(context);
-        var count = await ExtractPagedAsync(context, ShopifyMigrationDefaults.Queries.Locations, "locations", variables: null,
-            pageSize: ShopifyMigrationDefaults.PageSize, rowBuilder: (node, position) => Task.FromResult<IList<MigrationStaging>>(new List<MigrationStaging>
+        var count = await ExtractPagedAsync(context, ShopifyQueries.Locations, "locations", variables: null,
+            pageSize: ShopifyMigrationDefaults.PageSize, flatten: (node, position) => Task.FromResult<IList<MigrationStaging>>(new List<MigrationStaging>
             {
                 NewRow(context, ShopifyEntityType.Location, ShopifyJson.Str(node, "id"), null, position, node.GetRawText())
             }));

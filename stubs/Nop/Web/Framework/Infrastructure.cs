@@ -31,7 +31,9 @@ public static partial class ServiceCollectionExtensions
         services.AddSingleton(dataProvider);
         services.AddHttpContextAccessor();
         services.AddMemoryCache();
-        services.AddSingleton<IStaticCacheManager, MemoryCacheManager>();
+        services.AddSingleton<MemoryCacheManager>();
+        services.AddSingleton<IStaticCacheManager>(provider => provider.GetRequiredService<MemoryCacheManager>());
+        services.AddSingleton<ILocker>(provider => provider.GetRequiredService<MemoryCacheManager>());
         services.AddScoped(typeof(IRepository<>), typeof(EntityRepository<>));
 
         services.AddFluentMigratorCore().ConfigureRunner(runner => runner.AddPostgres()

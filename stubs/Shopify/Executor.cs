@@ -55,7 +55,7 @@ public sealed class Executor(ShopData shop, ISet<string> scopes, bool bulk = fal
         {
             Errors.Add(new JsonObject
             {
-                ["message"] = $"Query cost is {RequestedCost}, which exceeds the single query max cost limit ({MaxCost}). To query larger amounts of data with fewer limits, use a bulk operation instead.",
+                ["message"] = $"Query cost is {RequestedCost}, which exceeds the single query max cost limit ({MaxCost}).",
                 ["extensions"] = new JsonObject { ["code"] = "MAX_COST_EXCEEDED", ["cost"] = RequestedCost, ["maxCost"] = MaxCost },
             });
             return new JsonObject { ["errors"] = Errors };
@@ -106,9 +106,9 @@ public sealed class Executor(ShopData shop, ISet<string> scopes, bool bulk = fal
             if (value == null && v.Type is GraphQLNonNullType)
                 Errors.Add(new JsonObject
                 {
-                    ["message"] = $"Variable ${name} of type {Print(v.Type)} was provided invalid value",
+                    ["message"] = $"Variable ${name} of type {_text[v.Type.Location.Start..v.Type.Location.End]} was provided invalid value",
                     ["locations"] = Locations(v),
-                    ["extensions"] = new JsonObject { ["code"] = "INVALID_VARIABLE", ["value"] = null, ["problems"] = new JsonArray(new JsonObject { ["path"] = new JsonArray(), ["explanation"] = "Expected value to not be null" }) },
+                    ["extensions"] = new JsonObject { ["code"] = "INVALID_VARIABLE", ["value"] = null },
                 });
             _vars[name] = value;
         }
@@ -160,18 +160,8 @@ public sealed class Executor(ShopData shop, ISet<string> scopes, bool bulk = fal
         return result;
     }
 
-    static readonly Dictionary<string, string[]> Interfaces = new()
-    {
-        ["Media"] = ["MediaImage", "Video", "ExternalVideo", "Model3d"], ["File"] = ["MediaImage", "Video", "GenericFile"],
-        ["DiscountApplication"] = ["DiscountCodeApplication", "AutomaticDiscountApplication", "ManualDiscountApplication", "ScriptDiscountApplication"],
-    };
-
-    static bool Matches(GraphQLTypeCondition cond, string type, JsonObject src)
-    {
-        if (cond == null) return true;
-        var name = cond.Type.Name.StringValue;
-        return name == type || (name == "Node" && src?["id"] != null) || (Interfaces.TryGetValue(name, out var all) && all.Contains(type));
-    }
+    static bool Matches(GraphQLTypeCondition cond, string type, JsonObject src) =>
+        cond == null || cond.Type.Name.StringValue == type || (cond.Type.Name.StringValue == "Node" && src?["id"] != null);
 
     JsonObject SelectFields(JsonObject src, string type, List<ASTNode> selections, List<object> path)
     {
@@ -208,17 +198,9 @@ public sealed class Executor(ShopData shop, ISet<string> scopes, bool bulk = fal
         if (name == "__typename") return type;
         var args = Args(f);
         var sub = Sub(fields);
-        var hint = char.ToUpperInvariant(name[0]) + name[1..];
+        var hint = ShopData.Lists.TryGetValue(name, out var t) ? t.Types[0] : char.ToUpperInvariant(name[0]) + name[1..];   // type of id-less objects
         object raw;
-        if (type is "QueryRoot" or "Mutation")
-        {
-            raw = Root(name, args, path);
-            hint = ShopData.Lists.TryGetValue(name, out var t) ? t[0] : ShopData.Lists.TryGetValue(name + "s", out t) ? t[0] : name switch
-            {
-                "currentAppInstallation" or "appInstallation" => "AppInstallation", "bulkOperation" or "currentBulkOperation" => "BulkOperation",
-                "shopLocales" => "ShopLocale", "publicApiVersions" => "ApiVersion", _ => hint.EndsWith("Count") ? "Count" : hint,
-            };
-        }
+        if (type is "QueryRoot" or "Mutation") raw = Root(name, args, path);
         else if (type == "Shop" && name == "shopPolicies" && !Has("read_legal_policies"))
             return Denied(name, "read_legal_policies", path);
         else raw = Get(src, type, name);
@@ -230,6 +212,7 @@ public sealed class Executor(ShopData shop, ISet<string> scopes, bool bulk = fal
         if (raw is JsonObject r && ReferenceEquals(r, Omit)) return Omit;
         if (sub == null) return raw is JsonNode n ? Scalar(n) : null;
         if (raw is JsonValue v && v.TryGetValue(out string gid)) raw = shop.Find(gid);   // a reference by id
+        var inPage = raw is JsonArray { Parent: JsonObject p } && p.ContainsKey("pageInfo");   // each node of a page counts
         if (raw is JsonArray arr) raw = arr.ToList();
         if (raw is List<JsonNode> items)
         {
@@ -239,11 +222,11 @@ public sealed class Executor(ShopData shop, ISet<string> scopes, bool bulk = fal
             for (var i = 0; i < items.Count; i++)
             {
                 path.Add(i);
-                if (i == 1) _muted++;
+                if (i == 1 && !inPage) _muted++;
                 list.Add(items[i] is JsonObject o ? Select(o, hint, sub, path) : null);
                 path.RemoveAt(path.Count - 1);
             }
-            if (items.Count > 1) _muted--;
+            if (items.Count > 1 && !inPage) _muted--;
             return list;
         }
         return raw is JsonObject obj ? Select(obj, hint, sub, path) : null;
@@ -313,57 +296,29 @@ public sealed class Executor(ShopData shop, ISet<string> scopes, bool bulk = fal
             start = items.FindIndex(x => Cursor(x) == after) + 1;
             if (start == 0) { Error("Invalid cursor for current pagination sort.", path, null); return null; }
         }
+        var nodes = items.Skip(start).Take((int)Math.Min(first ?? int.MaxValue, int.MaxValue)).ToList();
         if (bulk)
         {
-            var page = items.Skip(start).Take((int)(first ?? int.MaxValue)).ToList();
-            if (_pending == null) Emit(page, sub, null, hint);
-            else _pending.Add(parent => Emit(page, sub, parent, hint));
+            if (_pending == null) Emit(nodes, sub, null, hint);
+            else _pending.Add(parent => Emit(nodes, sub, parent, hint));
             return Omit;
         }
         if (first == null) { Error("you must provide one of first or last", path, null); return null; }
         if (first is > 250 or < 0) { Error("The first argument must be between 0 and 250.", path, null); return null; }
-        if (_muted == 0) ActualCost += 2;
-        var nodes = items.Skip(start).Take((int)first.Value).ToList();
-        var result = new JsonObject();
-        foreach (var (key, fs) in Collect(sub, hint + "Connection", null))
+        if (_muted == 0) ActualCost++;
+        // The page as a plain object (nodes by reference where they have ids), answered like any other object.
+        JsonNode Ref(JsonObject n) => n["id"] is JsonValue id && shop.Find((string)id) == n ? id.DeepClone() : n.DeepClone();
+        var page = new JsonObject
         {
-            path.Add(key);
-            var fsub = Sub(fs) ?? [];
-            result[key] = fs[0].Name.StringValue switch
+            ["nodes"] = new JsonArray(nodes.Select(Ref).ToArray()),
+            ["edges"] = new JsonArray(nodes.Select(n => (JsonNode)new JsonObject { ["cursor"] = Cursor(n), ["node"] = Ref(n) }).ToArray()),
+            ["pageInfo"] = new JsonObject
             {
-                "nodes" => new JsonArray(nodes.Select((n, i) => { path.Add(i); var r = Select(n, hint, fsub, path); path.RemoveAt(path.Count - 1); return r; }).ToArray()),
-                "edges" => new JsonArray(nodes.Select((n, i) =>
-                {
-                    path.Add(i);
-                    var edge = new JsonObject();
-                    foreach (var (ek, efs) in Collect(fsub, hint + "Edge", null))
-                        edge[ek] = efs[0].Name.StringValue switch
-                        {
-                            "cursor" => Cursor(n), "__typename" => hint + "Edge",
-                            "node" => Select(n, hint, Sub(efs) ?? [], path), _ => null,
-                        };
-                    path.RemoveAt(path.Count - 1);
-                    return (JsonNode)edge;
-                }).ToArray()),
-                "pageInfo" => PageInfo(fsub, start > 0, start + nodes.Count < items.Count, nodes.Count > 0 ? Cursor(nodes[0]) : null, nodes.Count > 0 ? Cursor(nodes[^1]) : null),
-                "__typename" => hint + "Connection",
-                _ => null,
-            };
-            path.RemoveAt(path.Count - 1);
-        }
-        return result;
-    }
-
-    JsonObject PageInfo(List<ASTNode> sub, bool hasPrevious, bool hasNext, string startCursor, string endCursor)
-    {
-        var info = new JsonObject();
-        foreach (var (key, fs) in Collect(sub, "PageInfo", null))
-            info[key] = fs[0].Name.StringValue switch
-            {
-                "hasNextPage" => hasNext, "hasPreviousPage" => hasPrevious, "startCursor" => startCursor, "endCursor" => endCursor,
-                "__typename" => "PageInfo", _ => null,
-            };
-        return info;
+                ["hasNextPage"] = start + nodes.Count < items.Count, ["hasPreviousPage"] = start > 0,
+                ["startCursor"] = nodes.Count > 0 ? Cursor(nodes[0]) : null, ["endCursor"] = nodes.Count > 0 ? Cursor(nodes[^1]) : null,
+            },
+        };
+        return SelectFields(page, hint + "Connection", sub, path);
     }
 
     static string Cursor(JsonObject o) =>
@@ -392,8 +347,6 @@ public sealed class Executor(ShopData shop, ISet<string> scopes, bool bulk = fal
     public object Get(JsonObject o, string type, string name)
     {
         if (o.TryGetPropertyValue(name, out var v)) return v;
-        if (type == "Customer" && name is "email" or "phone")
-            return name == "email" ? o["defaultEmailAddress"]?["emailAddress"] : o["defaultPhoneNumber"]?["phoneNumber"];
         if (Reverse.TryGetValue(type + "." + name, out var rel))
         {
             var id = (string)o["id"];
@@ -431,7 +384,7 @@ public sealed class Executor(ShopData shop, ISet<string> scopes, bool bulk = fal
     }
 
     List<JsonNode> Nodes(string listName) =>
-        ShopData.Lists[listName].SelectMany(shop.OfType).Where(x => ShopData.Visible(x, scopes)).Cast<JsonNode>().ToList();
+        ShopData.Lists[listName].Types.SelectMany(shop.OfType).Where(x => ShopData.Visible(x, scopes)).Cast<JsonNode>().ToList();
 
     /// <summary>A node by id, if the token may read its type.</summary>
     object Lookup(string gid, string field, List<object> path)
@@ -478,8 +431,8 @@ public sealed class Executor(ShopData shop, ISet<string> scopes, bool bulk = fal
         var countOf = name.EndsWith("Count") ? name[..^5] : null;
         var listName = countOf != null && ShopData.Lists.ContainsKey(countOf) ? countOf : ShopData.Lists.ContainsKey(name) ? name : null;
         if (listName == null)     // product(id:), order(id:), ...
-            return ShopData.Lists[name + "s"].Contains(ShopData.GidType(Arg("id"))) ? Lookup(Arg("id"), name, path) : null;
-        var scope = ShopData.TypeScopes[ShopData.Lists[listName][0]];
+            return ShopData.Lists[name + "s"].Types.Contains(ShopData.GidType(Arg("id"))) ? Lookup(Arg("id"), name, path) : null;
+        var scope = ShopData.Lists[listName].Scope;
         if (!Has(scope)) return Denied(name, scope, path);
         var items = Nodes(listName);
         if (listName == "locations")
@@ -587,10 +540,4 @@ public sealed class Executor(ShopData shop, ISet<string> scopes, bool bulk = fal
         var before = _text[..Math.Min(node.Location.Start, _text.Length)];
         return new JsonArray(new JsonObject { ["line"] = before.Count(c => c == '\n') + 1, ["column"] = before.Length - before.LastIndexOf('\n') });
     }
-
-    static string Print(GraphQLType t) => t switch
-    {
-        GraphQLNonNullType nn => Print(nn.Type) + "!", GraphQLListType l => "[" + Print(l.Type) + "]",
-        GraphQLNamedType n => n.Name.StringValue, _ => "?",
-    };
 }

@@ -15,24 +15,18 @@ public sealed partial class ShopData
     public List<BulkOperation> Bulk { get; } = new();
     public TimeSpan BulkDelay { get; init; } = TimeSpan.FromMilliseconds(300);
 
-    /// <summary>Root connections and the node types they list.</summary>
-    public static readonly Dictionary<string, string[]> Lists = new()
+    /// <summary>Root connections: the node types they list and the read scope these need.</summary>
+    public static readonly Dictionary<string, (string Scope, string[] Types)> Lists = new()
     {
-        ["products"] = ["Product"], ["productVariants"] = ["ProductVariant"], ["collections"] = ["Collection"],
-        ["inventoryItems"] = ["InventoryItem"], ["locations"] = ["Location"], ["customers"] = ["Customer"], ["orders"] = ["Order"],
-        ["discountNodes"] = ["DiscountCodeNode", "DiscountAutomaticNode"], ["giftCards"] = ["GiftCard"], ["pages"] = ["Page"],
-        ["blogs"] = ["Blog"], ["articles"] = ["Article"], ["menus"] = ["Menu"], ["urlRedirects"] = ["UrlRedirect"],
+        ["products"] = ("read_products", ["Product"]), ["productVariants"] = ("read_products", ["ProductVariant"]),
+        ["collections"] = ("read_products", ["Collection"]), ["inventoryItems"] = ("read_inventory", ["InventoryItem"]),
+        ["locations"] = ("read_locations", ["Location"]), ["customers"] = ("read_customers", ["Customer"]), ["orders"] = ("read_orders", ["Order"]),
+        ["discountNodes"] = ("read_discounts", ["DiscountCodeNode", "DiscountAutomaticNode"]), ["giftCards"] = ("read_gift_cards", ["GiftCard"]),
+        ["pages"] = ("read_content", ["Page"]), ["blogs"] = ("read_content", ["Blog"]), ["articles"] = ("read_content", ["Article"]),
+        ["menus"] = ("read_online_store_navigation", ["Menu"]), ["urlRedirects"] = ("read_online_store_navigation", ["UrlRedirect"]),
     };
 
-    /// <summary>The read scope each node type needs.</summary>
-    public static readonly Dictionary<string, string> TypeScopes = new()
-    {
-        ["Product"] = "read_products", ["ProductVariant"] = "read_products", ["Collection"] = "read_products",
-        ["InventoryItem"] = "read_inventory", ["Location"] = "read_locations", ["Customer"] = "read_customers", ["Order"] = "read_orders",
-        ["DiscountCodeNode"] = "read_discounts", ["DiscountAutomaticNode"] = "read_discounts", ["GiftCard"] = "read_gift_cards",
-        ["Page"] = "read_content", ["Blog"] = "read_content", ["Article"] = "read_content",
-        ["Menu"] = "read_online_store_navigation", ["UrlRedirect"] = "read_online_store_navigation",
-    };
+    public static readonly Dictionary<string, string> TypeScopes = Lists.Values.SelectMany(l => l.Types.Select(t => (t, l.Scope))).ToDictionary();
 
     [GeneratedRegex(@"^\d{4}-\d{2}-\d{2}(T\d{2}:\d{2}:\d{2}Z)?$")]
     private static partial Regex DateRx();

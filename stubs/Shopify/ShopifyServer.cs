@@ -151,8 +151,7 @@ public static class ShopifyServer
     {
         var named = new Dictionary<string, (byte, byte, byte)>
         {
-            ["red"] = (198, 40, 40), ["blue"] = (21, 101, 192), ["green"] = (46, 125, 50), ["grey"] = (158, 158, 158),
-            ["navy"] = (26, 35, 126), ["orange"] = (239, 108, 0), ["black"] = (33, 33, 33), ["white"] = (250, 250, 250),
+            ["red"] = (198, 40, 40), ["blue"] = (21, 101, 192), ["green"] = (46, 125, 50), ["grey"] = (158, 158, 158), ["orange"] = (239, 108, 0),
         };
         var hash = SHA256.HashData(Encoding.UTF8.GetBytes(path));
         var (r, g, b) = named.Where(c => path.Contains(c.Key, StringComparison.OrdinalIgnoreCase)).Select(c => c.Value)

@@ -321,8 +321,9 @@ public sealed class Executor(ShopData shop, ISet<string> scopes, bool bulk = fal
         return SelectFields(page, hint + "Connection", sub, path);
     }
 
-    static string Cursor(JsonObject o) =>
-        Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"last_id\":\"" + ((string)o["id"] ?? (string)o["resourceId"] ?? (string)o["name"] ?? (string)o["key"] ?? (string)o["value"]) + "\"}"));
+    /// <summary>An opaque cursor: the node's id, or a digest of an id-less node.</summary>
+    static string Cursor(JsonObject o) => Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"last_id\":\""
+        + (Str(o["id"]) ?? Str(o["resourceId"]) ?? Convert.ToHexString(System.Security.Cryptography.SHA1.HashData(Encoding.UTF8.GetBytes(o.ToJsonString())))) + "\"}"));
 
     /// <summary>Bulk: writes one line per node, then the lines of its nested connections with __parentId.</summary>
     void Emit(List<JsonObject> items, List<ASTNode> sub, string parent, string hint)

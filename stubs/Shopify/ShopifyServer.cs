@@ -88,7 +88,13 @@ public static class ShopifyServer
                 return Results.Json(new { errors = new { query = "Required parameter missing or invalid" } }, statusCode: 400);
 
             var executor = new Executor(shop, scopes) { Host = $"{ctx.Request.Scheme}://{ctx.Request.Host}" };
-            var result = executor.Run(query, body["variables"] as JsonObject, (string)body["operationName"]);
+            JsonObject result;
+            try { result = executor.Run(query, body["variables"] as JsonObject, body["operationName"] is JsonValue on ? on.ToString() : null); }
+            catch (Exception e)
+            {
+                app.Logger.LogError(e, "The stand-in failed on a query");
+                result = new JsonObject { ["errors"] = new JsonArray(new JsonObject { ["message"] = "Internal error. Looks like something went wrong on our end.", ["extensions"] = new JsonObject { ["code"] = "INTERNAL_SERVER_ERROR" } }) };
+            }
             // Leaky bucket per token: 2000 points, 100 restored a second.
             const double max = 2000, restore = 100;
             var now = DateTime.UtcNow;

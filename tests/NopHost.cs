@@ -4,6 +4,9 @@ using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 using Nop.Web.Framework.Infrastructure.Extensions;
 
+// Each host sets the static EngineContext.Current, so hosts must not run side by side.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Tests;
 
 /// <summary>

@@ -19,18 +19,21 @@ public partial class InstallationService : IInstallationService
     protected readonly IRepository<Customer> _customerRepository;
     protected readonly IRepository<CustomerRole> _customerRoleRepository;
     protected readonly IRepository<CustomerCustomerRoleMapping> _customerRoleMappingRepository;
+    protected readonly IRepository<LocaleStringResource> _lsrRepository;
 
     public InstallationService(IRepository<Store> storeRepository,
         IRepository<Language> languageRepository,
         IRepository<Customer> customerRepository,
         IRepository<CustomerRole> customerRoleRepository,
-        IRepository<CustomerCustomerRoleMapping> customerRoleMappingRepository)
+        IRepository<CustomerCustomerRoleMapping> customerRoleMappingRepository,
+        IRepository<LocaleStringResource> lsrRepository)
     {
         _storeRepository = storeRepository;
         _languageRepository = languageRepository;
         _customerRepository = customerRepository;
         _customerRoleRepository = customerRoleRepository;
         _customerRoleMappingRepository = customerRoleMappingRepository;
+        _lsrRepository = lsrRepository;
     }
 
     public virtual async Task InstallRequiredDataAsync()
@@ -40,6 +43,11 @@ public partial class InstallationService : IInstallationService
 
         var language = new Language { Name = "English", LanguageCulture = "en-US", UniqueSeoCode = "en", Published = true, DisplayOrder = 1 };
         await _languageRepository.InsertAsync(language);
+        await _lsrRepository.InsertAsync(new Dictionary<string, string>
+        {
+            ["Admin.Common.All"] = "All", ["Admin.Plugins.Saved"] = "The plugin has been updated successfully.",
+            ["Common.None"] = "None", ["Common.Default"] = "Default", ["Common.NotSet"] = "Not set"
+        }.Select(resource => new LocaleStringResource { LanguageId = language.Id, ResourceName = resource.Key, ResourceValue = resource.Value }).ToList());
         await _storeRepository.InsertAsync(new Store { Name = "Your store name", Url = "http://localhost/", DefaultLanguageId = language.Id, DisplayOrder = 1 });
 
         var roles = new[]

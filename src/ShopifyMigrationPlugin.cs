@@ -210,7 +210,7 @@ public class ShopifyMigrationPlugin : BasePlugin, IMiscPlugin
     public override async Task UninstallAsync()
     {
         // Remove generic attributes created by this plugin
-        await _genericAttributeRepository.DeleteAsync(ga => ga.Key.StartsWith("ShopifyMigration."));
+        await _genericAttributeRepository.DeleteAsync(ga => ga.Key.StartsWith("zendatraShopify_") || ga.Key.StartsWith("ZENDATRA."));
 
         //settings
         await _settingService.DeleteSettingAsync<ShopifyMigrationSettings>();

@@ -83,7 +83,7 @@ public partial class ShopifyGraphQlClient
             var json = document.RootElement;
             var received = DateTime.UtcNow;
             var lifetime = ShopifyJson.Int(json, "expires_in") is > 0 and var seconds
-                ? TimeSpan.FromSeconds(seconds.Value) - ShopifyMigrationDefaults.TokenLifetimeMargin
+                ? TimeSpan.FromSeconds(seconds) - ShopifyMigrationDefaults.TokenLifetimeMargin
                 : ShopifyMigrationDefaults.DefaultTokenLifetime;
             var token = new ShopifyToken
             {

@@ -125,7 +125,6 @@ public partial class MemoryCacheManager : IStaticCacheManager, ILocker
     }
 
     public Task ClearAsync() => RemoveByPrefixAsync(string.Empty);
-}
 
     public async Task RunWithHeartbeatAsync(string key, TimeSpan expirationTime, TimeSpan heartbeatInterval, Func<CancellationToken, Task> action, CancellationTokenSource cancellationTokenSource = default)
     {

@@ -38,4 +38,6 @@ public static partial class NopCustomerDefaults
     public static string RegisteredRoleName => "Registered";
     public static string GuestsRoleName => "Guests";
     public static string VendorsRoleName => "Vendors";
+    public static string PasswordRecoveryTokenAttribute => "PasswordRecoveryToken";
+    public static string PasswordRecoveryTokenDateGeneratedAttribute => "PasswordRecoveryTokenDateGenerated";
 }

@@ -1,6 +1,11 @@
+using System.Net;
+using Microsoft.AspNetCore.Antiforgery;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using Npgsql;
 using Nop.Web.Framework.Infrastructure.Extensions;
 
@@ -13,8 +18,16 @@ public sealed class NopHost : IAsyncDisposable
 {
     private WebApplication _app;
     private string _connectionString;
+    private readonly CookieContainer _cookies = new();
+    private HttpClient _client;
 
     public IServiceProvider Services => _app.Services;
+
+    /// <summary>The admin's browser on the host (in memory): cookies kept, redirects not followed.</summary>
+    public HttpClient Client => _client ??= new HttpClient(new CookieHandler(_cookies) { InnerHandler = _app.GetTestServer().CreateHandler() })
+    {
+        BaseAddress = _app.GetTestServer().BaseAddress
+    };
 
     public static async Task<NopHost> StartAsync()
     {
@@ -24,15 +37,28 @@ public sealed class NopHost : IAsyncDisposable
         connection.Database = $"nop_test_{Guid.NewGuid():N}";
         host._connectionString = connection.ConnectionString;
         builder.Configuration["ConnectionStrings:Nop"] = host._connectionString;
+        builder.Configuration["Nop:RunScheduleTasks"] = "false";
+        builder.WebHost.UseTestServer();
 
         builder.Services.ConfigureApplicationServices(builder);
         host._app = builder.Build();
+        host._app.ConfigureRequestPipeline();
         await host._app.StartEngineAsync();
+        await host._app.StartAsync();
 
         return host;
     }
 
     public T Resolve<T>(IServiceScope scope) where T : notnull => scope.ServiceProvider.GetRequiredService<T>();
+
+    /// <summary>Posts a form as the admin's browser does: with the antiforgery cookie and token.</summary>
+    public async Task<HttpResponseMessage> PostFormAsync(string url, params (string Name, string Value)[] fields)
+    {
+        var tokens = Services.GetRequiredService<IAntiforgery>().GetAndStoreTokens(new DefaultHttpContext { RequestServices = Services });
+        _cookies.Add(Client.BaseAddress, new Cookie(Services.GetRequiredService<IOptions<AntiforgeryOptions>>().Value.Cookie.Name, tokens.CookieToken));
+        var form = fields.Select(field => KeyValuePair.Create(field.Name, field.Value)).Append(KeyValuePair.Create(tokens.FormFieldName, tokens.RequestToken));
+        return await Client.PostAsync(url, new FormUrlEncodedContent(form));
+    }
 
     /// <summary>Runs a query on the test database and returns the first column of each row.</summary>
     public async Task<List<string>> QueryAsync(string sql)
@@ -49,6 +75,8 @@ public sealed class NopHost : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        _client?.Dispose();
+        await _app.StopAsync();
         await _app.DisposeAsync();
         NpgsqlConnection.ClearAllPools();
         var connection = new NpgsqlConnectionStringBuilder(_connectionString);
@@ -58,5 +86,21 @@ public sealed class NopHost : IAsyncDisposable
         await admin.OpenAsync();
         await using var drop = new NpgsqlCommand($"DROP DATABASE IF EXISTS \"{database}\" WITH (FORCE)", admin);
         await drop.ExecuteNonQueryAsync();
+    }
+
+    private sealed class CookieHandler(CookieContainer cookies) : DelegatingHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            var cookieHeader = cookies.GetCookieHeader(request.RequestUri);
+            if (cookieHeader.Length > 0)
+                request.Headers.Add("Cookie", cookieHeader);
+
+            var response = await base.SendAsync(request, cancellationToken);
+            foreach (var setCookie in response.Headers.TryGetValues("Set-Cookie", out var values) ? values : [])
+                cookies.SetCookies(request.RequestUri, setCookie);
+
+            return response;
+        }
     }
 }

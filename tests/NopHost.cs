@@ -7,7 +7,12 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using Npgsql;
+using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Domain;
+using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services;
+using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Jobs;
+using Nop.Services.Configuration;
 using Nop.Web.Framework.Infrastructure.Extensions;
+using Xunit;
 
 // Each host sets the static EngineContext.Current, so hosts must not run side by side.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -32,7 +37,8 @@ public sealed class NopHost : IAsyncDisposable
         BaseAddress = _app.GetTestServer().BaseAddress
     };
 
-    public static async Task<NopHost> StartAsync()
+    /// <summary>Starts the host; with a Shopify stand-in, the host trusts its certificate and the plug-in's settings point at it.</summary>
+    public static async Task<NopHost> StartAsync(TestShop shop = null)
     {
         var host = new NopHost();
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory, EnvironmentName = "Testing" });
@@ -41,6 +47,7 @@ public sealed class NopHost : IAsyncDisposable
         host._connectionString = connection.ConnectionString;
         builder.Configuration["ConnectionStrings:Nop"] = host._connectionString;
         builder.Configuration["Nop:RunScheduleTasks"] = "false";
+        builder.Configuration["Nop:TrustedCertificateFile"] = shop?.CertificateFile;
         builder.WebHost.UseTestServer();
 
         builder.Services.ConfigureApplicationServices(builder);
@@ -49,10 +56,51 @@ public sealed class NopHost : IAsyncDisposable
         await host._app.StartEngineAsync();
         await host._app.StartAsync();
 
+        if (shop != null)
+            await host.ConfigureAsync(settings =>
+            {
+                settings.Enabled = true;
+                settings.ShopDomain = shop.Domain;
+                settings.ClientId = TestShop.ClientId;
+                settings.ClientSecret = TestShop.ClientSecret;
+            });
+
         return host;
     }
 
     public T Resolve<T>(IServiceScope scope) where T : notnull => scope.ServiceProvider.GetRequiredService<T>();
+
+    /// <summary>Changes and saves the plug-in's settings.</summary>
+    public async Task<ShopifyMigrationSettings> ConfigureAsync(Action<ShopifyMigrationSettings> configure)
+    {
+        using var scope = Services.CreateScope();
+        var settingService = Resolve<ISettingService>(scope);
+        var settings = await settingService.LoadSettingAsync<ShopifyMigrationSettings>();
+        configure(settings);
+        await settingService.SaveSettingAsync(settings);
+        return settings;
+    }
+
+    /// <summary>Creates a run of the steps from the saved settings, starts it through the job runner and waits for its end.</summary>
+    public async Task<MigrationRun> RunAsync(MigrationRunMode mode, params MigrationStepType[] steps)
+    {
+        using var scope = Services.CreateScope();
+        var settings = await Resolve<MigrationSettingsService>(scope).LoadAsync();
+        var run = await Resolve<MigrationRunService>(scope).CreateRunAsync(1, mode, settings.ShopDomain, steps, MigrationSettingsService.ToOptionsJson(settings));
+        Assert.True(await Services.GetRequiredService<MigrationJobRunner>().TryStartAsync(run.Id));
+        return await WaitAsync(run.Id);
+    }
+
+    /// <summary>Waits until the job runner is idle and returns the run as stored.</summary>
+    public async Task<MigrationRun> WaitAsync(int runId)
+    {
+        var runner = Services.GetRequiredService<MigrationJobRunner>();
+        for (var i = 0; i < 600 && await runner.IsRunningAsync(); i++)
+            await Task.Delay(100);
+
+        using var scope = Services.CreateScope();
+        return await Resolve<MigrationRunService>(scope).GetRunByIdAsync(runId);
+    }
 
     /// <summary>Posts a form as the admin's browser does: with the antiforgery cookie and token.</summary>
     public async Task<HttpResponseMessage> PostFormAsync(string url, params (string Name, string Value)[] fields)

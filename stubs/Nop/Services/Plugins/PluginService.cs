@@ -91,11 +91,11 @@ namespace Nop.Services.Plugins
         {
             var pluginsDirectory = Path.Combine(baseDirectory, "Plugins");
             var descriptors = new List<PluginDescriptor>();
-            if (!Directory.Exists(pluginsDirectory))
+            if (!System.IO.Directory.Exists(pluginsDirectory))
                 return new PluginsInfo(descriptors);
 
             var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true, ReadCommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true };
-            foreach (var file in Directory.GetFiles(pluginsDirectory, "plugin.json", SearchOption.AllDirectories).Order())
+            foreach (var file in System.IO.Directory.GetFiles(pluginsDirectory, "plugin.json", SearchOption.AllDirectories).Order())
             {
                 var descriptor = JsonSerializer.Deserialize<PluginDescriptor>(File.ReadAllText(file), options);
                 var folder = Path.GetDirectoryName(file);

@@ -69,10 +69,10 @@ public static partial class ServiceCollectionExtensions
             .ScanIn(typeof(BaseEntity).Assembly).For.Migrations());
         services.AddScoped<IMigrationManager, MigrationManager>();
 
-        // nopCommerce's services: each class of the Nop.Services namespaces with an interface I{ClassName}
+        // nopCommerce's services: each class of the Nop.Services namespaces with an interface I{ClassName} (DefaultX: IX)
         foreach (var type in typeof(BaseEntity).Assembly.GetTypes().Where(type => type.IsClass && !type.IsAbstract && type.Namespace?.StartsWith("Nop.Services") == true))
         {
-            var contract = type.GetInterface("I" + type.Name);
+            var contract = type.GetInterface("I" + type.Name) ?? type.GetInterface("I" + type.Name.Replace("Default", string.Empty));
             if (contract != null)
                 services.AddScoped(contract, type);
         }

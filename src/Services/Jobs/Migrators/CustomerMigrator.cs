@@ -241,7 +241,7 @@ public class CustomerMigrator : EntityMigratorBase
     {
         var result = new Dictionary<string, Address>(StringComparer.Ordinal);
 
-        var addresses = ShopifyJson.Nodes(json, "addresses").ToList();
+        var addresses = ShopifyJson.Nodes(json, "addressesV2").ToList();
 
         if (_addresses.TryGetValue(customerGid, out var children))
             addresses.AddRange(children.Select(row => ShopifyJson.Parse(row.Json)));
@@ -300,13 +300,13 @@ public class CustomerMigrator : EntityMigratorBase
     /// </summary>
     protected async Task<LoadResult> LoadCustomerAsync(MigrationContext context, MigrationStaging row, JsonElement json)
     {
-        var shopifyId = ShopifyJson.Long(json, "id") ?? ShopifyGid.LegacyId(row.ShopifyGid);
-        var email = ShopifyJson.Str(json, "email")?.Trim().ToLowerInvariant();
+        var shopifyId = ShopifyJson.Long(json, "legacyResourceId") ?? ShopifyGid.LegacyId(row.ShopifyGid);
+        var email = ShopifyJson.Str(json, "defaultEmailAddress.emailAddress")?.Trim().ToLowerInvariant();
 
         if (!string.IsNullOrEmpty(email) && !CommonHelper.IsValidEmail(email) && !context.Settings.AllowInvalidEmails)
         {
             await WarnAsync(context, $"Invalid e-mail {email} of customer {shopifyId} is migrated as it is",
-                entityType: ShopifyEntityType.Customer, shopifyGid: row.ShopifyGid);
+                entityType: ShopifyEntityType.Customer, gid: row.ShopifyGid);
 
             email = null;
         }
@@ -333,7 +333,7 @@ public class CustomerMigrator : EntityMigratorBase
 
         // Skip untouched customers on a re-run
         if (customer is not null && !customer.Deleted && !EntityMigratorBase.ShouldUpdate(context, map, updatedAt, contentHash))
-            return LoadResult.Skipped(id: customer.Id);
+            return LoadResult.Skipped(entityId: customer.Id);
 
         var created = map?.CreatedByPlugin ?? true;
 
@@ -351,13 +351,13 @@ public class CustomerMigrator : EntityMigratorBase
                     if (!context.Settings.OverwriteExisting)
                     {
                         await WarnAsync(context, $"Deleted customer {email} already exists in the store and overwriting is turned off",
-                            entityType: ShopifyEntityType.Customer, shopifyGid: row.ShopifyGid, nopEntityId: customer.Id);
+                            entityType: ShopifyEntityType.Customer, gid: row.ShopifyGid, nopEntityId: customer.Id);
 
                         return LoadResult.Skipped("Customer already exists");
                     }
 
                     await WarnAsync(context, $"Soft deleted customer {email} is activated by the import",
-                        entityType: ShopifyEntityType.Customer, shopifyGid: row.ShopifyGid, nopEntityId: customer.Id);
+                        entityType: ShopifyEntityType.Customer, gid: row.ShopifyGid, nopEntityId: customer.Id);
                 }
             }
         }
@@ -391,7 +391,7 @@ public class CustomerMigrator : EntityMigratorBase
         if (string.IsNullOrWhiteSpace(firstName) && string.IsNullOrWhiteSpace(lastName))
             (firstName, lastName) = NameHelper.Split(ShopifyJson.Str(json, "displayName"));
 
-        var addresses = ShopifyJson.Nodes(json, "addresses").ToList();
+        var addresses = ShopifyJson.Nodes(json, "addressesV2").ToList();
 
         if (_addresses.TryGetValue(row.ShopifyGid, out var children))
             addresses.AddRange(children.Select(address => ShopifyJson.Parse(address.Json)));
@@ -411,7 +411,7 @@ public class CustomerMigrator : EntityMigratorBase
 
             customer.FirstName = CommonHelper.EnsureMaximumLength(firstName, 1000);
             customer.LastName = CommonHelper.EnsureMaximumLength(lastName, 1000);
-            customer.Phone = ShopifyJson.Str(json, "phone");
+            customer.Phone = ShopifyJson.Str(json, "defaultPhoneNumber.phoneNumber");
             customer.IsTaxExempt = ShopifyJson.Bool(json, "taxExempt");
             customer.LanguageId = GetLanguageId(context, ShopifyJson.Str(json, "locale"));
 
@@ -431,9 +431,9 @@ public class CustomerMigrator : EntityMigratorBase
         }
 
         var note = ShopifyJson.Str(json, "note");
-        var verifiedEmail = ShopifyJson.Strings(json, "verifiedEmail");
+        var verifiedEmail = ShopifyJson.Bool(json, "verifiedEmail");
 
-        var adminComment = $"Shopify customer ID: {shopifyId} - note: {note}{(isPlaceholderEmail ? " - verified e-mail" : string.Empty)}{(tags.Any() ? $" - tags: {string.Join(", ", tags)}" : string.Empty)}{(verifiedEmail.Any() ? $" - e-mails marked as verified by other shops: {string.Join(", ", verifiedEmail)}" : string.Empty)}{(string.IsNullOrEmpty(ShopifyJson.Str(json, "smsMarketingConsent.marketingState")) ? string.Empty : $" - SMS consent: {ShopifyJson.Str(json, "smsMarketingConsent.marketingState")}")}" +
+        var adminComment = $"Shopify customer ID: {shopifyId} - note: {note}{(verifiedEmail ? " - verified e-mail" : string.Empty)}{(tags.Any() ? $" - tags: {string.Join(", ", tags)}" : string.Empty)}{(string.IsNullOrEmpty(ShopifyJson.Str(json, "defaultPhoneNumber.smsMarketingConsent.state")) ? string.Empty : $" - SMS consent: {ShopifyJson.Str(json, "defaultPhoneNumber.smsMarketingConsent.state")}")}" +
             $"{(ShopifyJson.Arr(json, "emailMarketingConsents").Any() ? $" - e-mail marketing consent variants: {string.Join(", ", ShopifyJson.Arr(json, "emailMarketingConsents").Select(profile => ShopifyJson.Str(profile, "marketingState")))}" : string.Empty)}";
 
         if (!string.IsNullOrWhiteSpace(ShopifyJson.Str(json, "addressesV2.links.next")))
@@ -503,9 +503,9 @@ public class CustomerMigrator : EntityMigratorBase
 
         var newsletterSubscribed = ReadNewsletterFlag(map);
 
-        if (context.Settings.ImportNewsletterSubscriptions && !isPlaceholderEmail && ShopifyJson.Str(json, "emailMarketingConsent.marketingState") == "SUBSCRIBED")
+        if (context.Settings.ImportNewsletterSubscriptions && !isPlaceholderEmail && ShopifyJson.Str(json, "defaultEmailAddress.marketingState") == "SUBSCRIBED")
             newsletterSubscribed |= await SubscribeAsync(context, customer.Email, customer.LanguageId ?? context.DefaultLanguage?.Id ?? 0,
-                ShopifyJson.Date(json, "emailMarketingConsent.consentUpdatedAt") ?? ShopifyJson.Date(json, "createdAt") ?? now);
+                ShopifyJson.Date(json, "defaultEmailAddress.marketingUpdatedAt") ?? ShopifyJson.Date(json, "createdAt") ?? now);
 
         if (passwordRequired && !isPlaceholderEmail && context.Settings.PasswordMode == PasswordMode.RandomPasswordAndQueuePasswordRecovery
             && (!context.Settings.SendPasswordRecoveryOnlyToCustomersWithOrders || ShopifyJson.Int(json, "numberOfOrders") is > 0))
@@ -536,19 +536,19 @@ public class CustomerMigrator : EntityMigratorBase
         await BeginExtractAsync(context);
 
         var extracted = await ExtractWithFallbackAsync(context, ShouldUseBulk(context, MigrationStepType.Customers),
-            () => ExtractBulkAsync(context, ShopifyBulkOperationType.Customers,
+            () => ExtractBulkAsync(context, ShopifyQueries.CustomersBulk,
                 (line, gid, parentGid) => string.IsNullOrEmpty(parentGid)
                     ? (ShopifyEntityType.Customer, gid)
                     : (ShopifyEntityType.CustomerAddress, gid),
-                operationName: "lastNameSearch:a lastNameSearch:b lastNameSearch:c lastNameSearch:d lastNameSearch:e lastNameSearch:f lastNameSearch:g " +
+                phase: "lastNameSearch:a lastNameSearch:b lastNameSearch:c lastNameSearch:d lastNameSearch:e lastNameSearch:f lastNameSearch:g " +
                 "lastNameSearch:h lastNameSearch:i lastNameSearch:j lastNameSearch:k lastNameSearch:l lastNameSearch:m lastNameSearch:n lastNameSearch:o " +
                 "lastNameSearch:p lastNameSearch:q lastNameSearch:r lastNameSearch:s lastNameSearch:t lastNameSearch:u lastNameSearch:v lastNameSearch:w " +
                 "lastNameSearch:x lastNameSearch:y lastNameSearch:z lastNameSearch:0 lastNameSearch:1 lastNameSearch:2 lastNameSearch:3 lastNameSearch:4 " +
                 "lastNameSearch:5 lastNameSearch:6 lastNameSearch:7 lastNameSearch:8 lastNameSearch:9"),
-            () => ExtractPagedAsync(context, JsonSources.Customers, JsonSources.CustomerDetails, null, 50,
+            () => ExtractPagedAsync(context, ShopifyQueries.CustomersPaged, "customers", null, 50,
                 (node, position) => Task.FromResult<IList<MigrationStaging>>([
                     NewRow(context, ShopifyEntityType.Customer, ShopifyJson.Str(node, "id"), null, position, node.GetRawText())
-                ]), includeSelf: true));
+                ]), allowPartialErrors: true));
 
         await EndExtractAsync(context, extracted);
     }

@@ -15,6 +15,55 @@ public partial class Customer : BaseEntity
     public int RegisteredInStoreId { get; set; }
     public DateTime CreatedOnUtc { get; set; }
     public DateTime LastActivityDateUtc { get; set; }
+    public string Phone { get; set; }
+    public string Company { get; set; }
+    public string StreetAddress { get; set; }
+    public string StreetAddress2 { get; set; }
+    public string City { get; set; }
+    public string ZipPostalCode { get; set; }
+    public int CountryId { get; set; }
+    public int StateProvinceId { get; set; }
+    public bool IsTaxExempt { get; set; }
+    public int? LanguageId { get; set; }
+    public string AdminComment { get; set; }
+    public bool MustChangePassword { get; set; }
+    public int? BillingAddressId { get; set; }
+    public int? ShippingAddressId { get; set; }
+}
+
+public partial class CustomerAddressMapping : BaseEntity
+{
+    public int CustomerId { get; set; }
+    public int AddressId { get; set; }
+}
+
+public partial class CustomerPassword : BaseEntity
+{
+    public int CustomerId { get; set; }
+    public string Password { get; set; }
+    public int PasswordFormatId { get; set; }
+    public string PasswordSalt { get; set; }
+    public DateTime CreatedOnUtc { get; set; }
+
+    public PasswordFormat PasswordFormat
+    {
+        get => (PasswordFormat)PasswordFormatId;
+        set => PasswordFormatId = (int)value;
+    }
+}
+
+public enum PasswordFormat
+{
+    Clear = 0,
+    Hashed = 1,
+    Encrypted = 2
+}
+
+public partial class CustomerSettings : Nop.Core.Configuration.ISettings
+{
+    public PasswordFormat DefaultPasswordFormat { get; set; }
+    public string HashedPasswordFormat { get; set; }
+    public bool UsernamesEnabled { get; set; }
 }
 
 public partial class CustomerRole : BaseEntity

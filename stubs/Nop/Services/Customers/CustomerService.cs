@@ -1,4 +1,5 @@
 // Stand-in for nopCommerce's Nop.Services.Customers, written from the plug-in's calls.
+using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
 using Nop.Data;
 
@@ -15,6 +16,15 @@ public partial interface ICustomerService
     Task InsertCustomerRoleAsync(CustomerRole customerRole);
     Task AddCustomerRoleMappingAsync(CustomerCustomerRoleMapping roleMapping);
     Task<bool> IsInCustomerRoleAsync(Customer customer, string customerRoleSystemName, bool onlyActiveCustomerRoles = true);
+    Task<bool> IsRegisteredAsync(Customer customer, bool onlyActiveCustomerRoles = true);
+    Task<Customer> InsertGuestCustomerAsync();
+    Task DeleteCustomerAsync(Customer customer);
+    Task RemoveCustomerRoleMappingAsync(Customer customer, CustomerRole role);
+    Task InsertCustomerPasswordAsync(CustomerPassword customerPassword);
+    Task<CustomerPassword> GetCurrentPasswordAsync(int customerId);
+    Task<IList<Address>> GetAddressesByCustomerIdAsync(int customerId);
+    Task InsertCustomerAddressAsync(Customer customer, Address address);
+    Task RemoveCustomerAddressAsync(Customer customer, Address address);
 }
 
 public partial class CustomerService : ICustomerService
@@ -22,14 +32,23 @@ public partial class CustomerService : ICustomerService
     protected readonly IRepository<Customer> _customerRepository;
     protected readonly IRepository<CustomerRole> _customerRoleRepository;
     protected readonly IRepository<CustomerCustomerRoleMapping> _customerCustomerRoleMappingRepository;
+    protected readonly IRepository<Address> _addressRepository;
+    protected readonly IRepository<CustomerAddressMapping> _customerAddressMappingRepository;
+    protected readonly IRepository<CustomerPassword> _customerPasswordRepository;
 
     public CustomerService(IRepository<Customer> customerRepository,
         IRepository<CustomerRole> customerRoleRepository,
-        IRepository<CustomerCustomerRoleMapping> customerCustomerRoleMappingRepository)
+        IRepository<CustomerCustomerRoleMapping> customerCustomerRoleMappingRepository,
+        IRepository<Address> addressRepository,
+        IRepository<CustomerAddressMapping> customerAddressMappingRepository,
+        IRepository<CustomerPassword> customerPasswordRepository)
     {
         _customerRepository = customerRepository;
         _customerRoleRepository = customerRoleRepository;
         _customerCustomerRoleMappingRepository = customerCustomerRoleMappingRepository;
+        _addressRepository = addressRepository;
+        _customerAddressMappingRepository = customerAddressMappingRepository;
+        _customerPasswordRepository = customerPasswordRepository;
     }
 
     public virtual async Task<Customer> GetCustomerByIdAsync(int customerId) => await _customerRepository.GetByIdAsync(customerId);
@@ -64,4 +83,50 @@ public partial class CustomerService : ICustomerService
                join role in _customerRoleRepository.Table on mapping.CustomerRoleId equals role.Id
                where mapping.CustomerId == customer.Id && role.SystemName == customerRoleSystemName && (!onlyActiveCustomerRoles || role.Active)
                select role).AnyAsync();
+
+    public virtual async Task<bool> IsRegisteredAsync(Customer customer, bool onlyActiveCustomerRoles = true) =>
+        await IsInCustomerRoleAsync(customer, NopCustomerDefaults.RegisteredRoleName, onlyActiveCustomerRoles);
+
+    /// <summary>Inserts a new customer in the guests role.</summary>
+    public virtual async Task<Customer> InsertGuestCustomerAsync()
+    {
+        var customer = new Customer { CustomerGuid = Guid.NewGuid(), Active = true, CreatedOnUtc = DateTime.UtcNow, LastActivityDateUtc = DateTime.UtcNow };
+        await _customerRepository.InsertAsync(customer);
+        if (await GetCustomerRoleBySystemNameAsync(NopCustomerDefaults.GuestsRoleName) is { } guests)
+            await AddCustomerRoleMappingAsync(new CustomerCustomerRoleMapping { CustomerId = customer.Id, CustomerRoleId = guests.Id });
+        return customer;
+    }
+
+    /// <summary>Marks the customer deleted (nopCommerce keeps the row).</summary>
+    public virtual async Task DeleteCustomerAsync(Customer customer)
+    {
+        customer.Deleted = true;
+        await UpdateCustomerAsync(customer);
+    }
+
+    public virtual async Task RemoveCustomerRoleMappingAsync(Customer customer, CustomerRole role) =>
+        await _customerCustomerRoleMappingRepository.DeleteAsync(mapping => mapping.CustomerId == customer.Id && mapping.CustomerRoleId == role.Id);
+
+    public virtual async Task InsertCustomerPasswordAsync(CustomerPassword customerPassword) => await _customerPasswordRepository.InsertAsync(customerPassword);
+
+    public virtual async Task<CustomerPassword> GetCurrentPasswordAsync(int customerId) =>
+        await _customerPasswordRepository.Table.Where(password => password.CustomerId == customerId)
+            .OrderByDescending(password => password.CreatedOnUtc).ThenByDescending(password => password.Id).FirstOrDefaultAsync();
+
+    public virtual async Task<IList<Address>> GetAddressesByCustomerIdAsync(int customerId) =>
+        await (from mapping in _customerAddressMappingRepository.Table
+               join address in _addressRepository.Table on mapping.AddressId equals address.Id
+               where mapping.CustomerId == customerId
+               select address).ToListAsync();
+
+    public virtual async Task InsertCustomerAddressAsync(Customer customer, Address address) =>
+        await _customerAddressMappingRepository.InsertAsync(new CustomerAddressMapping { CustomerId = customer.Id, AddressId = address.Id });
+
+    public virtual async Task RemoveCustomerAddressAsync(Customer customer, Address address) =>
+        await _customerAddressMappingRepository.DeleteAsync(mapping => mapping.CustomerId == customer.Id && mapping.AddressId == address.Id);
+}
+
+public static partial class NopCustomerServicesDefaults
+{
+    public static int PasswordSaltKeySize => 5;
 }

@@ -5,6 +5,8 @@ using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Menus;
+using Nop.Core.Domain.Messages;
+using Nop.Core.Domain.Security;
 using Nop.Core.Domain.Stores;
 using Nop.Core.Domain.Tax;
 using Nop.Core.Domain.Topics;
@@ -96,5 +98,8 @@ public partial class InstallationService : IInstallationService
         }))[0];
         await InsertAsync(roles.Where(role => role.SystemName is "Administrators" or "ForumModerators" or "Registered")
             .Select(role => new CustomerCustomerRoleMapping { CustomerId = admin.Id, CustomerRoleId = role.Id }).ToArray());
+        await settingService.SaveSettingAsync(new CustomerSettings { DefaultPasswordFormat = PasswordFormat.Hashed, HashedPasswordFormat = "SHA512" });
+        await settingService.SaveSettingAsync(new SecuritySettings { EncryptionKey = Guid.NewGuid().ToString("N")[..16] });
+        await InsertAsync(new NewsLetterSubscriptionType { Name = "Newsletter", DisplayOrder = 1 });
     }
 }

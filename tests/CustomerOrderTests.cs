@@ -38,4 +38,24 @@ public class CustomerOrderTests
         Assert.Equal(["alice.martin@example.com", "bernd.schmidt@example.de"], await host.QueryAsync("SELECT \"To\" FROM \"QueuedEmail\" ORDER BY 1"));
         Assert.Empty(await host.QueryAsync($"SELECT \"Id\" FROM \"GenericAttribute\" WHERE \"Key\" = '{ShopifyMigrationDefaults.PasswordRecoveryPendingAttribute}'"));
     }
+
+    [Fact]
+    public async Task DiscountsAndGiftCardsAsync()
+    {
+        await using var shop = await TestShop.StartAsync();
+        await using var host = await NopHost.StartAsync(shop);
+        await host.ConfigureAsync(s =>
+        {
+            s.MaxCodesPerDiscount = 2;
+            s.ImportGiftCards = true;
+        });
+
+        var run = await host.RunAsync(MigrationRunMode.Normal, MigrationStepType.Discounts, MigrationStepType.GiftCards);
+
+        Assert.Equal(MigrationRunStatus.Completed, run.Status);
+        Assert.Equal(["$10 off Northwind|f|0.0000|10.0000|5", "Summer 15% off (SUMMER15)|t|15.0000|0.0000|20", "Summer 15% off (SUMMER15-VIP)|t|15.0000|0.0000|20"],
+            await host.QueryAsync("SELECT concat_ws('|', \"Name\", \"UsePercentage\", \"DiscountPercentage\", \"DiscountAmount\", \"DiscountTypeId\") FROM \"Discount\" ORDER BY 1"));
+        Assert.Equal(["MIGRATED-GIFTCARD-4F2A-1301|32.5000|t", "MIGRATED-GIFTCARD-9B7C-1302|25.0000|t"],
+            await host.QueryAsync("SELECT concat_ws('|', \"GiftCardCouponCode\", \"Amount\", \"IsGiftCardActivated\") FROM \"GiftCard\" ORDER BY 1"));
+    }
 }

@@ -225,6 +225,11 @@ public static class ShopifyQueries
     /// <summary>Full orders matching the filter, as a bulk query with capped nested connections.</summary>
     public static string OrdersBulk2(string filter) => @"{ orders" + FilterArgument(filter) + ", sortKey: CREATED_AT" + @") { edges { node { " + OrderFields + @" shippingLines(first: 10) { nodes { " + ShippingLineFields + @" } } lineItems(first: 100) { nodes { " + LineItemFields + " } } fulfillments(first: 20) { id } refunds(first: 20) { id } } } } }";
 
+    public const string DiscountCodeBasicTypeName = "DiscountCodeBasic";
+    public const string DiscountAutomaticBasicTypeName = "DiscountAutomaticBasic";
+    public const string DiscountCodeFreeShippingTypeName = "DiscountCodeFreeShipping";
+    public const string DiscountAutomaticFreeShippingTypeName = "DiscountAutomaticFreeShipping";
+
     public const string DiscountsPaged = @"query Discounts($first: Int!, $after: String, $query: String) {
   discountNodes(first: $first, after: $after, query: $query) {
     pageInfo { hasNextPage endCursor }
@@ -235,7 +240,7 @@ public static class ShopifyQueries
         minimumRequirement { __typename ... on DiscountMinimumSubtotal { greaterThanOrEqualToSubtotal { amount currencyCode } } ... on DiscountMinimumQuantity { greaterThanOrEqualToQuantity } }
         customerGets { appliesOnOneTimePurchase appliesOnSubscription
           value { __typename ... on DiscountPercentage { percentage } ... on DiscountAmount { amount { amount currencyCode } appliesOnEachItem } }
-          items { __typename ... on AllDiscountItems { allItems } ... on DiscountProducts { products(first: 250) { nodes { id } } productVariants(first: 250) { nodes { id product { id } } } } ... on DiscountCollections { collections(first: 250) { nodes { id } } } } } }
+          items { __typename ... on AllDiscountItems { allItems } ... on DiscountProducts { products(first: 250) { nodes { id } } productVariants(first: 250) { nodes { id } } } ... on DiscountCollections { collections(first: 250) { nodes { id } } } } } }
       ... on DiscountCodeFreeShipping { title status summary startsAt endsAt usageLimit appliesOncePerCustomer asyncUsageCount maximumShippingPrice { amount currencyCode }
         codes(first: 250) { nodes { id code } } combinesWith { orderDiscounts productDiscounts shippingDiscounts }
         minimumRequirement { __typename ... on DiscountMinimumSubtotal { greaterThanOrEqualToSubtotal { amount currencyCode } } ... on DiscountMinimumQuantity { greaterThanOrEqualToQuantity } } }
@@ -244,7 +249,7 @@ public static class ShopifyQueries
       ... on DiscountAutomaticBasic { title status summary startsAt endsAt asyncUsageCount discountClasses combinesWith { orderDiscounts productDiscounts shippingDiscounts }
         minimumRequirement { __typename ... on DiscountMinimumSubtotal { greaterThanOrEqualToSubtotal { amount currencyCode } } ... on DiscountMinimumQuantity { greaterThanOrEqualToQuantity } }
         customerGets { value { __typename ... on DiscountPercentage { percentage } ... on DiscountAmount { amount { amount currencyCode } appliesOnEachItem } }
-          items { __typename ... on AllDiscountItems { allItems } ... on DiscountProducts { products(first: 250) { nodes { id } } productVariants(first: 250) { nodes { id product { id } } } } ... on DiscountCollections { collections(first: 250) { nodes { id } } } } } }
+          items { __typename ... on AllDiscountItems { allItems } ... on DiscountProducts { products(first: 250) { nodes { id } } productVariants(first: 250) { nodes { id } } } ... on DiscountCollections { collections(first: 250) { nodes { id } } } } } }
       ... on DiscountAutomaticFreeShipping { title status summary startsAt endsAt maximumShippingPrice { amount currencyCode } }
       ... on DiscountAutomaticBxgy { title status summary }
       ... on DiscountAutomaticApp { title status } } }

@@ -2,7 +2,6 @@ using System.Text;
 using System.Text.Json;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Helpers;
-using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Infrastructure;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Shopify;
 using Nop.Core;
 using Nop.Core.Domain.Discounts;
@@ -31,7 +30,7 @@ public class DiscountMigrator : EntityMigratorBase
     protected static string Describe(JsonElement discount)
     {
         var sb = new StringBuilder();
-        sb.AppendLine($"Migrated from Shopify discount '{ShopifyJson.Str(discount, "code")}', status {ShopifyJson.Str(discount, "status")}");
+        sb.AppendLine($"Migrated from Shopify discount '{ShopifyJson.Str(discount, "title")}', status {ShopifyJson.Str(discount, "status")}");
         if (!string.IsNullOrEmpty(ShopifyJson.Str(discount, "summary"))) { sb.AppendLine($"Shopify summary: {ShopifyJson.Str(discount, "summary")}"); }
         sb.AppendLine($"Created {ShopifyJson.Str(discount, "createdAt")}");
         if (ShopifyJson.Strings(discount, "channels").Any()) { sb.AppendLine($"Channels: {string.Join(", ", ShopifyJson.Strings(discount, "channels"))}"); }
@@ -42,11 +41,11 @@ public class DiscountMigrator : EntityMigratorBase
         var type = ShopifyJson.Str(discount, "__typename");
         if (type == ShopifyQueries.DiscountCodeBasicTypeName)
         {
-            sb.AppendLine($"AppliesTo: {ShopifyJson.Str(discount, "appliesTo")}; OncePerOrder: {ShopifyJson.Bool(discount, "oncePerOrder")}");
+            sb.AppendLine($"AppliesTo: {ShopifyJson.Str(discount, "customerGets.items.__typename")}; OncePerOrder: {ShopifyJson.Bool(discount, "oncePerOrder")}");
         }
         else if (type == ShopifyQueries.DiscountAutomaticBasicTypeName)
         {
-            sb.AppendLine($"AppliesTo: {ShopifyJson.Str(discount, "appliesTo")}");
+            sb.AppendLine($"AppliesTo: {ShopifyJson.Str(discount, "customerGets.items.__typename")}");
         }
         if (ShopifyJson.BoolN(discount, "appliesOncePerCustomer") is not null) { sb.AppendLine($"Once per customer: {ShopifyJson.Bool(discount, "appliesOncePerCustomer")}"); }
         if (ShopifyJson.Int(discount, "usageLimit") is not null) { sb.AppendLine($"Usage limit: {ShopifyJson.Int(discount, "usageLimit")}"); }
@@ -89,7 +88,7 @@ public class DiscountMigrator : EntityMigratorBase
         discount.StartDateUtc = start;
         discount.EndDateUtc = end;
         discount.IsActive = ShopifyJson.Str(discountJson, "status") != "EXPIRED";
-        discount.IsCumulative = ShopifyJson.Bool(discountJson, "combinesWithProductDiscounts") || ShopifyJson.Bool(discountJson, "combinesWithShippingDiscounts") || ShopifyJson.Bool(discountJson, "combinesWithOrderDiscounts");
+        discount.IsCumulative = ShopifyJson.Bool(discountJson, "combinesWith.productDiscounts") || ShopifyJson.Bool(discountJson, "combinesWith.shippingDiscounts") || ShopifyJson.Bool(discountJson, "combinesWith.orderDiscounts");
         discount.MaximumDiscountedQuantity = null;
         discount.VendorId = null;
         discount.AppliedToSubCategories = false;
@@ -118,28 +117,28 @@ public class DiscountMigrator : EntityMigratorBase
             discount.DiscountType = DiscountType.AssignedToShipping;
             discount.UsePercentage = true;
             discount.DiscountPercentage = 100m;
-            discount.MaximumDiscountAmount = ShopifyJson.Dec(discountJson, "maximumShippingPrice") is { } maximumShipping
+            discount.MaximumDiscountAmount = ShopifyJson.Dec(discountJson, "maximumShippingPrice.amount") is { } maximumShipping
                 ? await ToPrimaryAsync(context, maximumShipping)
                 : null;
         }
         else
         {
-            discount.DiscountType = ShopifyJson.Str(discountJson, "appliesTo") switch
+            discount.DiscountType = ShopifyJson.Str(discountJson, "customerGets.items.__typename") switch
             {
-                "PRODUCT" => DiscountType.AssignedToSkus,
-                "COLLECTION" => DiscountType.AssignedToCategories,
+                "DiscountProducts" => DiscountType.AssignedToSkus,
+                "DiscountCollections" => DiscountType.AssignedToCategories,
                 _ => DiscountType.AssignedToOrderSubTotal
             };
-            if (ShopifyJson.Str(discountJson, "valueType") == "PERCENTAGE")
+            if (ShopifyJson.Str(discountJson, "customerGets.value.__typename") == "DiscountAmount")
             {
                 discount.UsePercentage = false;
-                discount.DiscountAmount = await ToPrimaryAsync(context, ShopifyJson.Dec(discountJson, "percentage") ?? 0m);
+                discount.DiscountAmount = await ToPrimaryAsync(context, ShopifyJson.Dec(discountJson, "customerGets.value.amount.amount") ?? 0m);
                 discount.DiscountPercentage = decimal.Zero;
             }
             else
             {
                 discount.UsePercentage = true;
-                discount.DiscountPercentage = Math.Round((ShopifyJson.Dec(discountJson, "amount") ?? 0m) * 100m, 4);
+                discount.DiscountPercentage = Math.Round((ShopifyJson.Dec(discountJson, "customerGets.value.percentage") ?? 0m) * 100m, 4);
                 discount.DiscountAmount = decimal.Zero;
             }
             discount.MaximumDiscountAmount = null;
@@ -155,8 +154,8 @@ public class DiscountMigrator : EntityMigratorBase
 
         if (discount.DiscountType == DiscountType.AssignedToSkus)
         {
-            var productGids = ShopifyJson.Nodes(discountJson, "products").Select(product => ShopifyJson.Str(product, "id")).ToList();
-            var variantGids = ShopifyJson.Nodes(discountJson, "variants").Select(variant => ShopifyJson.Str(variant, "id")).ToList();
+            var productGids = ShopifyJson.Nodes(discountJson, "customerGets.items.products").Select(product => ShopifyJson.Str(product, "id")).ToList();
+            var variantGids = ShopifyJson.Nodes(discountJson, "customerGets.items.productVariants").Select(variant => ShopifyJson.Str(variant, "id")).ToList();
             if (variantGids.Any())
             {
                 await WarnOnceAsync(context, $"dvariants_{nodeGid}", $"Shopify discount '{title}' targets product variants. Current nopCommerce product-discount mappings are product-level, so variant targets are imported as product targets.");
@@ -172,7 +171,7 @@ public class DiscountMigrator : EntityMigratorBase
         }
         else if (discount.DiscountType == DiscountType.AssignedToCategories)
         {
-            foreach (var gid in ShopifyJson.Nodes(discountJson, "collections").Select(collection => ShopifyJson.Str(collection, "id"))
+            foreach (var gid in ShopifyJson.Nodes(discountJson, "customerGets.items.collections").Select(collection => ShopifyJson.Str(collection, "id"))
                          .Where(gid => !string.IsNullOrEmpty(gid)))
             {
                 var categoryNopId = await _services.MapService.GetNopIdAsync(context.StoreId, gid!);
@@ -196,8 +195,8 @@ public class DiscountMigrator : EntityMigratorBase
     public override async Task ExtractAsync(MigrationContext context)
     {
         await BeginExtractAsync(context);
-        var count = await ExtractPagedAsync(context, ShopifyQueries.Root_discountNodes, ShopifyQueries.Discount,
-            new Dictionary<string, object?> { ["count"] = null },
+        var count = await ExtractPagedAsync(context, ShopifyQueries.DiscountsPaged, "discountNodes",
+            new Dictionary<string, object?>(),
             50, (node, position) => Task.FromResult<IList<MigrationStaging>>(new List<MigrationStaging>
             {
                 NewRow(context, ShopifyEntityType.Discount, ShopifyJson.Str(node, "id"), null, position, node.GetRawText())
@@ -243,8 +242,8 @@ public class DiscountMigrator : EntityMigratorBase
         var created = false;
         if (isCode)
         {
-            var codes = ShopifyJson.Nodes(discountJson, "codesList").Where(code => !string.IsNullOrWhiteSpace(ShopifyJson.Str(code, "code"))).ToList();
-            var declared = ShopifyJson.Int(discountJson, "codeCount") ?? codes.Count;
+            var codes = ShopifyJson.Nodes(discountJson, "codes").Where(code => !string.IsNullOrWhiteSpace(ShopifyJson.Str(code, "code"))).ToList();
+            var declared = ShopifyJson.Int(discountJson, "codesCount.count") ?? codes.Count;
             var max = Math.Max(1, settings.MaxCodesPerDiscount);
             if (declared > codes.Count || codes.Count > max)
             {

@@ -51,18 +51,18 @@ public class GiftCardMigrator : EntityMigratorBase
         if (giftCard is not null && !ShouldUpdate(context, map, updatedAt, hash))
             return LoadResult.Skipped(entityId: giftCard.Id);
 
-        var balance = await ToPrimaryAsync(context, ShopifyJson.Dec(json, "balanceV2.amount") ?? 0);
-        var initial = ShopifyJson.Dec(json, "initialValueV2.amount") ?? 0;
+        var balance = await ToPrimaryAsync(context, ShopifyJson.Dec(json, "balance.amount") ?? 0);
+        var initial = ShopifyJson.Dec(json, "initialValue.amount") ?? 0;
         var expiresOn = ShopifyJson.Date(json, "expiresOn");
 
         //Only a gift card that is active and unexpired (in the source shop) is activated in nopCommerce.
         var enabled = ShopifyJson.Bool(json, "enabled", true)
-        && (ShopifyJson.Date(json, "disabledAt") is null && (expiresOn is null || expiresOn.Value.Date > DateTime.UtcNow.Date));
+        && (ShopifyJson.Date(json, "deactivatedAt") is null && (expiresOn is null || expiresOn.Value.Date > DateTime.UtcNow.Date));
 
         //The purchaser's account, if the customer is linked.
         string? recipientName = null;
         string? recipientEmail = null;
-        foreach (var gid in new[] { ShopifyJson.Str(json, "customer.id"), ShopifyJson.Str(json, "recipient.recipient.id") }.Where(gid => !string.IsNullOrEmpty(gid)))
+        foreach (var gid in new[] { ShopifyJson.Str(json, "customer.id"), ShopifyJson.Str(json, "recipientAttributes.recipient.id") }.Where(gid => !string.IsNullOrEmpty(gid)))
         {
             var nopId = await _services.MapService.GetNopIdAsync(context.StoreId, gid!);
             var customer = nopId > 0 ? await _customerService.GetCustomerByIdAsync(nopId) : null;
@@ -72,14 +72,14 @@ public class GiftCardMigrator : EntityMigratorBase
                 recipientEmail ??= customer.Email;
             }
         }
-        recipientName = ShopifyJson.Str(json, "recipient.recipient.firstName") ?? recipientName;
+        recipientName = ShopifyJson.Str(json, "recipientAttributes.preferredName") ?? recipientName;
 
         //Shopify has no separate gift card expiry date field in nopCommerce, so the operational state lives in the message
         var operational = string.Join(Environment.NewLine, new[]
         {
             ShopifyJson.Str(json, "note"),
-            ShopifyJson.Str(json, "recipientMessage"),
-            $"Shopify lastCharacters: {ShopifyJson.Str(json, "id")}, gid: {legacyId}, initial value: {initial.ToString("0.####", CultureInfo.InvariantCulture)} {ShopifyJson.Str(json, "initialValueV2.currencyCode")}"
+            ShopifyJson.Str(json, "recipientAttributes.message"),
+            $"Shopify lastCharacters: {lastCharacters}, gid: {ShopifyJson.Str(json, "id")}, initial value: {initial.ToString("0.####", CultureInfo.InvariantCulture)} {ShopifyJson.Str(json, "initialValue.currencyCode")}"
             + (string.IsNullOrEmpty(ShopifyJson.Str(json, "deactivatedAt")) ? string.Empty : $", deactivated at {ShopifyJson.Str(json, "deactivatedAt")}")
             + (expiresOn.HasValue ? $", expires on {expiresOn.Value:yyyy-MM-dd}" : string.Empty)
         }.Where(text => !string.IsNullOrWhiteSpace(text)));
@@ -117,12 +117,12 @@ public class GiftCardMigrator : EntityMigratorBase
         {
             ["id"] = ShopifyJson.Str(json, "id"),
             ["lastCharacters"] = lastCharacters,
-            ["createdAt"] = ShopifyJson.Str(json, "initialValueV2.amount"),
-            ["balance"] = ShopifyJson.Str(json, "balanceV2.amount"),
+            ["createdAt"] = ShopifyJson.Str(json, "createdAt"),
+            ["balance"] = ShopifyJson.Str(json, "balance.amount"),
             ["expiresOn"] = ShopifyJson.Str(json, "expiresOn")
         };
-        await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.GiftCard, row.ShopifyGid, ShopifyMigrationDefaults.EntityGiftCard, giftCard.Id, context.Run.Id,
-            map?.CreatedByPlugin ?? true, giftCard.GiftCardCouponCode, updatedShopifyAt: updatedAt, contentHash: hash, contentJson: content.ToJsonString());
+        await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.GiftCard, row.ShopifyGid, nameof(GiftCard), giftCard.Id, context.Run.Id,
+            map?.CreatedByPlugin ?? true, giftCard.GiftCardCouponCode, updatedAt: updatedAt, contentHash: hash, extraJson: content.ToJsonString());
 
         return isNew ? LoadResult.Inserted(giftCard.Id) : LoadResult.Updated(giftCard.Id);
     }
@@ -138,11 +138,11 @@ public class GiftCardMigrator : EntityMigratorBase
     {
         await BeginExtractAsync(context);
         var inserted = await ExtractWithFallbackAsync(context,
-            shouldUseBulk: ShouldUseBulk(context, MigrationStepType.GiftCards),
-            bulkExtractAsync: () => ExtractBulkAsync(context, "currencyCode", (_, gid, _) => (ShopifyEntityType.GiftCard, gid)),
-            apiExtractAsync: () => ExtractPagedAsync(context, "giftCards", "UpdatedAtSortKeys.ID", null, pageSize: ShopifyMigrationDefaults.PageSize,
-                rowsFromNodeAsync: (node, position) => Task.FromResult<IList<MigrationStaging>>(new[] { NewRow(context, ShopifyEntityType.GiftCard, ShopifyJson.Str(node, "id"), null, position, node.GetRawText()) }),
-                includeSignature: false));
+            useBulk: ShouldUseBulk(context, MigrationStepType.GiftCards),
+            bulk: () => ExtractBulkAsync(context, ShopifyQueries.GiftCardsBulk, (_, gid, _) => (ShopifyEntityType.GiftCard, gid), "GiftCards"),
+            paged: () => ExtractPagedAsync(context, ShopifyQueries.GiftCardsPaged, "giftCards", null, pageSize: ShopifyMigrationDefaults.PageSize,
+                flatten: (node, position) => Task.FromResult<IList<MigrationStaging>>(new[] { NewRow(context, ShopifyEntityType.GiftCard, ShopifyJson.Str(node, "id"), null, position, node.GetRawText()) }),
+                allowPartialErrors: false));
         await EndExtractAsync(context, inserted);
     }
 

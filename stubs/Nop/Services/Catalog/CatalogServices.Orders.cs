@@ -1,0 +1,189 @@
+// Stand-in for nopCommerce's Nop.Services.Catalog members the discount and order steps use, written from the plug-in's calls.
+// The catalog branch declares GetProductByIdAsync, InsertProductAsync, DeleteProductAsync, GetProductAttributeCombinationByIdAsync,
+// IProductTemplateService and the service constructors too: at merge keep theirs, add the repositories these members use.
+using System.Net;
+using System.Xml.Linq;
+using Nop.Core.Domain.Catalog;
+using Nop.Core.Domain.Discounts;
+using Nop.Data;
+
+namespace Nop.Services.Catalog;
+
+public partial interface IProductService
+{
+    Task<Product> GetProductByIdAsync(int productId);
+    Task InsertProductAsync(Product product);
+    Task DeleteProductAsync(Product product);
+    Task AdjustInventoryAsync(Product product, int quantityToChange, string attributesXml = "", string message = "");
+    Task<DiscountProductMapping> GetDiscountAppliedToProductAsync(int productId, int discountId);
+    Task InsertDiscountProductMappingAsync(DiscountProductMapping discountProductMapping);
+}
+
+public partial class ProductService : IProductService
+{
+    protected readonly IRepository<Product> _productRepository;
+    protected readonly IRepository<DiscountProductMapping> _discountProductMappingRepository;
+
+    public ProductService(IRepository<Product> productRepository, IRepository<DiscountProductMapping> discountProductMappingRepository)
+    {
+        _productRepository = productRepository;
+        _discountProductMappingRepository = discountProductMappingRepository;
+    }
+
+    public virtual async Task<Product> GetProductByIdAsync(int productId) => await _productRepository.GetByIdAsync(productId);
+
+    public virtual async Task InsertProductAsync(Product product) => await _productRepository.InsertAsync(product);
+
+    /// <summary>Marks the product deleted (nopCommerce keeps the row).</summary>
+    public virtual async Task DeleteProductAsync(Product product)
+    {
+        product.Deleted = true;
+        await _productRepository.UpdateAsync(product);
+    }
+
+    /// <summary>Changes the stock of a product whose stock is managed per product.</summary>
+    public virtual async Task AdjustInventoryAsync(Product product, int quantityToChange, string attributesXml = "", string message = "")
+    {
+        if (quantityToChange == 0 || product.ManageInventoryMethodId != (int)ManageInventoryMethod.ManageStock)
+            return;
+
+        product.StockQuantity += quantityToChange;
+        await _productRepository.UpdateAsync(product);
+    }
+
+    public virtual async Task<DiscountProductMapping> GetDiscountAppliedToProductAsync(int productId, int discountId) =>
+        await _discountProductMappingRepository.Table.FirstOrDefaultAsync(mapping => mapping.EntityId == productId && mapping.DiscountId == discountId);
+
+    public virtual async Task InsertDiscountProductMappingAsync(DiscountProductMapping discountProductMapping) =>
+        await _discountProductMappingRepository.InsertAsync(discountProductMapping);
+}
+
+public partial interface ICategoryService
+{
+    Task<DiscountCategoryMapping> GetDiscountAppliedToCategoryAsync(int categoryId, int discountId);
+    Task InsertDiscountCategoryMappingAsync(DiscountCategoryMapping discountCategoryMapping);
+}
+
+public partial class CategoryService
+{
+    protected readonly IRepository<DiscountCategoryMapping> _discountCategoryMappingRepository;
+
+    public CategoryService(IRepository<Category> categoryRepository, IRepository<ProductCategory> productCategoryRepository,
+        IRepository<DiscountCategoryMapping> discountCategoryMappingRepository) : this(categoryRepository, productCategoryRepository)
+    {
+        _discountCategoryMappingRepository = discountCategoryMappingRepository;
+    }
+
+    public virtual async Task<DiscountCategoryMapping> GetDiscountAppliedToCategoryAsync(int categoryId, int discountId) =>
+        await _discountCategoryMappingRepository.Table.FirstOrDefaultAsync(mapping => mapping.EntityId == categoryId && mapping.DiscountId == discountId);
+
+    public virtual async Task InsertDiscountCategoryMappingAsync(DiscountCategoryMapping discountCategoryMapping) =>
+        await _discountCategoryMappingRepository.InsertAsync(discountCategoryMapping);
+}
+
+public partial interface IProductAttributeService
+{
+    Task<ProductAttributeCombination> GetProductAttributeCombinationByIdAsync(int productAttributeCombinationId);
+}
+
+public partial class ProductAttributeService : IProductAttributeService
+{
+    protected readonly IRepository<ProductAttributeCombination> _productAttributeCombinationRepository;
+
+    public ProductAttributeService(IRepository<ProductAttributeCombination> productAttributeCombinationRepository)
+    {
+        _productAttributeCombinationRepository = productAttributeCombinationRepository;
+    }
+
+    public virtual async Task<ProductAttributeCombination> GetProductAttributeCombinationByIdAsync(int productAttributeCombinationId) =>
+        await _productAttributeCombinationRepository.GetByIdAsync(productAttributeCombinationId);
+}
+
+public partial interface IProductAttributeParser
+{
+    string AddGiftCardAttribute(string attributesXml, string recipientName, string recipientEmail, string senderName, string senderEmail, string giftCardMessage);
+}
+
+public partial class ProductAttributeParser : IProductAttributeParser
+{
+    /// <summary>Adds the gift card's recipient, sender and message to an attributes XML.</summary>
+    public virtual string AddGiftCardAttribute(string attributesXml, string recipientName, string recipientEmail, string senderName, string senderEmail, string giftCardMessage)
+    {
+        var document = string.IsNullOrEmpty(attributesXml) ? new XDocument(new XElement("Attributes")) : XDocument.Parse(attributesXml);
+        document.Root!.Elements("GiftCardInfo").Remove();
+        document.Root.Add(new XElement("GiftCardInfo", new XElement("RecipientName", recipientName), new XElement("RecipientEmail", recipientEmail),
+            new XElement("SenderName", senderName), new XElement("SenderEmail", senderEmail), new XElement("Message", giftCardMessage)));
+        return document.Root.ToString(SaveOptions.DisableFormatting);
+    }
+}
+
+public partial interface IProductAttributeFormatter
+{
+    Task<string> FormatAttributesAsync(Product product, string attributesXml);
+}
+
+/// <summary>Describes an attributes XML as nopCommerce shows it on an order line: "Name: value" lines and the gift card's sender and recipient.</summary>
+public partial class ProductAttributeFormatter : IProductAttributeFormatter
+{
+    protected readonly IRepository<ProductAttribute> _productAttributeRepository;
+    protected readonly IRepository<ProductAttributeMapping> _productAttributeMappingRepository;
+    protected readonly IRepository<ProductAttributeValue> _productAttributeValueRepository;
+
+    public ProductAttributeFormatter(IRepository<ProductAttribute> productAttributeRepository,
+        IRepository<ProductAttributeMapping> productAttributeMappingRepository,
+        IRepository<ProductAttributeValue> productAttributeValueRepository)
+    {
+        _productAttributeRepository = productAttributeRepository;
+        _productAttributeMappingRepository = productAttributeMappingRepository;
+        _productAttributeValueRepository = productAttributeValueRepository;
+    }
+
+    public virtual async Task<string> FormatAttributesAsync(Product product, string attributesXml)
+    {
+        if (string.IsNullOrEmpty(attributesXml))
+            return string.Empty;
+
+        var root = XDocument.Parse(attributesXml).Root!;
+        var lines = new List<string>();
+        foreach (var element in root.Elements("ProductAttribute"))
+        {
+            var mapping = await _productAttributeMappingRepository.GetByIdAsync(int.TryParse((string)element.Attribute("ID"), out var mappingId) ? mappingId : 0);
+            if (mapping == null)
+                continue;
+
+            var attribute = await _productAttributeRepository.GetByIdAsync(mapping.ProductAttributeId);
+            foreach (var value in element.Elements("ProductAttributeValue").Select(item => item.Element("Value")?.Value))
+            {
+                var name = int.TryParse(value, out var valueId) ? (await _productAttributeValueRepository.GetByIdAsync(valueId))?.Name ?? value : value;
+                lines.Add($"{WebUtility.HtmlEncode(attribute?.Name)}: {WebUtility.HtmlEncode(name)}");
+            }
+        }
+
+        if (product.IsGiftCard && root.Element("GiftCardInfo") is { } giftCard)
+        {
+            string Part(string name, string email) => WebUtility.HtmlEncode(string.IsNullOrEmpty(email) ? name : $"{name} <{email}>");
+            lines.Add("From: " + Part((string)giftCard.Element("SenderName"), (string)giftCard.Element("SenderEmail")));
+            lines.Add("For: " + Part((string)giftCard.Element("RecipientName"), (string)giftCard.Element("RecipientEmail")));
+        }
+
+        return string.Join("<br />", lines);
+    }
+}
+
+public partial interface IProductTemplateService
+{
+    Task<IList<ProductTemplate>> GetAllProductTemplatesAsync();
+}
+
+public partial class ProductTemplateService : IProductTemplateService
+{
+    protected readonly IRepository<ProductTemplate> _productTemplateRepository;
+
+    public ProductTemplateService(IRepository<ProductTemplate> productTemplateRepository)
+    {
+        _productTemplateRepository = productTemplateRepository;
+    }
+
+    public virtual async Task<IList<ProductTemplate>> GetAllProductTemplatesAsync() =>
+        await _productTemplateRepository.GetAllAsync(query => query.OrderBy(template => template.Id));
+}

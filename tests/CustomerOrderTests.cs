@@ -1,6 +1,11 @@
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Domain;
+using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services;
+using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Jobs;
 using Microsoft.Extensions.DependencyInjection;
+using Nop.Core.Domain.Directory;
+using Nop.Services.Configuration;
 using Nop.Services.ScheduleTasks;
+using Nop.Services.Security;
 using Xunit;
 
 namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Tests;
@@ -57,5 +62,69 @@ public class CustomerOrderTests
             await host.QueryAsync("SELECT concat_ws('|', \"Name\", \"UsePercentage\", \"DiscountPercentage\", \"DiscountAmount\", \"DiscountTypeId\") FROM \"Discount\" ORDER BY 1"));
         Assert.Equal(["MIGRATED-GIFTCARD-4F2A-1301|32.5000|t", "MIGRATED-GIFTCARD-9B7C-1302|25.0000|t"],
             await host.QueryAsync("SELECT concat_ws('|', \"GiftCardCouponCode\", \"Amount\", \"IsGiftCardActivated\") FROM \"GiftCard\" ORDER BY 1"));
+
+        using var scope = host.Services.CreateScope();
+        var undo = await host.Resolve<MigrationRunService>(scope).CreateRunAsync(1, MigrationRunMode.Undo, shop.Domain, [], $"{{\"UndoRunId\": {run.Id}}}");
+        Assert.True(await host.Services.GetRequiredService<MigrationJobRunner>().TryStartAsync(undo.Id));
+        Assert.Equal(MigrationRunStatus.Completed, (await host.WaitAsync(undo.Id)).Status);
+        Assert.Empty(await host.QueryAsync("SELECT \"Id\" FROM \"Discount\" UNION ALL SELECT \"Id\" FROM \"GiftCard\" UNION ALL SELECT \"Id\" FROM \"ZENDATRA_ShopifyMigration_Map\""));
+    }
+
+    [Fact]
+    public async Task CustomersInBulkKeepInvalidEmailsSkipEmailLessOnesAndGetTheFixedPasswordAsync()
+    {
+        var data = Path.Combine(AppContext.BaseDirectory, $"shop-{Guid.NewGuid():N}.json");
+        File.WriteAllText(data, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "shop.json")).Replace("bernd.schmidt@example.de", "bernd.schmidt(at)example.de"));
+        await using var shop = await TestShop.StartAsync($"--Shopify:DataFile={data}");
+        await using var host = await NopHost.StartAsync(shop);
+        await host.ConfigureAsync(s =>
+        {
+            s.BulkThreshold = 0;
+            s.AllowInvalidEmails = true;
+            s.ImportCustomersWithoutEmailAsGuests = false;
+            s.PasswordMode = PasswordMode.FixedPasswordFromSetting;
+            s.FixedPassword = "Secret-1";
+        });
+
+        var run = await host.RunAsync(MigrationRunMode.Normal, MigrationStepType.Customers);
+        File.Delete(data);
+
+        Assert.Equal(MigrationRunStatus.Completed, run.Status);
+        Assert.Equal(["alice.martin@example.com", "bernd.schmidt(at)example.de"], await host.QueryAsync("SELECT \"Email\" FROM \"Customer\" WHERE \"Id\" > 1 ORDER BY \"Id\""));
+        Assert.Equal(["Brooklyn", "New York"], await host.QueryAsync("SELECT a.\"City\" FROM \"Address\" a JOIN \"CustomerAddressMapping\" m ON m.\"AddressId\" = a.\"Id\" WHERE m.\"CustomerId\" = 2 ORDER BY 1"));
+        var password = await host.QueryAsync("SELECT concat(\"Password\", ' ', \"PasswordSalt\") FROM \"CustomerPassword\" WHERE \"CustomerId\" = 2");
+        using var scope = host.Services.CreateScope();
+        Assert.Equal(password[0].Split(' ')[0], host.Resolve<IEncryptionService>(scope).CreatePasswordHash("Secret-1", password[0].Split(' ')[1], "SHA512"));
+    }
+
+    [Fact]
+    public async Task OrdersInBulkFollowFiltersNumberingTaxAndCurrencySettingsAsync()
+    {
+        await using var shop = await TestShop.StartAsync();
+        await using var host = await NopHost.StartAsync(shop);
+        await host.ConfigureAsync(s =>
+        {
+            s.BulkThreshold = 0;
+            s.OrdersFromDateUtc = DateTime.UtcNow.AddDays(-60);
+            s.ImportCancelledOrders = false;
+            s.ImportTestOrders = true;
+            s.OrderNumberMode = OrderNumberMode.NopGenerated;
+            s.PricesIncludeTaxMode = PricesIncludeTaxMode.IncludeTax;
+        });
+        await host.QueryAsync("UPDATE \"Currency\" SET \"CurrencyCode\" = 'XXX' WHERE \"CurrencyCode\" = 'USD' RETURNING 1");
+        using (var scope = host.Services.CreateScope())
+            await host.Resolve<ISettingService>(scope).SaveSettingAsync(new CurrencySettings { PrimaryStoreCurrencyId = 2 });
+
+        var run = await host.RunAsync(MigrationRunMode.Normal, MigrationStepType.Orders);
+        await host.ConfigureAsync(s => s.UnknownCurrencyMode = UnknownCurrencyMode.FailStep);
+        var blocked = await host.RunAsync(MigrationRunMode.Normal, MigrationStepType.Orders);
+
+        Assert.Equal(MigrationRunStatus.Completed, run.Status);
+        Assert.Equal(["1|25.0000|23.2300|temporary-sku-TEE-BLUE-M"], await host.QueryAsync(
+            "SELECT concat_ws('|', o.\"CustomOrderNumber\", i.\"UnitPriceInclTax\", i.\"UnitPriceExclTax\", p.\"Sku\") FROM \"Order\" o JOIN \"OrderItem\" i ON i.\"OrderId\" = o.\"Id\" JOIN \"Product\" p ON p.\"Id\" = i.\"ProductId\""));
+        Assert.Contains(await host.QueryAsync("SELECT \"Note\" FROM \"OrderNote\""), note => note.Contains("rate 1, no conversion"));
+        using var check = host.Services.CreateScope();
+        var steps = await host.Resolve<MigrationRunService>(check).GetStepsAsync(blocked.Id);
+        Assert.Equal(MigrationStepStatus.Skipped, steps.Single(step => step.StepType == MigrationStepType.Orders).Status);
     }
 }

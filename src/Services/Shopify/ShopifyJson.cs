@@ -63,9 +63,9 @@ public static class ShopifyJson
     }
 
     /// <summary>
-    /// Reads the decimal amount of a Shopify money field; a missing amount yields zero.
+    /// Reads the decimal amount of a Shopify money field (a MoneyBag's shop money, or a MoneyV2); a missing amount yields zero.
     /// </summary>
-    public static decimal Money(this JsonElement element, string path) => element.Dec(path + ".amount") ?? 0m;
+    public static decimal Money(this JsonElement element, string path) => element.Dec(path + ".shopMoney.amount") ?? element.Dec(path + ".amount") ?? 0m;
 
     public static decimal? PresentmentMoney(this JsonElement element, string path) => element.Dec(path + ".presentmentMoney.amount");
 

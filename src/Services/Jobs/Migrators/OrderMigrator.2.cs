@@ -1,6 +1,5 @@
 using FluentMigrator.Runner;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Domain;
-using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Common;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;
@@ -16,11 +15,9 @@ using Nop.Services.Catalog;
 using Nop.Services.Customers;
 using Nop.Services.Directory;
 using Nop.Services.Orders;
-using Nop.Services.Tax;
 using System.Text.Json;
 using System.Transactions;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Helpers;
-using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Jobs.Checkpoints;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Shopify;
 
 namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Jobs.Migrators;
@@ -186,7 +183,7 @@ public partial class OrderMigrator : EntityMigratorBase
     {
         var sku = HtmlHelper.Code(ShopifyJson.Str(line, "sku"));
         var name = HtmlHelper.SingleLine(ShopifyJson.Str(line, "name") ?? ShopifyJson.Str(line, "title")) ?? "Deleted product";
-        var key = !string.IsNullOrEmpty(sku) && sku.Length <= 100 ? sku : ShopifyGraphQlClient.GetHash(sku ?? name)[..32];
+        var key = !string.IsNullOrEmpty(sku) && sku.Length <= 100 ? sku : ShopifyGraphQlClient.GetHash(string.IsNullOrEmpty(sku) ? name : sku)[..32];
 
         var gid = ShopifyMigrationDefaults.DeletedVariantGidPrefix + key;
         var map = await _services.MapService.GetAsync(context.StoreId, gid);

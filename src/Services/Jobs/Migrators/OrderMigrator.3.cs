@@ -1,13 +1,5 @@
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Domain;
-using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Extend;
-using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Identity;
-using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Import.Nop;
-using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Infrastructure;
-using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Logging;
-using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Serialization;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Shopify;
-using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Shopify.Models;
-using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Tracking;
 using LinqToDB.Common;
 using LinqToDB.Data;
 using Nop.Data;
@@ -20,7 +12,6 @@ using Nop.Services.Media;
 using Nop.Services.Orders;
 using Nop.Services.Plugins;
 using Nop.Services.Security;
-using Nop.Services.Tax;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -49,7 +40,7 @@ public partial class OrderMigrator : EntityMigratorBase
         var filter = MigrationSettingsService.BuildOrdersFilter(context.Settings);
         var n = await ExtractWithFallbackAsync(context, ShouldUseBulk(context, MigrationStepType.Orders),
             () => ExtractBulkFilesAsync(context, filter),
-            () => ExtractPagedAsync(context, "/orders.json", "orders", new Dictionary<string, object?> { ["status"] = string.IsNullOrEmpty(filter) ? null : filter }, 5,
+            () => ExtractPagedAsync(context, ShopifyQueries.OrdersPaged, "orders", new Dictionary<string, object?> { ["query"] = string.IsNullOrEmpty(filter) ? null : filter }, 5,
                 (node, pos) => System.Threading.Tasks.Task.FromResult<IList<MigrationStaging>>(new List<MigrationStaging>
                 {
                     NewRow(context, ShopifyEntityType.Order, ShopifyJson.Str(node, "id"), null, pos, node.GetRawText())

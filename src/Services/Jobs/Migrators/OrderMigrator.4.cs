@@ -30,7 +30,7 @@ public partial class OrderMigrator : EntityMigratorBase
                 "Order: run the step once as a new migration of a shop whose orders are in the store's own currency");
 
         // Warned once here, before the batches queue, because the same numbers come back for every order they touch.
-        if (context.Settings.OrderNumberMode == OrderNumberMode.KeepShopify && string.IsNullOrWhiteSpace(context.Settings.OrderNumberPrefix))
+        if (context.Settings.OrderNumberMode == OrderNumberMode.ShopifyNumber && string.IsNullOrWhiteSpace(context.Settings.OrderNumberPrefix))
         {
             await WarnOnceAsync(context, "PrefixBlankForShopify",
                 "Order number prefix is blank while the numbering mode keeps Shopify's number: two shops have a " +
@@ -84,8 +84,7 @@ public partial class OrderMigrator : EntityMigratorBase
                 if (!settings.PlaceholderProductsForDeletedVariants)
                 {
                     await WarnAsync(context, FormattableString.Invariant(
-                        $"Line {ShopifyJson.Str(line, "id")} of order {ShopifyJson.Str(order, "id")} named a product that no " +
-                        "longer has a migration record: the line was not migrated and its subtotal isn't in the order"),
+                        $"Line {ShopifyJson.Str(line, "id")} of order {ShopifyJson.Str(order, "id")} named a product that no longer has a migration record: the line was not migrated and its subtotal isn't in the order"),
                         ShopifyEntityType.OrderLineItem, lineGid);
                     continue;
                 }
@@ -152,8 +151,8 @@ public partial class OrderMigrator : EntityMigratorBase
 
             // A line without a weight leaves the item's weight empty.
             decimal? weight = null;
-            if (ShopifyJson.Dec(line, "variant.inventoryItem.measurement.weight.value") is { } sourceWeight)
-                weight = (await _services.WeightHelper.ToBaseWeightAsync(sourceWeight, ShopifyJson.Str(line, "variant.inventoryItem.measurement.weight.unit"))).Weight;
+            if (ShopifyJson.Dec(line, "weight.value") is { } sourceWeight)
+                weight = (await _services.WeightHelper.ToBaseWeightAsync(sourceWeight, ShopifyJson.Str(line, "weight.unit"))).Weight;
 
             items.Add(new PreparedItem(new OrderItem
             {

@@ -14,26 +14,26 @@ namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Jobs.Migrators
     {
         protected IList<string> BuildNotes(MigrationContext context, JsonElement order, IList<PreparedItem> items, bool currencyAsIs)
         {
-            var shopCurrency = ShopifyJson.Str(order, "currency") ?? context.Shop?.CurrencyCode;
+            var shopCurrency = ShopifyJson.Str(order, "currencyCode") ?? context.Shop?.CurrencyCode;
 
             var lines = new List<string>();
 
             var source = new System.Text.StringBuilder();
-            source.Append($"Shopify order {ShopifyJson.Str(order, "name")} ({ShopifyJson.Long(order, "id") ?? ShopifyGid.LegacyId(ShopifyJson.Str(order, "admin_graphql_api_id"))})");
+            source.Append($"Shopify order {ShopifyJson.Str(order, "name")} ({ShopifyJson.Long(order, "legacyResourceId") ?? ShopifyGid.LegacyId(ShopifyJson.Str(order, "id"))})");
             foreach (var formattedString in new[]
                      {
-                         ("gateway", ShopifyJson.Str(order, "gateway") + (string.IsNullOrEmpty(ShopifyJson.Str(order, "payment_gateway_names")) ? string.Empty : " (" + ShopifyJson.Str(order, "payment_gateway_names"))),
-                         ("processed_at", ShopifyJson.Str(order, "processed_at")),
-                         ("ip", ShopifyJson.Str(order, "client_ip")),
-                         ("source", ShopifyJson.Str(order, "source_name")),
+                         ("gateway", ShopifyJson.Str(order, "gateway") + (string.IsNullOrEmpty(ShopifyJson.Str(order, "paymentGatewayNames")) ? string.Empty : " (" + ShopifyJson.Str(order, "paymentGatewayNames"))),
+                         ("processed_at", ShopifyJson.Str(order, "processedAt")),
+                         ("ip", ShopifyJson.Str(order, "clientIp")),
+                         ("source", ShopifyJson.Str(order, "sourceName")),
                          ("checkout", ShopifyJson.Str(order, "checkout_token")),
                          ("tags", string.Join(", ", ShopifyJson.Strings(order, "tags"))),
                          ("test", ShopifyJson.Bool(order, "test") ? "true" : null),
-                         ("legacy_resource_id", ShopifyJson.Bool(order, "legacy_resource_id") ? "true" : null),
+                         ("legacy_resource_id", ShopifyJson.Bool(order, "legacyResourceId") ? "true" : null),
                         ("presentment currency",
-                            ShopifyJson.Str(order, "presentment_currency") !=
+                            ShopifyJson.Str(order, "presentmentCurrencyCode") !=
                              shopCurrency
-                                ? ShopifyJson.Str(order, "presentment_currency")
+                                ? ShopifyJson.Str(order, "presentmentCurrencyCode")
                                 : null)
                      })
             {
@@ -49,8 +49,8 @@ namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Jobs.Migrators
             lines.Add(source.ToString());
             if (!string.IsNullOrWhiteSpace(ShopifyJson.Str(order, "note"))) lines.Add("Customer note: " + ShopifyJson.Str(order, "note"));
 
-            var str = $"Totals: {ShopifyJson.Str(order, "financial_status")}/{ShopifyJson.Str(order, "fulfillment_status")}; discounts {Positive(ShopifyJson.Money(order, "total_discounts"))}, shipping {Positive(ShopifyJson.Money(order, "total_shipping_price"))}, tax {Positive(ShopifyJson.Money(order, "total_tax"))}, total {Positive(ShopifyJson.Money(order, "total_price"))}";
-            var currentTotal = ShopifyJson.Str(order, "current_total_price");
+            var str = $"Totals: {ShopifyJson.Str(order, "displayFinancialStatus")}/{ShopifyJson.Str(order, "displayFulfillmentStatus")}; discounts {Positive(ShopifyJson.Money(order, "totalDiscountsSet"))}, shipping {Positive(ShopifyJson.Money(order, "totalShippingPriceSet"))}, tax {Positive(ShopifyJson.Money(order, "totalTaxSet"))}, total {Positive(ShopifyJson.Money(order, "totalPriceSet"))}";
+            var currentTotal = ShopifyJson.Str(order, "currentTotalPriceSet.shopMoney.amount");
             lines.Add(str + (currentTotal != null && currentTotal != "0.00" ? ", current total " + currentTotal : string.Empty));
             if (currencyAsIs) lines.Add("Note: order amounts are recorded exactly as in Shopify (rate 1, no conversion to store currency " + shopCurrency + ").");
 
@@ -63,16 +63,16 @@ namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Jobs.Migrators
                 lines.Add(tip.ToString());
             }
 
-            var strings = ShopifyJson.Strings(order, "discount_codes");
+            var strings = ShopifyJson.Strings(order, "discountCodes");
             var children = GetChildren(order, "discountApplications.nodes", ShopifyEntityType.OrderDiscountApplication);
-            if (strings.Any() || children.Any() || ShopifyJson.Money(order, "total_discounts_set") != 0)
+            if (strings.Any() || children.Any() || ShopifyJson.Money(order, "totalDiscountsSet") != 0)
             {
-                var discountLines = new System.Text.StringBuilder("Discount total " + Positive(ShopifyJson.Money(order, "total_discounts_set")) + " (set) — details:");
+                var discountLines = new System.Text.StringBuilder("Discount total " + Positive(ShopifyJson.Money(order, "totalDiscountsSet")) + " (set) — details:");
                 if (strings.Any()) discountLines.Append($" codes={string.Join(", ", strings)}");
                 foreach (var child in children)
                 {
-                    var v = ShopifyJson.Str(child, "value_type") == "percentage" ? ShopifyJson.Str(child, "percentage") + "%" : Positive(ShopifyJson.Dec(child, "amount").GetValueOrDefault());
-                    discountLines.Append($"{Environment.NewLine}- {ShopifyJson.Str(child, "type")} {ShopifyJson.Str(child, "total_tax") ?? ShopifyJson.Str(child, "title")} {v} ({ShopifyJson.Str(child, "allocation_method")}, {ShopifyJson.Str(child, "target_type")}, {ShopifyJson.Str(child, "target_selection")})");
+                    var v = ShopifyJson.Str(child, "value.__typename") == "PricingPercentageValue" ? ShopifyJson.Str(child, "value.percentage") + "%" : Positive(ShopifyJson.Dec(child, "value.amount").GetValueOrDefault());
+                    discountLines.Append($"{Environment.NewLine}- {ShopifyJson.Str(child, "__typename")} {ShopifyJson.Str(child, "code") ?? ShopifyJson.Str(child, "title")} {v} ({ShopifyJson.Str(child, "allocationMethod")}, {ShopifyJson.Str(child, "targetType")}, {ShopifyJson.Str(child, "targetSelection")})");
                 }
                 lines.Add(discountLines.ToString());
             }
@@ -84,7 +84,7 @@ namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Jobs.Migrators
             foreach (var item in items)
             {
                 var val = ShopifyJson.Int(item.Line, "quantity") ?? 0;
-                var value = ShopifyJson.Int(item.Line, "current_quantity") ?? val;
+                var value = ShopifyJson.Int(item.Line, "currentQuantity") ?? val;
                 var list = new List<string>();
                 if (value < val) list.Add((val - value) + " returned");
                 if (item.IsPlaceholder) list.Add("REMOVED from catalog — placeholder product + placeholder variant created to keep financials");
@@ -98,15 +98,15 @@ namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Jobs.Migrators
             foreach (var refund in ShopifyJson.Arr(order, "refunds"))
             {
                 var source2 = GetChildren(refund, "refundShippingLines.nodes", ShopifyEntityType.OrderRefund);
-                var value = string.Join(", ", source2.Select(e => ShopifyJson.Str(e, "title") ?? Positive(ShopifyJson.Money(e, "amount")) + " " + ShopifyJson.Str(e, "ISO_code")));
-                lines.Add("Refund " + (ShopifyJson.Str(refund, "source") ?? ShopifyJson.Str(refund, "id")) + ": " + Positive(ShopifyJson.Money(refund, "total_price")) + (string.IsNullOrEmpty(value) ? string.Empty : " shipping " + value) + (string.IsNullOrWhiteSpace(ShopifyJson.Str(refund, "note")) ? string.Empty : " — " + ShopifyJson.Str(refund, "note")));
+                var value = string.Join(", ", source2.Select(e => ShopifyJson.Str(e, "title") ?? Positive(ShopifyJson.Money(e, "subtotalAmountSet")) + " " + ShopifyJson.Str(e, "ISO_code")));
+                lines.Add("Refund " + (ShopifyJson.Str(refund, "source") ?? ShopifyJson.Str(refund, "id")) + ": " + Positive(ShopifyJson.Money(refund, "totalRefundedSet")) + (string.IsNullOrEmpty(value) ? string.Empty : " shipping " + value) + (string.IsNullOrWhiteSpace(ShopifyJson.Str(refund, "note")) ? string.Empty : " — " + ShopifyJson.Str(refund, "note")));
             }
 
-            foreach (var fulfillment in ShopifyJson.Arr(order, "fulfillments").Where(e => ShopifyJson.Str(e, "status") != "cancelled"))
-                lines.Add($"fulfillment {ShopifyJson.Str(fulfillment, "name")}: {ShopifyJson.Str(fulfillment, "created_at")} ({ShopifyJson.Str(fulfillment, "tracking_company")}) #{ShopifyJson.Str(fulfillment, "id")}");
+            foreach (var fulfillment in ShopifyJson.Arr(order, "fulfillments").Where(e => ShopifyJson.Str(e, "status") != "CANCELLED"))
+                lines.Add($"fulfillment {ShopifyJson.Str(fulfillment, "name")}: {ShopifyJson.Str(fulfillment, "createdAt")} ({string.Join(", ", ShopifyJson.Arr(fulfillment, "trackingInfo").Select(tracking => ShopifyJson.Str(tracking, "company")))}) #{ShopifyJson.Str(fulfillment, "id")}");
 
-            if (ShopifyJson.Date(order, "closed_at") != null) lines.Add(
-                "Closed: " + ShopifyJson.Str(order, "closed_at") + ": " +
+            if (ShopifyJson.Date(order, "closedAt") != null) lines.Add(
+                "Closed: " + ShopifyJson.Str(order, "closedAt") + ": " +
                 ShopifyJson.Str(order, "closed_at_source") +
                 (string.IsNullOrWhiteSpace(ShopifyJson.Str(order, "closed_at_source_id"))
                     ? string.Empty
@@ -127,5 +127,12 @@ namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Jobs.Migrators
             if (source3.Any()) lines.Add("Order metafields (preserved): " + string.Join("; ", source3.Select(metafield => $"{ShopifyJson.Str(metafield, "namespace")}.{ShopifyJson.Str(metafield, "key")} = {ShopifyJson.Str(metafield, "value")}")));
             return lines;
         }
+
+        /// <summary>A money amount for note text, without sign.</summary>
+        protected static string Positive(decimal amount) => Math.Abs(amount).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+
+        /// <summary>One shipping line for note text: title, code and price.</summary>
+        protected static string Content(JsonElement shippingLine) =>
+            $"{ShopifyJson.Str(shippingLine, "title")} ({ShopifyJson.Str(shippingLine, "code")}) {Positive(ShopifyJson.Money(shippingLine, "discountedPriceSet"))}";
     }
 }

@@ -27,16 +27,16 @@ public partial class OrderMigrator : EntityMigratorBase
         var created = 0;
         IList<OrderItem> orderItems = null;
         foreach (var fulfillment in ShopifyJson.Arr(json, "fulfillments")
-            .Where(fulfillment => ShopifyJson.Str(fulfillment, "status") == "success"))
+            .Where(fulfillment => ShopifyJson.Str(fulfillment, "status") == "SUCCESS"))
         {
-            var fulfillmentGid = ShopifyJson.Str(fulfillment, "admin_graphql_api_id");
+            var fulfillmentGid = ShopifyJson.Str(fulfillment, "id");
             if (!string.IsNullOrEmpty(fulfillmentGid) && await _services.MapService.GetAsync(context.StoreId, fulfillmentGid) != null)
                 continue;
             orderItems ??= await _orderService.GetOrderItemsAsync(order.Id);
             var lines = new List<(OrderItem Item, int Quantity)>();
             foreach (var line in GetChildren(fulfillment, "fulfillmentLineItems", ShopifyEntityType.OrderFulfillment))
             {
-                var orderItemId = await _services.MapService.GetNopIdAsync(context.StoreId, ShopifyJson.Str(line, "orderLineItem.id"));
+                var orderItemId = await _services.MapService.GetNopIdAsync(context.StoreId, ShopifyJson.Str(line, "lineItem.id"));
                 var item = orderItems.FirstOrDefault(item => item.Id == orderItemId);
                 if (item != null)
                     lines.Add((item, Math.Max(1, ShopifyJson.Int(line, "quantity") ?? 1)));
@@ -45,8 +45,8 @@ public partial class OrderMigrator : EntityMigratorBase
             if (!lines.Any())
                 continue;
 
-            var trackingNumbers = ShopifyJson.Arr(fulfillment, "trackingInfoV2")
-                .Select(tracking => ShopifyJson.Str(tracking, "trackingNumber"))
+            var trackingNumbers = ShopifyJson.Arr(fulfillment, "trackingInfo")
+                .Select(tracking => ShopifyJson.Str(tracking, "number"))
                 .Where(number => !string.IsNullOrWhiteSpace(number))
                 .ToList();
             var statusName = ShopifyJson.Str(fulfillment, "displayStatus");
@@ -56,14 +56,14 @@ public partial class OrderMigrator : EntityMigratorBase
                 TrackingNumber = CommonHelper.EnsureMaximumLength(string.Join(", ", trackingNumbers), 400)
             };
             shipment.TotalWeight = lines.Sum(line => line.Item.ItemWeight.GetValueOrDefault() * line.Quantity);
-            shipment.ShippedDateUtc = ShopifyJson.Date(fulfillment, "deliveredAt");
-            shipment.DeliveryDateUtc = ShopifyJson.Date(fulfillment, "estimatedDeliveryAt") ?? (statusName == "DELIVERED" ? ShopifyJson.Date(fulfillment, "updatedAt") : null);
+            shipment.ShippedDateUtc = ShopifyJson.Date(fulfillment, "createdAt");
+            shipment.DeliveryDateUtc = ShopifyJson.Date(fulfillment, "deliveredAt") ?? (statusName == "DELIVERED" ? ShopifyJson.Date(fulfillment, "updatedAt") : null);
             shipment.ReadyForPickupDateUtc = statusName == "READY_FOR_PICKUP" ? ShopifyJson.Date(fulfillment, "updatedAt") : null;
             shipment.AdminComment = $"Shopify fulfillment {ShopifyJson.Str(fulfillment, "name")} ({ShopifyJson.Long(fulfillment, "legacyResourceId") ?? ShopifyGid.LegacyId(fulfillmentGid)}), status {statusName}" +
-                (ShopifyJson.Arr(fulfillment, "trackingInfoV2").Any() ? "; tracking company " + string.Join(", ", ShopifyJson.Arr(fulfillment, "trackingInfoV2")
+                (ShopifyJson.Arr(fulfillment, "trackingInfo").Any() ? "; tracking company " + string.Join(", ", ShopifyJson.Arr(fulfillment, "trackingInfo")
                     .Select(tracking => ShopifyJson.Str(tracking, "company")).Where(company => !string.IsNullOrEmpty(company))) : string.Empty) +
                 (string.IsNullOrEmpty(ShopifyJson.Str(fulfillment, "id")) ? string.Empty : "; notification state " + ShopifyJson.Str(fulfillment, "id"));
-            shipment.CreatedOnUtc = ShopifyJson.Date(fulfillment, "deliveredAt") ?? DateTime.UtcNow;
+            shipment.CreatedOnUtc = ShopifyJson.Date(fulfillment, "createdAt") ?? DateTime.UtcNow;
             await _shipmentService.InsertShipmentAsync(shipment);
 
             var warehouseId = await _services.MapService.GetNopIdAsync(context.StoreId, ShopifyJson.Str(fulfillment, "location.id"));
@@ -76,12 +76,12 @@ public partial class OrderMigrator : EntityMigratorBase
                     WarehouseId = warehouseId
                 });
 
-            var trackingUrl = ShopifyJson.Arr(fulfillment, "trackingInfoV2").Select(tracking => ShopifyJson.Str(tracking, "url"))
+            var trackingUrl = ShopifyJson.Arr(fulfillment, "trackingInfo").Select(tracking => ShopifyJson.Str(tracking, "url"))
                 .FirstOrDefault(url => !string.IsNullOrWhiteSpace(url));
             if (!string.IsNullOrEmpty(trackingUrl))
                 await _services.GenericAttributeService.SaveAttributeAsync(shipment, ShopifyMigrationDefaults.ShipmentTrackingUrlAttribute, trackingUrl);
             await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.OrderFulfillment, fulfillmentGid,
-                annotation: "Shipment created from migrated Shopify fulfillment metadata", nopId: shipment.Id, runId: context.Run.Id, parentNopId: order.Id);
+                nameof(Shipment), shipment.Id, context.Run.Id, parentNopEntityId: order.Id);
             created++;
         }
 
@@ -122,11 +122,11 @@ public partial class OrderMigrator : EntityMigratorBase
             HasKinds(transaction, "REFUND", "CAPTURE", "SALE"));
         if (card.ValueKind == JsonValueKind.Object)
         {
-            order.CardType = ShopifyJson.Str(card, "paymentMethod.name");
-            order.CardName = ShopifyJson.Str(card, "paymentsAppName");
-            order.MaskedCreditCardNumber = ShopifyJson.Str(card, "lastFour");
-            order.CardExpirationMonth = ShopifyJson.Str(card, "expirationMonth");
-            order.CardExpirationYear = ShopifyJson.Str(card, "expirationYear");
+            order.CardType = ShopifyJson.Str(card, "paymentDetails.company");
+            order.CardName = ShopifyJson.Str(card, "paymentDetails.name");
+            order.MaskedCreditCardNumber = ShopifyJson.Str(card, "paymentDetails.number");
+            order.CardExpirationMonth = ShopifyJson.Str(card, "paymentDetails.expirationMonth");
+            order.CardExpirationYear = ShopifyJson.Str(card, "paymentDetails.expirationYear");
         }
 
         order.AllowStoringCreditCardNumber = false;

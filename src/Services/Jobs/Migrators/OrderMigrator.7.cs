@@ -41,7 +41,7 @@ public partial class OrderMigrator : EntityMigratorBase
             {
                 OrderId = order.Id,
                 Note = $"Repeat migration. Updated from Shopify order " +
-                       $"#{ShopifyJson.Str(json, "name")} {ShopifyJson.Str(json, "admin_graphql_api_id")}" +
+                       $"#{ShopifyJson.Str(json, "name")} {ShopifyJson.Str(json, "id")}" +
                        $"{(shipmentCount > 0 ? $". Shipments processed: {shipmentCount}." : string.Empty)}",
                 DisplayToCustomer = false,
                 CreatedOnUtc = DateTime.UtcNow
@@ -49,19 +49,19 @@ public partial class OrderMigrator : EntityMigratorBase
         }
 
         await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Order, row.ShopifyGid, "Order", order.Id, context.Run.Id,
-            isManaged: true,
-            handle: ShopifyJson.Str(json, "handle"),
-            variantCount: 0,
-            productUpdatedOn: ShopifyJson.Date(json, "updated_at"),
+            createdByPlugin: true,
+            handle: ShopifyJson.Str(json, "name"),
+            parentNopEntityId: 0,
+            updatedAt: ShopifyJson.Date(json, "updatedAt"),
             contentHash: MigrationMapService.GetContentHash(row.Json));
 
         return LoadResult.Updated(order.Id);
     }
 
-    internal static bool IsShopifyRefundTransaction(JsonElement transaction, params string[] kinds)
+    internal static bool HasKinds(JsonElement transaction, params string[] kinds)
     {
         return kinds.Contains(ShopifyJson.Str(transaction, "kind")) &&
-               ShopifyJson.Str(transaction, "status") == "success";
+               string.Equals(ShopifyJson.Str(transaction, "status"), "SUCCESS", StringComparison.OrdinalIgnoreCase);
     }
 
     protected record PreparedItem(OrderItem Item,

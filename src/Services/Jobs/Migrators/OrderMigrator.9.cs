@@ -23,7 +23,6 @@ using Nop.Services.Configuration;
 using Nop.Services.Customers;
 using Nop.Services.Directory;
 using Nop.Services.Discounts;
-using Nop.Services.Events;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
 using Nop.Services.Media;
@@ -33,7 +32,6 @@ using Nop.Services.ScheduleTasks;
 using Nop.Services.Security;
 using Nop.Services.Seo;
 using Nop.Services.Stores;
-using Nop.Services.Tax;
 using LinqToDB;
 
 namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Jobs.Migrators;
@@ -44,7 +42,7 @@ namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Jobs.Migrators;
 /// </summary>
 public partial class OrderMigrator : EntityMigratorBase
 {
-    public override async Task<LoadResult> TryLoadAsync(MigrationContext context, MigrationStaging row, JsonElement json)
+    protected async Task<LoadResult> LoadOrderAsync(MigrationContext context, MigrationStaging row, JsonElement json)
     {
         var settings = context.Settings;
         var shopifyId = ShopifyJson.Str(json, "name") ?? row.ShopifyGid;
@@ -54,11 +52,11 @@ public partial class OrderMigrator : EntityMigratorBase
             return LoadResult.Skipped("Shopify test order (setting disabled)");
 
         // Cancelled orders skipped unless explicitly opted in.
-        var cancelled = ShopifyJson.Date(json, "cancelled_at");
+        var cancelled = ShopifyJson.Date(json, "cancelledAt");
         if (cancelled != null && !settings.ImportCancelledOrders)
             return LoadResult.Skipped("Cancelled order (setting disabled)");
 
-        var createdAt = ShopifyJson.Date(json, "created_at");
+        var updatedAt = ShopifyJson.Date(json, "updatedAt");
         var contentHash = MigrationMapService.GetContentHash(row.Json);
 
         var map = await _services.MapService.GetAsync(context.StoreId, row.ShopifyGid);
@@ -66,7 +64,7 @@ public partial class OrderMigrator : EntityMigratorBase
         var update = existing is not null && !existing.Deleted;
         if (update)
         {
-            if (!ShouldUpdate(context, map, createdAt, contentHash))
+            if (!ShouldUpdate(context, map, updatedAt, contentHash))
                 return LoadResult.Skipped(null, existing!.Id);
             if (!string.IsNullOrEmpty(map!.ContentHash))
                 return await UpdateOrderAsync(context, existing, row, json);
@@ -78,9 +76,9 @@ public partial class OrderMigrator : EntityMigratorBase
         {
             PricesIncludeTaxMode.IncludeTax => true,
             PricesIncludeTaxMode.ExcludeTax => false,
-            _ => ShopifyJson.Bool(json, "taxes_included")
+            _ => ShopifyJson.Bool(json, "taxesIncluded")
         };
-        var physical = ShopifyJson.Bool(json, "requires_shipping", true);
+        var physical = ShopifyJson.Bool(json, "requiresShipping", true);
 
         // Warn once when the shop currency has no matching currency in the store.
         var foreignShopCurrency = context.ShopCurrency is null
@@ -102,44 +100,44 @@ public partial class OrderMigrator : EntityMigratorBase
         }
         else
         {
-            var billing = json.Get("billing_address") ?? json.Get("shipping_address");
+            var billing = json.Get("billingAddress") ?? json.Get("shippingAddress");
             var billingAddress = await SaveAddressAsync(context, billing, json, customer);
             var shippingAddress = physical
-                ? await SaveAddressAsync(context, json.Get("shipping_address") ?? billing, json, customer)
+                ? await SaveAddressAsync(context, json.Get("shippingAddress") ?? billing, json, customer)
                 : null;
 
-            var shippingLines = GetChildren(json, "shipping_lines", ShopifyEntityType.OrderShippingLine);
-            var totalShipping = shippingLines.Sum(line => line.Get("total_shipping_price_set").HasValue
-                ? line.Money("total_shipping_price_set")
-                : line.Money("total_shipping_price"));
-            var shippingTax = shippingLines.Sum(line => Sum(line.Arr("tax_lines"), "price"));
+            var shippingLines = GetChildren(json, "shippingLines", ShopifyEntityType.OrderShippingLine);
+            var totalShipping = shippingLines.Sum(line => line.Get("discountedPriceSet").HasValue
+                ? line.Money("discountedPriceSet")
+                : line.Money("originalPriceSet"));
+            var shippingTax = shippingLines.Sum(line => Sum(line.Arr("taxLines"), "priceSet"));
             var pickup = shippingLines.Any(line =>
                 (line.Str("source") ?? string.Empty).Contains("pickup", StringComparison.OrdinalIgnoreCase) &&
                 (line.Str("source") ?? string.Empty).Contains("local", StringComparison.OrdinalIgnoreCase) ||
                 (line.Str("code") ?? string.Empty).Contains("pickup", StringComparison.OrdinalIgnoreCase) ||
                 (line.Str("title") ?? string.Empty).Contains("pickup", StringComparison.OrdinalIgnoreCase));
-            var totalTax = json.Money("total_tax");
+            var totalTax = json.Money("totalTaxSet");
             var taxLines = new List<string>();
-            foreach (var taxLine in json.Arr("tax_lines").GroupBy(line => line.Dec("rate") ?? line.Dec("rate_percentage") * 100m ?? 0m))
+            foreach (var taxLine in json.Arr("taxLines").GroupBy(line => line.Dec("rate") * 100m ?? line.Dec("ratePercentage") ?? 0m))
             {
-                var taxAmount = await ToPrimaryAsync(context, taxLine.Sum(line => line.Money("price")));
+                var taxAmount = await ToPrimaryAsync(context, taxLine.Sum(line => line.Money("priceSet")));
                 taxLines.Add($"{taxLine.Key.ToString("0.0000", CultureInfo.InvariantCulture)}:{taxAmount.ToString("0.0000", CultureInfo.InvariantCulture)}");
             }
-            var totalDiscounts = json.Money("total_discounts");
-            var orderTotalSource = json.PresentmentMoney("total_price_set") ?? 0m;
-            var orderTotalPrimary = await ToPrimaryAsync(context, json.Money("total_price_set"));
+            var totalDiscounts = json.Money("totalDiscountsSet");
+            var orderTotalSource = json.PresentmentMoney("totalPriceSet") ?? 0m;
+            var orderTotalPrimary = await ToPrimaryAsync(context, json.Money("totalPriceSet"));
             var rate = orderTotalSource > 0 && orderTotalPrimary > 0 ? Math.Round(orderTotalSource / orderTotalPrimary, 8) : 1m;
             var transactionGateway = json.Arr("transactions").Select(transaction => transaction.Str("gateway")).FirstOrDefault(gateway => !string.IsNullOrEmpty(gateway));
-            var gateway = json.Strings("payment_gateway_names").FirstOrDefault() ?? transactionGateway ?? "Unknown";
+            var gateway = json.Strings("paymentGatewayNames").FirstOrDefault() ?? transactionGateway ?? "Unknown";
             var customValues = new CustomValues
             {
-                new("shopify_order_name", shopifyId, CustomValueDisplayLocation.AdminView),
-                new("shopify_order_id", (json.Long("id") ?? ShopifyGid.LegacyId(row.ShopifyGid)).ToString(CultureInfo.InvariantCulture), CustomValueDisplayLocation.AdminView),
-                new("shopify_note", json.Str("note") ?? string.Empty, CustomValueDisplayLocation.AdminView),
-                new("Shopify Tags", string.Join(", ", json.Strings("payment_gateway_names")), CustomValueDisplayLocation.AdminView)
+                new("shopify_order_name", shopifyId, CustomValueDisplayLocation.Payment, displayToCustomer: false),
+                new("shopify_order_id", (json.Long("legacyResourceId") ?? ShopifyGid.LegacyId(row.ShopifyGid)).ToString(CultureInfo.InvariantCulture), CustomValueDisplayLocation.Payment, displayToCustomer: false),
+                new("shopify_note", json.Str("note") ?? string.Empty, CustomValueDisplayLocation.Payment, displayToCustomer: false),
+                new("Shopify Tags", string.Join(", ", json.Strings("tags")), CustomValueDisplayLocation.Payment, displayToCustomer: false)
             };
-            var checkoutAttributes = json.Arr("note_attributes")
-                .Select(attribute => $"{HtmlHelper.Encode(attribute.Str("name"))}: {HtmlHelper.Encode(attribute.Str("value"))}")
+            var checkoutAttributes = json.Arr("customAttributes")
+                .Select(attribute => $"{HtmlHelper.Encode(attribute.Str("key"))}: {HtmlHelper.Encode(attribute.Str("value"))}")
                 .ToList();
 
             order = new Order
@@ -151,7 +149,7 @@ public partial class OrderMigrator : EntityMigratorBase
                 ShippingAddressId = shippingAddress?.Id,
                 PickupInStore = pickup && physical,
                 PickupAddressId = pickup && physical ? shippingAddress?.Id : null,
-                CustomerCurrencyCode = json.Str("presentment_currency") ?? json.Str("currency") ?? context.PrimaryCurrency?.CurrencyCode!,
+                CustomerCurrencyCode = json.Str("presentmentCurrencyCode") ?? json.Str("currencyCode") ?? context.PrimaryCurrency?.CurrencyCode!,
                 CurrencyRate = rate,
                 CustomerTaxDisplayType = pricesIncludeTax ? TaxDisplayType.IncludingTax : TaxDisplayType.ExcludingTax,
                 VatNumber = string.Empty,
@@ -161,19 +159,19 @@ public partial class OrderMigrator : EntityMigratorBase
                 OrderSubTotalDiscountExclTax = 0m,
                 OrderShippingInclTax = await ToPrimaryAsync(context, pricesIncludeTax ? totalShipping : totalShipping + shippingTax),
                 OrderShippingExclTax = await ToPrimaryAsync(context, pricesIncludeTax ? totalShipping - shippingTax : totalShipping),
-                PaymentMethodAdditionalFeeInclTax = await ToPrimaryAsync(context, totalDiscounts),
-                PaymentMethodAdditionalFeeExclTax = await ToPrimaryAsync(context, totalDiscounts),
-                TaxRates = string.Join(string.Empty, taxLines.Select(rate => $"{rate}|0|False|0|True|en-US;")),
-                OrderTax = await ToPrimaryAsync(context, json.Money("current_total_tax") + totalTax),
+                PaymentMethodAdditionalFeeInclTax = 0m,
+                PaymentMethodAdditionalFeeExclTax = 0m,
+                TaxRates = string.Join(string.Empty, taxLines.Select(rate => $"{rate};")),
+                OrderTax = await ToPrimaryAsync(context, totalTax),
                 OrderDiscount = 0m,
                 OrderTotal = orderTotalPrimary,
                 RewardPointsHistoryEntryId = null,
                 RedeemedRewardPointsEntryId = null,
                 CheckoutAttributeDescription = string.Join(" ", checkoutAttributes),
                 CheckoutAttributesXml = string.Empty,
-                CustomerLanguageId = CustomerMigrator.GetLanguageId(context, json.Str("customer_locale")) ?? context.DefaultLanguage?.Id ?? 0,
+                CustomerLanguageId = CustomerMigrator.GetLanguageId(context, json.Str("customerLocale")) ?? context.DefaultLanguage?.Id ?? 0,
                 AffiliateId = 0,
-                CustomerIp = json.Str("browser_ip"),
+                CustomerIp = json.Str("clientIp"),
                 PaymentMethodSystemName = settings.PaymentMethodFromGateway
                     ? CommonHelper.EnsureMaximumLength(ShopifyMigrationDefaults.PaymentMethodGatewayPrefix + gateway, 400)
                     : ShopifyMigrationDefaults.PaymentMethodSystemName,
@@ -182,7 +180,7 @@ public partial class OrderMigrator : EntityMigratorBase
                 CustomValuesXml = customValues.SerializeToXml(),
                 SubscriptionTransactionId = null,
                 Deleted = false,
-                CreatedOnUtc = json.Date("processed_at") ?? json.Date("created_at") ?? DateTime.UtcNow
+                CreatedOnUtc = json.Date("processedAt") ?? json.Date("createdAt") ?? DateTime.UtcNow
             };
 
             await SetStatusesAsync(context, order, json);
@@ -197,7 +195,7 @@ public partial class OrderMigrator : EntityMigratorBase
             {
                 if (await _orderService.GetOrderByCustomOrderNumberAsync(customOrderNumber) is not null)
                 {
-                    var safeNumber = $"{customOrderNumber}-SH{json.Long("id") ?? ShopifyGid.LegacyId(row.ShopifyGid)}";
+                    var safeNumber = $"{customOrderNumber}-SH{json.Long("legacyResourceId") ?? ShopifyGid.LegacyId(row.ShopifyGid)}";
                     await WarnAsync(context, $"Shopify order number '{customOrderNumber}' already exists in nopCommerce; order {shopifyId} is saved as {safeNumber}", ShopifyEntityType.Order, row.ShopifyGid);
                     customOrderNumber = safeNumber;
                 }
@@ -212,8 +210,8 @@ public partial class OrderMigrator : EntityMigratorBase
             await _orderService.InsertOrderAsync(order);
 
             // Map the order right after the insert so a later failure still leaves a re-runnable map.
-            await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Order, row.ShopifyGid, "insert", order.Id, context.Run.Id, applied: true,
-                sourceHandle: shopifyId, contentHash: string.Empty);
+            await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Order, row.ShopifyGid, nameof(Order), order.Id, context.Run.Id, createdByPlugin: true,
+                handle: shopifyId, contentHash: string.Empty);
 
             // Orders without a Shopify number get one from the nop number formatter.
             if (string.IsNullOrEmpty(order.CustomOrderNumber))
@@ -225,7 +223,6 @@ public partial class OrderMigrator : EntityMigratorBase
             var lineTotal = pricesIncludeTax
                 ? order.OrderSubtotalInclTax + order.OrderShippingInclTax
                 : order.OrderSubtotalExclTax + order.OrderShippingExclTax + order.OrderTax;
-            lineTotal += order.PaymentMethodAdditionalFeeInclTax;
             if (Math.Abs(lineTotal - order.OrderTotal) > 0.05m)
                 await WarnAsync(context, $"Order '{shopifyId}' line items do not match Shopify's declared total ({(order.OrderTotal - lineTotal).ToString("0.00", CultureInfo.InvariantCulture)} difference; taxes{(pricesIncludeTax ? string.Empty : " not")} included; line total {lineTotal.ToString("0.00", CultureInfo.InvariantCulture)}; shop total {order.OrderTotal.ToString("0.00", CultureInfo.InvariantCulture)}).", ShopifyEntityType.Order, row.ShopifyGid, order.Id);
         }
@@ -248,7 +245,7 @@ public partial class OrderMigrator : EntityMigratorBase
             item.OrderId = order.Id;
             await _orderService.InsertOrderItemAsync(item);
             if (!string.IsNullOrEmpty(prepared.LineGid))
-                await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.OrderItem, prepared.LineGid, "insert", item.Id, context.Run.Id, applied: true, parentId: order.Id);
+                await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.OrderLineItem, prepared.LineGid, nameof(OrderItem), item.Id, context.Run.Id, createdByPlugin: true, parentNopEntityId: order.Id);
 
             // Track inserted lines by Shopify line id, falling back to the item guid.
             insertedItems.Add(prepared.LineGid ?? item.OrderItemGuid.ToString());
@@ -268,7 +265,7 @@ public partial class OrderMigrator : EntityMigratorBase
         // for this order are skipped.
         if (settings.RecordDiscountUsage)
         {
-            foreach (var code in ShopifyJson.Strings(json, "discount_codes").Distinct(StringComparer.OrdinalIgnoreCase))
+            foreach (var code in ShopifyJson.Strings(json, "discountCodes").Distinct(StringComparer.OrdinalIgnoreCase))
             {
                 var discountMap = await _services.MapService.GetByHandleAsync(context.StoreId, ShopifyEntityType.DiscountCode, code);
                 if (discountMap is null)
@@ -311,11 +308,11 @@ public partial class OrderMigrator : EntityMigratorBase
 
         var dataSnapshot = new System.Text.Json.Nodes.JsonObject {
             ["name"]=shopifyId,
-            ["sourceOrderNumber"]=json.Long("id"),
-            ["gateway"]=json.Str("gateway"),
-            ["financialStatus"]=json.Str("financial_status")
+            ["sourceOrderNumber"]=json.Long("legacyResourceId"),
+            ["gateway"]=json.Strings("paymentGatewayNames").FirstOrDefault(),
+            ["financialStatus"]=json.Str("displayFinancialStatus")
         };
-        await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Order, row.ShopifyGid, "insert", order.Id, context.Run.Id, applied: true, sourceHandle: shopifyId, updatedAtSource: createdAt, contentHash: contentHash, dataSnapshotJson: dataSnapshot.ToJsonString());
+        await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Order, row.ShopifyGid, nameof(Order), order.Id, context.Run.Id, createdByPlugin: true, handle: shopifyId, updatedAt: updatedAt, contentHash: contentHash, extraJson: dataSnapshot.ToJsonString());
         return LoadResult.Inserted(order.Id);
     }
 }

@@ -71,7 +71,7 @@ public partial class OrderMigrator : EntityMigratorBase
 
     /// <summary>
     /// A line from the `OrdersBulk2` file. Metafields are recognized by the type of their
-    /// gid; every other child is a transaction, keyed by its gid or, without one, by its
+    /// gid; every other child is a discount application, keyed by its gid or, without one, by its
     /// parent and sort order.
     /// </summary>
     protected static (ShopifyEntityType Type, string Gid) ClassifySecondFileLine(
@@ -87,8 +87,8 @@ public partial class OrderMigrator : EntityMigratorBase
         return ShopifyGid.TypeName(gid) switch
         {
             "Metafield" => (ShopifyEntityType.OrderMetafield, gid),
-            _ => (ShopifyEntityType.OrderTransaction,
-                !string.IsNullOrEmpty(gid) ? gid : $"{parentGid}:{ShopifyJson.Int(line, "sortOrder") ?? 0}")
+            _ => (ShopifyEntityType.OrderDiscountApplication,
+                !string.IsNullOrEmpty(gid) ? gid : null)
         };
     }
 
@@ -155,10 +155,12 @@ public partial class OrderMigrator : EntityMigratorBase
     /// <returns>The number of staged orders.</returns>
     protected async Task<int> ExtractBulkFilesAsync(MigrationContext context, string filter)
     {
-        if (context.Step.ExtractCursor != "OrdersBulk1Done")
+        if (context.Step.ExtractCursor is not ("bulk:OrdersBulk1Done" or "bulk:OrdersBulk2"))
         {
             await ExtractBulkAsync(context, ShopifyQueries.OrdersBulk1(filter), ClassifyFirstFileLine, "OrdersBulk1",
                 _firstFileTypes);
+            context.Step.ExtractCursor = "bulk:OrdersBulk1Done";
+            await SaveStepAsync(context);
         }
 
         await ExtractBulkAsync(context, ShopifyQueries.OrdersBulk2(filter), ClassifySecondFileLine, "OrdersBulk2",
@@ -180,7 +182,7 @@ public partial class OrderMigrator : EntityMigratorBase
 
         var childGids = batch
             .Select(row => ShopifyJson.Parse(row.Json))
-            .SelectMany(order => ShopifyJson.Arr(order, "lineItems").Concat(ShopifyJson.Arr(order, "refunds")))
+            .SelectMany(order => ShopifyJson.Nodes(order, "lineItems").Concat(ShopifyJson.Arr(order, "refunds")))
             .Select(item => ShopifyJson.Str(item, "id"))
             .Where(id => !string.IsNullOrEmpty(id))
             .ToList();
@@ -240,7 +242,7 @@ public partial class OrderMigrator : EntityMigratorBase
     public static ShippingStatus GetShippingStatus(JsonElement order)
     {
         var displayFulfillmentStatus = ShopifyJson.Str(order, "displayFulfillmentStatus");
-        if (!ShopifyJson.Bool(order, "requiresShipping", true) || displayFulfillmentStatus == "UNFULFILLED")
+        if (!ShopifyJson.Bool(order, "requiresShipping", true))
         {
             return ShippingStatus.ShippingNotRequired;
         }
@@ -253,7 +255,7 @@ public partial class OrderMigrator : EntityMigratorBase
 
                 return successfulFulfillments.Any() &&
                        successfulFulfillments.All(fulfillment =>
-                           ShopifyJson.Str(fulfillment, "deliveryStatus") == "DELIVERED" ||
+                           ShopifyJson.Str(fulfillment, "displayStatus") == "DELIVERED" ||
                            ShopifyJson.Date(fulfillment, "deliveredAt").HasValue)
                     ? ShippingStatus.Delivered
                     : ShippingStatus.Shipped;

@@ -21,11 +21,16 @@ public partial class DiscountService : IDiscountService
 {
     protected readonly IRepository<Discount> _discountRepository;
     protected readonly IRepository<DiscountUsageHistory> _discountUsageHistoryRepository;
+    protected readonly IRepository<DiscountProductMapping> _discountProductMappingRepository;
+    protected readonly IRepository<DiscountCategoryMapping> _discountCategoryMappingRepository;
 
-    public DiscountService(IRepository<Discount> discountRepository, IRepository<DiscountUsageHistory> discountUsageHistoryRepository)
+    public DiscountService(IRepository<Discount> discountRepository, IRepository<DiscountUsageHistory> discountUsageHistoryRepository,
+        IRepository<DiscountProductMapping> discountProductMappingRepository, IRepository<DiscountCategoryMapping> discountCategoryMappingRepository)
     {
         _discountRepository = discountRepository;
         _discountUsageHistoryRepository = discountUsageHistoryRepository;
+        _discountProductMappingRepository = discountProductMappingRepository;
+        _discountCategoryMappingRepository = discountCategoryMappingRepository;
     }
 
     public virtual async Task<Discount> GetDiscountByIdAsync(int discountId) => await _discountRepository.GetByIdAsync(discountId);
@@ -34,10 +39,12 @@ public partial class DiscountService : IDiscountService
 
     public virtual async Task UpdateDiscountAsync(Discount discount) => await _discountRepository.UpdateAsync(discount);
 
-    /// <summary>Deletes the discount with its usage history.</summary>
+    /// <summary>Deletes the discount with its usage history and its product and category mappings.</summary>
     public virtual async Task DeleteDiscountAsync(Discount discount)
     {
         await _discountUsageHistoryRepository.DeleteAsync(history => history.DiscountId == discount.Id);
+        await _discountProductMappingRepository.DeleteAsync(mapping => mapping.DiscountId == discount.Id);
+        await _discountCategoryMappingRepository.DeleteAsync(mapping => mapping.DiscountId == discount.Id);
         await _discountRepository.DeleteAsync(discount);
     }
 

@@ -9,7 +9,6 @@ public partial interface IShipmentService
     Task InsertShipmentAsync(Shipment shipment);
     Task DeleteShipmentAsync(Shipment shipment);
     Task<IList<Shipment>> GetShipmentsByOrderIdAsync(int orderId);
-    Task<Shipment> GetShipmentByIdAsync(int shipmentId);
     Task InsertShipmentItemAsync(ShipmentItem shipmentItem);
 }
 
@@ -35,8 +34,6 @@ public partial class ShipmentService : IShipmentService
 
     public virtual async Task<IList<Shipment>> GetShipmentsByOrderIdAsync(int orderId) =>
         await _shipmentRepository.GetAllAsync(query => query.Where(shipment => shipment.OrderId == orderId).OrderBy(shipment => shipment.Id));
-
-    public virtual async Task<Shipment> GetShipmentByIdAsync(int shipmentId) => await _shipmentRepository.GetByIdAsync(shipmentId);
 
     public virtual async Task InsertShipmentItemAsync(ShipmentItem shipmentItem) => await _shipmentItemRepository.InsertAsync(shipmentItem);
 }

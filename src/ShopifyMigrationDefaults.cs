@@ -30,6 +30,16 @@ public class ShopifyMigrationDefaults
     public static string DashboardRouteName => "Plugin.MelveVo.ShopifyMigrationToolkit.Dashboard";
 
     /// <summary>
+    /// Gets the controller name of the configuration page
+    /// </summary>
+    public static string ConfigurationControllerName => "ShopifyMigrationSettings";
+
+    /// <summary>
+    /// Gets the controller name of the run log page
+    /// </summary>
+    public static string LogsControllerName => "ShopifyMigrationLog";
+
+    /// <summary>
     /// Gets the resource name prefix
     /// </summary>
     public static string ResourcePrefix => "Plugins.MelveVo.ShopifyMigrationToolkit.";

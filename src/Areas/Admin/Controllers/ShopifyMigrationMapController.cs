@@ -122,7 +122,7 @@ public class ShopifyMigrationMapController : BaseAdminController
         };
 
         model.SetGridPageSize();
-        model.AvailableEntityTypes = (await ShopifyEntityType.Product.ToSelectListAsync(false))
+        model.AvailableEntityTypes = (await ShopifyEntityType.Product.ToSelectListAsync(false, [(int)ShopifyEntityType.Unknown]))
             .Select(item => new SelectListItem(item.Text, item.Value)).ToList();
         model.AvailableEntityTypes.Insert(0, new SelectListItem(allText, "0"));
 

@@ -28,9 +28,9 @@ public partial class ShopifyMigrationSettingsController : BaseAdminController {
         var settings = await _migrationSettingsService.LoadAsync(storeScope);
         _checkedConnection = await _migrationSettingsService.CheckConnectionAsync(settings, await _migrationSettingsService.GetTargetStoreIdAsync(storeScope), HttpContext.RequestAborted);
         if (_checkedConnection.Success) {
-            _notificationService.SuccessNotification(string.Format(await _localizationService.GetResourceAsync($"{MigrationDefaults.LocalesPrefix}.CheckConnection.Success"), _checkedConnection.ShopName, _checkedConnection.ShopDomain));
+            _notificationService.SuccessNotification(string.Format(await _localizationService.GetResourceAsync($"{ShopifyMigrationDefaults.ResourcePrefix}CheckConnection.Success"), _checkedConnection.ShopName, _checkedConnection.ShopDomain));
         } else {
-            _notificationService.ErrorNotification(string.Format(await _localizationService.GetResourceAsync($"{MigrationDefaults.LocalesPrefix}.CheckConnection.Failure"), _checkedConnection.Error));
+            _notificationService.ErrorNotification(string.Format(await _localizationService.GetResourceAsync($"{ShopifyMigrationDefaults.ResourcePrefix}CheckConnection.Failure"), _checkedConnection.Error));
         }
         return await Configure();
     }
@@ -38,37 +38,37 @@ public partial class ShopifyMigrationSettingsController : BaseAdminController {
     [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
     public async Task<IActionResult> ClearLogFile()
     {
-        var error = await _zendatraLogger.ClearLogFileAsync();
+        var error = await _fnsLogger.ClearLogFileAsync();
         if (string.IsNullOrEmpty(error))
         {
-             _notificationService.SuccessNotification(await _localizationService.GetResourceAsync($"{MigrationDefaults.LocalesPrefix}.Fields.ZENDATRA.ClearLogFile.Success"));
+             _notificationService.SuccessNotification(await _localizationService.GetResourceAsync($"{ShopifyMigrationDefaults.ResourcePrefix}Fields.ZENDATRA.ClearLogFile.Success"));
         }
         else
         {
-             _notificationService.ErrorNotification(string.Format(await _localizationService.GetResourceAsync($"{MigrationDefaults.LocalesPrefix}.Fields.ZENDATRA.ClearLogFile.Error"), error));
+             _notificationService.ErrorNotification(string.Format(await _localizationService.GetResourceAsync($"{ShopifyMigrationDefaults.ResourcePrefix}Fields.ZENDATRA.ClearLogFile.Error"), error));
         }
 
-        return RedirectToAction("Configure", MigrationDefaults.PluginSystemName, new { area = "pnlZENDATRADebug" });
+        return RedirectToAction("Configure", ShopifyMigrationDefaults.ConfigurationControllerName, new { area = "Admin" }, "pnlZENDATRADebug");
     }
     
     [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
     public async Task<IActionResult> GetLogFile()
     {
-        var (logFile, error) = await _zendatraLogger.ReadAllBytesAsync();
+        var (logFile, error) = await _fnsLogger.ReadAllBytesAsync();
         if (logFile != null)
         {
-            return File(logFile, MimeTypes.TextPlain, _zendatraLogger.GetFileName());
+            return File(logFile, MimeTypes.TextPlain, _fnsLogger.GetFileName());
         }
 
         if (string.IsNullOrEmpty(error))
         {
-            _notificationService.WarningNotification(await _localizationService.GetResourceAsync($"{MigrationDefaults.LocalesPrefix}.Fields.ZENDATRA.GetLogFile.NotFound"));
+            _notificationService.WarningNotification(await _localizationService.GetResourceAsync($"{ShopifyMigrationDefaults.ResourcePrefix}Fields.ZENDATRA.GetLogFile.NotFound"));
         }
         else
         {
-            _notificationService.ErrorNotification(string.Format(await _localizationService.GetResourceAsync($"{MigrationDefaults.LocalesPrefix}.Fields.ZENDATRA.GetLogFile.Error"), error));
+            _notificationService.ErrorNotification(string.Format(await _localizationService.GetResourceAsync($"{ShopifyMigrationDefaults.ResourcePrefix}Fields.ZENDATRA.GetLogFile.Error"), error));
         }
 
-        return RedirectToAction("View", MigrationDefaults.LogsControllerName, new { area = "Migration: " });
+        return RedirectToAction("View", ShopifyMigrationDefaults.LogsControllerName, new { area = "Admin" });
     }
 }

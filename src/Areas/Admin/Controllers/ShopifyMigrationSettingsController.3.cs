@@ -283,6 +283,6 @@ public partial class ShopifyMigrationSettingsController : BaseAdminController
         model.HideDebugBlock = await _genericAttributeService
             .GetAttributeAsync<bool>(currentCustomer, ShopifyMigrationDefaults.HideDebugBlock);
 
-        return View("~/Plugins/Misc.ShopifyMigration/Areas/Admin/Views/Configuration.cshtml", model);
+        return View("~/Plugins/MelveVo.Plugin.Misc.ShopifyMigrationToolkit/Areas/Admin/Views/Configuration.cshtml", model);
     }
 }

@@ -13,7 +13,7 @@ namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Areas.Admin.Controllers
 {
     public partial class ShopifyMigrationSettingsController : BaseAdminController
     {
-        public async Task GenerateConfigurationModel(ConfigurationModel model)
+        protected async Task SaveDebugSettingsAsync(ConfigurationModel model)
         {
             var migrationSettings = await _migrationSettingsService.LoadAsync(0);
             migrationSettings.showDebugInfo = model.showDebugInfo;

@@ -283,6 +283,8 @@ public partial class ShopifyMigrationSettingsController : BaseAdminController
         model.HideDebugBlock = await _genericAttributeService
             .GetAttributeAsync<bool>(currentCustomer, ShopifyMigrationDefaults.HideDebugBlock);
 
+        await PrepareRunsAsync(model, await _migrationSettingsService.GetTargetStoreIdAsync(storeId));
+
         return View("~/Plugins/MelveVo.Plugin.Misc.ShopifyMigrationToolkit/Areas/Admin/Views/Configuration.cshtml", model);
     }
 }

@@ -2,6 +2,7 @@ using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Areas.Admin.Models;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Logger;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services;
+using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Jobs;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Nop.Core;
@@ -44,6 +45,8 @@ namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Areas.Admin.Controllers
 
         protected readonly MigrationMapService _mapService;
         protected readonly MigrationSettingsService _migrationSettingsService;
+        protected readonly MigrationRunService _runService;
+        protected readonly MigrationJobRunner _jobRunner;
         #endregion Constructors
 
         #region Private fields
@@ -51,7 +54,7 @@ namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Areas.Admin.Controllers
         #endregion Private fields
 
         #region Methods
-        public ShopifyMigrationSettingsController(FNSLogger fnsLogger, ICustomerService customerService, IDateTimeHelper dateTimeHelper, IGenericAttributeService genericAttributeService, ILanguageService languageService, ILocalizationService localizationService, INotificationService notificationService, ISettingService settingService, IStaticCacheManager staticCacheManager, IStoreContext storeContext, ITaxCategoryService taxCategoryService, ITopicTemplateService topicTemplateService, IWarehouseService warehouseService, IWorkContext workContext, MigrationMapService mapService, MigrationSettingsService migrationSettingsService) 
+        public ShopifyMigrationSettingsController(FNSLogger fnsLogger, ICustomerService customerService, IDateTimeHelper dateTimeHelper, IGenericAttributeService genericAttributeService, ILanguageService languageService, ILocalizationService localizationService, INotificationService notificationService, ISettingService settingService, IStaticCacheManager staticCacheManager, IStoreContext storeContext, ITaxCategoryService taxCategoryService, ITopicTemplateService topicTemplateService, IWarehouseService warehouseService, IWorkContext workContext, MigrationMapService mapService, MigrationSettingsService migrationSettingsService, MigrationRunService runService, MigrationJobRunner jobRunner) 
         {
             _fnsLogger = fnsLogger;
             _customerService = customerService;
@@ -70,6 +73,8 @@ namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Areas.Admin.Controllers
 
             _mapService = mapService;
             _migrationSettingsService = migrationSettingsService;
+            _runService = runService;
+            _jobRunner = jobRunner;
         }
 
         protected async Task LogMessageAsync(string message)

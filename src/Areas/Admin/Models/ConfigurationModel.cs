@@ -48,6 +48,7 @@ public record ConfigurationModel : BaseNopModel
         this.AvailableLanguages = new List<SelectListItem>();
         this.AvailableRedirectStatusCodes = new List<SelectListItem>();
         this.AvailableLogModes = new List<SelectListItem>();
+        this.RecentRuns = new List<RunModel>();
     }
 
     /// <summary>
@@ -586,6 +587,11 @@ public record ConfigurationModel : BaseNopModel
     /// therefore handle a missing value, including on a model rebuilt from a post.
     /// </summary>
     public ConnectionInfoModel Connection { get; set; }
+
+    /// <summary>
+    /// The store's latest runs, newest first, for the job block.
+    /// </summary>
+    public IList<RunModel> RecentRuns { get; set; }
 
     /// <summary>
     /// These plain bools default to false, so every block shows unless something sets its flag. On

@@ -1,5 +1,6 @@
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Logger;
+using Nop.Core;
 using Nop.Data;
 using Nop.Services.Logging;
 
@@ -64,6 +65,32 @@ public class MigrationLogService
             .OrderByDescending(item => item.Count).Take(top)
             .ToListAsync())
         .Select(item => (item.Message, item.Count)).ToList();
+
+    /// <summary>A page of the run log, newest first; 0 or null filters are off.</summary>
+    public virtual async Task<IPagedList<MigrationLog>> SearchAsync(DateTime? createdFromUtc, DateTime? createdToUtc, int? runId, int stepTypeId, int logLevelId,
+        int entityTypeId, string searchText, int pageIndex, int pageSize)
+    {
+        var query = _logRepository.Table;
+        if (createdFromUtc.HasValue)
+            query = query.Where(log => log.CreatedOnUtc >= createdFromUtc.Value);
+        if (createdToUtc.HasValue)
+            query = query.Where(log => log.CreatedOnUtc <= createdToUtc.Value);
+        if (runId > 0)
+            query = query.Where(log => log.RunId == runId);
+        if (stepTypeId > 0)
+            query = query.Where(log => log.StepTypeId == stepTypeId);
+        if (logLevelId > 0)
+            query = query.Where(log => log.LogLevelId == logLevelId);
+        if (entityTypeId > 0)
+            query = query.Where(log => log.EntityTypeId == entityTypeId);
+        if (!string.IsNullOrWhiteSpace(searchText))
+        {
+            var text = searchText.Trim().ToLower();
+            query = query.Where(log => log.Message.ToLower().Contains(text) || log.ShopifyGid.ToLower().Contains(text));
+        }
+
+        return await query.OrderByDescending(log => log.Id).ToPagedListAsync(pageIndex, pageSize);
+    }
 
     public virtual async Task DeleteOlderThanAsync(DateTime utc) => await _logRepository.DeleteAsync(log => log.CreatedOnUtc < utc);
 }

@@ -220,10 +220,10 @@ public static class ShopifyQueries
 }";
 
     /// <summary>Ids of the orders matching the filter, as a bulk query.</summary>
-    public static string OrdersBulk1(string filter) => @"{ orders" + FilterArgument(filter) + ", sortKey: CREATED_AT" + @") { edges { node { id } } } }";
+    public static string OrdersBulk1(string filter) => @"{ orders(" + FilterArgument(filter) + (string.IsNullOrWhiteSpace(filter) ? "" : ", ") + "sortKey: CREATED_AT" + @") { edges { node { id } } } }";
 
     /// <summary>Full orders matching the filter, as a bulk query with capped nested connections.</summary>
-    public static string OrdersBulk2(string filter) => @"{ orders" + FilterArgument(filter) + ", sortKey: CREATED_AT" + @") { edges { node { " + OrderFields + @" shippingLines(first: 10) { nodes { " + ShippingLineFields + @" } } lineItems(first: 100) { nodes { " + LineItemFields + " } } fulfillments(first: 20) { id } refunds(first: 20) { id } } } } }";
+    public static string OrdersBulk2(string filter) => @"{ orders(" + FilterArgument(filter) + (string.IsNullOrWhiteSpace(filter) ? "" : ", ") + "sortKey: CREATED_AT" + @") { edges { node { " + OrderFields + @" shippingLines(first: 10) { nodes { " + ShippingLineFields + @" } } lineItems(first: 100) { nodes { " + LineItemFields + " } } fulfillments(first: 20) { id } refunds(first: 20) { id } } } } }";
 
     public const string DiscountsPaged = @"query Discounts($first: Int!, $after: String, $query: String) {
   discountNodes(first: $first, after: $after, query: $query) {
@@ -290,7 +290,7 @@ public static class ShopifyQueries
     public const string BulkCurrent = @"query BulkCurrent { currentBulkOperation(type: QUERY) { id status errorCode createdAt completedAt objectCount rootObjectCount fileSize url partialDataUrl type query } }";
     public const string BulkCancel = @"mutation BulkCancel($id: ID!) { bulkOperationCancel(id: $id) { bulkOperation { id status } userErrors { field message } } }";
 
-    public static string ProductsBulk(string filter) => @"{ products" + FilterArgument(filter) + @") { edges { node {
+    public static string ProductsBulk(string filter) => @"{ products" + (string.IsNullOrWhiteSpace(filter) ? "" : "(" + FilterArgument(filter) + ")") + @" { edges { node {
       id legacyResourceId handle title descriptionHtml description vendor productType status tags createdAt updatedAt publishedAt
       onlineStoreUrl isGiftCard hasOnlyDefaultVariant totalInventory tracksInventory templateSuffix requiresSellingPlan combinedListingRole
       seo { title description } category { id name fullName } featuredMedia { id }
@@ -319,10 +319,10 @@ public static class ShopifyQueries
     /// <summary>GraphQL aliases are plain identifiers, so escape a locale tag (ru-RU -> ru_RU).</summary>
     public static string LocaleAlias(string locale) => new(System.Linq.Enumerable.Select((IEnumerable<char>)locale, c => char.IsLetterOrDigit(c) ? c : '_').ToArray());
 
-    /// <summary>"(query: "...")" for a filtered bulk pass, escaping the quote characters the query shape requires.</summary>
+    /// <summary>"query: "..."" for a filtered bulk pass, escaping the quote characters the query shape requires; the caller adds the parentheses and commas.</summary>
     public static string FilterArgument(string filter)
     {
         if (string.IsNullOrWhiteSpace(filter)) return string.Empty;
-        return "(query: \"" + filter.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\")";
+        return "query: \"" + filter.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
     }
 }

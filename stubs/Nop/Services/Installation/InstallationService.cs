@@ -1,6 +1,7 @@
 // Stand-in for nopCommerce's installation data, written from what the plug-in's jobs need of a fresh store.
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core;
+using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Localization;
@@ -8,6 +9,7 @@ using Nop.Core.Domain.Menus;
 using Nop.Core.Domain.Stores;
 using Nop.Core.Domain.Tax;
 using Nop.Core.Domain.Topics;
+using Nop.Core.Domain.Vendors;
 using Nop.Data;
 using Nop.Services.Configuration;
 
@@ -77,6 +79,12 @@ public partial class InstallationService : IInstallationService
         await InsertAsync(new[] { "AboutUs", "CheckoutAsGuestOrRegister", "ConditionsOfUse", "ContactUs", "ForumWelcomeMessage", "HomepageText",
                 "LoginRegistrationInfo", "PrivacyInfo", "PageNotFound", "ShippingInfo", "ApplyVendor", "VendorTermsOfService" }
             .Select(name => new Topic { SystemName = name, Title = name, Body = $"<p>{name}</p>", Published = true, TopicTemplateId = topicTemplate.Id }).ToArray());
+
+        await InsertAsync(new ProductTemplate { Name = "Simple product" });
+        await InsertAsync(new CategoryTemplate { Name = "Products in Grid or Lines" });
+        await InsertAsync(new ManufacturerTemplate { Name = "Products in Grid or Lines" });
+        await settingService.SaveSettingAsync(new CatalogSettings { DefaultCategoryPageSize = 6, DefaultCategoryPageSizeOptions = "6, 3, 9", DefaultManufacturerPageSize = 6, DefaultManufacturerPageSizeOptions = "6, 3, 9" });
+        await settingService.SaveSettingAsync(new VendorSettings { DefaultVendorPageSizeOptions = "6, 3, 9" });
 
         await InsertAsync(
             new Menu { Name = "Main menu", MenuType = MenuType.TopMenu, Published = true, DisplayOrder = 1 },

@@ -1,7 +1,14 @@
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Jobs;
+using Nop.Core.Domain.Catalog;
+using Nop.Core.Domain.Media;
+using Nop.Core.Domain.Seo;
 using Nop.Core.Domain.Shipping;
+using Nop.Core.Domain.Vendors;
+using Nop.Data;
+using Nop.Services.Catalog;
 using Nop.Services.Common;
+using Nop.Services.Media;
 using Nop.Services.Shipping;
 
 namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services;
@@ -18,13 +25,39 @@ public class MigrationUndoService
     protected readonly MigrationMapService _mapService;
     protected readonly MigrationRedirectService _redirectService;
     protected readonly MigrationRunService _runService;
+    protected readonly IRepository<Category> _categoryRepository;
+    protected readonly IRepository<Manufacturer> _manufacturerRepository;
+    protected readonly IRepository<Product> _productRepository;
+    protected readonly IRepository<ProductCategory> _productCategoryRepository;
+    protected readonly IRepository<ProductManufacturer> _productManufacturerRepository;
+    protected readonly IRepository<UrlRecord> _urlRecordRepository;
+    protected readonly IRepository<Vendor> _vendorRepository;
+    protected readonly IPictureService _pictureService;
+    protected readonly IProductAttributeService _productAttributeService;
+    protected readonly IProductService _productService;
+    protected readonly IProductTagService _productTagService;
+    protected readonly ISpecificationAttributeService _specificationAttributeService;
+    protected readonly IVideoService _videoService;
 
     public MigrationUndoService(IAddressService addressService,
         IWarehouseService warehouseService,
         MigrationLogService logService,
         MigrationMapService mapService,
         MigrationRedirectService redirectService,
-        MigrationRunService runService)
+        MigrationRunService runService,
+        IRepository<Category> categoryRepository,
+        IRepository<Manufacturer> manufacturerRepository,
+        IRepository<Product> productRepository,
+        IRepository<ProductCategory> productCategoryRepository,
+        IRepository<ProductManufacturer> productManufacturerRepository,
+        IRepository<UrlRecord> urlRecordRepository,
+        IRepository<Vendor> vendorRepository,
+        IPictureService pictureService,
+        IProductAttributeService productAttributeService,
+        IProductService productService,
+        IProductTagService productTagService,
+        ISpecificationAttributeService specificationAttributeService,
+        IVideoService videoService)
     {
         _addressService = addressService;
         _warehouseService = warehouseService;
@@ -32,6 +65,39 @@ public class MigrationUndoService
         _mapService = mapService;
         _redirectService = redirectService;
         _runService = runService;
+        _categoryRepository = categoryRepository;
+        _manufacturerRepository = manufacturerRepository;
+        _productRepository = productRepository;
+        _productCategoryRepository = productCategoryRepository;
+        _productManufacturerRepository = productManufacturerRepository;
+        _urlRecordRepository = urlRecordRepository;
+        _vendorRepository = vendorRepository;
+        _pictureService = pictureService;
+        _productAttributeService = productAttributeService;
+        _productService = productService;
+        _productTagService = productTagService;
+        _specificationAttributeService = specificationAttributeService;
+        _videoService = videoService;
+    }
+
+    /// <summary>Soft-deletes a catalog entity (Deleted = true), or removes its row, its slugs and the rows linking products to it.</summary>
+    protected virtual async Task DeleteCatalogEntityAsync<TEntity>(IRepository<TEntity> repository, int id, bool hardDelete, Action<TEntity> softDelete) where TEntity : Nop.Core.BaseEntity
+    {
+        if (await repository.GetByIdAsync(id) is not { } entity)
+            return;
+
+        if (!hardDelete)
+        {
+            softDelete(entity);
+            await repository.UpdateAsync(entity);
+            return;
+        }
+
+        var entityName = typeof(TEntity).Name;
+        await repository.DeleteAsync(entity);
+        await _urlRecordRepository.DeleteAsync(record => record.EntityId == id && record.EntityName == entityName);
+        await _productCategoryRepository.DeleteAsync(item => entityName == nameof(Product) ? item.ProductId == id : entityName == nameof(Category) && item.CategoryId == id);
+        await _productManufacturerRepository.DeleteAsync(item => entityName == nameof(Product) ? item.ProductId == id : entityName == nameof(Manufacturer) && item.ManufacturerId == id);
     }
 
     /// <summary>Deletes the nopCommerce entity a map row points at (soft where nopCommerce soft-deletes it, unless a hard delete is asked).</summary>
@@ -47,6 +113,67 @@ public class MigrationUndoService
                 await _warehouseService.DeleteWarehouseAsync(warehouse);
                 if (await _addressService.GetAddressByIdAsync(warehouse.AddressId) is { } address)
                     await _addressService.DeleteAddressAsync(address);
+                break;
+
+            //catalog: collections, vendors, product types, products and their parts, metafields
+            case nameof(Product):
+                if (hardDelete && await _productService.GetProductByIdAsync(map.NopEntityId) is { } product)
+                {
+                    await _productTagService.UpdateProductTagsAsync(product, []);
+                    foreach (var record in await _productService.GetAllProductWarehouseInventoryRecordsAsync(product.Id))
+                        await _productService.DeleteProductWarehouseInventoryAsync(record);
+                    foreach (var attribute in await _specificationAttributeService.GetProductSpecificationAttributesAsync(product.Id))
+                        await _specificationAttributeService.DeleteProductSpecificationAttributeAsync(attribute);
+                }
+
+                await DeleteCatalogEntityAsync(_productRepository, map.NopEntityId, hardDelete, item => item.Deleted = true);
+                break;
+            case nameof(Category):
+            case "taxonomy":
+                await DeleteCatalogEntityAsync(_categoryRepository, map.NopEntityId, hardDelete, item => item.Deleted = true);
+                break;
+            case nameof(Manufacturer):
+                await DeleteCatalogEntityAsync(_manufacturerRepository, map.NopEntityId, hardDelete, item => item.Deleted = true);
+                break;
+            case nameof(Vendor):
+                await DeleteCatalogEntityAsync(_vendorRepository, map.NopEntityId, hardDelete, item => item.Deleted = true);
+                break;
+            case nameof(ProductAttributeCombination):
+                if (await _productAttributeService.GetProductAttributeCombinationByIdAsync(map.NopEntityId) is { } combination)
+                    await _productAttributeService.DeleteProductAttributeCombinationAsync(combination);
+                break;
+            case nameof(ProductAttributeMapping):
+                if ((await _productAttributeService.GetProductAttributeMappingsByProductIdAsync(map.ParentNopEntityId)).FirstOrDefault(item => item.Id == map.NopEntityId) is { } mapping)
+                    await _productAttributeService.DeleteProductAttributeMappingAsync(mapping);
+                break;
+            case nameof(ProductAttributeValue):
+                if ((await _productAttributeService.GetProductAttributeValuesAsync(map.ParentNopEntityId)).FirstOrDefault(item => item.Id == map.NopEntityId) is { } value)
+                    await _productAttributeService.DeleteProductAttributeValueAsync(value);
+                break;
+            case "MediaImage":
+            case ShopifyMigrationDefaults.UrlRecord.Picture:
+                foreach (var productPicture in (await _productService.GetProductPicturesByProductIdAsync(map.ParentNopEntityId)).Where(item => item.PictureId == map.NopEntityId))
+                    await _productService.DeleteProductPictureAsync(productPicture);
+                if (await _pictureService.GetPictureByIdAsync(map.NopEntityId) is { } picture)
+                    await _pictureService.DeletePictureAsync(picture);
+                break;
+            case nameof(Video):
+                foreach (var productVideo in (await _productService.GetProductVideosByProductIdAsync(map.ParentNopEntityId)).Where(item => item.VideoId == map.NopEntityId))
+                    await _productService.DeleteProductVideoAsync(productVideo);
+                if (await _videoService.GetVideoByIdAsync(map.NopEntityId) is { } video)
+                    await _videoService.DeleteVideoAsync(video);
+                break;
+            case nameof(SpecificationAttribute):
+                if (await _specificationAttributeService.GetSpecificationAttributeByIdAsync(map.NopEntityId) is { } specificationAttribute)
+                    await _specificationAttributeService.DeleteSpecificationAttributeAsync(specificationAttribute);
+                break;
+            case nameof(SpecificationAttributeOption):
+                if ((await _specificationAttributeService.GetSpecificationAttributeOptionsBySpecificationAttributeAsync(map.ParentNopEntityId)).FirstOrDefault(item => item.Id == map.NopEntityId) is { } option)
+                    await _specificationAttributeService.DeleteSpecificationAttributeOptionAsync(option);
+                break;
+            case nameof(ProductSpecificationAttribute):
+                if ((await _specificationAttributeService.GetProductSpecificationAttributesAsync(map.ParentNopEntityId)).FirstOrDefault(item => item.Id == map.NopEntityId) is { } productAttribute)
+                    await _specificationAttributeService.DeleteProductSpecificationAttributeAsync(productAttribute);
                 break;
         }
     }

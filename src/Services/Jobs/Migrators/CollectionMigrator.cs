@@ -48,38 +48,38 @@ public class CollectionMigrator : EntityMigratorBase
 
     protected async Task<IList<MigrationStaging>> FlattenCollectionAsync(MigrationContext context, JsonElement node, int position)
     {
-        var gid = ShopifyJson.Str(node, ShopifyMigrationDefaults.Shopify.GraphQl.JsonId);
+        var gid = ShopifyJson.Str(node, "id");
         var rows = new List<MigrationStaging> { NewRow(context, ShopifyEntityType.Collection, gid, null, position, node.GetRawText()) };
         var index = 0;
 
         //products already present in the query connection
-        foreach (var productNode in ShopifyJson.Nodes(node, ShopifyMigrationDefaults.Shopify.GraphQl.JsonProducts))
+        foreach (var productNode in ShopifyJson.Nodes(node, "products"))
             rows.Add(NewRow(context, ShopifyEntityType.CollectionProduct,
-                ShopifyJson.Str(productNode, ShopifyMigrationDefaults.Shopify.GraphQl.JsonId), gid, index++,
+                ShopifyJson.Str(productNode, "id"), gid, index++,
                 productNode.GetRawText()));
 
         //page the rest of the membership list on demand
-        var cursor = ShopifyJson.Str(node, ShopifyMigrationDefaults.Shopify.GraphQl.JsonPageInfoEndCursor);
-        var hasNext = ShopifyJson.Bool(node, ShopifyMigrationDefaults.Shopify.GraphQl.JsonPageInfoHasNextPage);
+        var cursor = ShopifyJson.Str(node, "products.pageInfo.endCursor");
+        var hasNext = ShopifyJson.Bool(node, "products.pageInfo.hasNextPage");
 
         while (hasNext && !string.IsNullOrEmpty(cursor))
         {
             var response = await _services.Client.QueryDataAsync(context.Settings,
-                ShopifyMigrationDefaults.Shopify.GraphQl.CollectionProducts,
+                ShopifyQueries.CollectionProductsPaged,
                 new Dictionary<string, object?>
                 {
-                    [ShopifyMigrationDefaults.Shopify.GraphQl.JsonId] = gid,
-                    [ShopifyMigrationDefaults.Shopify.GraphQl.VarFirst] = ShopifyMigrationDefaults.MaxPageSize,
-                    [ShopifyMigrationDefaults.Shopify.GraphQl.VarAfter] = cursor
+                    ["id"] = gid,
+                    ["first"] = ShopifyMigrationDefaults.MaxPageSize,
+                    ["after"] = cursor
                 }, false, context.CancellationToken);
 
-            foreach (var productNode in ShopifyJson.Nodes(response, ShopifyMigrationDefaults.Shopify.GraphQl.JsonCollectionProducts))
+            foreach (var productNode in ShopifyJson.Nodes(response, "collection.products"))
                 rows.Add(NewRow(context, ShopifyEntityType.CollectionProduct,
-                    ShopifyJson.Str(productNode, ShopifyMigrationDefaults.Shopify.GraphQl.JsonId), gid, index++,
+                    ShopifyJson.Str(productNode, "id"), gid, index++,
                     productNode.GetRawText()));
 
-            hasNext = ShopifyJson.Bool(response, ShopifyMigrationDefaults.Shopify.GraphQl.JsonCollectionPageInfoHasNextPage);
-            cursor = ShopifyJson.Str(response, ShopifyMigrationDefaults.Shopify.GraphQl.JsonCollectionPageInfoEndCursor);
+            hasNext = ShopifyJson.Bool(response, "collection.products.pageInfo.hasNextPage");
+            cursor = ShopifyJson.Str(response, "collection.products.pageInfo.endCursor");
         }
 
         return rows;
@@ -92,15 +92,15 @@ public class CollectionMigrator : EntityMigratorBase
     protected async Task<LoadResult> LoadCollectionAsync(MigrationContext context, MigrationStaging row, JsonElement json)
     {
         var settings = context.Settings;
-        var handle = ShopifyJson.Str(json, ShopifyMigrationDefaults.Shopify.GraphQl.JsonHandle);
+        var handle = ShopifyJson.Str(json, "handle");
         var title = CommonHelper.EnsureMaximumLength(
-            HtmlHelper.SingleLine(ShopifyJson.Str(json, ShopifyMigrationDefaults.Shopify.GraphQl.JsonTitle)) ?? handle ?? row.ShopifyGid, 400);
+            HtmlHelper.SingleLine(ShopifyJson.Str(json, "title")) ?? handle ?? row.ShopifyGid, 400);
 
         if (settings.SkipFrontpageCollection
             && string.Equals(handle, ShopifyMigrationDefaults.FrontpageCollectionHandle, StringComparison.OrdinalIgnoreCase))
             return LoadResult.Skipped("frontpage collection", 0);
 
-        var updatedAt = ShopifyJson.Date(json, ShopifyMigrationDefaults.Shopify.GraphQl.JsonUpdatedAt);
+        var updatedAt = ShopifyJson.Date(json, "updatedAt");
         var hash = MigrationMapService.GetContentHash(row.Json);
 
         var map = await _services.MapService.GetAsync(context.StoreId, row.ShopifyGid);
@@ -160,10 +160,10 @@ public class CollectionMigrator : EntityMigratorBase
         {
             category.Name = title;
             category.Description = HtmlHelper.Sanitize(ShopifyJson.Str(json,
-                ShopifyMigrationDefaults.Shopify.GraphQl.JsonDescriptionHtml), settings.SanitizeHtml);
+                "descriptionHtml"), settings.SanitizeHtml);
             category.MetaTitle = CommonHelper.EnsureMaximumLength(
-                ShopifyJson.Str(json, ShopifyMigrationDefaults.Shopify.GraphQl.JsonSeoTitle) ?? title, 400);
-            category.MetaDescription = ShopifyJson.Str(json, ShopifyMigrationDefaults.Shopify.GraphQl.JsonSeoDescription);
+                ShopifyJson.Str(json, "seo.title") ?? title, 400);
+            category.MetaDescription = ShopifyJson.Str(json, "seo.description");
             category.LimitedToStores = settings.LimitToTargetStore;
         }
 
@@ -187,7 +187,7 @@ public class CollectionMigrator : EntityMigratorBase
         await SaveStoreMappingAsync(context, category);
 
         //image: keyed by the collection's own id so a changed image url refreshes in place
-        var imageUrl = ShopifyJson.Str(json, ShopifyMigrationDefaults.Shopify.GraphQl.JsonImageUrl);
+        var imageUrl = ShopifyJson.Str(json, "image.url");
         if (settings.DownloadImages && !string.IsNullOrEmpty(imageUrl) && (isNew || createdByPlugin))
         {
             var imageGid = $"{ShopifyMigrationDefaults.CollectionImageGidPrefix}{ShopifyGid.LegacyId(row.ShopifyGid)}";
@@ -197,19 +197,19 @@ public class CollectionMigrator : EntityMigratorBase
             if (picture == null || imageMap.ExtraJson != imageUrl)
             {
                 var download = (await DownloadImagesAsync(context, [imageUrl]))[imageUrl];
-                if (download.Data == null)
+                if (download.Bytes == null)
                     await WarnAsync(context, $"Picture of collection '{title}' could not be downloaded: {download.Error}",
                         ShopifyEntityType.Collection, row.ShopifyGid, category.Id);
                 else
                 {
-                    var alt = ShopifyJson.Str(json, ShopifyMigrationDefaults.Shopify.GraphQl.JsonAltText) ?? title;
+                    var alt = ShopifyJson.Str(json, "image.altText") ?? title;
                     picture = picture == null
-                        ? await InsertPictureAsync(download.Data, download.MimeType, title, alt)
-                        : await _services.PictureService.UpdatePictureAsync(picture.Id, download.Data, download.MimeType,
+                        ? await InsertPictureAsync(download.Bytes, download.MimeType, title, alt)
+                        : await _services.PictureService.UpdatePictureAsync(picture.Id, download.Bytes, download.MimeType,
                             await _services.PictureService.GetPictureSeNameAsync(title), HtmlHelper.SingleLine(alt), HtmlHelper.SingleLine(alt), true);
 
                     await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Picture, imageGid,
-                        ShopifyMigrationDefaults.UrlRecord.Picture, picture.Id, context.Run.Id, true, extraParentId: category.Id, extraJson: imageUrl);
+                        ShopifyMigrationDefaults.UrlRecord.Picture, picture.Id, context.Run.Id, true, parentNopEntityId: category.Id, extraJson: imageUrl);
                 }
             }
 
@@ -226,10 +226,10 @@ public class CollectionMigrator : EntityMigratorBase
             [ShopifyMigrationDefaults.ExtraJsonKeys.HandleAtImport] = ShopifyJson.Str(json, ShopifyMigrationDefaults.ExtraJsonKeys.HandleAtImport),
             [ShopifyMigrationDefaults.ExtraJsonKeys.UpdatedAtAtImport] = ShopifyJson.Str(json, ShopifyMigrationDefaults.ExtraJsonKeys.UpdatedAtAtImport)
         };
-        if (ShopifyJson.TryGet(json, ShopifyMigrationDefaults.Shopify.GraphQl.JsonRuleSet, out var ruleSet))
+        if (ShopifyJson.TryGet(json, "ruleSet", out var ruleSet))
         {
             extra[ShopifyMigrationDefaults.ExtraJsonKeys.AutomatedRuleSet] = true;
-            extra[ShopifyMigrationDefaults.Shopify.GraphQl.JsonRuleSet] = JsonNode.Parse(ruleSet.GetRawText());
+            extra["ruleSet"] = JsonNode.Parse(ruleSet.GetRawText());
             await WarnAsync(context, $"Collection '{title}' is an automated smart collection; nop has no equivalent of automated rules, products are stored as a static list.",
                 ShopifyEntityType.Collection, row.ShopifyGid, category.Id);
         }
@@ -250,12 +250,12 @@ public class CollectionMigrator : EntityMigratorBase
         await BeginExtractAsync(context);
 
         var total = await ExtractWithFallbackAsync(context, ShouldUseBulk(context, MigrationStepType.Collections),
-            bulk: () => ExtractBulkAsync(context, ShopifyMigrationDefaults.Shopify.GraphQl.BulkCollections,
+            bulk: () => ExtractBulkAsync(context, ShopifyQueries.CollectionsBulk,
                 (line, gid, parentGid) => string.IsNullOrEmpty(parentGid)
                     ? (ShopifyEntityType.Collection, gid) : (ShopifyEntityType.CollectionProduct, gid),
-                ShopifyMigrationDefaults.Shopify.GraphQl.BulkCollectionsLabel),
-            paged: () => ExtractPagedAsync(context, ShopifyMigrationDefaults.Shopify.GraphQl.Collections, ShopifyJson.Keys.Collection,
-                null, 50, flatten: (node, position) => FlattenCollectionAsync(context, node, position), pipeline: false));
+                "Collections"),
+            paged: () => ExtractPagedAsync(context, ShopifyQueries.CollectionsPaged, "collections",
+                null, 50, flatten: (node, position) => FlattenCollectionAsync(context, node, position)));
 
         await EndExtractAsync(context, total);
     }
@@ -263,7 +263,7 @@ public class CollectionMigrator : EntityMigratorBase
     public override async Task LoadAsync(MigrationContext context)
     {
         await LoadRootsAsync(context, [ShopifyEntityType.Collection], ShopifyMigrationDefaults.LoadBatchDefault,
-            load: (row, json) => LoadCollectionAsync(context, row, json));
+            null, (row, json) => LoadCollectionAsync(context, row, json));
     }
 
     public override async Task PostLoadAsync(MigrationContext context)

@@ -58,7 +58,7 @@ public class InventoryMigrator : EntityMigratorBase
         var levels = ShopifyJson.Nodes(json, "inventoryLevels")
             .Concat(children.Where(child => child.EntityType == ShopifyEntityType.InventoryLevel)
                 .Select(child => ShopifyJson.Parse(child.Json)))
-            .Select(level => (Location: ShopifyJson.Str(level, "location"), Quantity: ProductMigrator.GetQuantity(level, settings.InventoryQuantityName)))
+            .Select(level => (Location: ShopifyJson.Str(level, "location.id"), Quantity: ProductMigrator.GetQuantity(level, settings.InventoryQuantityName)))
             .Where(level => !string.IsNullOrEmpty(level.Location))
             .GroupBy(level => level.Location)
             .Select(group => group.First())
@@ -80,7 +80,7 @@ public class InventoryMigrator : EntityMigratorBase
             if (product == null || product.Deleted)
                 continue;
 
-            if (variantMap.NopEntityName == ShopifyEntityNames.ProductAttributeCombination)
+            if (variantMap.NopEntityName == nameof(ProductAttributeCombination))
             {
                 var combination = await _productAttributeService
                     .GetProductAttributeCombinationByIdAsync(variantMap.NopEntityId);
@@ -171,15 +171,15 @@ public class InventoryMigrator : EntityMigratorBase
         await BeginExtractAsync(context);
 
         var total = await ExtractWithFallbackAsync(context, ShouldUseBulk(context, MigrationStepType.Products),
-            () => ExtractBulkAsync(context, ShopifyBulkQueries.Inventory,
+            () => ExtractBulkAsync(context, ShopifyQueries.InventoryItemsBulk,
                 (line, gid, parentGid) => !string.IsNullOrEmpty(parentGid)
                     ? ShopifyGid.TypeName(gid) == ShopifyGidTypes.ProductVariant
                         ? (ShopifyEntityType.ProductVariant, gid)
                         : (ShopifyEntityType.InventoryLevel, gid)
                     : (ShopifyEntityType.InventoryItem, gid)),
-            () => ExtractPagedAsync(context, ShopifyGraphQlQueries.InventoryItemsKey, ShopifyGraphQlQueries.InventoryItems,
-                onPage: (node, position) => Task.FromResult<IList<MigrationStaging>>(
-                    [NewRow(context, ShopifyEntityType.InventoryItem, ShopifyJson.Str(node, "id"), position: position, json: node.GetRawText())])));
+            () => ExtractPagedAsync(context, ShopifyQueries.InventoryItemsPaged, "inventoryItems", null, ShopifyMigrationDefaults.PageSize,
+                (node, position) => Task.FromResult<IList<MigrationStaging>>(
+                    [NewRow(context, ShopifyEntityType.InventoryItem, ShopifyJson.Str(node, "id"), null, position, node.GetRawText())])));
 
         await EndExtractAsync(context, total);
     }
@@ -189,7 +189,7 @@ public class InventoryMigrator : EntityMigratorBase
     {
         await _services.MapService.PreloadAsync(context.StoreId, ShopifyEntityType.Location);
 
-        await LoadRootsAsync(context, [ShopifyEntityType.InventoryItem], batch: async batch =>
+        await LoadRootsAsync(context, [ShopifyEntityType.InventoryItem], ShopifyMigrationDefaults.LoadBatchDefault, async batch =>
         {
             var children = await _services.StagingService.GetChildrenAsync(context.Run.Id, batch.Select(row => row.ShopifyGid));
 
@@ -202,6 +202,6 @@ public class InventoryMigrator : EntityMigratorBase
                 .Select(row => row.ShopifyGid)
                 .Concat(batch.SelectMany(row => ShopifyJson.Nodes(ShopifyJson.Parse(row.Json), "variants")
                     .Select(variant => ShopifyJson.Str(variant, "id")))));
-        }, loadItem: (row, json) => LoadItemAsync(context, row, json));
+        }, (row, json) => LoadItemAsync(context, row, json));
     }
 }

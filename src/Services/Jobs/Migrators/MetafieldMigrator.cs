@@ -72,7 +72,7 @@ public class MetafieldMigrator : EntityMigratorBase
 
         var value = CommonHelper.EnsureMaximumLength(FormatValue(type, ShopifyJson.Str(json, "value")), 4000);
         var optionId = await GetOptionIdAsync(context, metafieldNamespace + "." + key,
-            ShopifyJson.Str(json, "name") ?? metafieldNamespace + "." + key);
+            ShopifyJson.Str(json, "definition.name") ?? metafieldNamespace + "." + key);
 
         // Another metafield may already map to the same option. A product gets at most one
         // specification value per option, so the existing value is reused.
@@ -82,12 +82,12 @@ public class MetafieldMigrator : EntityMigratorBase
         {
             // The same metafield can come back (option edit in Shopify); refresh its value.
             if (existing.CustomValue == value)
-                return LoadResult.Skipped(existingEntityId: existing.Id);
+                return LoadResult.Skipped(entityId: existing.Id);
 
             existing.CustomValue = value;
             await _specificationAttributeService.UpdateProductSpecificationAttributeAsync(existing);
             await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.ProductMetafield,
-                row.ShopifyGid, NopEntityName.ProductSpecificationAttribute, existing.Id, context.Run.Id,
+                row.ShopifyGid, nameof(ProductSpecificationAttribute), existing.Id, context.Run.Id,
                 true, null, productId);
             return LoadResult.Updated(existing.Id);
         }
@@ -105,7 +105,7 @@ public class MetafieldMigrator : EntityMigratorBase
         await _specificationAttributeService.InsertProductSpecificationAttributeAsync(entity);
 
         await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.ProductMetafield, row.ShopifyGid,
-            NopEntityName.ProductSpecificationAttribute, entity.Id, context.Run.Id, true, null, productId);
+            nameof(ProductSpecificationAttribute), entity.Id, context.Run.Id, true, null, productId);
         return LoadResult.Inserted(entity.Id);
     }
 
@@ -205,7 +205,7 @@ public class MetafieldMigrator : EntityMigratorBase
             // Recorded even when re-using so the admin can rename the plugin-created attribute
             // later and have ownership stay consistent.
             await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.ProductMetafield,
-                gid, NopEntityName.SpecificationAttribute, attribute.Id, context.Run.Id,
+                gid, nameof(SpecificationAttribute), attribute.Id, context.Run.Id,
                 createdByPlugin, key, 0);
         }
 

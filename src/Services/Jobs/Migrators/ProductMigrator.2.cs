@@ -63,14 +63,14 @@ public partial class ProductMigrator : EntityMigratorBase
             var chunk = missing.GetRange(offset, Math.Min(_variantExtrasChunkSize, missing.Count - offset)).ToArray();
             try
             {
-                var nodes = (await _services.Client.QueryDataAsync(context.Settings, productMigrationQueries.VariantExtrasQuery, new Dictionary<string, object>
+                var nodes = (await _services.Client.QueryDataAsync(context.Settings, ShopifyQueries.VariantExtras, new Dictionary<string, object>
                 {
                     ["ids"] = chunk
-                }, singleShot: true, context.CancellationToken)).Arr("nodes");
+                }, false, context.CancellationToken)).Arr("nodes");
 
                 foreach (var node in nodes.Where(node => node.ValueKind == JsonValueKind.Object))
                 {
-                    _variantExtras[node.Str("id")] = (GetBarcodes(node), node.Nodes("mediaImage").FirstOrDefault().Str("id"));
+                    _variantExtras[node.Str("id")] = (GetBarcodes(node), node.Nodes("media").FirstOrDefault().Str("id"));
                 }
 
                 offset += chunk.Length;
@@ -103,7 +103,7 @@ public partial class ProductMigrator : EntityMigratorBase
         .Select(barcode => (Value: barcode.Str("value"), Primary: barcode.Str("barcodePriority") ?? string.Empty))
         .Where(barcode => !string.IsNullOrWhiteSpace(barcode.Value))
         .OrderBy(barcode => barcode.Primary.Contains("primary", StringComparison.OrdinalIgnoreCase) || barcode.Primary.Contains("primero", StringComparison.OrdinalIgnoreCase) || barcode.Primary.Contains("principale", StringComparison.OrdinalIgnoreCase) ? 0 : 1)
-        .Select(barcode => barcode.Value.Code())
+        .Select(barcode => HtmlHelper.Code(barcode.Value))
         .ToList();
 
     /// <summary>Return the barcodes of the variant</summary>
@@ -120,9 +120,9 @@ public partial class ProductMigrator : EntityMigratorBase
     /// <summary>Return the MediaId</summary>
     protected string GetVariantMediaId(string variantGid, JsonElement variant)
     {
-        if (variant.TryGet("image", out _))
+        if (variant.TryGet("media", out _))
         {
-            return variant.Nodes("image").FirstOrDefault().Str("id");
+            return variant.Nodes("media").FirstOrDefault().Str("id");
         }
 
         return _variantExtras.TryGetValue(variantGid, out var extras) ? extras.MediaImageGid : null;

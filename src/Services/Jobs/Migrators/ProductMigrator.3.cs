@@ -11,7 +11,7 @@ public partial class ProductMigrator : EntityMigratorBase
 {
     protected IList<JsonElement> GetVariantLevels(string variantGid, JsonElement variant)
     {
-        var levels = ShopifyJson.Nodes(variant, "inventoryLevels").ToList();
+        var levels = ShopifyJson.Nodes(variant, "inventoryItem.inventoryLevels").ToList();
         if (_levels.TryGetValue(variantGid, out var variantLevels))
         {
             levels.AddRange(variantLevels);
@@ -22,7 +22,7 @@ public partial class ProductMigrator : EntityMigratorBase
             levels.AddRange(parentLevels);
         }
 
-        return levels.GroupBy(level => ShopifyJson.Str(level, "locationGid") ?? ShopifyJson.Str(level, "locationLegacyId")).Select(group => group.First()).ToList();
+        return levels.GroupBy(level => ShopifyJson.Str(level, "location.id")).Select(group => group.First()).ToList();
     }
     public static int GetQuantity(JsonElement level, string quantityName)
     {
@@ -47,7 +47,7 @@ public partial class ProductMigrator : EntityMigratorBase
                 try
                 {
                     var extra = ShopifyJson.Parse(map.ExtraJson ?? "{}");
-                    return ShopifyJson.Bool(extra, "storefrontEnabled", true) && ShopifyJson.Bool(extra, "localFulfillmentEnabled", true);
+                    return ShopifyJson.Bool(extra, "isActive", true) && !ShopifyJson.Bool(extra, "isFulfillmentService", false);
                 }
                 catch (JsonException)
                 {
@@ -64,10 +64,10 @@ public partial class ProductMigrator : EntityMigratorBase
                 foreach (var row in rows)
                 {
                     var json = ShopifyJson.Parse(row.Json);
-                    var levels = row.EntityType == ShopifyEntityType.InventoryLevel ? (IList<JsonElement>)new List<JsonElement> { json } : ShopifyJson.Nodes(json, "inventoryLevels");
+                    var levels = row.EntityType == ShopifyEntityType.InventoryLevel ? (IList<JsonElement>)new List<JsonElement> { json } : ShopifyJson.Nodes(json, "inventoryItem.inventoryLevels");
                     foreach (var level in levels)
                     {
-                        var gid = ShopifyJson.Str(level, "locationGid");
+                        var gid = ShopifyJson.Str(level, "location.id");
                         if (!string.IsNullOrEmpty(gid)) totals[gid] = totals.GetValueOrDefault(gid) + Math.Max(0, GetQuantity(level, "available"));
                     }
                 }

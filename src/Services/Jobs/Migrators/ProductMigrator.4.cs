@@ -46,8 +46,8 @@ public partial class ProductMigrator : EntityMigratorBase
     /// </summary>
     protected async Task<decimal> GetWeightAsync(MigrationContext context, JsonElement variant)
     {
-        decimal weight = ShopifyJson.Dec(variant, "weight") ?? 0;
-        var unit = ShopifyJson.Str(variant, "weightUnit") ?? context.Shop?.WeightUnit;
+        decimal weight = ShopifyJson.Dec(variant, "inventoryItem.measurement.weight.value") ?? 0;
+        var unit = ShopifyJson.Str(variant, "inventoryItem.measurement.weight.unit") ?? context.Shop?.WeightUnit;
         var (converted, recognised) = await _services.WeightHelper.ToBaseWeightAsync(weight, unit);
         if (!recognised)
             await WarnOnceAsync(context, $"{ProductMigrationStage.WeightUnitWarningPrefix}{unit}", $"Weight unit '{unit}' is not one of the store's weight systems, so it was not converted to the base weight unit.");
@@ -66,12 +66,12 @@ public partial class ProductMigrator : EntityMigratorBase
         var first = variants.FirstOrDefault().Node;
         var singleVariant = ShopifyJson.Bool(json, "hasOnlyDefaultVariant", false) || variants.Count <= 1;
         var isGiftCard = ShopifyJson.Bool(json, "isGiftCard", false);
-        var tracked = variants.Any(variant => ShopifyJson.Bool(variant.Node, "inventoryItemTracked", false));
+        var tracked = variants.Any(variant => ShopifyJson.Bool(variant.Node, "inventoryItem.tracked", false));
 
         // Identity and description
         product.Name = CommonHelper.EnsureMaximumLength(name, 400);
 
-        product.FullDescription = HtmlHelper.Sanitize(ShopifyJson.Str(json, "bodyHtml"), settings.SanitizeHtml);
+        product.FullDescription = HtmlHelper.Sanitize(ShopifyJson.Str(json, "descriptionHtml"), settings.SanitizeHtml);
 
         if (settings.GenerateShortDescription)
         {
@@ -107,7 +107,7 @@ public partial class ProductMigrator : EntityMigratorBase
 
         product.Price = MoneyHelper.Round(price);
         product.OldPrice = compareAt > price ? MoneyHelper.Round(compareAt) : decimal.Zero;
-        product.ProductCost = MoneyHelper.Round(ShopifyJson.Dec(first, "unitCost.amount") ?? 0);
+        product.ProductCost = MoneyHelper.Round(ShopifyJson.Dec(first, "inventoryItem.unitCost.amount") ?? 0);
         product.Weight = first.ValueKind == JsonValueKind.Object ? await GetWeightAsync(context, first) : 0;
 
         // Gift card
@@ -120,7 +120,7 @@ public partial class ProductMigrator : EntityMigratorBase
         }
 
         // Shipping and tax flags from the variants
-        product.IsShipEnabled = !isGiftCard && (variants.Count == 0 || variants.Any(variant => ShopifyJson.Bool(variant.Node, "requiresShipping", true)));
+        product.IsShipEnabled = !isGiftCard && (variants.Count == 0 || variants.Any(variant => ShopifyJson.Bool(variant.Node, "inventoryItem.requiresShipping", true)));
 
         var taxable = variants.Count == 0 || variants.Any(variant => ShopifyJson.Bool(variant.Node, "taxable", true));
 
@@ -179,4 +179,12 @@ public partial class ProductMigrator : EntityMigratorBase
         product.Deleted = false;
         product.CreatedOnUtc = ShopifyJson.Date(json, "createdAt") ?? DateTime.UtcNow;
     }
+}
+
+/// <summary>Keys the product step uses for its run-scoped warnings and cached values.</summary>
+public static class ProductMigrationStage
+{
+    public const string CollisionWarningPrefix = "product-sku-collision:";
+    public const string WeightUnitWarningPrefix = "product-weight-unit:";
+    public const string DefaultTemplateContextKey = "product-template:default";
 }

@@ -18,16 +18,16 @@ public partial class ProductMigrator : EntityMigratorBase
     {
         var settings = context.Settings;
         var pictures = new Dictionary<string, int>(StringComparer.Ordinal);
-        var featured = ShopifyJson.Str(json, "featuredMedia");
+        var featured = ShopifyJson.Str(json, "featuredMedia.id");
         var media = mediaRows.Select(row => (row, json: ShopifyJson.Parse(row.Json))).ToList();
         var shopifyMediaGids = media.Select(item => item.row.ShopifyGid).ToHashSet(StringComparer.Ordinal);
         var images = new List<(MigrationStaging Staging, JsonElement Json, string Url, MigrationMap? Map)>();
 
         foreach (var item in media.Where(item => ShopifyJson.Str(item.json, "mediaContentType") == "IMAGE" || ShopifyGid.TypeName(item.row.ShopifyGid) == "MediaImage"))
         {
-            var url = ShopifyJson.Str(item.json, "originalSource", "url");
-            var width = ShopifyJson.Str(item.json, "originalSource", "width");
-            if (!string.IsNullOrEmpty(url) && (string.IsNullOrEmpty(width) || width == "0"))
+            var url = ShopifyJson.Str(item.json, "image.url");
+            var width = ShopifyJson.Str(item.json, "image.width");
+            if (!string.IsNullOrEmpty(url) && width != "0")
                 images.Add((item.row, item.json, url!, await _services.MapService.GetAsync(context.StoreId, item.row.ShopifyGid)));
         }
 

@@ -140,7 +140,7 @@ public partial class ProductMigrator : EntityMigratorBase
                             CategoryTemplateId = (await _categoryTemplateService.GetAllCategoryTemplatesAsync()).FirstOrDefault()?.Id ?? 0,
                             PageSize = _catalogSettings.DefaultCategoryPageSize > 0 ? _catalogSettings.DefaultCategoryPageSize : 6,
                             AllowCustomersToSelectPageSize = true,
-                            PageSizeOptions = string.IsNullOrEmpty(_catalogSettings.DefaultCategoryPageSizeOptions) ? NopCatalogDefaults.DefaultCategoryPageSizeOptions : _catalogSettings.DefaultCategoryPageSizeOptions,
+                            PageSizeOptions = string.IsNullOrEmpty(_catalogSettings.DefaultCategoryPageSizeOptions) ? "6, 3, 9" : _catalogSettings.DefaultCategoryPageSizeOptions,
                             Published = true,
                             LimitedToStores = context.Settings.LimitToTargetStore,
                             CreatedOnUtc = DateTime.UtcNow,
@@ -152,7 +152,7 @@ public partial class ProductMigrator : EntityMigratorBase
                         await SaveStoreMappingAsync(context, category);
                     }
 
-                    await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.ProductType, gid, "taxonomy", category.Id, context.Run.Id, created, parentId: parentId);
+                    await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.ProductType, gid, "taxonomy", category.Id, context.Run.Id, created, parentNopEntityId: parentId);
                 }
 
                 cache[path] = category.Id;
@@ -184,7 +184,7 @@ public partial class ProductMigrator : EntityMigratorBase
             if (settings.ProductTypeMode == ProductTypeMode.Category && !string.IsNullOrEmpty(productType))
             {
                 MigrationMap? typeMap = await _services.MapService.GetAsync(context.StoreId, ShopifyMigrationDefaults.ProductTypeGidPrefix + await _services.SlugHelper.ToSlugAsync(productType));
-                if (typeMap?.NopEntityName == NopCatalogDefaults.CategoryEntityName && !wanted.ContainsKey(typeMap.NopEntityId))
+                if (typeMap?.NopEntityName == nameof(Category) && !wanted.ContainsKey(typeMap.NopEntityId))
                 {
                     wanted[typeMap.NopEntityId] = 0;
                 }
@@ -236,7 +236,7 @@ public partial class ProductMigrator : EntityMigratorBase
             if (settings.VendorMode == VendorMode.Manufacturer && !string.IsNullOrEmpty(vendor))
             {
                 MigrationMap? map = await _services.MapService.GetAsync(context.StoreId, ShopifyMigrationDefaults.VendorGidPrefix + await _services.SlugHelper.ToSlugAsync(vendor));
-                if (map?.NopEntityName == NopCatalogDefaults.ManufacturerEntityName)
+                if (map?.NopEntityName == nameof(Manufacturer))
                 {
                     IList<ProductManufacturer> existing = await _manufacturerService.GetProductManufacturersByProductIdAsync(product.Id, true);
                     if (!existing.Any(item => item.ManufacturerId == map.NopEntityId))
@@ -257,7 +257,7 @@ public partial class ProductMigrator : EntityMigratorBase
             if (settings.ProductTypeMode == ProductTypeMode.SpecificationAttribute && !string.IsNullOrEmpty(productType))
             {
                 MigrationMap? map = await _services.MapService.GetAsync(context.StoreId, ShopifyMigrationDefaults.ProductTypeGidPrefix + await _services.SlugHelper.ToSlugAsync(productType));
-                if (map?.NopEntityName == NopCatalogDefaults.SpecificationAttributeOptionEntityName)
+                if (map?.NopEntityName == nameof(SpecificationAttributeOption))
                 {
                     IList<ProductSpecificationAttribute> existing = await _specificationAttributeService.GetProductSpecificationAttributesAsync(product.Id);
                     if (!existing.Any(item => item.SpecificationAttributeOptionId == map.NopEntityId))
@@ -285,6 +285,6 @@ public partial class ProductMigrator : EntityMigratorBase
             }
 
             MigrationMap? map = await _services.MapService.GetAsync(context.StoreId, ShopifyMigrationDefaults.VendorGidPrefix + await _services.SlugHelper.ToSlugAsync(vendor));
-            return map?.NopEntityName == NopCatalogDefaults.VendorEntityName ? map.NopEntityId : 0;
+            return map?.NopEntityName == nameof(Nop.Core.Domain.Vendors.Vendor) ? map.NopEntityId : 0;
         }
 }

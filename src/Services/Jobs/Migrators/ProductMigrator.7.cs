@@ -8,13 +8,8 @@ using Nop.Services.Catalog;
 
 namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Jobs.Migrators;
 
-public class ProductMigrator : EntityMigratorBase
+public partial class ProductMigrator : EntityMigratorBase
 {
-    protected readonly IProductService _productService;
-    protected readonly IProductTagService _productTagService;
-    protected Dictionary<string, List<MigrationStaging>> _children = null!;
-    protected Dictionary<string, JsonElement> _variants = null!;
-
     protected async Task<LoadResult> LoadProductAsync(MigrationContext context, MigrationStaging row, JsonElement json)
     {
         var settings = context.Settings;
@@ -99,7 +94,7 @@ public class ProductMigrator : EntityMigratorBase
         }
         else
         {
-            await SaveCombinationsAsync(context, product, json, variants, mediaGidToPictureUrl);
+            await MapProductOptionsAndVariantsAsync(context, json, product, variants, mediaGidToPictureUrl);
             product.WarehouseId = await GetDefaultWarehouseIdAsync(context);
             product.UseMultipleWarehouses = false;
             product.StockQuantity = 0;

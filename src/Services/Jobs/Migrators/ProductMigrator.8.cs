@@ -58,13 +58,13 @@ public partial class ProductMigrator : EntityMigratorBase
 
             var attribute = await GetProductAttributeAsync(context, optionName);
 
-            var values = ShopifyJson.Arr(option, "values")
-                .Where(value => ShopifyJson.BoolN(value, "active") != false)
+            var values = ShopifyJson.Arr(option, "optionValues")
+                .Where(value => ShopifyJson.BoolN(value, "hasVariants") != false)
                 .Select(value => new
                 {
-                    Name = HtmlHelper.SingleLine(ShopifyJson.Str(value, "title")),
-                    Color = ShopifyJson.Str(value, "linked_to_swatch_color"),
-                    Image = ShopifyJson.Str(value, "linked_to_image")
+                    Name = HtmlHelper.SingleLine(ShopifyJson.Str(value, "name")),
+                    Color = ShopifyJson.Str(value, "swatch.color"),
+                    Gid = ShopifyJson.Str(value, "id")
                 })
                 .ToList();
 
@@ -72,7 +72,7 @@ public partial class ProductMigrator : EntityMigratorBase
             {
                 var valueNames = ShopifyJson.Strings(option, "values");
                 values = valueNames.Select(value => new
-                    { Name = HtmlHelper.SingleLine(value), Color = (string)null, Image = (string)null }).ToList();
+                    { Name = HtmlHelper.SingleLine(value), Color = (string)null, Gid = (string)null }).ToList();
             }
 
             var useColorSquares =
@@ -110,12 +110,12 @@ public partial class ProductMigrator : EntityMigratorBase
                     context.StoreId,
                     ShopifyEntityType.ProductOption,
                     optionId,
-                    nameof(NopProductAttributeMapping),
+                    nameof(ProductAttributeMapping),
                     productAttributeMapping.Id,
                     context.Run.Id,
-                    isMigrated: true,
-                    sourceHandle: optionName,
-                    parentKey: product.Id);
+                    createdByPlugin: true,
+                    handle: optionName,
+                    parentNopEntityId: product.Id);
             }
 
             var currentValues =
@@ -147,18 +147,18 @@ public partial class ProductMigrator : EntityMigratorBase
                 valuesByMappingIdAndName[(productAttributeMapping.Id, value.Name.Trim().ToLowerInvariant())] =
                     attributeValue;
 
-                if (!string.IsNullOrEmpty(value.Image))
+                if (!string.IsNullOrEmpty(value.Gid))
                 {
                     await _services.MapService.SaveAsync(
                         context.StoreId,
                         ShopifyEntityType.ProductOptionValue,
-                        sourceId: value.Image,
-                        nopEntityName: nameof(NopProductAttributeValue),
+                        shopifyGid: value.Gid,
+                        nopEntityName: nameof(ProductAttributeValue),
                         nopEntityId: attributeValue.Id,
                         runId: context.Run.Id,
-                        isMigrated: true,
-                        sourceHandle: null,
-                        parentKey: productAttributeMapping.Id);
+                        createdByPlugin: true,
+                        handle: null,
+                        parentNopEntityId: productAttributeMapping.Id);
                 }
 
                 displayOrderValue++;
@@ -185,7 +185,7 @@ public partial class ProductMigrator : EntityMigratorBase
                 currentValues.Remove(stale);
 
                 var staleMap = await _services.MapService.GetByNopIdAsync(
-                    context.StoreId, ShopifyEntityType.ProductOptionValue, stale.Id, nameof(NopProductAttributeValue));
+                    context.StoreId, ShopifyEntityType.ProductOptionValue, stale.Id, nameof(ProductAttributeValue));
 
                 if (staleMap is not null)
                 {
@@ -206,7 +206,7 @@ public partial class ProductMigrator : EntityMigratorBase
             NopProductAttributeValue productAttributeValue = null;
             var allOptionsMatched = true;
 
-            foreach (var selectedOption in ShopifyJson.Arr(variant, "selected_options"))
+            foreach (var selectedOption in ShopifyJson.Arr(variant, "selectedOptions"))
             {
                 var selectedName = HtmlHelper.SingleLine(ShopifyJson.Str(selectedOption, "name"));
                 var selectedValue = HtmlHelper.SingleLine(ShopifyJson.Str(selectedOption, "value"))?.ToLowerInvariant();
@@ -238,14 +238,14 @@ public partial class ProductMigrator : EntityMigratorBase
 
             var levels = GetVariantLevels(variantSourceId, variant);
 
-            var useAttributeCombinations = ShopifyJson.Bool(variant, "inventory_tracked", false);
+            var useAttributeCombinations = ShopifyJson.Bool(variant, "inventoryItem.tracked", false);
 
             var stockQuantity = useAttributeCombinations
-                ? levels.Sum(level => ShopifyJson.Int(level, "available") ?? 0)
+                ? levels.Sum(level => GetQuantity(level, settings.InventoryQuantityName))
                 : 0;
 
             if (useAttributeCombinations &&
-                levels.Count(level => (ShopifyJson.Int(level, "available") ?? 0) != 0) > 1)
+                levels.Count(level => GetQuantity(level, settings.InventoryQuantityName) != 0) > 1)
             {
                 await WarnOnceAsync(
                     context,
@@ -255,7 +255,7 @@ public partial class ProductMigrator : EntityMigratorBase
 
             var variantMap = await _services.MapService.GetAsync(context.StoreId, variantSourceId);
 
-            var combination = variantMap?.NopEntityName == nameof(NopProductAttributeCombination)
+            var combination = variantMap?.NopEntityName == nameof(ProductAttributeCombination)
                 ? existingCombinations.FirstOrDefault(ac => ac.Id == variantMap.NopEntityId)
                 : null;
 
@@ -289,7 +289,7 @@ public partial class ProductMigrator : EntityMigratorBase
 
             combination.StockQuantity = stockQuantity;
             combination.AllowOutOfStockOrders =
-                ShopifyJson.Str(variant, "inventory_policy") == "continue" || !useAttributeCombinations;
+                ShopifyJson.Str(variant, "inventoryPolicy") == "CONTINUE" || !useAttributeCombinations;
 
             combination.NotifyAdminForQuantityBelow = 1;
             combination.MinStockQuantity = 0;
@@ -365,14 +365,14 @@ public partial class ProductMigrator : EntityMigratorBase
                 context.StoreId,
                 ShopifyEntityType.ProductVariant,
                 variantSourceId,
-                nopEntityName: nameof(NopProductAttributeCombination),
+                nopEntityName: nameof(ProductAttributeCombination),
                 nopEntityId: combination.Id,
                 runId: context.Run.Id,
-                isMigrated: true,
-                sourceHandle: null,
-                parentKey: product.Id,
-                sourceUpdatedAt: ShopifyJson.Date(variant, "updated_at"),
-                extra: metadataObj.ToJsonString());
+                createdByPlugin: true,
+                handle: null,
+                parentNopEntityId: product.Id,
+                updatedAt: ShopifyJson.Date(variant, "updatedAt"),
+                extraJson: metadataObj.ToJsonString());
         }
     }
 }

@@ -1,12 +1,10 @@
 using System.Text.Json;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Domain;
-using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Storage;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Shopify;
 using LinqToDB;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Customers;
-using Nop.Core.Domain.Forums;
 using Nop.Core.Domain.Media;
 using Nop.Core.Domain.Shipping;
 using Nop.Core.Domain.Tax;
@@ -17,7 +15,7 @@ using Nop.Services.Seo;
 
 namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Jobs.Migrators;
 
-public class ProductMigrator : EntityMigratorBase
+public partial class ProductMigrator : EntityMigratorBase
 {
     protected readonly CatalogSettings _catalogSettings;
     protected readonly ICategoryService _categoryService;
@@ -35,7 +33,7 @@ public class ProductMigrator : EntityMigratorBase
     protected Dictionary<string, JsonElement> _variants = new();
     protected Dictionary<string, List<JsonElement>> _levels = new();
     protected Dictionary<string, List<(string CollectionGid, int Position)>> _collections = new();
-    protected Dictionary<string, (IList<string> Images, string VideoUrl)> _variantExtras = new();
+    protected Dictionary<string, (IList<string> Barcodes, string MediaImageGid)> _variantExtras = new();
 
     protected int _variantExtrasChunkSize = 50;
 
@@ -100,23 +98,23 @@ public class ProductMigrator : EntityMigratorBase
         foreach (var child in ShopifyJson.Nodes(node, "variants"))
             rows.Add(NewRow(context, ShopifyEntityType.ProductVariant, ShopifyJson.Str(child, "id"), gid, ShopifyJson.Int(child, "position") ?? index++, child.GetRawText()));
 
-        var nextHas = ShopifyJson.Bool(node, "hasNextPage", false);
-        var nextCursor = ShopifyJson.Str(node, "endCursor");
+        var nextHas = ShopifyJson.Bool(node, "variants.pageInfo.hasNextPage", false);
+        var nextCursor = ShopifyJson.Str(node, "variants.pageInfo.endCursor");
 
         while (nextHas && !string.IsNullOrEmpty(nextCursor))
         {
-            var variantPage = await _services.Client.QueryDataAsync(context.Settings, MigrationConstants.Queries.ProductVariantsPage, new Dictionary<string, object?>
+            var variantPage = await _services.Client.QueryDataAsync(context.Settings, ShopifyQueries.ProductVariantsPaged, new Dictionary<string, object?>
             {
                 ["id"] = gid,
                 ["first"] = 50,
                 ["after"] = nextCursor
             }, false, context.CancellationToken);
 
-            foreach (var child in ShopifyJson.Nodes(variantPage, "variants"))
+            foreach (var child in ShopifyJson.Nodes(variantPage, "product.variants"))
                 rows.Add(NewRow(context, ShopifyEntityType.ProductVariant, ShopifyJson.Str(child, "id"), gid, ShopifyJson.Int(child, "position") ?? index++, child.GetRawText()));
 
-            nextHas = ShopifyJson.Bool(variantPage, "pageInfo.hasNextPage", false);
-            nextCursor = ShopifyJson.Str(variantPage, "pageInfo.endCursor");
+            nextHas = ShopifyJson.Bool(variantPage, "product.variants.pageInfo.hasNextPage", false);
+            nextCursor = ShopifyJson.Str(variantPage, "product.variants.pageInfo.endCursor");
         }
 
         index = 0;

@@ -4,15 +4,11 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Domain;
-using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Attributes;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Helpers;
-using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Images;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Shopify;
-using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Staging;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
-using Nop.Core.Domain.Discounts;
 using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Media;
 using Nop.Core.Domain.Seo;
@@ -21,12 +17,10 @@ using Nop.Services.Catalog;
 using Nop.Services.Common;
 using Nop.Services.Customers;
 using Nop.Services.Directory;
-using Nop.Services.Discounts;
 using Nop.Services.Localization;
 using Nop.Services.Media;
 using Nop.Services.Seo;
 using Nop.Services.Stores;
-using Nop.Services.Tax;
 
 namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Jobs.Migrators;
 
@@ -40,8 +34,8 @@ public partial class ProductMigrator
 
         var total = await ExtractWithFallbackAsync(context, ShouldUseBulk(context, MigrationStepType.Products),
             () => ExtractBulkAsync(context, ShopifyQueries.ProductsBulk(filter), ClassifyProductLine),
-            () => ExtractPagedAsync(context, ShopifyQueries.ProductsPage, "products",
-                new Dictionary<string, object> { ["filter"] = string.IsNullOrEmpty(filter) ? null : filter }, 25,
+            () => ExtractPagedAsync(context, ShopifyQueries.ProductsPaged, "products",
+                new Dictionary<string, object> { ["query"] = string.IsNullOrEmpty(filter) ? null : filter }, 25,
                 (node, position) => FlattenProductAsync(context, node, position)));
 
         await EndExtractAsync(context, total);
@@ -68,7 +62,7 @@ public partial class ProductMigrator
         {
             case MatchExistingProductsBy.Sku:
                 // A SKU can sit on a simple product or on a variant combination of a configurable product.
-                foreach (var sku in variants.Select(variant => HtmlHelper.Code(ShopifyJson.Str(variant.json, nameof(ShopifyVariant.SKU))))
+                foreach (var sku in variants.Select(variant => HtmlHelper.Code(ShopifyJson.Str(variant.json, "sku")))
                              .Where(sku => !string.IsNullOrEmpty(sku)))
                 {
                     var product = await _productService.GetProductBySkuAsync(sku);

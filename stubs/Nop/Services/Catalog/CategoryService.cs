@@ -12,7 +12,6 @@ public partial interface ICategoryService
     Task<IPagedList<Category>> GetAllCategoriesAsync(string categoryName, int storeId = 0, int pageIndex = 0, int pageSize = int.MaxValue, bool showHidden = false);
     Task InsertCategoryAsync(Category category);
     Task UpdateCategoryAsync(Category category);
-    Task DeleteCategoryAsync(Category category);
     Task<IList<ProductCategory>> GetProductCategoriesByProductIdAsync(int productId, bool showHidden = false);
     Task InsertProductCategoryAsync(ProductCategory productCategory);
     Task UpdateProductCategoryAsync(ProductCategory productCategory);
@@ -46,13 +45,6 @@ public partial class CategoryService : ICategoryService
     public virtual async Task InsertCategoryAsync(Category category) => await _categoryRepository.InsertAsync(category);
 
     public virtual async Task UpdateCategoryAsync(Category category) => await _categoryRepository.UpdateAsync(category);
-
-    /// <summary>Marks the category deleted, as nopCommerce does.</summary>
-    public virtual async Task DeleteCategoryAsync(Category category)
-    {
-        category.Deleted = true;
-        await _categoryRepository.UpdateAsync(category);
-    }
 
     public virtual async Task<IList<ProductCategory>> GetProductCategoriesByProductIdAsync(int productId, bool showHidden = false) =>
         await (from productCategory in _productCategoryRepository.Table

@@ -10,7 +10,6 @@ public partial interface IManufacturerService
     Task<Manufacturer> GetManufacturerByIdAsync(int manufacturerId);
     Task<IPagedList<Manufacturer>> GetAllManufacturersAsync(string manufacturerName = "", int storeId = 0, int pageIndex = 0, int pageSize = int.MaxValue, bool showHidden = false);
     Task InsertManufacturerAsync(Manufacturer manufacturer);
-    Task DeleteManufacturerAsync(Manufacturer manufacturer);
     Task<IList<ProductManufacturer>> GetProductManufacturersByProductIdAsync(int productId, bool showHidden = false);
     Task InsertProductManufacturerAsync(ProductManufacturer productManufacturer);
 }
@@ -36,13 +35,6 @@ public partial class ManufacturerService : IManufacturerService
             .ToPagedListAsync(pageIndex, pageSize);
 
     public virtual async Task InsertManufacturerAsync(Manufacturer manufacturer) => await _manufacturerRepository.InsertAsync(manufacturer);
-
-    /// <summary>Marks the manufacturer deleted, as nopCommerce does.</summary>
-    public virtual async Task DeleteManufacturerAsync(Manufacturer manufacturer)
-    {
-        manufacturer.Deleted = true;
-        await _manufacturerRepository.UpdateAsync(manufacturer);
-    }
 
     public virtual async Task<IList<ProductManufacturer>> GetProductManufacturersByProductIdAsync(int productId, bool showHidden = false) =>
         await (from productManufacturer in _productManufacturerRepository.Table

@@ -10,7 +10,6 @@ public partial interface IProductService
     Task<Product> GetProductBySkuAsync(string sku);
     Task InsertProductAsync(Product product);
     Task UpdateProductAsync(Product product);
-    Task DeleteProductAsync(Product product);
     Task<IList<ProductPicture>> GetProductPicturesByProductIdAsync(int productId);
     Task InsertProductPictureAsync(ProductPicture productPicture);
     Task UpdateProductPictureAsync(ProductPicture productPicture);
@@ -21,6 +20,7 @@ public partial interface IProductService
     Task<IList<ProductWarehouseInventory>> GetAllProductWarehouseInventoryRecordsAsync(int productId);
     Task InsertProductWarehouseInventoryAsync(ProductWarehouseInventory productWarehouseInventory);
     Task UpdateProductWarehouseInventoryAsync(ProductWarehouseInventory productWarehouseInventory);
+    Task DeleteProductWarehouseInventoryAsync(ProductWarehouseInventory productWarehouseInventory);
     Task AddStockQuantityHistoryEntryAsync(Product product, int quantityAdjustment, int stockQuantity, int warehouseId = 0, string message = "", int? combinationId = null);
 }
 
@@ -60,13 +60,6 @@ public partial class ProductService : IProductService
 
     public virtual async Task UpdateProductAsync(Product product) => await _productRepository.UpdateAsync(product);
 
-    /// <summary>Marks the product deleted, as nopCommerce does.</summary>
-    public virtual async Task DeleteProductAsync(Product product)
-    {
-        product.Deleted = true;
-        await _productRepository.UpdateAsync(product);
-    }
-
     public virtual async Task<IList<ProductPicture>> GetProductPicturesByProductIdAsync(int productId) =>
         await _productPictureRepository.GetAllAsync(query => query.Where(item => item.ProductId == productId).OrderBy(item => item.DisplayOrder).ThenBy(item => item.Id));
 
@@ -91,6 +84,9 @@ public partial class ProductService : IProductService
 
     public virtual async Task UpdateProductWarehouseInventoryAsync(ProductWarehouseInventory productWarehouseInventory) =>
         await _productWarehouseInventoryRepository.UpdateAsync(productWarehouseInventory);
+
+    public virtual async Task DeleteProductWarehouseInventoryAsync(ProductWarehouseInventory productWarehouseInventory) =>
+        await _productWarehouseInventoryRepository.DeleteAsync(productWarehouseInventory);
 
     public virtual async Task AddStockQuantityHistoryEntryAsync(Product product, int quantityAdjustment, int stockQuantity, int warehouseId = 0, string message = "", int? combinationId = null)
     {

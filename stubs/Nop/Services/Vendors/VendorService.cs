@@ -10,7 +10,6 @@ public partial interface IVendorService
     Task<Vendor> GetVendorByIdAsync(int vendorId);
     Task<IPagedList<Vendor>> GetAllVendorsAsync(string name = "", string email = "", int pageIndex = 0, int pageSize = int.MaxValue, bool showHidden = false);
     Task InsertVendorAsync(Vendor vendor);
-    Task DeleteVendorAsync(Vendor vendor);
 }
 
 public partial class VendorService : IVendorService
@@ -33,11 +32,4 @@ public partial class VendorService : IVendorService
             .ToPagedListAsync(pageIndex, pageSize);
 
     public virtual async Task InsertVendorAsync(Vendor vendor) => await _vendorRepository.InsertAsync(vendor);
-
-    /// <summary>Marks the vendor deleted, as nopCommerce does.</summary>
-    public virtual async Task DeleteVendorAsync(Vendor vendor)
-    {
-        vendor.Deleted = true;
-        await _vendorRepository.UpdateAsync(vendor);
-    }
 }

@@ -137,17 +137,14 @@ public partial class ProductManufacturer : BaseEntity
 
 public partial class ProductTemplate : BaseEntity
 {
-    public string Name { get; set; }
 }
 
 public partial class CategoryTemplate : BaseEntity
 {
-    public string Name { get; set; }
 }
 
 public partial class ManufacturerTemplate : BaseEntity
 {
-    public string Name { get; set; }
 }
 
 public partial class ProductPicture : BaseEntity

@@ -80,9 +80,9 @@ public partial class InstallationService : IInstallationService
                 "LoginRegistrationInfo", "PrivacyInfo", "PageNotFound", "ShippingInfo", "ApplyVendor", "VendorTermsOfService" }
             .Select(name => new Topic { SystemName = name, Title = name, Body = $"<p>{name}</p>", Published = true, TopicTemplateId = topicTemplate.Id }).ToArray());
 
-        await InsertAsync(new ProductTemplate { Name = "Simple product" });
-        await InsertAsync(new CategoryTemplate { Name = "Products in Grid or Lines" });
-        await InsertAsync(new ManufacturerTemplate { Name = "Products in Grid or Lines" });
+        await InsertAsync(new ProductTemplate());
+        await InsertAsync(new CategoryTemplate());
+        await InsertAsync(new ManufacturerTemplate());
         await settingService.SaveSettingAsync(new CatalogSettings { DefaultCategoryPageSize = 6, DefaultCategoryPageSizeOptions = "6, 3, 9", DefaultManufacturerPageSize = 6, DefaultManufacturerPageSizeOptions = "6, 3, 9" });
         await settingService.SaveSettingAsync(new VendorSettings { DefaultVendorPageSizeOptions = "6, 3, 9" });
 

@@ -1,9 +1,10 @@
 // Stand-in for nopCommerce's Nop.Core.Domain.Menus, written from the plug-in's calls.
+using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Stores;
 
 namespace Nop.Core.Domain.Menus;
 
-public partial class Menu : BaseEntity, IStoreMappingSupported
+public partial class Menu : BaseEntity, ILocalizedEntity, IStoreMappingSupported
 {
     public string Name { get; set; }
     public int MenuTypeId { get; set; }
@@ -13,6 +14,7 @@ public partial class Menu : BaseEntity, IStoreMappingSupported
     public bool SubjectToAcl { get; set; }
     public bool LimitedToStores { get; set; }
     public bool Published { get; set; }
+    public bool Deleted { get; set; }
 
     public MenuType MenuType
     {
@@ -21,7 +23,7 @@ public partial class Menu : BaseEntity, IStoreMappingSupported
     }
 }
 
-public partial class MenuItem : BaseEntity, IStoreMappingSupported
+public partial class MenuItem : BaseEntity, ILocalizedEntity, IStoreMappingSupported
 {
     public int MenuId { get; set; }
     public int? ParentId { get; set; }

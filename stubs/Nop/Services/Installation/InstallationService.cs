@@ -5,6 +5,7 @@ using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Menus;
+using Nop.Core.Domain.Seo;
 using Nop.Core.Domain.Stores;
 using Nop.Core.Domain.Tax;
 using Nop.Core.Domain.Topics;
@@ -74,9 +75,10 @@ public partial class InstallationService : IInstallationService
             .Select((name, index) => new TaxCategory { Name = name, DisplayOrder = index + 1 }).ToArray());
 
         var topicTemplate = (await InsertAsync(new TopicTemplate { Name = "Default template", ViewPath = "TopicDetails", DisplayOrder = 1 }))[0];
-        await InsertAsync(new[] { "AboutUs", "CheckoutAsGuestOrRegister", "ConditionsOfUse", "ContactUs", "ForumWelcomeMessage", "HomepageText",
+        var topics = await InsertAsync(new[] { "AboutUs", "CheckoutAsGuestOrRegister", "ConditionsOfUse", "ContactUs", "ForumWelcomeMessage", "HomepageText",
                 "LoginRegistrationInfo", "PrivacyInfo", "PageNotFound", "ShippingInfo", "ApplyVendor", "VendorTermsOfService" }
             .Select(name => new Topic { SystemName = name, Title = name, Body = $"<p>{name}</p>", Published = true, TopicTemplateId = topicTemplate.Id }).ToArray());
+        await InsertAsync(topics.Select(topic => new UrlRecord { EntityId = topic.Id, EntityName = nameof(Topic), Slug = topic.SystemName.ToLowerInvariant(), IsActive = true }).ToArray());
 
         await InsertAsync(
             new Menu { Name = "Main menu", MenuType = MenuType.TopMenu, Published = true, DisplayOrder = 1 },

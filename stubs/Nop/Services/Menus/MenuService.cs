@@ -35,7 +35,7 @@ public partial class MenuService : IMenuService
     {
         var typeId = (int?)menuType;
         return await _menuRepository.GetAllAsync(query => query
-            .Where(menu => (typeId == null || menu.MenuTypeId == typeId) && (showHidden || menu.Published)
+            .Where(menu => !menu.Deleted && (typeId == null || menu.MenuTypeId == typeId) && (showHidden || menu.Published)
                 && (storeId == 0 || !menu.LimitedToStores || _storeMappingRepository.Table.Any(mapping =>
                     mapping.EntityName == nameof(Menu) && mapping.EntityId == menu.Id && mapping.StoreId == storeId)))
             .OrderBy(menu => menu.DisplayOrder).ThenBy(menu => menu.Id));

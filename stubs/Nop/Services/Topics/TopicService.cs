@@ -8,6 +8,10 @@ namespace Nop.Services.Topics;
 public partial interface ITopicService
 {
     Task<Topic> GetTopicBySystemNameAsync(string systemName, int storeId = 0);
+    Task<Topic> GetTopicByIdAsync(int topicId);
+    Task InsertTopicAsync(Topic topic);
+    Task UpdateTopicAsync(Topic topic);
+    Task DeleteTopicAsync(Topic topic);
 }
 
 public partial class TopicService : ITopicService
@@ -28,6 +32,14 @@ public partial class TopicService : ITopicService
                     && (storeId == 0 || !topic.LimitedToStores || _storeMappingRepository.Table.Any(mapping =>
                         mapping.EntityName == nameof(Topic) && mapping.EntityId == topic.Id && mapping.StoreId == storeId)))
                 .OrderBy(topic => topic.Id).FirstOrDefaultAsync();
+
+    public virtual async Task<Topic> GetTopicByIdAsync(int topicId) => await _topicRepository.GetByIdAsync(topicId);
+
+    public virtual async Task InsertTopicAsync(Topic topic) => await _topicRepository.InsertAsync(topic);
+
+    public virtual async Task UpdateTopicAsync(Topic topic) => await _topicRepository.UpdateAsync(topic);
+
+    public virtual async Task DeleteTopicAsync(Topic topic) => await _topicRepository.DeleteAsync(topic);
 }
 
 public partial interface ITopicTemplateService

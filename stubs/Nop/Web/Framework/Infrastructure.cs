@@ -178,7 +178,7 @@ public static partial class ApplicationBuilderExtensions
 {
     /// <summary>
     /// The request pipeline: routing (400), the plug-ins' start-ups by Order, then the endpoints (900): the plug-ins'
-    /// routes (higher Priority first), the Admin area's conventional route and the default route.
+    /// routes (higher Priority first), the Admin area's conventional route, the default route and the storefront's slug route.
     /// </summary>
     public static void ConfigureRequestPipeline(this IApplicationBuilder application)
     {
@@ -204,6 +204,7 @@ public static partial class ApplicationBuilderExtensions
 
         endpoints.MapControllerRoute("areaRoute", "{area:exists}/{controller=Home}/{action=Index}/{id?}");
         endpoints.MapControllerRoute("default", "{controller=Home}/{action=Index}/{id?}");
+        endpoints.MapControllerRoute("GenericUrl", "{SeName}", new { controller = "GenericUrl", action = "Index" });
     }
 
     /// <summary>

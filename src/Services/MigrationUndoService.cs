@@ -1,8 +1,19 @@
+using System.Text.Json.Nodes;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Jobs;
+using Nop.Core.Domain.Blogs;
+using Nop.Core.Domain.Localization;
+using Nop.Core.Domain.Menus;
+using Nop.Core.Domain.Seo;
 using Nop.Core.Domain.Shipping;
+using Nop.Core.Domain.Topics;
+using Nop.Data;
+using Nop.Services.Blogs;
 using Nop.Services.Common;
+using Nop.Services.Media;
+using Nop.Services.Menus;
 using Nop.Services.Shipping;
+using Nop.Services.Topics;
 
 namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services;
 
@@ -13,6 +24,12 @@ namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services;
 public class MigrationUndoService
 {
     protected readonly IAddressService _addressService;
+    protected readonly IBlogService _blogService;
+    protected readonly IMenuService _menuService;
+    protected readonly IPictureService _pictureService;
+    protected readonly IRepository<LocalizedProperty> _localizedPropertyRepository;
+    protected readonly IRepository<UrlRecord> _urlRecordRepository;
+    protected readonly ITopicService _topicService;
     protected readonly IWarehouseService _warehouseService;
     protected readonly MigrationLogService _logService;
     protected readonly MigrationMapService _mapService;
@@ -20,6 +37,12 @@ public class MigrationUndoService
     protected readonly MigrationRunService _runService;
 
     public MigrationUndoService(IAddressService addressService,
+        IBlogService blogService,
+        IMenuService menuService,
+        IPictureService pictureService,
+        IRepository<LocalizedProperty> localizedPropertyRepository,
+        IRepository<UrlRecord> urlRecordRepository,
+        ITopicService topicService,
         IWarehouseService warehouseService,
         MigrationLogService logService,
         MigrationMapService mapService,
@@ -27,6 +50,12 @@ public class MigrationUndoService
         MigrationRunService runService)
     {
         _addressService = addressService;
+        _blogService = blogService;
+        _menuService = menuService;
+        _pictureService = pictureService;
+        _localizedPropertyRepository = localizedPropertyRepository;
+        _urlRecordRepository = urlRecordRepository;
+        _topicService = topicService;
         _warehouseService = warehouseService;
         _logService = logService;
         _mapService = mapService;
@@ -47,6 +76,85 @@ public class MigrationUndoService
                 await _warehouseService.DeleteWarehouseAsync(warehouse);
                 if (await _addressService.GetAddressByIdAsync(warehouse.AddressId) is { } address)
                     await _addressService.DeleteAddressAsync(address);
+                break;
+
+            // content: topics, blog posts with comments, article images, menus and their items
+            case nameof(Topic):
+                if (await _topicService.GetTopicByIdAsync(map.NopEntityId) is { } topic)
+                {
+                    await _topicService.DeleteTopicAsync(topic);
+                    await DeleteDependantsAsync(nameof(Topic), topic.Id);
+                }
+                break;
+            case nameof(BlogPost):
+                if (await _blogService.GetBlogPostByIdAsync(map.NopEntityId) is { } post)
+                {
+                    await _blogService.DeleteBlogPostAsync(post);
+                    await DeleteDependantsAsync(nameof(BlogPost), post.Id);
+                }
+                break;
+            case nameof(BlogComment):
+                if (await _blogService.GetBlogCommentByIdAsync(map.NopEntityId) is { } comment)
+                    await _blogService.DeleteBlogCommentAsync(comment);
+                break;
+            case ShopifyMigrationDefaults.UrlRecord.Picture:
+                if (await _pictureService.GetPictureByIdAsync(map.NopEntityId) is { } picture)
+                    await _pictureService.DeletePictureAsync(picture);
+                break;
+            case nameof(Menu):
+                var menu = await _menuService.GetMenuByIdAsync(map.NopEntityId);
+                if (menu == null)
+                    break;
+
+                if (hardDelete)
+                {
+                    await _menuService.DeleteMenuAsync(menu);
+                    await DeleteDependantsAsync(nameof(Menu), menu.Id);
+                }
+                else
+                {
+                    menu.Deleted = true;
+                    await _menuService.UpdateMenuAsync(menu);
+                }
+                break;
+            case nameof(MenuItem):
+                if (await _menuService.GetMenuItemByIdAsync(map.NopEntityId) is { } menuItem)
+                {
+                    await _menuService.DeleteMenuItemAsync(menuItem);
+                    await DeleteDependantsAsync(nameof(MenuItem), menuItem.Id);
+                }
+                break;
+        }
+    }
+
+    /// <summary>Removes the slugs and localized values of a deleted entity.</summary>
+    protected virtual async Task DeleteDependantsAsync(string entityName, int entityId)
+    {
+        await _urlRecordRepository.DeleteAsync(record => record.EntityName == entityName && record.EntityId == entityId);
+        await _localizedPropertyRepository.DeleteAsync(property => property.LocaleKeyGroup == entityName && property.EntityId == entityId);
+    }
+
+    /// <summary>Puts back what a run changed on an entity it did not create: a menu's published state, a topic's body.</summary>
+    protected virtual async Task RestoreEntityAsync(MigrationMap map)
+    {
+        if (string.IsNullOrEmpty(map.ExtraJson) || JsonNode.Parse(map.ExtraJson) is not JsonObject extra)
+            return;
+
+        switch (map.NopEntityName)
+        {
+            case nameof(Menu) when extra["published"] is JsonValue published:
+                if (await _menuService.GetMenuByIdAsync(map.NopEntityId) is { } menu)
+                {
+                    menu.Published = published.GetValue<bool>();
+                    await _menuService.UpdateMenuAsync(menu);
+                }
+                break;
+            case nameof(Topic) when extra["originalBody"] is JsonValue originalBody:
+                if (await _topicService.GetTopicByIdAsync(map.NopEntityId) is { } topic)
+                {
+                    topic.Body = originalBody.GetValue<string>();
+                    await _topicService.UpdateTopicAsync(topic);
+                }
                 break;
         }
     }
@@ -73,6 +181,8 @@ public class MigrationUndoService
                     {
                         if (map.CreatedByPlugin)
                             await DeleteEntityAsync(map, hardDelete);
+                        else
+                            await RestoreEntityAsync(map);
 
                         await _mapService.DeleteAsync(map);
                     }

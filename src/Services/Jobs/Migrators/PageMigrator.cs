@@ -27,7 +27,7 @@ public class PageMigrator : TopicMigratorBase
     public override async Task ExtractAsync(MigrationContext context)
     {
         await BeginExtractAsync(context);
-        var count = await ExtractPagedAsync(context, "pages", GqlQuery.Pages, null,
+        var count = await ExtractPagedAsync(context, ShopifyQueries.Pages, "pages", null,
             ShopifyMigrationDefaults.PageSize, (node, position) => Task.FromResult(
                 (IList<MigrationStaging>)new List<MigrationStaging>
                 {
@@ -56,7 +56,7 @@ public class PageMigrator : TopicMigratorBase
                     : " The page has body content."),
                 null, ShopifyEntityType.Page, row.ShopifyGid);
             if (!string.IsNullOrEmpty(handle))
-                await _redirectService.UpsertAsync(context.StoreId, "/pages/" + handle, NopMigrationRouteNames.Page,
+                await _redirectService.UpsertAsync(context.StoreId, "/pages/" + handle, "/",
                     RedirectKind.Page, null, 0, 0, context.Run.Id);
             return LoadResult.Skipped("unpublished", 0);
         }
@@ -117,14 +117,14 @@ public class PageMigrator : TopicMigratorBase
         {
             await _topicService.InsertTopicAsync(topic);
             await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Page, row.ShopifyGid,
-                NopMigrationDefaults.EntityPage, topic.Id, context.Run.Id, createdByPlugin, handle ?? string.Empty,
+                nameof(Topic), topic.Id, context.Run.Id, createdByPlugin, handle ?? string.Empty,
                 updatedAt: null, contentHash: string.Empty);
         }
         else
             await _topicService.UpdateTopicAsync(topic);
 
         if (isNew || settings.OverwriteAdminEditableFields
-            || string.IsNullOrEmpty(await _services.UrlRecordService.GetActiveSlugAsync(topic.Id, NopMigrationDefaults.EntityPage, 0)))
+            || string.IsNullOrEmpty(await _services.UrlRecordService.GetActiveSlugAsync(topic.Id, nameof(Topic), 0)))
             await _services.SlugHelper.EnsureSlugAsync(topic, handle, title);
 
         await SaveStoreMappingAsync(context, topic);
@@ -139,9 +139,9 @@ public class PageMigrator : TopicMigratorBase
             ["isPublished"] = ShopifyJson.Str(json, "isPublished"),
             ["templateSuffix"] = topic.SystemName
         };
-        await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Page, row.ShopifyGid, NopMigrationDefaults.EntityPage,
+        await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Page, row.ShopifyGid, nameof(Topic),
             topic.Id, context.Run.Id, createdByPlugin,
-            handle ?? string.Empty, updatedAt: updatedAt, contentHash: hash, extrasJson: extras.ToJsonString());
+            handle ?? string.Empty, updatedAt: updatedAt, contentHash: hash, extraJson: extras.ToJsonString());
 
         return isNew ? LoadResult.Inserted(topic.Id) : LoadResult.Updated(topic.Id);
     }

@@ -26,6 +26,8 @@ public class PolicyMigrator : TopicMigratorBase
         ["CONTACT_INFORMATION"] = "ContactUs",
         ["LEGAL_NOTICE"] = "ConditionsOfUse",
         ["SALES_CHANNEL_TERMS"] = "Sales",
+        ["PRIVACY_POLICY"] = "PrivacyInfo",
+        ["TERMS_OF_SERVICE"] = "ConditionsOfUse",
     };
     public PolicyMigrator(
         MigrationServices services,
@@ -66,7 +68,7 @@ public class PolicyMigrator : TopicMigratorBase
         await BeginExtractAsync(context);
         await _services.StagingService.DeleteStepAsync(context.Run.Id, StepType);
 
-        var data = await _services.Client.QueryDataAsync(context.Settings, GraphQlQueries.Queries.Policies, null, fullCatalog: false, token: context.CancellationToken);
+        var data = await _services.Client.QueryDataAsync(context.Settings, ShopifyQueries.ShopPolicies, null, false, context.CancellationToken);
         var rows = new List<MigrationStaging>();
         foreach (var item in ShopifyJson.Arr(data, "shop.shopPolicies"))
         {
@@ -184,13 +186,13 @@ public class PolicyMigrator : TopicMigratorBase
             await _topicService.UpdateTopicAsync(topic);
 
         // SEO slug: only for the plugin's own topics, when new, missing, or OverwriteAdminEditableFields is on.
-        if (createdByPlugin && (isNew || settings.OverwriteAdminEditableFields || string.IsNullOrEmpty(await _services.UrlRecordService.GetActiveSlugAsync(topic.Id, KnownNopEntityName.Topic, 0))))
+        if (createdByPlugin && (isNew || settings.OverwriteAdminEditableFields || string.IsNullOrEmpty(await _services.UrlRecordService.GetActiveSlugAsync(topic.Id, nameof(Topic), 0))))
             await _services.SlugHelper.EnsureSlugAsync(topic, handle, title);
 
         if (createdByPlugin)
             await SaveStoreMappingAsync(context, topic);
 
-        await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Policy, row.ShopifyGid, KnownNopEntityName.Topic, topic.Id,
+        await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Policy, row.ShopifyGid, nameof(Topic), topic.Id,
             context.Run.Id, createdByPlugin, handle, 0, updatedAt, hash, extra.ToJsonString());
         return isNew ? LoadResult.Inserted(topic.Id) : LoadResult.Updated(topic.Id);
     }

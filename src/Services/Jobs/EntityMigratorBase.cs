@@ -621,7 +621,7 @@ public abstract class EntityMigratorBase : IEntityMigrator
     #region Images
 
     /// <summary>Downloads the given image URLs with bounded parallelism, returning the bytes and content type for each resolved URL.</summary>
-    protected async Task<IDictionary<string, (byte[]? Bytes, string? MimeType, string? Error)>> DownloadImagesAsync(
+    protected async Task<IDictionary<string, (byte[]? Data, string? MimeType, string? Error)>> DownloadImagesAsync(
         MigrationContext context,
         IEnumerable<string> urls)
     {

@@ -55,10 +55,10 @@ public class BlogMigrator : EntityMigratorBase
 
 		var rows = new List<MigrationStaging>
 		{
-			NewRow(context, ShopifyEntityType.Article, gid, ShopifyJson.Str(node, "handle"), position, node.GetRawText()),
+			NewRow(context, ShopifyEntityType.Article, gid, ShopifyJson.Str(node, "blog.handle"), position, node.GetRawText()),
 		};
 
-		if (!context.Settings.ImportBlogComments || (ShopifyJson.Int(node, "commentCount") ?? 0) == 0)
+		if (!context.Settings.ImportBlogComments || (ShopifyJson.Int(node, "commentsCount.count") ?? 0) == 0)
 			return rows;
 
 		string? commentCursor = null;
@@ -67,15 +67,15 @@ public class BlogMigrator : EntityMigratorBase
 
 		do
 		{
-			page = await _services.Client.QueryDataAsync(context.Settings, ShopifyMigrationQueries.ArticleComments,
-				new Dictionary<string, object?> { ["id"] = gid, ["count"] = ShopifyMigrationDefaults.PageSize, ["after"] = commentCursor }, false, context.CancellationToken);
+			page = await _services.Client.QueryDataAsync(context.Settings, ShopifyQueries.ArticleComments,
+				new Dictionary<string, object?> { ["id"] = gid, ["first"] = ShopifyMigrationDefaults.PageSize, ["after"] = commentCursor }, false, context.CancellationToken);
 
-			foreach (var comment in ShopifyJson.Nodes(page, "comments"))
+			foreach (var comment in ShopifyJson.Nodes(page, "article.comments"))
 				rows.Add(NewRow(context, ShopifyEntityType.Comment, ShopifyJson.Str(comment, "id")!, gid, commentIndex++, comment.GetRawText()));
 
-			commentCursor = ShopifyJson.Str(page, "endCursor");
+			commentCursor = ShopifyJson.Str(page, "article.comments.pageInfo.endCursor");
 		}
-		while (ShopifyJson.Bool(page, "hasNextPage") && !string.IsNullOrEmpty(commentCursor));
+		while (ShopifyJson.Bool(page, "article.comments.pageInfo.hasNextPage") && !string.IsNullOrEmpty(commentCursor));
 
 		return rows;
 	}
@@ -131,12 +131,12 @@ public class BlogMigrator : EntityMigratorBase
 		if (!context.Settings.EmbedArticleImageInBody || !context.Settings.DownloadImages)
 			return string.Empty;
 
-		var url = ShopifyJson.Str(json, "imageUrl");
+		var url = ShopifyJson.Str(json, "image.url");
 
 		if (string.IsNullOrEmpty(url))
 			return string.Empty;
 
-		var alt = ShopifyJson.Str(json, "imageAltText") ?? title;
+		var alt = ShopifyJson.Str(json, "image.altText") ?? title;
 		var imageGid = ShopifyMigrationDefaults.ArticleImageGidPrefix + ShopifyGid.LegacyId(row.ShopifyGid);
 
 		var imageMap = await _services.MapService.GetAsync(context.StoreId, imageGid);
@@ -147,7 +147,7 @@ public class BlogMigrator : EntityMigratorBase
 		if (picture == null || imageMap!.ExtraJson != url)
 		{
 			// Download the image again when the picture is missing or its source URL changed.
-			var imageBytes = (await DownloadImagesAsync(context, new CandidateProperty<string>(url)))[url];
+			var imageBytes = (await DownloadImagesAsync(context, [url]))[url];
 
 			if (imageBytes.Data == null)
 			{
@@ -157,21 +157,21 @@ public class BlogMigrator : EntityMigratorBase
 			}
 
 			picture = picture == null
-				? await InsertPictureAsync(imageBytes.Data, imageBytes.FileName!, title, alt)
-				: await _services.PictureService.UpdatePictureAsync(picture.Id, imageBytes.Data, imageBytes.FileName!, await _services.PictureService.GetPictureSeNameAsync(title), alt.SingleLine(), alt.SingleLine(), true);
+				? await InsertPictureAsync(imageBytes.Data, imageBytes.MimeType!, title, alt)
+				: await _services.PictureService.UpdatePictureAsync(picture.Id, imageBytes.Data, imageBytes.MimeType!, await _services.PictureService.GetPictureSeNameAsync(title), HtmlHelper.SingleLine(alt), HtmlHelper.SingleLine(alt), true);
 
-			await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Picture, imageGid, ShopifyMigrationDefaults.BlogPostSlugKey, picture.Id, context.Run.Id, true, null, nopParentId: postId, extraJson: url);
+			await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Picture, imageGid, ShopifyMigrationDefaults.UrlRecord.Picture, picture.Id, context.Run.Id, true, null, parentNopEntityId: postId, extraJson: url);
 		}
 		
 		var pictureUrl = await _services.PictureService.GetPictureUrlAsync(picture.Id, targetSize: 0, showDefaultPicture: true, storeLocation: context.TargetStore?.Url);
 
-		return $"<figure><img src=\"{WebUtility.HtmlEncode(pictureUrl)}\" alt=\"{WebUtility.HtmlEncode(alt.SingleLine())}\" /></figure>";
+		return $"<figure><img src=\"{WebUtility.HtmlEncode(pictureUrl)}\" alt=\"{WebUtility.HtmlEncode(HtmlHelper.SingleLine(alt))}\" /></figure>";
 	}
 
 	protected async Task<Customer> GetCommentAuthorAsync(MigrationContext context, JsonElement comment)
 	{
-		var name = ShopifyJson.Str(comment, "authorName");
-		var email = ShopifyJson.Str(comment, "authorEmail")?.Trim().ToLowerInvariant();
+		var name = ShopifyJson.Str(comment, "author.name");
+		var email = ShopifyJson.Str(comment, "author.email")?.Trim().ToLowerInvariant();
 
 		var hasEmail = !string.IsNullOrEmpty(email) && CommonHelper.IsValidEmail(email);
 
@@ -258,7 +258,7 @@ public class BlogMigrator : EntityMigratorBase
 				var text = ShopifyJson.Str(comment, "body");
 
 				if (string.IsNullOrWhiteSpace(text))
-					text = ShopifyJson.Str(comment, "bodyHtml").TextFromHtml();
+					text = HtmlHelper.TextFromHtml(ShopifyJson.Str(comment, "bodyHtml"));
 
 				if (string.IsNullOrWhiteSpace(text))
 				{
@@ -287,7 +287,7 @@ public class BlogMigrator : EntityMigratorBase
 					["status"] = status,
 				};
 
-				await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Comment, row.ShopifyGid, ShopifyMigrationDefaults.BlogIdKey, blogComment.Id, context.Run.Id, true, null, nopParentId: post.Id, extraJson: extra.ToJsonString());
+				await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Comment, row.ShopifyGid, ShopifyMigrationDefaults.BlogIdKey, blogComment.Id, context.Run.Id, true, null, parentNopEntityId: post.Id, extraJson: extra.ToJsonString());
 			}
 		}
 
@@ -300,7 +300,7 @@ public class BlogMigrator : EntityMigratorBase
 		var settings = context.Settings;
 		var blogs = await GetBlogsAsync(context);
 
-		var blogHandle = ShopifyJson.Str(json, "blogHandle") ?? row.ParentGid;
+		var blogHandle = ShopifyJson.Str(json, "blog.handle") ?? row.ParentGid;
 		JsonElement? blog = blogHandle != null && blogs.TryGetValue(blogHandle, out var blogNode) ? blogNode : null;
 		var blogTitle = ShopifyJson.Str(json, "blogTitle") ?? (blog.HasValue ? ShopifyJson.Str(blog.Value, "title") : null) ?? "blog";
 
@@ -327,7 +327,7 @@ public class BlogMigrator : EntityMigratorBase
 
 		// Unpublished Shopify articles are created hidden from the storefront.
 		var visible = ShopifyJson.Bool(json, "isPublished");
-		var htmlContent = HtmlHelper.Sanitize(ShopifyJson.Str(json, "contentHtml"), settings.SanitizeHtml);
+		var htmlContent = HtmlHelper.Sanitize(ShopifyJson.Str(json, "body"), settings.SanitizeHtml);
 		var sanitizedSummary = HtmlHelper.Sanitize(ShopifyJson.Str(json, "summary"), settings.SanitizeHtml);
 		var plainText = HtmlHelper.TextFromHtml(string.IsNullOrWhiteSpace(sanitizedSummary) ? htmlContent : sanitizedSummary);
 
@@ -337,7 +337,7 @@ public class BlogMigrator : EntityMigratorBase
 		post.BodyOverview = string.IsNullOrWhiteSpace(sanitizedSummary)
 			? HtmlHelper.Encode(HtmlHelper.Truncate(plainText, 300))
 			: sanitizedSummary;
-		post.Tags = GetTags(json, blogTitle, blogs.Count);
+		post.Tags = GetTags(json, blogHandle, blogs.Count);
 
 		var commentPolicy = blog.HasValue ? ShopifyJson.Str(blog.Value, "commentPolicy") : null;
 		post.AllowComments = !string.Equals(commentPolicy, "CLOSED", StringComparison.OrdinalIgnoreCase);
@@ -358,7 +358,7 @@ public class BlogMigrator : EntityMigratorBase
 		{
 			await _blogService.InsertBlogPostAsync(post);
 
-			await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Article, row.ShopifyGid, ShopifyMigrationDefaults.BlogPostSlugKey, post.Id, context.Run.Id, map?.CreatedByPlugin ?? true, blogTitle + "/" + handle, sourceContentHash: string.Empty);
+			await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Article, row.ShopifyGid, ShopifyMigrationDefaults.BlogPostSlugKey, post.Id, context.Run.Id, map?.CreatedByPlugin ?? true, blogHandle + "/" + handle, contentHash: string.Empty);
 		}
 
 		post.Body = await GetImageHtmlAsync(context, row, json, title, post.Id) + htmlContent;
@@ -381,11 +381,11 @@ public class BlogMigrator : EntityMigratorBase
 		{
 			["blogHandle"] = blogHandle,
 			["blogTitle"] = blogTitle,
-			["authorName"] = ShopifyJson.Str(json, "authorName"),
+			["authorName"] = ShopifyJson.Str(json, "author.name"),
 			["publishedAt"] = ShopifyJson.Str(json, "publishedAt"),
 		};
 
-		await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Article, row.ShopifyGid, ShopifyMigrationDefaults.BlogPostSlugKey, post.Id, context.Run.Id, map?.CreatedByPlugin ?? true, blogTitle + "/" + handle, sourceUpdatedOnUtc: summary, sourceContentHash: contentHash, extraJson: extra.ToJsonString());
+		await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Article, row.ShopifyGid, ShopifyMigrationDefaults.BlogPostSlugKey, post.Id, context.Run.Id, map?.CreatedByPlugin ?? true, blogHandle + "/" + handle, updatedAt: summary, contentHash: contentHash, extraJson: extra.ToJsonString());
 
 		await LoadCommentsAsync(context, row.ShopifyGid, post);
 
@@ -424,7 +424,7 @@ public class BlogMigrator : EntityMigratorBase
 
 			var rows = new List<MigrationStaging>();
 
-			await foreach (var page in _services.PagedReader.ReadPagesAsync(context.Settings, ShopifyMigrationQueries.Blogs, "blogs",
+			await foreach (var page in _services.PagedReader.ReadPagesAsync(context.Settings, ShopifyQueries.Blogs, "blogs",
 				null, ShopifyMigrationDefaults.PageSize, null, false, context.CancellationToken))
 			{
 				rows.AddRange(page.Nodes.Select(blog => NewRow(context, ShopifyEntityType.Blog, ShopifyJson.Str(blog, "handle")!, null, rows.Count, blog.GetRawText())));
@@ -432,12 +432,12 @@ public class BlogMigrator : EntityMigratorBase
 
 			await _services.StagingService.InsertBatchAsync(rows);
 
-			step.Expected = rows.Sum(blog => ShopifyJson.Int(ShopifyJson.Parse(blog.Json), "articlesCount") ?? 0);
+			step.Expected = rows.Sum(blog => ShopifyJson.Int(ShopifyJson.Parse(blog.Json), "articlesCount.count") ?? 0);
 
 			await SaveStepAsync(context);
 		}
 
-		var count = await ExtractPagedAsync(context, ShopifyMigrationQueries.Articles, "articles", pageSize: ShopifyMigrationDefaults.PageSize,
+		var count = await ExtractPagedAsync(context, ShopifyQueries.Articles, "articles", pageSize: ShopifyMigrationDefaults.PageSize,
 			flatten: (node, position) => FlattenArticleAsync(context, node, position));
 
 		await EndExtractAsync(context, count);
@@ -462,7 +462,7 @@ public class BlogMigrator : EntityMigratorBase
 				["handle"] = ShopifyJson.Str(blog, "handle"),
 			};
 
-			await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Blog, handle, ShopifyMigrationDefaults.BlogIdKey, 0, context.Run.Id, true, ShopifyJson.Str(blog, "title") ?? string.Empty, extraJson: extra.ToJsonString());
+			await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Blog, handle, ShopifyMigrationDefaults.BlogIdKey, 0, context.Run.Id, true, handle, extraJson: extra.ToJsonString());
 		}
 
 		await LoadRootsAsync(context, [ShopifyEntityType.Article], ShopifyMigrationDefaults.LoadBatchDefault, async batch =>

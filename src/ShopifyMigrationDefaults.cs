@@ -605,12 +605,12 @@ public class ShopifyMigrationDefaults
     /// <summary>
     /// Gets the cache key for redirect lookups
     /// </summary>
-    public static CacheKey RedirectCacheKey => new("Nop.plugin.zendatra.shopify.redirect");
+    public static CacheKey RedirectCacheKey => new("Nop.plugin.zendatra.shopify.redirect.{0}");
 
     /// <summary>
     /// Gets the cache key for the handle set
     /// </summary>
-    public static CacheKey RedirectHandleCacheKey => new("Nop.plugin.zendatra.shopify.redirect.handles");
+    public static CacheKey RedirectHandleCacheKey => new("Nop.plugin.zendatra.shopify.redirect.handles.{0}-{1}-{2}");
 
     /// <summary>
     /// Gets the default prefix of cache keys handled by nopCommerce's static cache

@@ -1,3 +1,4 @@
+using System.Net;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Jobs;
@@ -80,5 +81,67 @@ public class ContentTests
         Assert.Equal(MigrationRunStatus.Completed, (await RemoveAsync(host, 0, true)).Status);
 
         Assert.Equal(["0|0|0"], await host.QueryAsync("SELECT concat((SELECT count(*) FROM \"BlogPost\"), '|', (SELECT count(*) FROM \"BlogComment\"), '|', (SELECT count(*) FROM \"Picture\"))"));
+    }
+
+    [Fact]
+    public async Task MenusBecomeMenusWithNestedItemsAndUndoRestoresTheStockMenuAsync()
+    {
+        await using var shop = await TestShop.StartAsync();
+        await using var host = await NopHost.StartAsync(shop);
+
+        var run = await host.RunAsync(MigrationRunMode.Normal, MigrationStepType.Pages, MigrationStepType.Policies, MigrationStepType.Menus);
+
+        Assert.Equal(MigrationRunStatus.Completed, run.Status);
+        // collections and products are not migrated here, so their items keep the old Shopify paths (the redirects answer them)
+        Assert.Equal(["Main menu|-|Home|Homepage", "Main menu|-|Shop|/collections/summer-picks", "Main menu|Shop|Classic Tee|/products/classic-tee",
+                "Main menu|Shop|Northwind|/collections/northwind", "Main menu|Northwind|Wool Beanie|/products/wool-beanie", "Main menu|-|About|/about-us",
+                "Main menu|-|News|Blog", "Footer menu|-|Search|ProductSearch", "Footer menu|-|Shipping FAQ|/", "Footer menu|-|Refund policy|/refund-policy",
+                "Footer menu|-|Instagram|https://social.example/demo-outfitters"],
+            await host.QueryAsync("SELECT concat(m.\"Name\", '|', coalesce(p.\"Title\", '-'), '|', i.\"Title\", '|', coalesce(i.\"Url\", i.\"RouteName\")) FROM \"MenuItem\" i " +
+                "JOIN \"Menu\" m ON m.\"Id\" = i.\"MenuId\" LEFT JOIN \"MenuItem\" p ON p.\"Id\" = i.\"ParentId\" ORDER BY i.\"Id\""));
+        const string menus = "SELECT concat(\"Name\", '|', \"Published\", '|', \"Deleted\") FROM \"Menu\" ORDER BY \"Id\"";
+        Assert.Equal(["Main menu|f|f", "Information|t|f", "Categories|f|f", "Main menu|t|f", "Footer menu|t|f"], await host.QueryAsync(menus));
+
+        Assert.Equal(MigrationRunStatus.Completed, (await RemoveAsync(host, run.Id)).Status);
+
+        Assert.Equal(["Main menu|t|f", "Information|t|f", "Categories|f|f", "Main menu|t|t", "Footer menu|t|t"], await host.QueryAsync(menus));
+        Assert.Equal(["0"], await host.QueryAsync("SELECT count(*) FROM \"MenuItem\""));
+    }
+
+    [Fact]
+    public async Task TranslationsAndRedirectsLandOnTheStorefrontUntilClearedAsync()
+    {
+        await using var shop = await TestShop.StartAsync();
+        await using var host = await NopHost.StartAsync(shop);
+        var german = await AddGermanAsync(host);
+
+        var run = await host.RunAsync(MigrationRunMode.Normal, MigrationStepType.Pages, MigrationStepType.Blogs, MigrationStepType.Policies,
+            MigrationStepType.Menus, MigrationStepType.Redirects, MigrationStepType.Translations);
+
+        Assert.Equal(MigrationRunStatus.Completed, run.Status);
+        var localized = await host.QueryAsync($"SELECT concat(\"LocaleKeyGroup\", '.', \"LocaleKey\", '=', \"LocaleValue\") FROM \"LocalizedProperty\" WHERE \"LanguageId\" = {german.Id}");
+        Assert.Contains("Topic.Title=Über uns", localized);
+        Assert.Contains("Topic.Body=<p>Wir machen <em>einfache</em> Kleidung, die hält.</p>", localized);
+        Assert.Contains("Topic.Body=<p>Rücksendungen sind innerhalb von 30 Tagen nach Lieferung möglich.</p>", localized);
+        Assert.Contains("MenuItem.Title=Über uns", localized);
+        Assert.Equal(["Die Sommerkollektion ist da"], await host.QueryAsync($"SELECT \"Title\" FROM \"BlogPost\" WHERE \"LanguageId\" = {german.Id}"));
+        var redirects = await host.QueryAsync("SELECT concat(\"SourcePath\", '>', \"TargetUrl\") FROM \"ZENDATRA_ShopifyMigration_Redirect\"");
+        Assert.Contains("/old-tee>/products/classic-tee", redirects);
+        Assert.Contains("/pages/about>/about-us", redirects);
+        Assert.Contains("/policies/terms-of-service>/conditionsofuse", redirects);
+        Assert.Contains("/blogs/news/summer-collection-launch>/summer-collection-launch", redirects);
+
+        var moved = await host.Client.GetAsync("/pages/about-us?utm_source=mail&variant=7");
+        Assert.Equal(HttpStatusCode.MovedPermanently, moved.StatusCode);
+        Assert.Equal("/about-us?utm_source=mail", moved.Headers.Location?.OriginalString);
+        Assert.Contains("<h1>About us</h1>", await host.Client.GetStringAsync(moved.Headers.Location));
+        Assert.Equal(["1"], await host.QueryAsync("SELECT \"HitCount\" FROM \"ZENDATRA_ShopifyMigration_Redirect\" WHERE \"SourcePath\" = '/pages/about-us'"));
+        Assert.Equal(HttpStatusCode.NotFound, (await host.Client.GetAsync("/pages/no-such-page")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await host.Client.GetAsync("/search")).StatusCode); // a nopCommerce route, though Shopify's /search has a row
+
+        Assert.Equal(MigrationRunStatus.Completed, (await RemoveAsync(host, 0, true)).Status);
+
+        Assert.Equal(["0|0|0"], await host.QueryAsync("SELECT concat((SELECT count(*) FROM \"ZENDATRA_ShopifyMigration_Redirect\"), '|', (SELECT count(*) FROM \"LocalizedProperty\"), '|', (SELECT count(*) FROM \"BlogPost\"))"));
+        Assert.Equal(HttpStatusCode.NotFound, (await host.Client.GetAsync("/pages/about-us")).StatusCode);
     }
 }

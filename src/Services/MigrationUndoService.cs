@@ -118,11 +118,10 @@ public class MigrationUndoService
                 }
                 break;
             case nameof(MenuItem):
+                // an item may be gone with its menu or parent already; its localized values go all the same
                 if (await _menuService.GetMenuItemByIdAsync(map.NopEntityId) is { } menuItem)
-                {
                     await _menuService.DeleteMenuItemAsync(menuItem);
-                    await DeleteDependantsAsync(nameof(MenuItem), menuItem.Id);
-                }
+                await DeleteDependantsAsync(nameof(MenuItem), map.NopEntityId);
                 break;
         }
     }

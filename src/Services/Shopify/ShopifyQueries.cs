@@ -304,16 +304,17 @@ public static class ShopifyQueries
       collections { edges { node { id } } }
     } } } }";
 
-    /// <summary>Translatable product content with the translations of each given locale, as one bulk query.</summary>
+    /// <summary>Translatable content of one resource type with the translations of each given locale (aliased translations{locale}), paged.</summary>
     public static string Translatable(IEnumerable<string> locales)
     {
         var fragments = new System.Text.StringBuilder();
         foreach (string locale in locales)
         {
             fragments.Append($@"
-        {LocaleAlias(locale)}: translations(locale: ""{locale}"") {{ key value outdated }}");
+        translations{LocaleAlias(locale)}: translations(locale: ""{locale}"") {{ key value locale outdated }}");
         }
-        return @"{ translatableResources(resourceType: PRODUCT) { edges { node { resourceId translatableContent { key value digest locale }" + fragments.ToString() + @" } } } }";
+        return @"query Translatable($first: Int!, $after: String, $resourceType: TranslatableResourceType!) { translatableResources(first: $first, after: $after, resourceType: $resourceType) {
+  pageInfo { hasNextPage endCursor } nodes { resourceId translatableContent { key value digest locale }" + fragments.ToString() + @" } } }";
     }
 
     /// <summary>GraphQL aliases are plain identifiers, so escape a locale tag (ru-RU -> ru_RU).</summary>

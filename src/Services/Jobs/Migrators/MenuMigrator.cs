@@ -28,8 +28,8 @@ public class MenuMigrator(MigrationServices services, IMenuService menuService, 
         await _services.StagingService.DeleteStepAsync(context.Run.Id, StepType);
 
         var rows = new List<MigrationStaging>();
-        await foreach (var page in _services.PagedReader.ReadPagesAsync(context.Settings, ShopifyMigrationDefaults.MenuQuery,
-            ShopifyMigrationDefaults.MenusName, null, ShopifyMigrationDefaults.PageSize, null, false, context.CancellationToken))
+        await foreach (var page in _services.PagedReader.ReadPagesAsync(context.Settings, ShopifyQueries.Menus,
+            "menus", null, ShopifyMigrationDefaults.PageSize, null, false, context.CancellationToken))
         {
             rows.AddRange(page.Nodes.Select(menu => NewRow(context, ShopifyEntityType.Menu, ShopifyJson.Str(menu, "id"), null,
                 rows.Count, menu.GetRawText())));
@@ -95,7 +95,7 @@ public class MenuMigrator(MigrationServices services, IMenuService menuService, 
                     foreach (var other in existing.Item1.Where(other => other.Id != menu.Id && other.Published))
                     {
                         if (await _menuHelper.SetPublishedAsync(context.StoreId, context.Run.Id, other, false))
-                            await LogAsync(context, MigrationLogLevel.Information, $"Unpublished plugin-shopify menu '{other.Name}' replaced by '{name}'.", null, ShopifyEntityType.Menu, row.ShopifyGid, other.Id);
+                            await LogAsync(context, MigrationLogLevel.Info, $"Unpublished plugin-shopify menu '{other.Name}' replaced by '{name}'.", null, ShopifyEntityType.Menu, row.ShopifyGid, other.Id);
                     }
                 }
 
@@ -136,7 +136,7 @@ public class MenuMigrator(MigrationServices services, IMenuService menuService, 
             ["skippedItems"] = skipped
         };
         await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Menu, row.ShopifyGid, "Menu",
-            menu.Id, context.Run.Id, map?.CreatedByPlugin ?? true, shopifyHandle, 0, contentHash: hash, json: detail.ToJsonString());
+            menu.Id, context.Run.Id, map?.CreatedByPlugin ?? true, shopifyHandle, 0, contentHash: hash, extraJson: detail.ToJsonString());
 
         return insert ? LoadResult.Inserted(menu.Id) : LoadResult.Updated(menu.Id);
     }
@@ -169,7 +169,7 @@ public class MenuMigrator(MigrationServices services, IMenuService menuService, 
             if (!await FillItemAsync(context, menuItem, item, menuType))
             {
                 skipped++;
-                await LogAsync(context, MigrationLogLevel.Information, $"Menu item '{title}' with Shopify target '{ShopifyJson.Str(item, "url")}' was skipped in menu '{menu.Name}'.", null, ShopifyEntityType.Menu, gid);
+                await LogAsync(context, MigrationLogLevel.Info, $"Menu item '{title}' with Shopify target '{ShopifyJson.Str(item, "url")}' was skipped in menu '{menu.Name}'.", null, ShopifyEntityType.Menu, gid);
                 continue;
             }
 
@@ -183,7 +183,7 @@ public class MenuMigrator(MigrationServices services, IMenuService menuService, 
 
             kept.Add(menuItem.Id);
             if (!string.IsNullOrEmpty(gid))
-                await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Menu, gid, "MenuItem", menuItem.Id, context.Run.Id, parentId: menu.Id, json: new JsonObject { ["title"] = ShopifyJson.Str(item, "title"), ["url"] = ShopifyJson.Str(item, "url") }.ToJsonString());
+                await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Menu, gid, "MenuItem", menuItem.Id, context.Run.Id, parentNopEntityId: menu.Id, extraJson: new JsonObject { ["title"] = ShopifyJson.Str(item, "title"), ["url"] = ShopifyJson.Str(item, "url") }.ToJsonString());
 
             skipped += await SaveItemsAsync(context, menu, menuType, ShopifyJson.Arr(item, "items"), menuItem.Id, existing, kept);
         }
@@ -212,7 +212,7 @@ public class MenuMigrator(MigrationServices services, IMenuService menuService, 
             case ShopifyMigrationDefaults.MenuItemFrontpage:
                 return SetRoute("Homepage");
             case ShopifyMigrationDefaults.MenuItemSearch:
-                return SetRoute("ProductSearchB");
+                return SetRoute("ProductSearch");
             case ShopifyMigrationDefaults.MenuItemAllCollections:
                 return SetRoute("AllCategories");
             case ShopifyMigrationDefaults.MenuItemCatalog:

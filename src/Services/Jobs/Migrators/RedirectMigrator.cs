@@ -60,7 +60,7 @@ public class RedirectMigrator : EntityMigratorBase
             {
                 entityName = resolved.Value.EntityName;
                 entityId = resolved.Value.EntityId;
-                target = resolved.Value.Path;
+                target = resolved.Value.TargetUrl;
             }
         }
 
@@ -68,7 +68,7 @@ public class RedirectMigrator : EntityMigratorBase
             RedirectKind.ShopifyRedirect, entityName, entityId, 0, context.Run.Id, context.Settings.OverwriteExisting);
 
         await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.UrlRedirect, row.ShopifyGid,
-            MigrationDataKind.UrlRedirect, redirect.Id, context.Run.Id, created,
+            nameof(MigrationRedirect), redirect.Id, context.Run.Id, created,
             MigrationRedirectService.NormalizePath(path), 0);
 
         return created ? LoadResult.Inserted(redirect.Id) : LoadResult.Updated(redirect.Id);
@@ -126,8 +126,8 @@ public class RedirectMigrator : EntityMigratorBase
 
         var total = await ExtractWithFallbackAsync(context,
             ShouldUseBulk(context, MigrationStepType.Redirects),
-            () => ExtractBulkAsync(context, "urlRedirects", (line, gid, parentGid) => (ShopifyEntityType.UrlRedirect, gid)),
-            () => ExtractPagedAsync(context, CatalogQueries.Redirects, "urlRedirects", null, ShopifyMigrationDefaults.MaxPageSize,
+            () => ExtractBulkAsync(context, ShopifyQueries.UrlRedirectsBulk, (line, gid, parentGid) => (ShopifyEntityType.UrlRedirect, gid), "urlRedirects"),
+            () => ExtractPagedAsync(context, ShopifyQueries.UrlRedirectsPaged, "urlRedirects", null, ShopifyMigrationDefaults.MaxPageSize,
                 (node, position) => Task.FromResult<IList<MigrationStaging>>(new List<MigrationStaging>
                 {
                     NewRow(context, ShopifyEntityType.UrlRedirect, ShopifyJson.Str(node, "id"), null, position, node.GetRawText())
@@ -169,17 +169,18 @@ public class RedirectMigrator : EntityMigratorBase
         // 2. Pages, policies and articles always.
         created += await AddEntityRowsAsync(context, ShopifyEntityType.Page, RedirectKind.Page, "Topic", "/pages/{0}");
         created += await AddEntityRowsAsync(context, ShopifyEntityType.Policy, RedirectKind.Policy, "Topic", "/policies/{0}");
-        created += await AddEntityRowsAsync(context, ShopifyEntityType.Article, RedirectKind.Article, "BlogPost", "/blogs/{0}/{0}");
+        created += await AddEntityRowsAsync(context, ShopifyEntityType.Article, RedirectKind.Article, "BlogPost", "/blogs/{0}");
 
         // 3. Products and collections only when enabled in the settings.
         if (context.Settings.MaterializeProductRedirects)
         {
-            created += await AddEntityRowsAsync(context, ShopifyEntityType.Collection, RedirectKind.Collection, "ProductCategory", "/collections/{0}");
+            created += await AddEntityRowsAsync(context, ShopifyEntityType.Collection, RedirectKind.Collection, "Category", "/collections/{0}");
             created += await AddEntityRowsAsync(context, ShopifyEntityType.Product, RedirectKind.Product, "Product", "/products/{0}");
         }
 
         await _redirectService.ClearCacheAsync();
 
+        context.Bag["RedirectCount"] = created + context.Step.Succeeded;
         context.Step.Message = $"{created} materialised redirect(s)";
         await SaveStepAsync(context);
         await LogAsync(context, MigrationLogLevel.Info, context.Step.Message);

@@ -59,7 +59,6 @@ public class ShopMigrator : EntityMigratorBase
             {
                 var locales = await _services.Client.QueryDataAsync(settings, "query { shopLocales { locale primary } }", cancellationToken: context.CancellationToken);
                 shop.Locales = locales.Arr("shopLocales")
-                    .Where(locale => locale.Bool("primary", false))
                     .Select(locale => (Locale: locale.Str("locale"), Primary: locale.Bool("primary", false)))
                     .ToList();
             }

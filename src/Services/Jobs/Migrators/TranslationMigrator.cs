@@ -70,7 +70,7 @@ public class TranslationMigrator : EntityMigratorBase
     protected async Task<IList<(string Locale, Language Language)>> GetLocalesAsync(MigrationContext context)
         => await context.GetOrAddAsync("translation.locales", async () =>
         {
-            var result = new List<(string, Language)>();
+            var result = new List<(string Locale, Language Language)>();
 
             foreach (var (locale, primary) in context.Shop?.Locales ?? [])
             {
@@ -100,7 +100,7 @@ public class TranslationMigrator : EntityMigratorBase
 
         foreach (var (type, entity) in _resourceTypes)
         {
-            if (type == "MENU" && !context.Settings.ImportOptionTranslations)
+            if (type is "PRODUCT_OPTION" or "PRODUCT_OPTION_VALUE" && !context.Settings.ImportOptionTranslations)
                 continue;
 
             var mapped = await _services.MapService.GetForUndoAsync(0, context.StoreId, [entity], 0, 1);
@@ -200,7 +200,7 @@ public class TranslationMigrator : EntityMigratorBase
                     return false;
 
                 saved |= await SaveValueAsync(topic, item => item.Body,
-                    translations, type == "PAGE" ? "body" : "body_html", languageId, Html);
+                    translations, type == "SHOP_POLICY" ? "body" : "body_html", languageId, Html);
 
                 saved |= await SaveValueAsync(topic, item => item.MetaTitle, translations, "meta_title", languageId, Fit);
                 saved |= await SaveValueAsync(topic, item => item.MetaDescription, translations, "meta_description", languageId);
@@ -329,7 +329,7 @@ public class TranslationMigrator : EntityMigratorBase
 
         await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.ArticleTranslation,
             translationGid, nameof(BlogPost), existing.Id, context.Run.Id, createdByPlugin: true,
-            nopEntityParentId: post.Id, relatedData: new JsonObject { ["locale"] = locale, ["nopLanguageId"] = post.Id }.ToJsonString());
+            parentNopEntityId: post.Id, extraJson: new JsonObject { ["locale"] = locale, ["nopLanguageId"] = language.Id }.ToJsonString());
 
         return isNew ? LoadOutcome.Inserted : LoadOutcome.Updated;
     }
@@ -422,8 +422,8 @@ public class TranslationMigrator : EntityMigratorBase
                 try
                 {
                     await foreach (var page in _services.PagedReader.ReadPagesAsync(context.Settings, query,
-                                       "translatableResourcesByIds", new Dictionary<string, object?> { ["resourceType"] = type },
-                                       pageSize, cursor, cancellationToken: context.CancellationToken))
+                                       "translatableResources", new Dictionary<string, object?> { ["resourceType"] = type },
+                                       pageSize, cursor, false, context.CancellationToken))
                     {
                         var items = new List<MigrationStaging>();
 

@@ -1,5 +1,10 @@
+using System.Text.Json.Nodes;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Jobs;
+using Nop.Core.Domain.Blogs;
+using Nop.Core.Domain.Localization;
+using Nop.Core.Domain.Menus;
+using Nop.Core.Domain.Topics;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Media;
 using Nop.Core.Domain.Seo;
@@ -9,6 +14,9 @@ using Nop.Data;
 using Nop.Services.Catalog;
 using Nop.Services.Common;
 using Nop.Services.Media;
+using Nop.Services.Blogs;
+using Nop.Services.Menus;
+using Nop.Services.Topics;
 using Nop.Services.Shipping;
 
 namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services;
@@ -25,6 +33,10 @@ public class MigrationUndoService
     protected readonly MigrationMapService _mapService;
     protected readonly MigrationRedirectService _redirectService;
     protected readonly MigrationRunService _runService;
+    protected readonly IBlogService _blogService;
+    protected readonly IMenuService _menuService;
+    protected readonly IRepository<LocalizedProperty> _localizedPropertyRepository;
+    protected readonly ITopicService _topicService;
     protected readonly IRepository<Category> _categoryRepository;
     protected readonly IRepository<Manufacturer> _manufacturerRepository;
     protected readonly IRepository<Product> _productRepository;
@@ -40,6 +52,10 @@ public class MigrationUndoService
     protected readonly IVideoService _videoService;
 
     public MigrationUndoService(IAddressService addressService,
+        IBlogService blogService,
+        IMenuService menuService,
+        IRepository<LocalizedProperty> localizedPropertyRepository,
+        ITopicService topicService,
         IWarehouseService warehouseService,
         MigrationLogService logService,
         MigrationMapService mapService,
@@ -60,6 +76,10 @@ public class MigrationUndoService
         IVideoService videoService)
     {
         _addressService = addressService;
+        _blogService = blogService;
+        _menuService = menuService;
+        _localizedPropertyRepository = localizedPropertyRepository;
+        _topicService = topicService;
         _warehouseService = warehouseService;
         _logService = logService;
         _mapService = mapService;
@@ -175,6 +195,80 @@ public class MigrationUndoService
                 if ((await _specificationAttributeService.GetProductSpecificationAttributesAsync(map.ParentNopEntityId)).FirstOrDefault(item => item.Id == map.NopEntityId) is { } productAttribute)
                     await _specificationAttributeService.DeleteProductSpecificationAttributeAsync(productAttribute);
                 break;
+
+            // content: topics, blog posts with comments, article images, menus and their items
+            case nameof(Topic):
+                if (await _topicService.GetTopicByIdAsync(map.NopEntityId) is { } topic)
+                {
+                    await _topicService.DeleteTopicAsync(topic);
+                    await DeleteDependantsAsync(nameof(Topic), topic.Id);
+                }
+                break;
+            case nameof(BlogPost):
+                if (await _blogService.GetBlogPostByIdAsync(map.NopEntityId) is { } post)
+                {
+                    await _blogService.DeleteBlogPostAsync(post);
+                    await DeleteDependantsAsync(nameof(BlogPost), post.Id);
+                }
+                break;
+            case nameof(BlogComment):
+                if (await _blogService.GetBlogCommentByIdAsync(map.NopEntityId) is { } comment)
+                    await _blogService.DeleteBlogCommentAsync(comment);
+                break;
+            case nameof(Menu):
+                var menu = await _menuService.GetMenuByIdAsync(map.NopEntityId);
+                if (menu == null)
+                    break;
+
+                if (hardDelete)
+                {
+                    await _menuService.DeleteMenuAsync(menu);
+                    await DeleteDependantsAsync(nameof(Menu), menu.Id);
+                }
+                else
+                {
+                    menu.Deleted = true;
+                    await _menuService.UpdateMenuAsync(menu);
+                }
+                break;
+            case nameof(MenuItem):
+                // an item may be gone with its menu or parent already; its localized values go all the same
+                if (await _menuService.GetMenuItemByIdAsync(map.NopEntityId) is { } menuItem)
+                    await _menuService.DeleteMenuItemAsync(menuItem);
+                await DeleteDependantsAsync(nameof(MenuItem), map.NopEntityId);
+                break;
+        }
+    }
+
+    /// <summary>Removes the slugs and localized values of a deleted entity.</summary>
+    protected virtual async Task DeleteDependantsAsync(string entityName, int entityId)
+    {
+        await _urlRecordRepository.DeleteAsync(record => record.EntityName == entityName && record.EntityId == entityId);
+        await _localizedPropertyRepository.DeleteAsync(property => property.LocaleKeyGroup == entityName && property.EntityId == entityId);
+    }
+
+    /// <summary>Puts back what a run changed on an entity it did not create: a menu's published state, a topic's body.</summary>
+    protected virtual async Task RestoreEntityAsync(MigrationMap map)
+    {
+        if (string.IsNullOrEmpty(map.ExtraJson) || JsonNode.Parse(map.ExtraJson) is not JsonObject extra)
+            return;
+
+        switch (map.NopEntityName)
+        {
+            case nameof(Menu) when extra["published"] is JsonValue published:
+                if (await _menuService.GetMenuByIdAsync(map.NopEntityId) is { } menu)
+                {
+                    menu.Published = published.GetValue<bool>();
+                    await _menuService.UpdateMenuAsync(menu);
+                }
+                break;
+            case nameof(Topic) when extra["originalBody"] is JsonValue originalBody:
+                if (await _topicService.GetTopicByIdAsync(map.NopEntityId) is { } topic)
+                {
+                    topic.Body = originalBody.GetValue<string>();
+                    await _topicService.UpdateTopicAsync(topic);
+                }
+                break;
         }
     }
 
@@ -200,6 +294,8 @@ public class MigrationUndoService
                     {
                         if (map.CreatedByPlugin)
                             await DeleteEntityAsync(map, hardDelete);
+                        else
+                            await RestoreEntityAsync(map);
 
                         await _mapService.DeleteAsync(map);
                     }

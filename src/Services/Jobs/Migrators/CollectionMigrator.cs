@@ -197,15 +197,15 @@ public class CollectionMigrator : EntityMigratorBase
             if (picture == null || imageMap.ExtraJson != imageUrl)
             {
                 var download = (await DownloadImagesAsync(context, [imageUrl]))[imageUrl];
-                if (download.Bytes == null)
+                if (download.Data == null)
                     await WarnAsync(context, $"Picture of collection '{title}' could not be downloaded: {download.Error}",
                         ShopifyEntityType.Collection, row.ShopifyGid, category.Id);
                 else
                 {
                     var alt = ShopifyJson.Str(json, "image.altText") ?? title;
                     picture = picture == null
-                        ? await InsertPictureAsync(download.Bytes, download.MimeType, title, alt)
-                        : await _services.PictureService.UpdatePictureAsync(picture.Id, download.Bytes, download.MimeType,
+                        ? await InsertPictureAsync(download.Data, download.MimeType, title, alt)
+                        : await _services.PictureService.UpdatePictureAsync(picture.Id, download.Data, download.MimeType,
                             await _services.PictureService.GetPictureSeNameAsync(title), HtmlHelper.SingleLine(alt), HtmlHelper.SingleLine(alt), true);
 
                     await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Picture, imageGid,

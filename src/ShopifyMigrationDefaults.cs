@@ -30,6 +30,16 @@ public class ShopifyMigrationDefaults
     public static string DashboardRouteName => "Plugin.MelveVo.ShopifyMigrationToolkit.Dashboard";
 
     /// <summary>
+    /// Gets the controller name of the configuration page
+    /// </summary>
+    public static string ConfigurationControllerName => "ShopifyMigrationSettings";
+
+    /// <summary>
+    /// Gets the controller name of the run log page
+    /// </summary>
+    public static string LogsControllerName => "ShopifyMigrationLog";
+
+    /// <summary>
     /// Gets the resource name prefix
     /// </summary>
     public static string ResourcePrefix => "Plugins.MelveVo.ShopifyMigrationToolkit.";
@@ -605,12 +615,12 @@ public class ShopifyMigrationDefaults
     /// <summary>
     /// Gets the cache key for redirect lookups
     /// </summary>
-    public static CacheKey RedirectCacheKey => new("Nop.plugin.zendatra.shopify.redirect");
+    public static CacheKey RedirectCacheKey => new("Nop.plugin.zendatra.shopify.redirect.{0}");
 
     /// <summary>
     /// Gets the cache key for the handle set
     /// </summary>
-    public static CacheKey RedirectHandleCacheKey => new("Nop.plugin.zendatra.shopify.redirect.handles");
+    public static CacheKey RedirectHandleCacheKey => new("Nop.plugin.zendatra.shopify.redirect.handles.{0}-{1}-{2}");
 
     /// <summary>
     /// Gets the default prefix of cache keys handled by nopCommerce's static cache

@@ -98,6 +98,28 @@ public class CustomerOrderTests
     }
 
     [Fact]
+    public async Task OrdersPointAtMigratedProductsCustomersAndDiscountsThenClearRemovesAllAsync()
+    {
+        await using var shop = await TestShop.StartAsync();
+        await using var host = await NopHost.StartAsync(shop);
+        await host.ConfigureAsync(s => s.OrderNumberPrefix = "SH-");
+
+        var run = await host.RunAsync(MigrationRunMode.Normal, MigrationStepType.Products, MigrationStepType.Customers, MigrationStepType.Discounts, MigrationStepType.Orders);
+
+        Assert.Equal(MigrationRunStatus.Completed, run.Status);
+        Assert.Equal(["SH-1001|alice.martin@example.com|68.3700|5.5700|8.8750:5.5700;|35|40|30|16.6600", "SH-1002|bernd.schmidt@example.de|44.0300|7.0300|19.0000:7.0300;|50|20|40|0.0000"], await host.QueryAsync(
+            "SELECT concat_ws('|', \"CustomOrderNumber\", c.\"Email\", \"OrderTotal\", \"OrderTax\", \"TaxRates\", \"PaymentStatusId\", \"ShippingStatusId\", \"OrderStatusId\", \"RefundedAmount\") FROM \"Order\" o JOIN \"Customer\" c ON c.\"Id\" = o.\"CustomerId\" ORDER BY 1"));
+        Assert.Equal(["Color: Blue<br />Size: M", "Color: Grey", "Color: Red<br />Size: M"], await host.QueryAsync(
+            "SELECT \"AttributeDescription\" FROM \"OrderItem\" ORDER BY 1"));
+        Assert.Equal(["SUMMER15"], await host.QueryAsync("SELECT d.\"CouponCode\" FROM \"DiscountUsageHistory\" h JOIN \"Discount\" d ON d.\"Id\" = h.\"DiscountId\""));
+        Assert.Contains(await host.QueryAsync("SELECT \"Note\" FROM \"OrderNote\""), note => note.StartsWith("Refund") && note.Contains("16.66"));
+
+        Assert.Equal(MigrationRunStatus.Completed, (await host.RunAsync(MigrationRunMode.Clear)).Status);
+        Assert.Empty(await host.QueryAsync("SELECT \"Id\" FROM \"Order\" UNION ALL SELECT \"Id\" FROM \"OrderItem\" UNION ALL SELECT \"Id\" FROM \"Customer\" WHERE \"Id\" > 1 " +
+            "UNION ALL SELECT \"Id\" FROM \"Address\" UNION ALL SELECT \"Id\" FROM \"Discount\" UNION ALL SELECT \"Id\" FROM \"Product\" UNION ALL SELECT \"Id\" FROM \"ZENDATRA_ShopifyMigration_Map\""));
+    }
+
+    [Fact]
     public async Task OrdersInBulkFollowFiltersNumberingTaxAndCurrencySettingsAsync()
     {
         await using var shop = await TestShop.StartAsync();

@@ -1,19 +1,31 @@
+using System.Text.Json.Nodes;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Jobs;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Jobs.Migrators;
+using Nop.Core.Domain.Blogs;
+using Nop.Core.Domain.Localization;
+using Nop.Core.Domain.Menus;
+using Nop.Core.Domain.Topics;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Discounts;
+using Nop.Core.Domain.Media;
 using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Seo;
 using Nop.Core.Domain.Shipping;
+using Nop.Core.Domain.Vendors;
 using Nop.Data;
 using Nop.Services.Catalog;
 using Nop.Services.Common;
 using Nop.Services.Customers;
 using Nop.Services.Discounts;
+using Nop.Services.Media;
 using Nop.Services.Messages;
 using Nop.Services.Orders;
+using Nop.Services.Blogs;
+using Nop.Services.Menus;
+using Nop.Services.Topics;
 using Nop.Services.Shipping;
 
 namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services;
@@ -30,59 +42,104 @@ public class MigrationUndoService
     protected readonly MigrationMapService _mapService;
     protected readonly MigrationRedirectService _redirectService;
     protected readonly MigrationRunService _runService;
+    protected readonly IBlogService _blogService;
+    protected readonly IMenuService _menuService;
+    protected readonly IRepository<LocalizedProperty> _localizedPropertyRepository;
+    protected readonly ITopicService _topicService;
+    protected readonly IRepository<Category> _categoryRepository;
+    protected readonly IRepository<Manufacturer> _manufacturerRepository;
+    protected readonly IRepository<Product> _productRepository;
+    protected readonly IRepository<ProductCategory> _productCategoryRepository;
+    protected readonly IRepository<ProductManufacturer> _productManufacturerRepository;
+    protected readonly IRepository<UrlRecord> _urlRecordRepository;
+    protected readonly IRepository<Vendor> _vendorRepository;
+    protected readonly IPictureService _pictureService;
+    protected readonly IProductAttributeService _productAttributeService;
+    protected readonly IProductService _productService;
+    protected readonly IProductTagService _productTagService;
+    protected readonly ISpecificationAttributeService _specificationAttributeService;
+    protected readonly IVideoService _videoService;
     protected readonly ICustomerService _customerService;
     protected readonly IDiscountService _discountService;
     protected readonly IGiftCardService _giftCardService;
     protected readonly INewsLetterSubscriptionService _newsLetterSubscriptionService;
     protected readonly IOrderService _orderService;
-    protected readonly IProductService _productService;
     protected readonly IShipmentService _shipmentService;
     protected readonly IRepository<Customer> _customerRepository;
     protected readonly IRepository<CustomerCustomerRoleMapping> _customerRoleMappingRepository;
     protected readonly IRepository<CustomerPassword> _customerPasswordRepository;
     protected readonly IRepository<GenericAttribute> _genericAttributeRepository;
     protected readonly IRepository<Order> _orderRepository;
-    protected readonly IRepository<Product> _productRepository;
 
     public MigrationUndoService(IAddressService addressService,
+        IBlogService blogService,
+        IMenuService menuService,
+        IRepository<LocalizedProperty> localizedPropertyRepository,
+        ITopicService topicService,
         IWarehouseService warehouseService,
         MigrationLogService logService,
         MigrationMapService mapService,
         MigrationRedirectService redirectService,
         MigrationRunService runService,
+        IRepository<Category> categoryRepository,
+        IRepository<Manufacturer> manufacturerRepository,
+        IRepository<Product> productRepository,
+        IRepository<ProductCategory> productCategoryRepository,
+        IRepository<ProductManufacturer> productManufacturerRepository,
+        IRepository<UrlRecord> urlRecordRepository,
+        IRepository<Vendor> vendorRepository,
+        IPictureService pictureService,
+        IProductAttributeService productAttributeService,
+        IProductService productService,
+        IProductTagService productTagService,
+        ISpecificationAttributeService specificationAttributeService,
+        IVideoService videoService,
         ICustomerService customerService,
         IDiscountService discountService,
         IGiftCardService giftCardService,
         INewsLetterSubscriptionService newsLetterSubscriptionService,
         IOrderService orderService,
-        IProductService productService,
         IShipmentService shipmentService,
         IRepository<Customer> customerRepository,
         IRepository<CustomerCustomerRoleMapping> customerRoleMappingRepository,
         IRepository<CustomerPassword> customerPasswordRepository,
         IRepository<GenericAttribute> genericAttributeRepository,
-        IRepository<Order> orderRepository,
-        IRepository<Product> productRepository)
+        IRepository<Order> orderRepository)
     {
         _addressService = addressService;
+        _blogService = blogService;
+        _menuService = menuService;
+        _localizedPropertyRepository = localizedPropertyRepository;
+        _topicService = topicService;
         _warehouseService = warehouseService;
         _logService = logService;
         _mapService = mapService;
         _redirectService = redirectService;
         _runService = runService;
+        _categoryRepository = categoryRepository;
+        _manufacturerRepository = manufacturerRepository;
+        _productRepository = productRepository;
+        _productCategoryRepository = productCategoryRepository;
+        _productManufacturerRepository = productManufacturerRepository;
+        _urlRecordRepository = urlRecordRepository;
+        _vendorRepository = vendorRepository;
+        _pictureService = pictureService;
+        _productAttributeService = productAttributeService;
+        _productService = productService;
+        _productTagService = productTagService;
+        _specificationAttributeService = specificationAttributeService;
+        _videoService = videoService;
         _customerService = customerService;
         _discountService = discountService;
         _giftCardService = giftCardService;
         _newsLetterSubscriptionService = newsLetterSubscriptionService;
         _orderService = orderService;
-        _productService = productService;
         _shipmentService = shipmentService;
         _customerRepository = customerRepository;
         _customerRoleMappingRepository = customerRoleMappingRepository;
         _customerPasswordRepository = customerPasswordRepository;
         _genericAttributeRepository = genericAttributeRepository;
         _orderRepository = orderRepository;
-        _productRepository = productRepository;
     }
 
     #region Customers, discounts, gift cards and orders
@@ -146,6 +203,26 @@ public class MigrationUndoService
 
     #endregion
 
+    /// <summary>Soft-deletes a catalog entity (Deleted = true), or removes its row, its slugs and the rows linking products to it.</summary>
+    protected virtual async Task DeleteCatalogEntityAsync<TEntity>(IRepository<TEntity> repository, int id, bool hardDelete, Action<TEntity> softDelete) where TEntity : Nop.Core.BaseEntity
+    {
+        if (await repository.GetByIdAsync(id) is not { } entity)
+            return;
+
+        if (!hardDelete)
+        {
+            softDelete(entity);
+            await repository.UpdateAsync(entity);
+            return;
+        }
+
+        var entityName = typeof(TEntity).Name;
+        await repository.DeleteAsync(entity);
+        await _urlRecordRepository.DeleteAsync(record => record.EntityId == id && record.EntityName == entityName);
+        await _productCategoryRepository.DeleteAsync(item => entityName == nameof(Product) ? item.ProductId == id : entityName == nameof(Category) && item.CategoryId == id);
+        await _productManufacturerRepository.DeleteAsync(item => entityName == nameof(Product) ? item.ProductId == id : entityName == nameof(Manufacturer) && item.ManufacturerId == id);
+    }
+
     /// <summary>Deletes the nopCommerce entity a map row points at (soft where nopCommerce soft-deletes it, unless a hard delete is asked).</summary>
     protected virtual async Task DeleteEntityAsync(MigrationMap map, bool hardDelete)
     {
@@ -159,6 +236,109 @@ public class MigrationUndoService
                 await _warehouseService.DeleteWarehouseAsync(warehouse);
                 if (await _addressService.GetAddressByIdAsync(warehouse.AddressId) is { } address)
                     await _addressService.DeleteAddressAsync(address);
+                break;
+
+            //catalog: collections, vendors, product types, products and their parts, metafields
+            case nameof(Product):
+                if (hardDelete && await _productService.GetProductByIdAsync(map.NopEntityId) is { } product)
+                {
+                    await _productTagService.UpdateProductTagsAsync(product, []);
+                    foreach (var record in await _productService.GetAllProductWarehouseInventoryRecordsAsync(product.Id))
+                        await _productService.DeleteProductWarehouseInventoryAsync(record);
+                    foreach (var attribute in await _specificationAttributeService.GetProductSpecificationAttributesAsync(product.Id))
+                        await _specificationAttributeService.DeleteProductSpecificationAttributeAsync(attribute);
+                }
+
+                await DeleteCatalogEntityAsync(_productRepository, map.NopEntityId, hardDelete, item => item.Deleted = true);
+                break;
+            case nameof(Category):
+            case "taxonomy":
+                await DeleteCatalogEntityAsync(_categoryRepository, map.NopEntityId, hardDelete, item => item.Deleted = true);
+                break;
+            case nameof(Manufacturer):
+                await DeleteCatalogEntityAsync(_manufacturerRepository, map.NopEntityId, hardDelete, item => item.Deleted = true);
+                break;
+            case nameof(Vendor):
+                await DeleteCatalogEntityAsync(_vendorRepository, map.NopEntityId, hardDelete, item => item.Deleted = true);
+                break;
+            case nameof(ProductAttributeCombination):
+                if (await _productAttributeService.GetProductAttributeCombinationByIdAsync(map.NopEntityId) is { } combination)
+                    await _productAttributeService.DeleteProductAttributeCombinationAsync(combination);
+                break;
+            case nameof(ProductAttributeMapping):
+                if ((await _productAttributeService.GetProductAttributeMappingsByProductIdAsync(map.ParentNopEntityId)).FirstOrDefault(item => item.Id == map.NopEntityId) is { } mapping)
+                    await _productAttributeService.DeleteProductAttributeMappingAsync(mapping);
+                break;
+            case nameof(ProductAttributeValue):
+                if ((await _productAttributeService.GetProductAttributeValuesAsync(map.ParentNopEntityId)).FirstOrDefault(item => item.Id == map.NopEntityId) is { } value)
+                    await _productAttributeService.DeleteProductAttributeValueAsync(value);
+                break;
+            case "MediaImage":
+            case ShopifyMigrationDefaults.UrlRecord.Picture:
+                foreach (var productPicture in (await _productService.GetProductPicturesByProductIdAsync(map.ParentNopEntityId)).Where(item => item.PictureId == map.NopEntityId))
+                    await _productService.DeleteProductPictureAsync(productPicture);
+                if (await _pictureService.GetPictureByIdAsync(map.NopEntityId) is { } picture)
+                    await _pictureService.DeletePictureAsync(picture);
+                break;
+            case nameof(Video):
+                foreach (var productVideo in (await _productService.GetProductVideosByProductIdAsync(map.ParentNopEntityId)).Where(item => item.VideoId == map.NopEntityId))
+                    await _productService.DeleteProductVideoAsync(productVideo);
+                if (await _videoService.GetVideoByIdAsync(map.NopEntityId) is { } video)
+                    await _videoService.DeleteVideoAsync(video);
+                break;
+            case nameof(SpecificationAttribute):
+                if (await _specificationAttributeService.GetSpecificationAttributeByIdAsync(map.NopEntityId) is { } specificationAttribute)
+                    await _specificationAttributeService.DeleteSpecificationAttributeAsync(specificationAttribute);
+                break;
+            case nameof(SpecificationAttributeOption):
+                if ((await _specificationAttributeService.GetSpecificationAttributeOptionsBySpecificationAttributeAsync(map.ParentNopEntityId)).FirstOrDefault(item => item.Id == map.NopEntityId) is { } option)
+                    await _specificationAttributeService.DeleteSpecificationAttributeOptionAsync(option);
+                break;
+            case nameof(ProductSpecificationAttribute):
+                if ((await _specificationAttributeService.GetProductSpecificationAttributesAsync(map.ParentNopEntityId)).FirstOrDefault(item => item.Id == map.NopEntityId) is { } productAttribute)
+                    await _specificationAttributeService.DeleteProductSpecificationAttributeAsync(productAttribute);
+                break;
+
+            // content: topics, blog posts with comments, article images, menus and their items
+            case nameof(Topic):
+                if (await _topicService.GetTopicByIdAsync(map.NopEntityId) is { } topic)
+                {
+                    await _topicService.DeleteTopicAsync(topic);
+                    await DeleteDependantsAsync(nameof(Topic), topic.Id);
+                }
+                break;
+            case nameof(BlogPost):
+                if (await _blogService.GetBlogPostByIdAsync(map.NopEntityId) is { } post)
+                {
+                    await _blogService.DeleteBlogPostAsync(post);
+                    await DeleteDependantsAsync(nameof(BlogPost), post.Id);
+                }
+                break;
+            case nameof(BlogComment):
+                if (await _blogService.GetBlogCommentByIdAsync(map.NopEntityId) is { } comment)
+                    await _blogService.DeleteBlogCommentAsync(comment);
+                break;
+            case nameof(Menu):
+                var menu = await _menuService.GetMenuByIdAsync(map.NopEntityId);
+                if (menu == null)
+                    break;
+
+                if (hardDelete)
+                {
+                    await _menuService.DeleteMenuAsync(menu);
+                    await DeleteDependantsAsync(nameof(Menu), menu.Id);
+                }
+                else
+                {
+                    menu.Deleted = true;
+                    await _menuService.UpdateMenuAsync(menu);
+                }
+                break;
+            case nameof(MenuItem):
+                // an item may be gone with its menu or parent already; its localized values go all the same
+                if (await _menuService.GetMenuItemByIdAsync(map.NopEntityId) is { } menuItem)
+                    await _menuService.DeleteMenuItemAsync(menuItem);
+                await DeleteDependantsAsync(nameof(MenuItem), map.NopEntityId);
                 break;
 
             // customers, discounts, gift cards and orders
@@ -186,13 +366,39 @@ public class MigrationUndoService
                 await DeleteOrderAsync(map, hardDelete);
                 break;
             case "deleted-product":
-                if (await _productService.GetProductByIdAsync(map.NopEntityId) is not { } placeholder)
-                    break;
+                await DeleteCatalogEntityAsync(_productRepository, map.NopEntityId, hardDelete, item => item.Deleted = true);
+                break;
+        }
+    }
 
-                if (hardDelete)
-                    await _productRepository.DeleteAsync(placeholder);
-                else
-                    await _productService.DeleteProductAsync(placeholder);
+    /// <summary>Removes the slugs and localized values of a deleted entity.</summary>
+    protected virtual async Task DeleteDependantsAsync(string entityName, int entityId)
+    {
+        await _urlRecordRepository.DeleteAsync(record => record.EntityName == entityName && record.EntityId == entityId);
+        await _localizedPropertyRepository.DeleteAsync(property => property.LocaleKeyGroup == entityName && property.EntityId == entityId);
+    }
+
+    /// <summary>Puts back what a run changed on an entity it did not create: a menu's published state, a topic's body.</summary>
+    protected virtual async Task RestoreEntityAsync(MigrationMap map)
+    {
+        if (string.IsNullOrEmpty(map.ExtraJson) || JsonNode.Parse(map.ExtraJson) is not JsonObject extra)
+            return;
+
+        switch (map.NopEntityName)
+        {
+            case nameof(Menu) when extra["published"] is JsonValue published:
+                if (await _menuService.GetMenuByIdAsync(map.NopEntityId) is { } menu)
+                {
+                    menu.Published = published.GetValue<bool>();
+                    await _menuService.UpdateMenuAsync(menu);
+                }
+                break;
+            case nameof(Topic) when extra["originalBody"] is JsonValue originalBody:
+                if (await _topicService.GetTopicByIdAsync(map.NopEntityId) is { } topic)
+                {
+                    topic.Body = originalBody.GetValue<string>();
+                    await _topicService.UpdateTopicAsync(topic);
+                }
                 break;
         }
     }
@@ -219,6 +425,8 @@ public class MigrationUndoService
                     {
                         if (map.CreatedByPlugin)
                             await DeleteEntityAsync(map, hardDelete);
+                        else
+                            await RestoreEntityAsync(map);
 
                         await _mapService.DeleteAsync(map);
                     }

@@ -25,7 +25,6 @@ public partial class Customer : BaseEntity
     public int StateProvinceId { get; set; }
     public bool IsTaxExempt { get; set; }
     public int? LanguageId { get; set; }
-    public string AdminComment { get; set; }
     public bool MustChangePassword { get; set; }
     public int? BillingAddressId { get; set; }
     public int? ShippingAddressId { get; set; }

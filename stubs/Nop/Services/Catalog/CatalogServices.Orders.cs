@@ -1,6 +1,4 @@
 // Stand-in for nopCommerce's Nop.Services.Catalog members the discount and order steps use, written from the plug-in's calls.
-// The catalog branch declares GetProductByIdAsync, InsertProductAsync, DeleteProductAsync, GetProductAttributeCombinationByIdAsync,
-// IProductTemplateService and the service constructors too: at merge keep theirs, add the repositories these members use.
 using System.Net;
 using System.Xml.Linq;
 using Nop.Core.Domain.Catalog;
@@ -11,44 +9,35 @@ namespace Nop.Services.Catalog;
 
 public partial interface IProductService
 {
-    Task<Product> GetProductByIdAsync(int productId);
-    Task InsertProductAsync(Product product);
-    Task DeleteProductAsync(Product product);
     Task AdjustInventoryAsync(Product product, int quantityToChange, string attributesXml = "", string message = "");
     Task<DiscountProductMapping> GetDiscountAppliedToProductAsync(int productId, int discountId);
     Task InsertDiscountProductMappingAsync(DiscountProductMapping discountProductMapping);
 }
 
-public partial class ProductService : IProductService
+public partial class ProductService
 {
-    protected readonly IRepository<Product> _productRepository;
     protected readonly IRepository<DiscountProductMapping> _discountProductMappingRepository;
 
-    public ProductService(IRepository<Product> productRepository, IRepository<DiscountProductMapping> discountProductMappingRepository)
+    public ProductService(IRepository<Product> productRepository,
+        IRepository<ProductPicture> productPictureRepository,
+        IRepository<ProductVideo> productVideoRepository,
+        IRepository<ProductWarehouseInventory> productWarehouseInventoryRepository,
+        IRepository<StockQuantityHistory> stockQuantityHistoryRepository,
+        IRepository<DiscountProductMapping> discountProductMappingRepository)
+        : this(productRepository, productPictureRepository, productVideoRepository, productWarehouseInventoryRepository, stockQuantityHistoryRepository)
     {
-        _productRepository = productRepository;
         _discountProductMappingRepository = discountProductMappingRepository;
     }
 
-    public virtual async Task<Product> GetProductByIdAsync(int productId) => await _productRepository.GetByIdAsync(productId);
-
-    public virtual async Task InsertProductAsync(Product product) => await _productRepository.InsertAsync(product);
-
-    /// <summary>Marks the product deleted (nopCommerce keeps the row).</summary>
-    public virtual async Task DeleteProductAsync(Product product)
-    {
-        product.Deleted = true;
-        await _productRepository.UpdateAsync(product);
-    }
-
-    /// <summary>Changes the stock of a product whose stock is managed per product.</summary>
+    /// <summary>Changes the stock of a product whose stock is managed per product, with a stock history entry.</summary>
     public virtual async Task AdjustInventoryAsync(Product product, int quantityToChange, string attributesXml = "", string message = "")
     {
         if (quantityToChange == 0 || product.ManageInventoryMethodId != (int)ManageInventoryMethod.ManageStock)
             return;
 
         product.StockQuantity += quantityToChange;
-        await _productRepository.UpdateAsync(product);
+        await UpdateProductAsync(product);
+        await AddStockQuantityHistoryEntryAsync(product, quantityToChange, product.StockQuantity, message: message);
     }
 
     public virtual async Task<DiscountProductMapping> GetDiscountAppliedToProductAsync(int productId, int discountId) =>
@@ -81,30 +70,12 @@ public partial class CategoryService
         await _discountCategoryMappingRepository.InsertAsync(discountCategoryMapping);
 }
 
-public partial interface IProductAttributeService
-{
-    Task<ProductAttributeCombination> GetProductAttributeCombinationByIdAsync(int productAttributeCombinationId);
-}
-
-public partial class ProductAttributeService : IProductAttributeService
-{
-    protected readonly IRepository<ProductAttributeCombination> _productAttributeCombinationRepository;
-
-    public ProductAttributeService(IRepository<ProductAttributeCombination> productAttributeCombinationRepository)
-    {
-        _productAttributeCombinationRepository = productAttributeCombinationRepository;
-    }
-
-    public virtual async Task<ProductAttributeCombination> GetProductAttributeCombinationByIdAsync(int productAttributeCombinationId) =>
-        await _productAttributeCombinationRepository.GetByIdAsync(productAttributeCombinationId);
-}
-
 public partial interface IProductAttributeParser
 {
     string AddGiftCardAttribute(string attributesXml, string recipientName, string recipientEmail, string senderName, string senderEmail, string giftCardMessage);
 }
 
-public partial class ProductAttributeParser : IProductAttributeParser
+public partial class ProductAttributeParser
 {
     /// <summary>Adds the gift card's recipient, sender and message to an attributes XML.</summary>
     public virtual string AddGiftCardAttribute(string attributesXml, string recipientName, string recipientEmail, string senderName, string senderEmail, string giftCardMessage)
@@ -168,22 +139,4 @@ public partial class ProductAttributeFormatter : IProductAttributeFormatter
 
         return string.Join("<br />", lines);
     }
-}
-
-public partial interface IProductTemplateService
-{
-    Task<IList<ProductTemplate>> GetAllProductTemplatesAsync();
-}
-
-public partial class ProductTemplateService : IProductTemplateService
-{
-    protected readonly IRepository<ProductTemplate> _productTemplateRepository;
-
-    public ProductTemplateService(IRepository<ProductTemplate> productTemplateRepository)
-    {
-        _productTemplateRepository = productTemplateRepository;
-    }
-
-    public virtual async Task<IList<ProductTemplate>> GetAllProductTemplatesAsync() =>
-        await _productTemplateRepository.GetAllAsync(query => query.OrderBy(template => template.Id));
 }

@@ -16,8 +16,6 @@ public partial interface ICustomerService
     Task InsertCustomerRoleAsync(CustomerRole customerRole);
     Task AddCustomerRoleMappingAsync(CustomerCustomerRoleMapping roleMapping);
     Task<bool> IsInCustomerRoleAsync(Customer customer, string customerRoleSystemName, bool onlyActiveCustomerRoles = true);
-    Task<bool> IsRegisteredAsync(Customer customer, bool onlyActiveCustomerRoles = true);
-    Task<Customer> InsertGuestCustomerAsync();
     Task DeleteCustomerAsync(Customer customer);
     Task RemoveCustomerRoleMappingAsync(Customer customer, CustomerRole role);
     Task InsertCustomerPasswordAsync(CustomerPassword customerPassword);
@@ -83,19 +81,6 @@ public partial class CustomerService : ICustomerService
                join role in _customerRoleRepository.Table on mapping.CustomerRoleId equals role.Id
                where mapping.CustomerId == customer.Id && role.SystemName == customerRoleSystemName && (!onlyActiveCustomerRoles || role.Active)
                select role).AnyAsync();
-
-    public virtual async Task<bool> IsRegisteredAsync(Customer customer, bool onlyActiveCustomerRoles = true) =>
-        await IsInCustomerRoleAsync(customer, NopCustomerDefaults.RegisteredRoleName, onlyActiveCustomerRoles);
-
-    /// <summary>Inserts a new customer in the guests role.</summary>
-    public virtual async Task<Customer> InsertGuestCustomerAsync()
-    {
-        var customer = new Customer { CustomerGuid = Guid.NewGuid(), Active = true, CreatedOnUtc = DateTime.UtcNow, LastActivityDateUtc = DateTime.UtcNow };
-        await _customerRepository.InsertAsync(customer);
-        if (await GetCustomerRoleBySystemNameAsync(NopCustomerDefaults.GuestsRoleName) is { } guests)
-            await AddCustomerRoleMappingAsync(new CustomerCustomerRoleMapping { CustomerId = customer.Id, CustomerRoleId = guests.Id });
-        return customer;
-    }
 
     /// <summary>Marks the customer deleted (nopCommerce keeps the row).</summary>
     public virtual async Task DeleteCustomerAsync(Customer customer)

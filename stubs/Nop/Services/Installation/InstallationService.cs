@@ -1,15 +1,18 @@
 // Stand-in for nopCommerce's installation data, written from what the plug-in's jobs need of a fresh store.
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core;
+using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Menus;
 using Nop.Core.Domain.Messages;
 using Nop.Core.Domain.Security;
+using Nop.Core.Domain.Seo;
 using Nop.Core.Domain.Stores;
 using Nop.Core.Domain.Tax;
 using Nop.Core.Domain.Topics;
+using Nop.Core.Domain.Vendors;
 using Nop.Data;
 using Nop.Services.Configuration;
 
@@ -76,9 +79,16 @@ public partial class InstallationService : IInstallationService
             .Select((name, index) => new TaxCategory { Name = name, DisplayOrder = index + 1 }).ToArray());
 
         var topicTemplate = (await InsertAsync(new TopicTemplate { Name = "Default template", ViewPath = "TopicDetails", DisplayOrder = 1 }))[0];
-        await InsertAsync(new[] { "AboutUs", "CheckoutAsGuestOrRegister", "ConditionsOfUse", "ContactUs", "ForumWelcomeMessage", "HomepageText",
+        var topics = await InsertAsync(new[] { "AboutUs", "CheckoutAsGuestOrRegister", "ConditionsOfUse", "ContactUs", "ForumWelcomeMessage", "HomepageText",
                 "LoginRegistrationInfo", "PrivacyInfo", "PageNotFound", "ShippingInfo", "ApplyVendor", "VendorTermsOfService" }
             .Select(name => new Topic { SystemName = name, Title = name, Body = $"<p>{name}</p>", Published = true, TopicTemplateId = topicTemplate.Id }).ToArray());
+        await InsertAsync(topics.Select(topic => new UrlRecord { EntityId = topic.Id, EntityName = nameof(Topic), Slug = topic.SystemName.ToLowerInvariant(), IsActive = true }).ToArray());
+
+        await InsertAsync(new ProductTemplate());
+        await InsertAsync(new CategoryTemplate());
+        await InsertAsync(new ManufacturerTemplate());
+        await settingService.SaveSettingAsync(new CatalogSettings { DefaultCategoryPageSize = 6, DefaultCategoryPageSizeOptions = "6, 3, 9", DefaultManufacturerPageSize = 6, DefaultManufacturerPageSizeOptions = "6, 3, 9" });
+        await settingService.SaveSettingAsync(new VendorSettings { DefaultVendorPageSizeOptions = "6, 3, 9" });
 
         await InsertAsync(
             new Menu { Name = "Main menu", MenuType = MenuType.TopMenu, Published = true, DisplayOrder = 1 },

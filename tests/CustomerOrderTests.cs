@@ -37,8 +37,7 @@ public class CustomerOrderTests
         Assert.Equal(["alice.martin@example.com"], await host.QueryAsync("SELECT \"Email\" FROM \"NewsLetterSubscription\""));
 
         using var scope = host.Services.CreateScope();
-        var task = await host.Resolve<IScheduleTaskService>(scope).GetTaskByTypeAsync(ShopifyMigrationDefaults.WatchdogTask.Type);
-        await host.Resolve<IScheduleTaskRunner>(scope).ExecuteAsync(task, true, true);
+        await host.Resolve<IScheduleTaskRunner>(scope).ExecuteAsync(await host.Resolve<IScheduleTaskService>(scope).GetTaskByTypeAsync(ShopifyMigrationDefaults.WatchdogTask.Type), true, true);
 
         Assert.Equal(["alice.martin@example.com", "bernd.schmidt@example.de"], await host.QueryAsync("SELECT \"To\" FROM \"QueuedEmail\" ORDER BY 1"));
         Assert.Empty(await host.QueryAsync($"SELECT \"Id\" FROM \"GenericAttribute\" WHERE \"Key\" = '{ShopifyMigrationDefaults.PasswordRecoveryPendingAttribute}'"));
@@ -102,17 +101,25 @@ public class CustomerOrderTests
     {
         await using var shop = await TestShop.StartAsync();
         await using var host = await NopHost.StartAsync(shop);
-        await host.ConfigureAsync(s => s.OrderNumberPrefix = "SH-");
+        await host.ConfigureAsync(s =>
+        {
+            s.OrderNumberPrefix = "SH-";
+            s.ImportCancelledOrders = false;
+            s.PasswordMode = PasswordMode.RandomPasswordAndQueuePasswordRecovery;
+        });
 
         var run = await host.RunAsync(MigrationRunMode.Normal, MigrationStepType.Products, MigrationStepType.Customers, MigrationStepType.Discounts, MigrationStepType.Orders);
+        using (var scope = host.Services.CreateScope())
+            await host.Resolve<IScheduleTaskRunner>(scope).ExecuteAsync(await host.Resolve<IScheduleTaskService>(scope).GetTaskByTypeAsync(ShopifyMigrationDefaults.WatchdogTask.Type), true, true);
 
         Assert.Equal(MigrationRunStatus.Completed, run.Status);
-        Assert.Equal(["SH-1001|alice.martin@example.com|68.3700|5.5700|8.8750:5.5700;|35|40|30|16.6600", "SH-1002|bernd.schmidt@example.de|44.0300|7.0300|19.0000:7.0300;|50|20|40|0.0000"], await host.QueryAsync(
+        Assert.Equal(["SH-1001|alice.martin@example.com|68.3700|5.5700|8.8750:5.5700;|35|40|30|16.6600"], await host.QueryAsync(
             "SELECT concat_ws('|', \"CustomOrderNumber\", c.\"Email\", \"OrderTotal\", \"OrderTax\", \"TaxRates\", \"PaymentStatusId\", \"ShippingStatusId\", \"OrderStatusId\", \"RefundedAmount\") FROM \"Order\" o JOIN \"Customer\" c ON c.\"Id\" = o.\"CustomerId\" ORDER BY 1"));
-        Assert.Equal(["Color: Blue<br />Size: M", "Color: Grey", "Color: Red<br />Size: M"], await host.QueryAsync(
+        Assert.Equal(["Color: Grey", "Color: Red<br />Size: M"], await host.QueryAsync(
             "SELECT \"AttributeDescription\" FROM \"OrderItem\" ORDER BY 1"));
         Assert.Equal(["SUMMER15"], await host.QueryAsync("SELECT d.\"CouponCode\" FROM \"DiscountUsageHistory\" h JOIN \"Discount\" d ON d.\"Id\" = h.\"DiscountId\""));
         Assert.Contains(await host.QueryAsync("SELECT \"Note\" FROM \"OrderNote\""), note => note.StartsWith("Refund") && note.Contains("16.66"));
+        Assert.Equal(["alice.martin@example.com"], await host.QueryAsync("SELECT \"To\" FROM \"QueuedEmail\""));
 
         Assert.Equal(MigrationRunStatus.Completed, (await host.RunAsync(MigrationRunMode.Clear)).Status);
         Assert.Empty(await host.QueryAsync("SELECT \"Id\" FROM \"Order\" UNION ALL SELECT \"Id\" FROM \"OrderItem\" UNION ALL SELECT \"Id\" FROM \"Customer\" WHERE \"Id\" > 1 " +

@@ -44,7 +44,7 @@ public class CustomerOrderTests
     }
 
     [Fact]
-    public async Task DiscountsAndGiftCardsAsync()
+    public async Task DiscountsAndGiftCardsThenUndoRemovesThemAsync()
     {
         await using var shop = await TestShop.StartAsync();
         await using var host = await NopHost.StartAsync(shop);

@@ -120,6 +120,8 @@ public class CustomerOrderTests
         Assert.Equal(["SUMMER15"], await host.QueryAsync("SELECT d.\"CouponCode\" FROM \"DiscountUsageHistory\" h JOIN \"Discount\" d ON d.\"Id\" = h.\"DiscountId\""));
         Assert.Contains(await host.QueryAsync("SELECT \"Note\" FROM \"OrderNote\""), note => note.StartsWith("Refund") && note.Contains("16.66"));
         Assert.Equal(["alice.martin@example.com"], await host.QueryAsync("SELECT \"To\" FROM \"QueuedEmail\""));
+        Assert.Equal(["1Z999AA10123456784|3"], await host.QueryAsync(
+            "SELECT s.\"TrackingNumber\" || '|' || sum(i.\"Quantity\") FROM \"Shipment\" s JOIN \"ShipmentItem\" i ON i.\"ShipmentId\" = s.\"Id\" GROUP BY s.\"TrackingNumber\""));
 
         Assert.Equal(MigrationRunStatus.Completed, (await host.RunAsync(MigrationRunMode.Clear)).Status);
         Assert.Empty(await host.QueryAsync("SELECT \"Id\" FROM \"Order\" UNION ALL SELECT \"Id\" FROM \"OrderItem\" UNION ALL SELECT \"Id\" FROM \"Customer\" WHERE \"Id\" > 1 " +

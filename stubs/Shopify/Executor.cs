@@ -36,6 +36,7 @@ public sealed class Executor(ShopData shop, ISet<string> scopes, bool bulk = fal
     string _text = "";
     GraphQLField _field;                              // the field being resolved, for error locations
     List<Action<string>> _pending;                    // bulk: nested connections of the node being written
+    string _owner;                                    // bulk: id of the innermost object being selected, the parent of its connections' nodes
     public readonly List<string> Lines = new();       // bulk: the JSONL result
     public long Roots;
     public readonly JsonArray Errors = new();
@@ -165,6 +166,8 @@ public sealed class Executor(ShopData shop, ISet<string> scopes, bool bulk = fal
 
     JsonObject SelectFields(JsonObject src, string type, List<ASTNode> selections, List<object> path)
     {
+        var owner = _owner;
+        _owner = Str(src?["id"]) ?? owner;
         var result = new JsonObject();
         foreach (var (key, fields) in Collect(selections, type, src))
         {
@@ -173,6 +176,7 @@ public sealed class Executor(ShopData shop, ISet<string> scopes, bool bulk = fal
             path.RemoveAt(path.Count - 1);
             if (!ReferenceEquals(value, Omit)) result[key] = value;
         }
+        _owner = owner;
         return result;
     }
 
@@ -300,7 +304,11 @@ public sealed class Executor(ShopData shop, ISet<string> scopes, bool bulk = fal
         if (bulk)
         {
             if (_pending == null) Emit(nodes, sub, null, hint);
-            else _pending.Add(parent => Emit(nodes, sub, parent, hint));
+            else
+            {
+                var owner = _owner;
+                _pending.Add(parent => Emit(nodes, sub, owner ?? parent, hint));
+            }
             return Omit;
         }
         if (first == null) { Error("you must provide one of first or last", path, null); return null; }

@@ -54,7 +54,7 @@ public static class ShopifyGid
         "Order" => ShopifyEntityType.Order,
         "LineItem" => ShopifyEntityType.OrderLineItem,
         "ShippingLine" => ShopifyEntityType.OrderShippingLine,
-        "Fulfillment" => ShopifyEntityType.OrderFulfillment,
+        "Fulfillment" or "FulfillmentLineItem" => ShopifyEntityType.OrderFulfillment,
         "Refund" => ShopifyEntityType.OrderRefund,
         "OrderTransaction" => ShopifyEntityType.OrderTransaction,
         "Page" => ShopifyEntityType.Page,

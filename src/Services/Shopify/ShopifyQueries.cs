@@ -221,7 +221,7 @@ public static class ShopifyQueries
 
     /// <summary>Full orders matching the filter, with their transactions, fulfillments and refunds, as a bulk query with capped nested connections.</summary>
     public static string OrdersBulk1(string filter) => @"{ orders(" + FilterArgument(filter) + (string.IsNullOrWhiteSpace(filter) ? "" : ", ") + "sortKey: CREATED_AT" + @") { edges { node { " + OrderFields + @" shippingLines(first: 10) { nodes { " + ShippingLineFields + @" } } lineItems(first: 100) { nodes { " + LineItemFields + @" } }
-      fulfillments(first: 20) { id legacyResourceId name status displayStatus createdAt updatedAt deliveredAt estimatedDeliveryAt location { id } trackingInfo { company number url } }
+      fulfillments(first: 20) { id legacyResourceId name status displayStatus createdAt updatedAt deliveredAt estimatedDeliveryAt location { id } trackingInfo { company number url } fulfillmentLineItems { edges { node { id quantity lineItem { id } } } } }
       refunds(first: 20) { id legacyResourceId note createdAt totalRefundedSet { shopMoney { amount } } } transactions(first: 100) { " + TransactionFields + @" } } } } }";
 
     /// <summary>Discount applications and metafields of the orders matching the filter, as a bulk query.</summary>

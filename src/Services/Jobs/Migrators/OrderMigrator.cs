@@ -182,7 +182,7 @@ public partial class OrderMigrator : EntityMigratorBase
 
         var childGids = batch
             .Select(row => ShopifyJson.Parse(row.Json))
-            .SelectMany(order => ShopifyJson.Nodes(order, "lineItems").Concat(ShopifyJson.Arr(order, "refunds")))
+            .SelectMany(order => ShopifyJson.Nodes(order, "lineItems").Concat(ShopifyJson.Arr(order, "refunds")).Concat(ShopifyJson.Arr(order, "fulfillments")))
             .Select(item => ShopifyJson.Str(item, "id"))
             .Where(id => !string.IsNullOrEmpty(id))
             .ToList();

@@ -36,7 +36,7 @@ public sealed class Executor(ShopData shop, ISet<string> scopes, bool bulk = fal
     string _text = "";
     GraphQLField _field;                              // the field being resolved, for error locations
     List<Action<string>> _pending;                    // bulk: nested connections of the node being written
-    string _owner;                                    // bulk: id of the innermost object being selected, the parent of its connections' nodes
+    string _owner;                                    // bulk: id of the list element being selected, the parent of its connections' nodes
     public readonly List<string> Lines = new();       // bulk: the JSONL result
     public long Roots;
     public readonly JsonArray Errors = new();
@@ -166,8 +166,6 @@ public sealed class Executor(ShopData shop, ISet<string> scopes, bool bulk = fal
 
     JsonObject SelectFields(JsonObject src, string type, List<ASTNode> selections, List<object> path)
     {
-        var owner = _owner;
-        _owner = Str(src?["id"]) ?? owner;
         var result = new JsonObject();
         foreach (var (key, fields) in Collect(selections, type, src))
         {
@@ -176,7 +174,6 @@ public sealed class Executor(ShopData shop, ISet<string> scopes, bool bulk = fal
             path.RemoveAt(path.Count - 1);
             if (!ReferenceEquals(value, Omit)) result[key] = value;
         }
-        _owner = owner;
         return result;
     }
 
@@ -227,7 +224,10 @@ public sealed class Executor(ShopData shop, ISet<string> scopes, bool bulk = fal
             {
                 path.Add(i);
                 if (i == 1 && !inPage) _muted++;
+                var owner = _owner;
+                _owner = items[i] is JsonObject e ? Str(e["id"]) ?? owner : owner;
                 list.Add(items[i] is JsonObject o ? Select(o, hint, sub, path) : null);
+                _owner = owner;
                 path.RemoveAt(path.Count - 1);
             }
             if (items.Count > 1 && !inPage) _muted--;

@@ -41,21 +41,7 @@ public sealed class NopHost : IAsyncDisposable
     public static async Task<NopHost> StartAsync(TestShop shop = null)
     {
         var host = new NopHost();
-        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory, EnvironmentName = "Testing" });
-        var connection = new NpgsqlConnectionStringBuilder(builder.Configuration.GetConnectionString("Nop"));
-        connection.Database = $"nop_test_{Guid.NewGuid():N}";
-        host._connectionString = connection.ConnectionString;
-        builder.Configuration["ConnectionStrings:Nop"] = host._connectionString;
-        builder.Configuration["Nop:RunScheduleTasks"] = "false";
-        builder.Configuration["Nop:TrustedCertificateFile"] = shop?.CertificateFile;
-        builder.WebHost.UseTestServer();
-
-        builder.Services.ConfigureApplicationServices(builder);
-        host._app = builder.Build();
-        host._app.ConfigureRequestPipeline();
-        await host._app.StartEngineAsync();
-        await host._app.StartAsync();
-
+        await host.StartAppAsync(shop?.CertificateFile);
         if (shop != null)
             await host.ConfigureAsync(settings =>
             {
@@ -66,6 +52,34 @@ public sealed class NopHost : IAsyncDisposable
             });
 
         return host;
+    }
+
+    private async Task StartAppAsync(string trustedCertificateFile)
+    {
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory, EnvironmentName = "Testing" });
+        var connection = new NpgsqlConnectionStringBuilder(builder.Configuration.GetConnectionString("Nop"));
+        connection.Database = $"nop_test_{Guid.NewGuid():N}";
+        _connectionString ??= connection.ConnectionString;
+        builder.Configuration["ConnectionStrings:Nop"] = _connectionString;
+        builder.Configuration["Nop:RunScheduleTasks"] = "false";
+        builder.Configuration["Nop:TrustedCertificateFile"] = trustedCertificateFile;
+        builder.WebHost.UseTestServer();
+
+        builder.Services.ConfigureApplicationServices(builder);
+        _app = builder.Build();
+        _app.ConfigureRequestPipeline();
+        await _app.StartEngineAsync();
+        await _app.StartAsync();
+    }
+
+    /// <summary>Stops the host as a stopping host process does, then starts it again on the same database.</summary>
+    public async Task RestartAsync(TestShop shop)
+    {
+        _client?.Dispose();
+        _client = null;
+        await _app.StopAsync();
+        await _app.DisposeAsync();
+        await StartAppAsync(shop.CertificateFile);
     }
 
     public T Resolve<T>(IServiceScope scope) where T : notnull => scope.ServiceProvider.GetRequiredService<T>();

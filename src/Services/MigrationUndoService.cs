@@ -218,7 +218,7 @@ public class MigrationUndoService
 
         var entityName = typeof(TEntity).Name;
         await repository.DeleteAsync(entity);
-        await _urlRecordRepository.DeleteAsync(record => record.EntityId == id && record.EntityName == entityName);
+        await DeleteDependantsAsync(entityName, id);
         await _productCategoryRepository.DeleteAsync(item => entityName == nameof(Product) ? item.ProductId == id : entityName == nameof(Category) && item.CategoryId == id);
         await _productManufacturerRepository.DeleteAsync(item => entityName == nameof(Product) ? item.ProductId == id : entityName == nameof(Manufacturer) && item.ManufacturerId == id);
     }
@@ -268,10 +268,12 @@ public class MigrationUndoService
             case nameof(ProductAttributeMapping):
                 if ((await _productAttributeService.GetProductAttributeMappingsByProductIdAsync(map.ParentNopEntityId)).FirstOrDefault(item => item.Id == map.NopEntityId) is { } mapping)
                     await _productAttributeService.DeleteProductAttributeMappingAsync(mapping);
+                await DeleteDependantsAsync(nameof(ProductAttributeMapping), map.NopEntityId);
                 break;
             case nameof(ProductAttributeValue):
                 if ((await _productAttributeService.GetProductAttributeValuesAsync(map.ParentNopEntityId)).FirstOrDefault(item => item.Id == map.NopEntityId) is { } value)
                     await _productAttributeService.DeleteProductAttributeValueAsync(value);
+                await DeleteDependantsAsync(nameof(ProductAttributeValue), map.NopEntityId);
                 break;
             case "MediaImage":
             case ShopifyMigrationDefaults.UrlRecord.Picture:

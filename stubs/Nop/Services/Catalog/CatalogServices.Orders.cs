@@ -16,19 +16,6 @@ public partial interface IProductService
 
 public partial class ProductService
 {
-    protected readonly IRepository<DiscountProductMapping> _discountProductMappingRepository;
-
-    public ProductService(IRepository<Product> productRepository,
-        IRepository<ProductPicture> productPictureRepository,
-        IRepository<ProductVideo> productVideoRepository,
-        IRepository<ProductWarehouseInventory> productWarehouseInventoryRepository,
-        IRepository<StockQuantityHistory> stockQuantityHistoryRepository,
-        IRepository<DiscountProductMapping> discountProductMappingRepository)
-        : this(productRepository, productPictureRepository, productVideoRepository, productWarehouseInventoryRepository, stockQuantityHistoryRepository)
-    {
-        _discountProductMappingRepository = discountProductMappingRepository;
-    }
-
     /// <summary>Changes the stock of a product whose stock is managed per product, with a stock history entry.</summary>
     public virtual async Task AdjustInventoryAsync(Product product, int quantityToChange, string attributesXml = "", string message = "")
     {
@@ -55,14 +42,6 @@ public partial interface ICategoryService
 
 public partial class CategoryService
 {
-    protected readonly IRepository<DiscountCategoryMapping> _discountCategoryMappingRepository;
-
-    public CategoryService(IRepository<Category> categoryRepository, IRepository<ProductCategory> productCategoryRepository,
-        IRepository<DiscountCategoryMapping> discountCategoryMappingRepository) : this(categoryRepository, productCategoryRepository)
-    {
-        _discountCategoryMappingRepository = discountCategoryMappingRepository;
-    }
-
     public virtual async Task<DiscountCategoryMapping> GetDiscountAppliedToCategoryAsync(int categoryId, int discountId) =>
         await _discountCategoryMappingRepository.Table.FirstOrDefaultAsync(mapping => mapping.EntityId == categoryId && mapping.DiscountId == discountId);
 

@@ -1,6 +1,7 @@
 // Stand-in for nopCommerce's Nop.Services.Catalog categories, written from the plug-in's calls.
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
+using Nop.Core.Domain.Discounts;
 using Nop.Data;
 
 namespace Nop.Services.Catalog;
@@ -21,9 +22,12 @@ public partial class CategoryService : ICategoryService
 {
     protected readonly IRepository<Category> _categoryRepository;
     protected readonly IRepository<ProductCategory> _productCategoryRepository;
+    protected readonly IRepository<DiscountCategoryMapping> _discountCategoryMappingRepository;
 
-    public CategoryService(IRepository<Category> categoryRepository, IRepository<ProductCategory> productCategoryRepository)
+    public CategoryService(IRepository<Category> categoryRepository, IRepository<ProductCategory> productCategoryRepository,
+        IRepository<DiscountCategoryMapping> discountCategoryMappingRepository)
     {
+        _discountCategoryMappingRepository = discountCategoryMappingRepository;
         _categoryRepository = categoryRepository;
         _productCategoryRepository = productCategoryRepository;
     }

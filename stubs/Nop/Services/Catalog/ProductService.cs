@@ -1,5 +1,6 @@
 // Stand-in for nopCommerce's Nop.Services.Catalog products, written from the plug-in's calls.
 using Nop.Core.Domain.Catalog;
+using Nop.Core.Domain.Discounts;
 using Nop.Data;
 
 namespace Nop.Services.Catalog;
@@ -31,13 +32,16 @@ public partial class ProductService : IProductService
     protected readonly IRepository<ProductVideo> _productVideoRepository;
     protected readonly IRepository<ProductWarehouseInventory> _productWarehouseInventoryRepository;
     protected readonly IRepository<StockQuantityHistory> _stockQuantityHistoryRepository;
+    protected readonly IRepository<DiscountProductMapping> _discountProductMappingRepository;
 
     public ProductService(IRepository<Product> productRepository,
         IRepository<ProductPicture> productPictureRepository,
         IRepository<ProductVideo> productVideoRepository,
         IRepository<ProductWarehouseInventory> productWarehouseInventoryRepository,
-        IRepository<StockQuantityHistory> stockQuantityHistoryRepository)
+        IRepository<StockQuantityHistory> stockQuantityHistoryRepository,
+        IRepository<DiscountProductMapping> discountProductMappingRepository)
     {
+        _discountProductMappingRepository = discountProductMappingRepository;
         _productRepository = productRepository;
         _productPictureRepository = productPictureRepository;
         _productVideoRepository = productVideoRepository;

@@ -86,7 +86,7 @@ public class CatalogTests
         await using var shop = await TestShop.StartAsync();
         await using var host = await NopHost.StartAsync(shop);
         var tote = await InsertAsync(host, new Product { Name = "Our tote", Sku = "TOTE-NAT", Published = true });
-        await host.ConfigureAsync(settings => (settings.ImportHostedVideosAsLinks, settings.MatchExistingProductsBy, settings.BulkThreshold) = (true, MatchExistingProductsBy.Sku, 1000));
+        await host.ConfigureAsync(settings => (settings.ImportHostedVideosAsLinks, settings.MatchExistingProductsBy, settings.BulkThreshold, settings.GenerateShortDescription) = (true, MatchExistingProductsBy.Sku, 1000, true));
 
         var run = await host.RunAsync(MigrationRunMode.Normal, _catalog);
 
@@ -96,6 +96,7 @@ public class CatalogTests
         Assert.Equal(["TEE-BLUE-M|25.0000|6|4006381333962", "TEE-RED-M|25.0000|11|4006381333948", "TEE-RED-S|25.0000|16|4006381333931"],
             await RowsAsync(host, "SELECT concat_ws('|', `Sku`, `OverriddenPrice`, `StockQuantity`, `Gtin`) FROM `ProductAttributeCombination` WHERE `Sku` LIKE 'TEE%' ORDER BY `Sku`"));
         Assert.Equal(["Color|Blue", "Color|Red", "Size|M", "Size|S"], await RowsAsync(host, $"SELECT a.`Name` || '|' || v.`Name` FROM `ProductAttributeValue` v JOIN `ProductAttributeMapping` m ON m.`Id` = v.`ProductAttributeMappingId` JOIN `ProductAttribute` a ON a.`Id` = m.`ProductAttributeId` WHERE m.`ProductId` = {Tee} ORDER BY 1"));
+        Assert.Equal("A soft cotton tee for every day.", await ScalarAsync(host, $"SELECT `ShortDescription` FROM `Product` WHERE `Id` = {Tee}"));
         Assert.Equal(["cotton", "summer"], await RowsAsync(host, $"SELECT t.`Name` FROM `ProductTag` t JOIN `ProductTagProductMapping` m ON m.`ProductTagId` = t.`Id` WHERE m.`ProductId` = {Tee} ORDER BY 1"));
         //the featured image first, both downloaded from the shop; the video as a link
         Assert.Equal(["0|gid://shopify/MediaImage/5001", "1|gid://shopify/MediaImage/5002"], await RowsAsync(host, $"SELECT pp.`DisplayOrder` || '|' || m.`ShopifyGid` FROM `ProductPicture` pp JOIN `PictureBinary` b ON b.`PictureId` = pp.`PictureId` JOIN `~Map` m ON m.`NopEntityId` = pp.`PictureId` AND m.`NopEntityName` = 'MediaImage' WHERE pp.`ProductId` = {Tee} AND length(b.`BinaryData`) > 0 ORDER BY 1"));

@@ -48,7 +48,7 @@ public class ContentTests
 
         Assert.Equal(MigrationRunStatus.Completed, run.Status);
         var topics = string.Join("|", await host.QueryAsync("SELECT concat(\"SystemName\", ',', \"Published\", ',', \"TopicTemplateId\", ',', \"Title\") FROM \"Topic\" WHERE \"Id\" > 12 ORDER BY \"Id\""));
-        Assert.Equal($"page-migrated-about-us,t,{template.Id},About us|SHFY_Policy_RefundPolicy,t,{template.Id},Refund policy", topics);
+        Assert.Equal($"page-migrated-about-us,t,{template.Id},About us|page-migrated-shipping-faq,f,{template.Id},Shipping FAQ|SHFY_Policy_RefundPolicy,t,{template.Id},Refund policy", topics);
         Assert.Contains("about-us", await SlugsAsync(host, "Topic"));
         Assert.Contains("refund-policy", await SlugsAsync(host, "Topic"));
         Assert.Equal(["<p>We only keep what we need to ship your order.</p>"], await host.QueryAsync("SELECT \"Body\" FROM \"Topic\" WHERE \"SystemName\" = 'PrivacyInfo'"));
@@ -95,7 +95,7 @@ public class ContentTests
         // collections and products are not migrated here, so their items keep the old Shopify paths (the redirects answer them)
         Assert.Equal(["Main menu|-|Home|Homepage", "Main menu|-|Shop|/collections/summer-picks", "Main menu|Shop|Classic Tee|/products/classic-tee",
                 "Main menu|Shop|Northwind|/collections/northwind", "Main menu|Northwind|Wool Beanie|/products/wool-beanie", "Main menu|-|About|/about-us",
-                "Main menu|-|News|Blog", "Footer menu|-|Search|ProductSearch", "Footer menu|-|Shipping FAQ|/", "Footer menu|-|Refund policy|/refund-policy",
+                "Main menu|-|News|Blog", "Footer menu|-|Search|ProductSearch", "Footer menu|-|Shipping FAQ|/shipping-faq", "Footer menu|-|Refund policy|/refund-policy",
                 "Footer menu|-|Instagram|https://social.example/demo-outfitters"],
             await host.QueryAsync("SELECT concat(m.\"Name\", '|', coalesce(p.\"Title\", '-'), '|', i.\"Title\", '|', coalesce(i.\"Url\", i.\"RouteName\")) FROM \"MenuItem\" i " +
                 "JOIN \"Menu\" m ON m.\"Id\" = i.\"MenuId\" LEFT JOIN \"MenuItem\" p ON p.\"Id\" = i.\"ParentId\" ORDER BY i.\"Id\""));

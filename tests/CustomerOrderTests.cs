@@ -37,10 +37,39 @@ public class CustomerOrderTests
         Assert.Equal(["alice.martin@example.com"], await host.QueryAsync("SELECT \"Email\" FROM \"NewsLetterSubscription\""));
 
         using var scope = host.Services.CreateScope();
-        await host.Resolve<IScheduleTaskRunner>(scope).ExecuteAsync(await host.Resolve<IScheduleTaskService>(scope).GetTaskByTypeAsync(ShopifyMigrationDefaults.WatchdogTask.Type), true, true);
+        var runService = host.Resolve<MigrationRunService>(scope);
+        var paused = await runService.CreateRunAsync(1, MigrationRunMode.Normal, shop.Domain, [MigrationStepType.Orders], null);
+        paused.Status = MigrationRunStatus.Paused;
+        await runService.UpdateRunAsync(paused);
+        var watchdog = await host.Resolve<IScheduleTaskService>(scope).GetTaskByTypeAsync(ShopifyMigrationDefaults.WatchdogTask.Type);
+        await host.Resolve<IScheduleTaskRunner>(scope).ExecuteAsync(watchdog, true, true);
+        Assert.Empty(await host.QueryAsync("SELECT \"To\" FROM \"QueuedEmail\""));
+        paused.Status = MigrationRunStatus.Cancelled;
+        await runService.UpdateRunAsync(paused);
+        await host.Resolve<IScheduleTaskRunner>(scope).ExecuteAsync(watchdog, true, true);
 
         Assert.Equal(["alice.martin@example.com", "bernd.schmidt@example.de"], await host.QueryAsync("SELECT \"To\" FROM \"QueuedEmail\" ORDER BY 1"));
         Assert.Empty(await host.QueryAsync($"SELECT \"Id\" FROM \"GenericAttribute\" WHERE \"Key\" = '{ShopifyMigrationDefaults.PasswordRecoveryPendingAttribute}'"));
+    }
+
+    [Fact]
+    public async Task HardUndoOfARunThatMatchedExistingCustomersKeepsTheirAddressesAsync()
+    {
+        await using var shop = await TestShop.StartAsync();
+        await using var host = await NopHost.StartAsync(shop);
+        await host.RunAsync(MigrationRunMode.Normal, MigrationStepType.Customers);
+        const string addresses = "SELECT concat(\"CustomerId\", ':', \"AddressId\") FROM \"CustomerAddressMapping\" ORDER BY 1";
+        var before = await host.QueryAsync(addresses);
+        await host.QueryAsync("DELETE FROM \"ZENDATRA_ShopifyMigration_Map\" RETURNING \"Id\"");
+
+        var run = await host.RunAsync(MigrationRunMode.Normal, MigrationStepType.Customers);
+        using var scope = host.Services.CreateScope();
+        var options = $"{{\"{MigrationUndoOptions.UndoRunIdKey}\":{run.Id},\"{MigrationUndoOptions.HardDeleteKey}\":true}}";
+        var undo = await host.Resolve<MigrationRunService>(scope).CreateRunAsync(1, MigrationRunMode.Undo, shop.Domain, [], options);
+        Assert.True(await host.Services.GetRequiredService<MigrationJobRunner>().TryStartAsync(undo.Id));
+
+        Assert.Equal(MigrationRunStatus.Completed, (await host.WaitAsync(undo.Id)).Status);
+        Assert.Equal(before, await host.QueryAsync(addresses));
     }
 
     [Fact]

@@ -19,7 +19,7 @@ public class MapAndLogPageTests
         var mapService = host.Resolve<MigrationMapService>(scope);
         var formula = await mapService.SaveAsync(1, ShopifyEntityType.Product, "gid://shopify/Product/1", "Product", 5, 7, handle: "=HYPERLINK(\"http://evil\")");
         var first = await mapService.SaveAsync(1, ShopifyEntityType.Location, "gid://shopify/Location/1", "Warehouse", 1, 7);
-        var second = await mapService.SaveAsync(1, ShopifyEntityType.Location, "gid://shopify/Location/2", "Warehouse", 2, 8);
+        var second = await mapService.SaveAsync(1, ShopifyEntityType.CustomerAddress, "gid://shopify/MailingAddress/2", "Address", 2, 8, parentNopEntityId: 4);
 
         Assert.Contains("<input type=\"number\" id=\"RunId\" name=\"RunId\" value=\"7\"", await host.Client.GetStringAsync("/Admin/ShopifyMigrationMap/List?runId=7"));
         var rows = (await GridAsync(host, "/Admin/ShopifyMigrationMap/MapList", ("RunId", "7"), ("EntityTypeId", "1"))).GetProperty("Data");
@@ -27,7 +27,8 @@ public class MapAndLogPageTests
         Assert.Equal("/Admin/Warehouse/Edit/1", rows[0].GetProperty("NopEditUrl").GetString());
         var csv = await (await host.PostFormAsync("/Admin/ShopifyMigrationMap/Export", ("RunId", "7"))).Content.ReadAsStringAsync();
         Assert.Contains(",\"'=HYPERLINK(\"\"http://evil\"\")\",", csv);
-        Assert.DoesNotContain("Location/2", csv);
+        Assert.DoesNotContain("MailingAddress/2", csv);
+        Assert.Equal("/Admin/Customer/Edit/4", (await GridAsync(host, "/Admin/ShopifyMigrationMap/MapList", ("RunId", "8"))).GetProperty("Data")[0].GetProperty("NopEditUrl").GetString());
 
         await host.PostFormAsync("/Admin/ShopifyMigrationMap/Delete", ("id", formula.Id.ToString()));
         Assert.Equal(2, (await GridAsync(host, "/Admin/ShopifyMigrationMap/MapList")).GetProperty("recordsTotal").GetInt32());
@@ -41,17 +42,19 @@ public class MapAndLogPageTests
         await using var host = await NopHost.StartAsync();
         using var scope = host.Services.CreateScope();
         var logService = host.Resolve<MigrationLogService>(scope);
-        await logService.LogAsync(null, 1, MigrationStepType.Locations, MigrationLogLevel.Info, "Locations started");
+        await logService.LogAsync(null, 1, MigrationStepType.Locations, MigrationLogLevel.Debug, "Locations started");
         await logService.LogAsync(null, 2, MigrationStepType.Locations, MigrationLogLevel.Error, "Warehouse failed", "stack", ShopifyEntityType.Location, "gid://shopify/Location/9");
         await logService.LogAsync(null, 2, MigrationStepType.Locations, MigrationLogLevel.Warning, "Location skipped");
 
         Assert.Contains("<option value=\"30\">Error</option>", await host.Client.GetStringAsync("/Admin/ShopifyMigrationLog/View?runId=2"));
         var errors = await GridAsync(host, "/Admin/ShopifyMigrationLog/LogList", ("RunId", "2"), ("LogLevelId", "30"));
+        var debug = await GridAsync(host, "/Admin/ShopifyMigrationLog/LogList", ("LogLevelId", "5"));
         var found = await GridAsync(host, "/Admin/ShopifyMigrationLog/LogList", ("SearchText", "location/9"), ("CreatedTo", DateTime.UtcNow.ToString("yyyy-MM-dd")));
 
         var error = errors.GetProperty("Data").EnumerateArray().Single();
         Assert.Equal(("Warehouse failed", "Error", "Location", "Locations"), (error.GetProperty("Message").GetString(), error.GetProperty("LogLevel").GetString(),
             error.GetProperty("EntityType").GetString(), error.GetProperty("StepType").GetString()));
+        Assert.Equal("Locations started", debug.GetProperty("Data").EnumerateArray().Single().GetProperty("Message").GetString());
         Assert.Equal("Warehouse failed", found.GetProperty("Data").EnumerateArray().Single().GetProperty("Message").GetString());
     }
 }

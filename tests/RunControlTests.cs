@@ -84,7 +84,11 @@ public class RunControlTests
         Assert.Contains($"Run {paused.Id} is not running.", page);
         running.Status = MigrationRunStatus.Interrupted;
         await runService.UpdateRunAsync(running);
+        var step = await runService.GetOrCreateStepAsync(running.Id, MigrationStepType.Locations);
+        step.Status = MigrationStepStatus.Extracting;
+        await runService.UpdateStepAsync(step);
         await host.PostFormAsync($"{Settings}CancelRun?runId={running.Id}");
         Assert.Equal(MigrationRunStatus.Cancelled, (await host.WaitAsync(running.Id)).Status);
+        Assert.Equal(MigrationStepStatus.Cancelled, (await runService.GetStepsAsync(running.Id)).Single().Status);
     }
 }

@@ -60,7 +60,7 @@ public class WholeMigrationTests
         var steps = JsonNode.Parse(run.SummaryJson)!["steps"]!.AsArray();
         Assert.Equal(17, steps.Count);
         Assert.All(steps, step => Assert.Equal(("Completed", 0), (step!["status"]!.GetValue<string>(), step["failed"]!.GetValue<int>())));
-        const string migrated = "BlogPost:3 Category:6 Customer:5 Discount:4 GiftCard:2 MenuItem:11 Order:2 Product:3 Redirect:23 Shipment:1 Topic:14 Warehouse:2";
+        const string migrated = "BlogPost:3 Category:6 Customer:5 Discount:4 GiftCard:2 MenuItem:11 Order:2 Product:3 Redirect:23 Shipment:1 Topic:15 Warehouse:2";
         Assert.Equal(migrated, (await host.QueryAsync(Snapshot)).Single());
         var page = await host.Client.GetStringAsync(Runs + "Configure");
         Assert.Contains("<td>Products</td><td>Completed</td><td>3</td><td>3</td><td>3</td>", page);

@@ -127,7 +127,7 @@ public enum RedirectKind
 
 public enum MigrationLogLevel
 {
-    Debug = 0,
+    Debug = 5,
     Info = 10,
     Warning = 20,
     Error = 30

@@ -1,3 +1,4 @@
+using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Domain;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Orders;
@@ -18,6 +19,7 @@ public class PasswordRecoveryService
     protected readonly IRepository<GenericAttribute> _genericAttributeRepository;
     protected readonly IRepository<Order> _orderRepository;
     protected readonly IWorkflowMessageService _workflowMessageService;
+    protected readonly MigrationRunService _runService;
     protected readonly MigrationSettingsService _settingsService;
 
     public PasswordRecoveryService(ICustomerService customerService,
@@ -25,6 +27,7 @@ public class PasswordRecoveryService
         IRepository<GenericAttribute> genericAttributeRepository,
         IRepository<Order> orderRepository,
         IWorkflowMessageService workflowMessageService,
+        MigrationRunService runService,
         MigrationSettingsService settingsService)
     {
         _customerService = customerService;
@@ -32,12 +35,14 @@ public class PasswordRecoveryService
         _genericAttributeRepository = genericAttributeRepository;
         _orderRepository = orderRepository;
         _workflowMessageService = workflowMessageService;
+        _runService = runService;
         _settingsService = settingsService;
     }
 
     /// <summary>
     /// Sends up to <paramref name="batchSize"/> pending messages; with SendPasswordRecoveryOnlyToCustomersWithOrders,
-    /// customers without orders get none and leave the queue.
+    /// customers without orders get none and leave the queue. Messages queued by a run of a store that still has a run
+    /// running, paused or interrupted stay queued, as its orders may be still to come.
     /// </summary>
     public virtual async Task SendPendingAsync(int batchSize)
     {
@@ -45,9 +50,15 @@ public class PasswordRecoveryService
         var pending = await _genericAttributeRepository.GetAllAsync(query => query
             .Where(attribute => attribute.KeyGroup == nameof(Customer) && attribute.Key == ShopifyMigrationDefaults.PasswordRecoveryPendingAttribute)
             .OrderBy(attribute => attribute.Id).Take(batchSize));
+        var busyStores = new HashSet<int>();
+        foreach (var status in new[] { MigrationRunStatus.Running, MigrationRunStatus.Paused, MigrationRunStatus.Interrupted })
+            busyStores.UnionWith((await _runService.GetRunsByStatusAsync(status)).Select(run => run.StoreId));
 
         foreach (var attribute in pending)
         {
+            if (int.TryParse(attribute.Value, out var runId) && await _runService.GetRunByIdAsync(runId) is { } queuedBy && busyStores.Contains(queuedBy.StoreId))
+                continue;
+
             var customer = await _customerService.GetCustomerByIdAsync(attribute.EntityId);
             var send = customer is { Deleted: false, Active: true } && !string.IsNullOrEmpty(customer.Email)
                 && (!settings.SendPasswordRecoveryOnlyToCustomersWithOrders

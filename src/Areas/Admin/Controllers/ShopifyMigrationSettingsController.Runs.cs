@@ -133,6 +133,12 @@ public partial class ShopifyMigrationSettingsController : BaseAdminController
                 run.Status = MigrationRunStatus.Cancelled;
                 run.FinishedOnUtc = DateTime.UtcNow;
                 await _runService.UpdateRunAsync(run);
+                foreach (var step in (await _runService.GetStepsAsync(runId)).Where(step => step.Status is not (MigrationStepStatus.Completed
+                    or MigrationStepStatus.CompletedWithErrors or MigrationStepStatus.Skipped or MigrationStepStatus.Cancelled)))
+                {
+                    step.Status = MigrationStepStatus.Cancelled;
+                    await _runService.UpdateStepAsync(step);
+                }
                 await NotifyAsync(true, "Cancelled", runId);
                 break;
             default:

@@ -289,7 +289,7 @@ public class CustomerMigrator : EntityMigratorBase
             result[gid] = stored;
 
             await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.CustomerAddress, gid, nameof(Address),
-                stored.Id, context.Run.Id, map?.CreatedByPlugin ?? true, parentNopEntityId: customer.Id);
+                stored.Id, context.Run.Id, map?.CreatedByPlugin ?? ReferenceEquals(stored, built), parentNopEntityId: customer.Id);
         }
 
         return result;

@@ -55,10 +55,6 @@ public class PageMigrator : TopicMigratorBase
                     ? string.Empty
                     : " The page has body content."),
                 null, ShopifyEntityType.Page, row.ShopifyGid);
-            if (!string.IsNullOrEmpty(handle))
-                await _redirectService.UpsertAsync(context.StoreId, "/pages/" + handle, "/",
-                    RedirectKind.Page, null, 0, 0, context.Run.Id);
-            return LoadResult.Skipped("unpublished", 0);
         }
 
         var updatedAt = ShopifyJson.Date(json, "updatedAt");
@@ -129,7 +125,7 @@ public class PageMigrator : TopicMigratorBase
 
         await SaveStoreMappingAsync(context, topic);
 
-        if (!published)
+        if (!published && ShopifyJson.Bool(json, "isPublished", false))
             await LogAsync(context, MigrationLogLevel.Info,
                 $"Page '{title}' is published but its publish date is in the future — imported as hidden.",
                 null, ShopifyEntityType.Page, row.ShopifyGid, topic.Id);

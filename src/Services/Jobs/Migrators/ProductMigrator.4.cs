@@ -75,7 +75,7 @@ public partial class ProductMigrator : EntityMigratorBase
 
         if (settings.GenerateShortDescription)
         {
-            var excerpt = ShopifyJson.Str(json, "descriptionHtml") is { } teaser
+            var excerpt = ShopifyJson.Str(json, "description") is { } teaser
                 ? System.Net.WebUtility.HtmlDecode(teaser) : HtmlHelper.TextFromHtml(product.FullDescription);
             product.ShortDescription = HtmlHelper.Encode(HtmlHelper.Truncate(excerpt, 400));
         }

@@ -19,7 +19,7 @@ using Nop.Web.Framework.Mvc.Filters;
 namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Areas.Admin.Controllers;
 
 /// <summary>
-/// The storefront redirects: a search page and its grid, a path test, delete and refresh of entity targets.
+/// The storefront redirects: a search page and its grid, a path test, add, edit, delete and refresh of entity targets.
 /// </summary>
 public class ShopifyMigrationRedirectController : BaseAdminController
 {
@@ -51,6 +51,47 @@ public class ShopifyMigrationRedirectController : BaseAdminController
     }
 
     protected Task<string> T(string key) => _localizationService.GetResourceAsync(ShopifyMigrationDefaults.ResourcePrefix + "Redirects." + key);
+
+    protected async Task<RedirectModel> PrepareModelAsync(RedirectModel model)
+    {
+        foreach (var store in await _storeService.GetAllStoresAsync())
+            model.AvailableStores.Add(new SelectListItem(store.Name, store.Id.ToString()));
+
+        model.AvailableStatusCodes.Add(new SelectListItem(await _localizationService.GetResourceAsync("Common.Default"), "0"));
+        model.AvailableStatusCodes.Add(new SelectListItem(await _localizationService.GetResourceAsync("Plugins.MelveVo.ShopifyMigrationToolkit.Settings.RedirectStatusCode.Moved"), MigrationSettings.RedirectStatusCodeMoved));
+        model.AvailableStatusCodes.Add(new SelectListItem(await _localizationService.GetResourceAsync("Plugins.MelveVo.ShopifyMigrationToolkit.Settings.RedirectStatusCode.Temporary"), MigrationSettings.RedirectStatusCodeTemporary));
+
+        return model;
+    }
+
+    /// <summary>Saves the form onto the row unless the store already has a redirect for the path; then the form comes back with the message.</summary>
+    protected async Task<IActionResult> SaveAsync(RedirectModel model, MigrationRedirect redirect)
+    {
+        if (await _redirectService.PathExistsAsync(model.StoreId, model.SourcePath, redirect.Id))
+        {
+            ModelState.AddModelError(nameof(RedirectModel.SourcePath), await T("PathExists"));
+            return View(ViewsPath + "Edit.cshtml", await PrepareModelAsync(model));
+        }
+
+        redirect.StoreId = model.StoreId;
+        redirect.SourcePath = model.SourcePath;
+        redirect.TargetUrl = model.TargetUrl;
+        redirect.StatusCode = model.StatusCode;
+        redirect.IsActive = model.IsActive;
+        if (!model.FollowEntity)
+        {
+            redirect.NopEntityName = null;
+            redirect.NopEntityId = 0;
+        }
+
+        if (redirect.Id == 0)
+            await _redirectService.InsertAsync(redirect);
+        else
+            await _redirectService.UpdateAsync(redirect);
+
+        _notificationService.SuccessNotification(await T("Saved"));
+        return RedirectToAction("List");
+    }
 
     [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
     public async Task<IActionResult> List()
@@ -130,6 +171,53 @@ public class ShopifyMigrationRedirectController : BaseAdminController
         var statusCode = match.StatusCode > 0 ? match.StatusCode : settings.RedirectStatusCode;
 
         return Json(new { TargetUrl = targetUrl, StatusCode = statusCode, Message = string.Format(await T("Test.Result"), statusCode, targetUrl) });
+    }
+
+    [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
+    public async Task<IActionResult> Create()
+    {
+        return View(ViewsPath + "Edit.cshtml", await PrepareModelAsync(new RedirectModel { IsActive = true }));
+    }
+
+    [HttpPost]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
+    public async Task<IActionResult> Create(RedirectModel model)
+    {
+        return await SaveAsync(model, new MigrationRedirect { Kind = RedirectKind.Manual, RunId = 0, CreatedOnUtc = DateTime.UtcNow });
+    }
+
+    [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
+    public async Task<IActionResult> Edit(int id)
+    {
+        var redirect = await _redirectService.GetByIdAsync(id);
+        if (redirect == null)
+            return RedirectToAction("List");
+
+        return View(ViewsPath + "Edit.cshtml", await PrepareModelAsync(new RedirectModel
+        {
+            Id = redirect.Id,
+            StoreId = redirect.StoreId,
+            SourcePath = redirect.SourcePath,
+            TargetUrl = redirect.TargetUrl,
+            KindId = redirect.KindId,
+            Kind = await _localizationService.GetLocalizedEnumAsync(redirect.Kind),
+            NopEntityName = redirect.NopEntityName,
+            NopEntityId = redirect.NopEntityId,
+            FollowEntity = redirect.NopEntityId > 0,
+            StatusCode = redirect.StatusCode,
+            IsActive = redirect.IsActive
+        }));
+    }
+
+    [HttpPost]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
+    public async Task<IActionResult> Edit(RedirectModel model)
+    {
+        var redirect = await _redirectService.GetByIdAsync(model.Id);
+        if (redirect == null)
+            return RedirectToAction("List");
+
+        return await SaveAsync(model, redirect);
     }
 
     [HttpPost]

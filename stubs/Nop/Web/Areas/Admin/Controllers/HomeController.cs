@@ -1,4 +1,4 @@
-// Stand-in for nopCommerce's admin home page: the plug-ins with the links to their configuration pages.
+// Stand-in for nopCommerce's admin home page: the plug-ins with the links to their configuration pages and their install buttons.
 using Microsoft.AspNetCore.Mvc;
 using Nop.Services.Plugins;
 
@@ -14,4 +14,18 @@ public partial class HomeController : BaseAdminController
     }
 
     public virtual async Task<IActionResult> Index() => View(await _pluginService.GetPluginsAsync<IPlugin>(LoadPluginsMode.All));
+
+    [HttpPost]
+    public virtual async Task<IActionResult> Install(string systemName)
+    {
+        await _pluginService.InstallPluginAsync(await _pluginService.GetPluginDescriptorBySystemNameAsync<IPlugin>(systemName, LoadPluginsMode.All));
+        return RedirectToAction(nameof(Index));
+    }
+
+    [HttpPost]
+    public virtual async Task<IActionResult> Uninstall(string systemName)
+    {
+        await _pluginService.UninstallPluginAsync(await _pluginService.GetPluginDescriptorBySystemNameAsync<IPlugin>(systemName, LoadPluginsMode.All));
+        return RedirectToAction(nameof(Index));
+    }
 }

@@ -73,13 +73,13 @@ public sealed class NopHost : IAsyncDisposable
     }
 
     /// <summary>Stops the host as a stopping host process does, then starts it again on the same database.</summary>
-    public async Task RestartAsync(TestShop shop)
+    public async Task RestartAsync(TestShop shop = null)
     {
         _client?.Dispose();
         _client = null;
         await _app.StopAsync();
         await _app.DisposeAsync();
-        await StartAppAsync(shop.CertificateFile);
+        await StartAppAsync(shop?.CertificateFile);
     }
 
     public T Resolve<T>(IServiceScope scope) where T : notnull => scope.ServiceProvider.GetRequiredService<T>();

@@ -20,8 +20,8 @@ namespace Nop.Services.Installation;
 
 public partial interface IInstallationService
 {
-    /// <summary>Seeds what a fresh nopCommerce store has, when the database holds no store yet.</summary>
-    Task InstallRequiredDataAsync();
+    /// <summary>Seeds what a fresh nopCommerce store has, when the database holds no store yet; true when it seeded.</summary>
+    Task<bool> InstallRequiredDataAsync();
 }
 
 public partial class InstallationService : IInstallationService
@@ -41,10 +41,10 @@ public partial class InstallationService : IInstallationService
         return entities;
     }
 
-    public virtual async Task InstallRequiredDataAsync()
+    public virtual async Task<bool> InstallRequiredDataAsync()
     {
         if (await Repository<Store>().Table.AnyAsync())
-            return;
+            return false;
 
         var language = (await InsertAsync(new Language { Name = "English", LanguageCulture = "en-US", UniqueSeoCode = "en", Published = true, DisplayOrder = 1 }))[0];
         await InsertAsync(new Dictionary<string, string>
@@ -111,5 +111,6 @@ public partial class InstallationService : IInstallationService
         await settingService.SaveSettingAsync(new CustomerSettings { DefaultPasswordFormat = PasswordFormat.Hashed, HashedPasswordFormat = "SHA512" });
         await settingService.SaveSettingAsync(new SecuritySettings { EncryptionKey = Guid.NewGuid().ToString("N")[..16] });
         await InsertAsync(new NewsLetterSubscriptionType { Name = "Newsletter", DisplayOrder = 1 });
+        return true;
     }
 }

@@ -208,8 +208,8 @@ public static partial class ApplicationBuilderExtensions
     }
 
     /// <summary>
-    /// Prepares the database (created when missing, the stand-in's tables made) and the engine context, then installs the
-    /// plug-ins not installed yet and updates those whose plugin.json version is newer, as an administrator would.
+    /// Prepares the database (created when missing, the stand-in's tables made) and the engine context; on a store just
+    /// seeded installs the plug-ins, as an administrator would; updates those whose plugin.json version is newer.
     /// </summary>
     public static async Task StartEngineAsync(this IApplicationBuilder application)
     {
@@ -220,10 +220,11 @@ public static partial class ApplicationBuilderExtensions
 
         using var scope = application.ApplicationServices.CreateScope();
         scope.ServiceProvider.GetRequiredService<IMigrationManager>().ApplyUpMigration(new StandInSchemaMigration());
-        await scope.ServiceProvider.GetRequiredService<IInstallationService>().InstallRequiredDataAsync();
+        var seeded = await scope.ServiceProvider.GetRequiredService<IInstallationService>().InstallRequiredDataAsync();
 
         var pluginService = scope.ServiceProvider.GetRequiredService<IPluginService>();
-        await pluginService.InstallPluginsAsync();
+        if (seeded)
+            await pluginService.InstallPluginsAsync();
         await pluginService.UpdatePluginsAsync();
     }
 }

@@ -97,7 +97,8 @@ public class WholeMigrationTests
     [Fact]
     public async Task PausedRunResumesWithoutDuplicatesAndCancelledRunEndsCancelledAsync()
     {
-        await using var shop = await TestShop.StartAsync();
+        // bulk operations that take a while, so that the pause and the cancel reach the runs before they end
+        await using var shop = await TestShop.StartAsync("--Shopify:BulkDelayMilliseconds=500");
         await using var host = await StartAsync(shop);
 
         var run = await PostAsync(host, "StartRun?dryRun=false", false);

@@ -493,7 +493,8 @@ public class MigrationRedirectService
         if (now - state.Flushed < TimeSpan.FromSeconds(10))
             return;
 
-        _hitFlushState[redirectId] = (0, now);
+        if (!_hitFlushState.TryUpdate(redirectId, (0, now), state))
+            return; // another request counted meanwhile and flushes its count with this one
 
         var redirect = await _redirectRepository.GetByIdAsync(redirectId);
 

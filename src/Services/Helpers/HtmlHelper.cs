@@ -23,6 +23,9 @@ public static partial class HtmlHelper
     [GeneratedRegex(@"</\s*p[^>]*>", RegexOptions.Compiled)]
     private static partial Regex ParagraphCloseRegex();
 
+    [GeneratedRegex(@"^(chkbx-|rd-|val-)+", RegexOptions.Compiled)]
+    private static partial Regex MarkerRegex();
+
     /// <summary>
     /// Returns the body HTML, optionally passed through HtmlSanitizer.
     /// </summary>
@@ -66,7 +69,7 @@ public static partial class HtmlHelper
             return text ?? string.Empty;
         }
 
-        var shortened = text[..maxLength];
+        var shortened = text[..(maxLength - 1)];
         var lastSpace = shortened.LastIndexOf(' ');
 
         if (lastSpace > maxLength / 2)
@@ -91,7 +94,7 @@ public static partial class HtmlHelper
     }
 
     /// <summary>
-    /// Removes the chkbx-, rd- and val- markers from a code.
+    /// Removes the chkbx-, rd- and val- markers that a code starts with.
     /// </summary>
     public static string Code(string code)
     {
@@ -100,7 +103,7 @@ public static partial class HtmlHelper
             return code;
         }
 
-        return code.Replace("chkbx-", string.Empty).Replace("rd-", string.Empty).Replace("val-", string.Empty).Trim();
+        return MarkerRegex().Replace(code, string.Empty).Trim();
     }
 
     public static string Encode(string text) => WebUtility.HtmlEncode(text ?? string.Empty);

@@ -405,7 +405,6 @@ public abstract class EntityMigratorBase : IEntityMigrator
                 //  A page can cost more than the query-cost ceiling even though a smaller one
                 //  would not. Retry the page at half the size instead.
                 pageSize = Math.Max(1, pageSize / 2);
-                replaceFirstPage = false;
                 await LogAsync(context, MigrationLogLevel.Info, $"Page was too expensive; retrying with {pageSize}");
             }
         }

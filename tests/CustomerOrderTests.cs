@@ -149,8 +149,8 @@ public class CustomerOrderTests
         Assert.Equal(["SUMMER15"], await host.QueryAsync("SELECT d.\"CouponCode\" FROM \"DiscountUsageHistory\" h JOIN \"Discount\" d ON d.\"Id\" = h.\"DiscountId\""));
         Assert.Contains(await host.QueryAsync("SELECT \"Note\" FROM \"OrderNote\""), note => note.StartsWith("Refund") && note.Contains("16.66"));
         Assert.Equal(["alice.martin@example.com"], await host.QueryAsync("SELECT \"To\" FROM \"QueuedEmail\""));
-        Assert.Equal(["1Z999AA10123456784|3"], await host.QueryAsync(
-            "SELECT s.\"TrackingNumber\" || '|' || sum(i.\"Quantity\") FROM \"Shipment\" s JOIN \"ShipmentItem\" i ON i.\"ShipmentId\" = s.\"Id\" GROUP BY s.\"TrackingNumber\""));
+        Assert.Equal(["1Z999AA10123456784|3|1 day"], await host.QueryAsync(
+            "SELECT s.\"TrackingNumber\" || '|' || sum(i.\"Quantity\") || '|' || (s.\"ShippedDateUtc\" - o.\"CreatedOnUtc\") FROM \"Shipment\" s JOIN \"Order\" o ON o.\"Id\" = s.\"OrderId\" JOIN \"ShipmentItem\" i ON i.\"ShipmentId\" = s.\"Id\" GROUP BY s.\"Id\", o.\"Id\""));
 
         Assert.Equal(MigrationRunStatus.Completed, (await host.RunAsync(MigrationRunMode.Clear)).Status);
         Assert.Empty(await host.QueryAsync("SELECT \"Id\" FROM \"Order\" UNION ALL SELECT \"Id\" FROM \"OrderItem\" UNION ALL SELECT \"Id\" FROM \"Customer\" WHERE \"Id\" > 1 " +
@@ -160,7 +160,12 @@ public class CustomerOrderTests
     [Fact]
     public async Task OrdersInBulkFollowFiltersNumberingTaxAndCurrencySettingsAsync()
     {
-        await using var shop = await TestShop.StartAsync();
+        //the sample shop with one of the two tees of test order #1003 removed after purchase
+        var data = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "shop.json")))!;
+        data["orders"]![2]!["lineItems"]![0]!["currentQuantity"] = 1;
+        var file = $"shop-{Guid.NewGuid():N}.json";
+        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, file), data.ToJsonString());
+        await using var shop = await TestShop.StartAsync($"--Shopify:DataFile={file}");
         await using var host = await NopHost.StartAsync(shop);
         await host.ConfigureAsync(s =>
         {
@@ -180,8 +185,8 @@ public class CustomerOrderTests
         var blocked = await host.RunAsync(MigrationRunMode.Normal, MigrationStepType.Orders);
 
         Assert.Equal(MigrationRunStatus.Completed, run.Status);
-        Assert.Equal(["1|25.0000|23.2300|temporary-sku-TEE-BLUE-M"], await host.QueryAsync(
-            "SELECT concat_ws('|', o.\"CustomOrderNumber\", i.\"UnitPriceInclTax\", i.\"UnitPriceExclTax\", p.\"Sku\") FROM \"Order\" o JOIN \"OrderItem\" i ON i.\"OrderId\" = o.\"Id\" JOIN \"Product\" p ON p.\"Id\" = i.\"ProductId\""));
+        Assert.Equal(["1|20|2|25.0000|23.2300|temporary-sku-TEE-BLUE-M"], await host.QueryAsync(
+            "SELECT concat_ws('|', o.\"CustomOrderNumber\", o.\"ShippingStatusId\", i.\"Quantity\", i.\"UnitPriceInclTax\", i.\"UnitPriceExclTax\", p.\"Sku\") FROM \"Order\" o JOIN \"OrderItem\" i ON i.\"OrderId\" = o.\"Id\" JOIN \"Product\" p ON p.\"Id\" = i.\"ProductId\""));
         Assert.Contains(await host.QueryAsync("SELECT \"Note\" FROM \"OrderNote\""), note => note.Contains("rate 1, no conversion"));
         using var check = host.Services.CreateScope();
         var steps = await host.Resolve<MigrationRunService>(check).GetStepsAsync(blocked.Id);

@@ -59,7 +59,7 @@ public partial class OrderMigrator : EntityMigratorBase
         foreach (var line in GetChildren(order, "lineItems", ShopifyEntityType.OrderLineItem))
         {
             var lineGid = ShopifyJson.Str(line, "id");
-            var quantity = Math.Max(1, ShopifyJson.Int(line, "currentQuantity") ?? 1);
+            var quantity = Math.Max(1, ShopifyJson.Int(line, "quantity") ?? 1);
 
             // The variant's map names either its combination or its product.
             Product product = null;

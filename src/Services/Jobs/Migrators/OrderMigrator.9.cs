@@ -313,6 +313,6 @@ public partial class OrderMigrator : EntityMigratorBase
             ["financialStatus"]=json.Str("displayFinancialStatus")
         };
         await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Order, row.ShopifyGid, nameof(Order), order.Id, context.Run.Id, createdByPlugin: true, handle: shopifyId, updatedAt: updatedAt, contentHash: contentHash, extraJson: dataSnapshot.ToJsonString());
-        return LoadResult.Inserted(order.Id);
+        return update ? LoadResult.Updated(order.Id) : LoadResult.Inserted(order.Id);
     }
 }

@@ -22,7 +22,7 @@ namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Jobs.Migrators
             source.Append($"Shopify order {ShopifyJson.Str(order, "name")} ({ShopifyJson.Long(order, "legacyResourceId") ?? ShopifyGid.LegacyId(ShopifyJson.Str(order, "id"))})");
             foreach (var formattedString in new[]
                      {
-                         ("gateway", ShopifyJson.Str(order, "gateway") + (string.IsNullOrEmpty(ShopifyJson.Str(order, "paymentGatewayNames")) ? string.Empty : " (" + ShopifyJson.Str(order, "paymentGatewayNames"))),
+                         ("gateway", ShopifyJson.Str(order, "gateway") + (string.IsNullOrEmpty(ShopifyJson.Str(order, "paymentGatewayNames")) ? string.Empty : " (" + ShopifyJson.Str(order, "paymentGatewayNames") + ")")),
                          ("processed_at", ShopifyJson.Str(order, "processedAt")),
                          ("ip", ShopifyJson.Str(order, "clientIp")),
                          ("source", ShopifyJson.Str(order, "sourceName")),
@@ -59,7 +59,7 @@ namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Jobs.Migrators
             {
                 var tip = new System.Text.StringBuilder("Tip received: " + string.Join(", ", ShopifyJson.Strings(order, "total_tip_received")) + ". Included in order total ");
                 foreach (var element in takes)
-                    tip.Append($"{System.Environment.NewLine}- {ShopifyJson.Str(element, "source") ?? ShopifyJson.Str(element, "id")} {ShopifyJson.Str(element, "kind")} {ShopifyJson.Str(element, "created_at")} {ShopifyJson.Str(element, "gateway") ?? ShopifyJson.Str(element, "payment_details")} {Positive(ShopifyJson.Money(element, "amount"))}" + (ShopifyJson.Bool(element, "test") ? "presentment_currency" : string.Empty) + (string.IsNullOrEmpty(ShopifyJson.Str(element, "transaction_id")) ? string.Empty : " txn=" + ShopifyJson.Str(element, "transaction_id")) + (string.IsNullOrEmpty(ShopifyJson.Str(element, "authorization_id")) ? string.Empty : " auth=" + ShopifyJson.Str(element, "authorized_at") + " " + ShopifyJson.Str(element, "authorization_id")));
+                    tip.Append($"{System.Environment.NewLine}- {ShopifyJson.Str(element, "source") ?? ShopifyJson.Str(element, "id")} {ShopifyJson.Str(element, "kind")} {ShopifyJson.Str(element, "created_at")} {ShopifyJson.Str(element, "gateway") ?? ShopifyJson.Str(element, "payment_details")} {Positive(ShopifyJson.Money(element, "amount"))}" + (ShopifyJson.Bool(element, "test") ? " (test)" : string.Empty) + (string.IsNullOrEmpty(ShopifyJson.Str(element, "transaction_id")) ? string.Empty : " txn=" + ShopifyJson.Str(element, "transaction_id")) + (string.IsNullOrEmpty(ShopifyJson.Str(element, "authorization_id")) ? string.Empty : " auth=" + ShopifyJson.Str(element, "authorized_at") + " " + ShopifyJson.Str(element, "authorization_id")));
                 lines.Add(tip.ToString());
             }
 

@@ -191,5 +191,6 @@ public class CustomerOrderTests
         using var check = host.Services.CreateScope();
         var steps = await host.Resolve<MigrationRunService>(check).GetStepsAsync(blocked.Id);
         Assert.Equal(MigrationStepStatus.Skipped, steps.Single(step => step.StepType == MigrationStepType.Orders).Status);
+        File.Delete(Path.Combine(AppContext.BaseDirectory, file));
     }
 }

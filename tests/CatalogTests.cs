@@ -95,7 +95,8 @@ public class CatalogTests
             await RowsAsync(host, "SELECT concat_ws('|', `Id`, `Name`, `Sku`, `Price`, `OldPrice`, round(`Weight`, 4), `Published`, `ManageInventoryMethodId`) FROM `Product` ORDER BY `Name`"));
         Assert.Equal(["TEE-BLUE-M|25.0000|6|4006381333962", "TEE-RED-M|25.0000|11|4006381333948", "TEE-RED-S|25.0000|16|4006381333931"],
             await RowsAsync(host, "SELECT concat_ws('|', `Sku`, `OverriddenPrice`, `StockQuantity`, `Gtin`) FROM `ProductAttributeCombination` WHERE `Sku` LIKE 'TEE%' ORDER BY `Sku`"));
-        Assert.Equal(["Color|Blue", "Color|Red", "Size|M", "Size|S"], await RowsAsync(host, $"SELECT a.`Name` || '|' || v.`Name` FROM `ProductAttributeValue` v JOIN `ProductAttributeMapping` m ON m.`Id` = v.`ProductAttributeMappingId` JOIN `ProductAttribute` a ON a.`Id` = m.`ProductAttributeId` WHERE m.`ProductId` = {Tee} ORDER BY 1"));
+        var values = $"SELECT a.`Name` || '|' || v.`Name` FROM `ProductAttributeValue` v JOIN `ProductAttributeMapping` m ON m.`Id` = v.`ProductAttributeMappingId` JOIN `ProductAttribute` a ON a.`Id` = m.`ProductAttributeId` WHERE m.`ProductId` = {Tee} ORDER BY 1";
+        Assert.Equal(["Color|Blue", "Color|Red", "Size|M", "Size|S"], await RowsAsync(host, values));
         Assert.Equal("A soft cotton tee for every day.", await ScalarAsync(host, $"SELECT `ShortDescription` FROM `Product` WHERE `Id` = {Tee}"));
         Assert.Equal(["cotton", "summer"], await RowsAsync(host, $"SELECT t.`Name` FROM `ProductTag` t JOIN `ProductTagProductMapping` m ON m.`ProductTagId` = t.`Id` WHERE m.`ProductId` = {Tee} ORDER BY 1"));
         //the featured image first, both downloaded from the shop; the video as a link
@@ -114,6 +115,19 @@ public class CatalogTests
         Assert.Equal("1|2", await StepAsync(host, second, Products, "`Updated`, `Skipped`"));
         Assert.Equal(["Canvas Tote|30.0000|30|f", "Classic Tee|1.0000|0|f", "Wool Beanie|1.0000|0|f"],
             await RowsAsync(host, "SELECT concat_ws('|', `Name`, `Price`, `StockQuantity`, `UseMultipleWarehouses`) FROM `Product` ORDER BY `Name`"));
+
+        //Blue / M and its colour removed in Shopify: the combination stays, and so does the value it is made of
+        var data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "shop.json")))!;
+        data["products"]![0]!["variants"]!.AsArray().RemoveAt(2);
+        data["products"]![0]!["options"]![0]!["optionValues"]!.AsArray().RemoveAt(1);
+        var file = $"shop-{Guid.NewGuid():N}.json";
+        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, file), data.ToJsonString());
+        await using var changed = await TestShop.StartAsync($"--Shopify:DataFile={file}");
+        await host.RestartAsync(changed);
+        await host.ConfigureAsync(settings => settings.ShopDomain = changed.Domain);
+        Assert.Equal(Completed, (await host.RunAsync(MigrationRunMode.Normal, Products)).Status);
+        File.Delete(Path.Combine(AppContext.BaseDirectory, file));
+        Assert.Equal(["Color|Blue", "Color|Red", "Size|M", "Size|S"], await RowsAsync(host, values));
     }
 
     [Fact]

@@ -176,7 +176,7 @@ public partial class ProductMigrator : EntityMigratorBase
                          .ToList())
             {
                 if (existingCombinations.Any(ac =>
-                        ac.AttributesXml?.Contains($"ProductAttributeValue_{stale.Id}") == true))
+                        ac.AttributesXml?.Contains($"<Value>{stale.Id}</Value>") == true))
                 {
                     continue; // keep legacy values still referenced by combinations
                 }

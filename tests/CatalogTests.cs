@@ -149,7 +149,12 @@ public class CatalogTests
     [Fact]
     public async Task MetafieldsOfTheChosenNamespacesBecomeSpecificationsAsync()
     {
-        await using var shop = await TestShop.StartAsync();
+        //the tee with a second metafield shown as "Material": the first value stays
+        var data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "shop.json")))!;
+        data["products"]![0]!["metafields"]!.AsArray().Add(JsonNode.Parse("""{"id":"gid://shopify/Metafield/10015","namespace":"custom","key":"fabric","type":"single_line_text_field","value":"Jersey","definition":{"name":"Material"}}"""));
+        var file = $"shop-{Guid.NewGuid():N}.json";
+        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, file), data.ToJsonString());
+        await using var shop = await TestShop.StartAsync($"--Shopify:DataFile={file}");
         await using var host = await NopHost.StartAsync(shop);
         await host.ConfigureAsync(settings => (settings.MetafieldNamespaces, settings.BulkThreshold) = ("custom", 0));
 
@@ -158,7 +163,8 @@ public class CatalogTests
         Assert.Equal(Completed, run.Status);
         Assert.Equal(["Canvas Tote|Material|Cotton canvas", "Classic Tee|Care instructions|Machine wash cold.\nTumble dry low.", "Classic Tee|Material|100% organic cotton", "Wool Beanie|Material|Merino wool"],
             await RowsAsync(host, "SELECT concat_ws('|', p.`Name`, a.`Name`, s.`CustomValue`) FROM `ProductSpecificationAttribute` s JOIN `SpecificationAttributeOption` o ON o.`Id` = s.`SpecificationAttributeOptionId` JOIN `SpecificationAttribute` a ON a.`Id` = o.`SpecificationAttributeId` JOIN `Product` p ON p.`Id` = s.`ProductId` ORDER BY 1"));
-        Assert.Equal("3", await StepAsync(host, run, Metafields, "`Skipped`"));
+        Assert.Equal("4", await StepAsync(host, run, Metafields, "`Skipped`"));
+        File.Delete(Path.Combine(AppContext.BaseDirectory, file));
     }
 
     [Fact]

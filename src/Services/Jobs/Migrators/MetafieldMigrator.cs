@@ -81,7 +81,7 @@ public class MetafieldMigrator : EntityMigratorBase
         if (existing != null)
         {
             // The same metafield can come back (option edit in Shopify); refresh its value.
-            if (existing.CustomValue == value)
+            if (existing.CustomValue == value || await _services.MapService.GetNopIdAsync(context.StoreId, row.ShopifyGid) != existing.Id)
                 return LoadResult.Skipped(entityId: existing.Id);
 
             existing.CustomValue = value;

@@ -194,7 +194,9 @@ public class MetafieldMigrator : EntityMigratorBase
             // with the same display name as a definition).
             attribute = (await _specificationAttributeService.GetSpecificationAttributesByNameAsync(name, 0, int.MaxValue))
                 .FirstOrDefault(item => string.Equals(item.Name, name, StringComparison.OrdinalIgnoreCase));
-            createdByPlugin = attribute == null;
+            createdByPlugin = attribute == null
+                || await _services.MapService.GetByNopIdAsync(context.StoreId, ShopifyEntityType.ProductMetafield, attribute.Id, nameof(SpecificationAttribute))
+                    is { CreatedByPlugin: true, RunId: var runId } && runId == context.Run.Id;
 
             if (attribute == null)
             {

@@ -145,6 +145,7 @@ public class CollectionMigrator : EntityMigratorBase
                     ? "6, 3, 9" : _catalogSettings.DefaultCategoryPageSizeOptions,
                 CreatedOnUtc = now
             };
+            createdByPlugin = true;
         }
 
         //fields that complete a deleted mapping holder or follow admin-owned convention belong to admin on updates

@@ -71,6 +71,7 @@ Local Delivery: {{ShopifyJson.Bool(json, "isLocalDeliveryEnabled", false)}}
                 AddressId = address.Id
             };
             await _warehouseService.InsertWarehouseAsync(warehouse);
+            createdByPlugin = true;
             result = LoadResult.Inserted(warehouse.Id);
         }
         else

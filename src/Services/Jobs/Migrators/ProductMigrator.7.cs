@@ -67,6 +67,7 @@ public partial class ProductMigrator : EntityMigratorBase
         if (isNew)
         {
             await _productService.InsertProductAsync(product);
+            createdByPlugin = true;
             await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Product, row.ShopifyGid, nameof(Product), product.Id, context.Run.Id, createdByPlugin, handle ?? string.Empty, contentHash: string.Empty);
         }
         else

@@ -170,7 +170,8 @@ public class InventoryMigrator : EntityMigratorBase
 
         await BeginExtractAsync(context);
 
-        var total = await ExtractWithFallbackAsync(context, ShouldUseBulk(context, MigrationStepType.Products),
+        // one inventory item per variant: the variants' count, the one without a step (as in CountAsync)
+        var total = await ExtractWithFallbackAsync(context, ShouldUseBulk(context, 0),
             () => ExtractBulkAsync(context, ShopifyQueries.InventoryItemsBulk,
                 (line, gid, parentGid) => !string.IsNullOrEmpty(parentGid)
                     ? ShopifyGid.TypeName(gid) == ShopifyGidTypes.ProductVariant

@@ -81,7 +81,7 @@ public class MetafieldMigrator : EntityMigratorBase
         if (existing != null)
         {
             // The same metafield can come back (option edit in Shopify); refresh its value.
-            if (existing.CustomValue == value)
+            if (existing.CustomValue == value || await _services.MapService.GetNopIdAsync(context.StoreId, row.ShopifyGid) != existing.Id)
                 return LoadResult.Skipped(entityId: existing.Id);
 
             existing.CustomValue = value;
@@ -194,7 +194,9 @@ public class MetafieldMigrator : EntityMigratorBase
             // with the same display name as a definition).
             attribute = (await _specificationAttributeService.GetSpecificationAttributesByNameAsync(name, 0, int.MaxValue))
                 .FirstOrDefault(item => string.Equals(item.Name, name, StringComparison.OrdinalIgnoreCase));
-            createdByPlugin = attribute == null;
+            createdByPlugin = attribute == null
+                || await _services.MapService.GetByNopIdAsync(context.StoreId, ShopifyEntityType.ProductMetafield, attribute.Id, nameof(SpecificationAttribute))
+                    is { CreatedByPlugin: true, RunId: var runId } && runId == context.Run.Id;
 
             if (attribute == null)
             {

@@ -120,6 +120,7 @@ public class CustomerOrderTests
         Assert.Equal(MigrationRunStatus.Completed, run.Status);
         Assert.Equal(["alice.martin@example.com", "bernd.schmidt(at)example.de"], await host.QueryAsync("SELECT \"Email\" FROM \"Customer\" WHERE \"Id\" > 1 ORDER BY \"Id\""));
         Assert.Equal(["Brooklyn", "New York"], await host.QueryAsync("SELECT a.\"City\" FROM \"Address\" a JOIN \"CustomerAddressMapping\" m ON m.\"AddressId\" = a.\"Id\" WHERE m.\"CustomerId\" = 2 ORDER BY 1"));
+        Assert.Equal(["True", "True"], await host.QueryAsync("SELECT \"MustChangePassword\" FROM \"Customer\" WHERE \"Id\" > 1"));
         var password = await host.QueryAsync("SELECT concat(\"Password\", ' ', \"PasswordSalt\") FROM \"CustomerPassword\" WHERE \"CustomerId\" = 2");
         using var scope = host.Services.CreateScope();
         Assert.Equal(password[0].Split(' ')[0], host.Resolve<IEncryptionService>(scope).CreatePasswordHash("Secret-1", password[0].Split(' ')[1], "SHA512"));

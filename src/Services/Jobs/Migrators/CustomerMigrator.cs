@@ -453,7 +453,7 @@ public class CustomerMigrator : EntityMigratorBase
             customer.CreatedOnUtc = ShopifyJson.Date(json, "createdAt") ?? now;
 
         if (passwordRequired)
-            customer.MustChangePassword = context.Settings.PasswordMode != PasswordMode.FixedPasswordFromSetting && !isPlaceholderEmail;
+            customer.MustChangePassword = context.Settings.PasswordMode == PasswordMode.FixedPasswordFromSetting || !isPlaceholderEmail;
 
         await _customerService.UpdateCustomerAsync(customer);
 

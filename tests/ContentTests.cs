@@ -41,21 +41,25 @@ public class ContentTests
         await using var host = await NopHost.StartAsync(shop);
         var template = new TopicTemplate { Name = "Shopify", ViewPath = "TopicDetails", DisplayOrder = 2 };
         using (var scope = host.Services.CreateScope())
+        {
             await host.Resolve<IRepository<TopicTemplate>>(scope).InsertAsync(template);
+            //an admin's topic with the system name of a page: linked, kept and not removed by the undo
+            await host.Resolve<IRepository<Topic>>(scope).InsertAsync(new Topic { SystemName = "page-migrated-shipping-faq", Title = "Ours", Body = "<p>Ours</p>" });
+        }
         await host.ConfigureAsync(settings => settings.TopicTemplateId = template.Id);
 
         var run = await host.RunAsync(MigrationRunMode.Normal, MigrationStepType.Pages, MigrationStepType.Policies);
 
         Assert.Equal(MigrationRunStatus.Completed, run.Status);
         var topics = string.Join("|", await host.QueryAsync("SELECT concat(\"SystemName\", ',', \"Published\", ',', \"TopicTemplateId\", ',', \"Title\") FROM \"Topic\" WHERE \"Id\" > 12 ORDER BY \"Id\""));
-        Assert.Equal($"page-migrated-about-us,t,{template.Id},About us|page-migrated-shipping-faq,f,{template.Id},Shipping FAQ|SHFY_Policy_RefundPolicy,t,{template.Id},Refund policy", topics);
+        Assert.Equal($"page-migrated-shipping-faq,f,0,Ours|page-migrated-about-us,t,{template.Id},About us|SHFY_Policy_RefundPolicy,t,{template.Id},Refund policy", topics);
         Assert.Contains("about-us", await SlugsAsync(host, "Topic"));
         Assert.Contains("refund-policy", await SlugsAsync(host, "Topic"));
         Assert.Equal(["<p>We only keep what we need to ship your order.</p>"], await host.QueryAsync("SELECT \"Body\" FROM \"Topic\" WHERE \"SystemName\" = 'PrivacyInfo'"));
 
         Assert.Equal(MigrationRunStatus.Completed, (await RemoveAsync(host, run.Id)).Status);
 
-        Assert.Equal(["12"], await host.QueryAsync("SELECT count(*) FROM \"Topic\""));
+        Assert.Equal(["13|<p>Ours</p>"], await host.QueryAsync("SELECT concat(count(*), '|', max(\"Body\") FILTER (WHERE \"Title\" = 'Ours')) FROM \"Topic\""));
         Assert.Equal(["<p>PrivacyInfo</p>"], await host.QueryAsync("SELECT \"Body\" FROM \"Topic\" WHERE \"SystemName\" = 'PrivacyInfo'"));
         Assert.DoesNotContain("about-us", await SlugsAsync(host, "Topic"));
     }

@@ -79,7 +79,7 @@ public class PageMigrator : TopicMigratorBase
             }
         }
         var isNew = topic == null;
-        var createdByPlugin = map?.CreatedByPlugin ?? true;
+        var createdByPlugin = isNew || map?.CreatedByPlugin == true;
 
         var published = ShopifyJson.Bool(json, "isPublished", false)
             && (ShopifyJson.Date(json, "publishedAt") is not { } publishedAt || publishedAt <= DateTime.UtcNow);
@@ -102,12 +102,16 @@ public class PageMigrator : TopicMigratorBase
         }
         if (isNew || settings.OverwriteAdminEditableFields)
             topic.Published = published;
-        topic.Title = title;
-        topic.Body = HtmlHelper.Sanitize(ShopifyJson.Str(json, "body"), settings.SanitizeHtml);
-        topic.MetaTitle = title;
-        topic.MetaDescription = HtmlHelper.Truncate(HtmlHelper.SingleLine(ShopifyJson.Str(json, "seo.description")
-            ?? HtmlHelper.TextFromHtml(topic.Body)), 400);
-        topic.LimitedToStores = settings.LimitToTargetStore;
+        // a linked topic that the plugin did not create keeps its own content
+        if (createdByPlugin)
+        {
+            topic.Title = title;
+            topic.Body = HtmlHelper.Sanitize(ShopifyJson.Str(json, "body"), settings.SanitizeHtml);
+            topic.MetaTitle = title;
+            topic.MetaDescription = HtmlHelper.Truncate(HtmlHelper.SingleLine(ShopifyJson.Str(json, "seo.description")
+                ?? HtmlHelper.TextFromHtml(topic.Body)), 400);
+            topic.LimitedToStores = settings.LimitToTargetStore;
+        }
 
         if (isNew)
         {
@@ -133,7 +137,7 @@ public class PageMigrator : TopicMigratorBase
         var extras = new System.Text.Json.Nodes.JsonObject
         {
             ["isPublished"] = ShopifyJson.Str(json, "isPublished"),
-            ["templateSuffix"] = topic.SystemName
+            ["templateSuffix"] = ShopifyJson.Str(json, "templateSuffix")
         };
         await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Page, row.ShopifyGid, nameof(Topic),
             topic.Id, context.Run.Id, createdByPlugin,

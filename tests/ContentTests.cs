@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.Json.Nodes;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Jobs;
@@ -67,7 +68,15 @@ public class ContentTests
     [Fact]
     public async Task ArticlesBecomeBlogPostsWithCommentsAndImageAndClearRemovesThemAsync()
     {
-        await using var shop = await TestShop.StartAsync();
+        //the sample shop with the second article in a second blog
+        var data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "shop.json")))!;
+        var journal = data["blogs"]![0]!.DeepClone();
+        (journal["id"], journal["handle"], journal["title"]) = ("gid://shopify/Blog/1502", "journal", "Our Journal");
+        data["blogs"]!.AsArray().Add(journal);
+        data["articles"]![1]!["blog"] = "gid://shopify/Blog/1502";
+        var file = Path.Combine(AppContext.BaseDirectory, $"shop-{Guid.NewGuid():N}.json");
+        File.WriteAllText(file, data.ToJsonString());
+        await using var shop = await TestShop.StartAsync($"--Shopify:DataFile={file}");
         await using var host = await NopHost.StartAsync(shop);
         var german = await AddGermanAsync(host);
         await host.ConfigureAsync(settings => settings.BlogLanguageId = german.Id);
@@ -77,14 +86,15 @@ public class ContentTests
         Assert.Equal(MigrationRunStatus.Completed, run.Status);
         var posts = await host.QueryAsync("SELECT concat(\"LanguageId\", '|', \"Tags\", '|', \"Body\") FROM \"BlogPost\" ORDER BY \"Id\"");
         Assert.Equal(2, posts.Count);
-        Assert.StartsWith($"{german.Id}|launch, summer|<figure><img src=\"http://localhost/images/thumbs/", posts[0]);
-        Assert.Equal($"{german.Id}|craft|<p>How our tees are made.</p>", posts[1]);
+        Assert.StartsWith($"{german.Id}|launch, summer, shopify-blog:news|<figure><img src=\"http://localhost/images/thumbs/", posts[0]);
+        Assert.Equal($"{german.Id}|craft, shopify-blog:journal|<p>How our tees are made.</p>", posts[1]);
         Assert.Equal(["Love the blue one!|t"], await host.QueryAsync("SELECT concat(\"CommentText\", '|', \"IsApproved\") FROM \"BlogComment\""));
         Assert.Equal(["behind-the-seams", "summer-collection-launch"], await SlugsAsync(host, "BlogPost"));
 
         Assert.Equal(MigrationRunStatus.Completed, (await RemoveAsync(host, 0, true)).Status);
 
         Assert.Equal(["0|0|0"], await host.QueryAsync("SELECT concat((SELECT count(*) FROM \"BlogPost\"), '|', (SELECT count(*) FROM \"BlogComment\"), '|', (SELECT count(*) FROM \"Picture\"))"));
+        File.Delete(file);
     }
 
     [Fact]

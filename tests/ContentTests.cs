@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.Json.Nodes;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Jobs;
@@ -41,21 +42,25 @@ public class ContentTests
         await using var host = await NopHost.StartAsync(shop);
         var template = new TopicTemplate { Name = "Shopify", ViewPath = "TopicDetails", DisplayOrder = 2 };
         using (var scope = host.Services.CreateScope())
+        {
             await host.Resolve<IRepository<TopicTemplate>>(scope).InsertAsync(template);
+            //an admin's topic with the system name of a page: linked, kept and not removed by the undo
+            await host.Resolve<IRepository<Topic>>(scope).InsertAsync(new Topic { SystemName = "page-migrated-shipping-faq", Title = "Ours", Body = "<p>Ours</p>" });
+        }
         await host.ConfigureAsync(settings => settings.TopicTemplateId = template.Id);
 
         var run = await host.RunAsync(MigrationRunMode.Normal, MigrationStepType.Pages, MigrationStepType.Policies);
 
         Assert.Equal(MigrationRunStatus.Completed, run.Status);
         var topics = string.Join("|", await host.QueryAsync("SELECT concat(\"SystemName\", ',', \"Published\", ',', \"TopicTemplateId\", ',', \"Title\") FROM \"Topic\" WHERE \"Id\" > 12 ORDER BY \"Id\""));
-        Assert.Equal($"page-migrated-about-us,t,{template.Id},About us|page-migrated-shipping-faq,f,{template.Id},Shipping FAQ|SHFY_Policy_RefundPolicy,t,{template.Id},Refund policy", topics);
+        Assert.Equal($"page-migrated-shipping-faq,f,0,Ours|page-migrated-about-us,t,{template.Id},About us|SHFY_Policy_RefundPolicy,t,{template.Id},Refund policy", topics);
         Assert.Contains("about-us", await SlugsAsync(host, "Topic"));
         Assert.Contains("refund-policy", await SlugsAsync(host, "Topic"));
         Assert.Equal(["<p>We only keep what we need to ship your order.</p>"], await host.QueryAsync("SELECT \"Body\" FROM \"Topic\" WHERE \"SystemName\" = 'PrivacyInfo'"));
 
         Assert.Equal(MigrationRunStatus.Completed, (await RemoveAsync(host, run.Id)).Status);
 
-        Assert.Equal(["12"], await host.QueryAsync("SELECT count(*) FROM \"Topic\""));
+        Assert.Equal(["13|<p>Ours</p>"], await host.QueryAsync("SELECT concat(count(*), '|', max(\"Body\") FILTER (WHERE \"Title\" = 'Ours')) FROM \"Topic\""));
         Assert.Equal(["<p>PrivacyInfo</p>"], await host.QueryAsync("SELECT \"Body\" FROM \"Topic\" WHERE \"SystemName\" = 'PrivacyInfo'"));
         Assert.DoesNotContain("about-us", await SlugsAsync(host, "Topic"));
     }
@@ -63,7 +68,15 @@ public class ContentTests
     [Fact]
     public async Task ArticlesBecomeBlogPostsWithCommentsAndImageAndClearRemovesThemAsync()
     {
-        await using var shop = await TestShop.StartAsync();
+        //the sample shop with the second article in a second blog
+        var data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "shop.json")))!;
+        var journal = data["blogs"]![0]!.DeepClone();
+        (journal["id"], journal["handle"], journal["title"]) = ("gid://shopify/Blog/1502", "journal", "Our Journal");
+        data["blogs"]!.AsArray().Add(journal);
+        data["articles"]![1]!["blog"] = "gid://shopify/Blog/1502";
+        var file = Path.Combine(AppContext.BaseDirectory, $"shop-{Guid.NewGuid():N}.json");
+        File.WriteAllText(file, data.ToJsonString());
+        await using var shop = await TestShop.StartAsync($"--Shopify:DataFile={file}");
         await using var host = await NopHost.StartAsync(shop);
         var german = await AddGermanAsync(host);
         await host.ConfigureAsync(settings => settings.BlogLanguageId = german.Id);
@@ -73,14 +86,15 @@ public class ContentTests
         Assert.Equal(MigrationRunStatus.Completed, run.Status);
         var posts = await host.QueryAsync("SELECT concat(\"LanguageId\", '|', \"Tags\", '|', \"Body\") FROM \"BlogPost\" ORDER BY \"Id\"");
         Assert.Equal(2, posts.Count);
-        Assert.StartsWith($"{german.Id}|launch, summer|<figure><img src=\"http://localhost/images/thumbs/", posts[0]);
-        Assert.Equal($"{german.Id}|craft|<p>How our tees are made.</p>", posts[1]);
+        Assert.StartsWith($"{german.Id}|launch, summer, shopify-blog:news|<figure><img src=\"http://localhost/images/thumbs/", posts[0]);
+        Assert.Equal($"{german.Id}|craft, shopify-blog:journal|<p>How our tees are made.</p>", posts[1]);
         Assert.Equal(["Love the blue one!|t"], await host.QueryAsync("SELECT concat(\"CommentText\", '|', \"IsApproved\") FROM \"BlogComment\""));
         Assert.Equal(["behind-the-seams", "summer-collection-launch"], await SlugsAsync(host, "BlogPost"));
 
         Assert.Equal(MigrationRunStatus.Completed, (await RemoveAsync(host, 0, true)).Status);
 
         Assert.Equal(["0|0|0"], await host.QueryAsync("SELECT concat((SELECT count(*) FROM \"BlogPost\"), '|', (SELECT count(*) FROM \"BlogComment\"), '|', (SELECT count(*) FROM \"Picture\"))"));
+        File.Delete(file);
     }
 
     [Fact]

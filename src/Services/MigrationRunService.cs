@@ -49,6 +49,14 @@ public class MigrationRunService
 
     public virtual async Task UpdateRunAsync(MigrationRun run) => await _runRepository.UpdateAsync(run);
 
+    /// <summary>Saves the progress of a running run (heartbeat, current step, shop domain) and leaves the administrator's requests as they are.</summary>
+    public virtual async Task UpdateProgressAsync(MigrationRun run) =>
+        await _runRepository.Table.Where(item => item.Id == run.Id)
+            .Set(item => item.HeartbeatUtc, run.HeartbeatUtc)
+            .Set(item => item.CurrentStepTypeId, run.CurrentStepTypeId)
+            .Set(item => item.ShopDomain, run.ShopDomain)
+            .UpdateAsync();
+
     public virtual async Task<IList<MigrationRun>> GetRunsByStatusAsync(MigrationRunStatus status) =>
         await _runRepository.GetAllAsync(query => query.Where(run => run.StatusId == (int)status).OrderBy(run => run.Id));
 

@@ -44,7 +44,7 @@ public abstract class EntityMigratorBase : IEntityMigrator
         await HeartbeatAsync(context);
     }
 
-    /// <summary>Persists the run together with the current pause / cancel requests.</summary>
+    /// <summary>Persists the run's progress and reads the current pause / cancel requests, which a request may set meanwhile.</summary>
     protected async Task HeartbeatAsync(MigrationContext context)
     {
         (bool cancel, bool pause) = await _services.RunService.GetRequestsAsync(context.Run.Id);
@@ -55,7 +55,7 @@ public abstract class EntityMigratorBase : IEntityMigrator
         if (context.Step != null)
             context.Run.CurrentStepTypeId = context.Step.StepTypeId;
 
-        await _services.RunService.UpdateRunAsync(context.Run);
+        await _services.RunService.UpdateProgressAsync(context.Run);
     }
 
     /// <summary>Poll-friendly request check that does not touch the database more than once every few seconds.</summary>

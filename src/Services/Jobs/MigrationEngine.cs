@@ -56,7 +56,7 @@ public class MigrationEngine
             details: details);
 
     /// <summary>
-    /// Saves the run state together with the current cancellation/pause flags.
+    /// Saves the run's progress and reads the current cancellation/pause flags, which a request may set meanwhile.
     /// </summary>
     protected async Task SaveRunAsync(MigrationRun run)
     {
@@ -65,7 +65,7 @@ public class MigrationEngine
         run.PauseRequested = pause;
         run.HeartbeatUtc = DateTime.UtcNow;
 
-        await _runService.UpdateRunAsync(run);
+        await _runService.UpdateProgressAsync(run);
     }
 
     /// <summary>

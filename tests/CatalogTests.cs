@@ -37,13 +37,12 @@ public class CatalogTests
     public async Task CollectionsBecomeCategoriesAsync()
     {
         //the sample shop with a frontpage collection added
-        var data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "shop.json")))!;
-        var frontpage = data["collections"]![0]!.DeepClone();
-        (frontpage["id"], frontpage["handle"]) = ("gid://shopify/Collection/803", "frontpage");
-        data["collections"]!.AsArray().Add(frontpage);
-        var file = $"shop-{Guid.NewGuid():N}.json";
-        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, file), data.ToJsonString());
-        await using var shop = await TestShop.StartAsync($"--Shopify:DataFile={file}");
+        await using var shop = await TestShop.StartAsync(data =>
+        {
+            var frontpage = data["collections"]![0]!.DeepClone();
+            (frontpage["id"], frontpage["handle"]) = ("gid://shopify/Collection/803", "frontpage");
+            data["collections"]!.AsArray().Add(frontpage);
+        });
         await using var host = await NopHost.StartAsync(shop);
         var parent = await InsertAsync(host, new Category { Name = "Shop", Published = true });
         var existing = await InsertAsync(host, new Category { Name = "Northwind (ours)", Published = true });
@@ -60,7 +59,6 @@ public class CatalogTests
         var maps = await RowsAsync(host, "SELECT concat_ws('|', `NopEntityId`, `CreatedByPlugin`, `ExtraJson`) FROM `~Map` WHERE `ShopifyGid` = 'gid://shopify/Collection/802'");
         Assert.StartsWith($"{existing.Id}|f|", maps.Single());
         Assert.Contains("\"automated\":true", maps.Single());
-        File.Delete(Path.Combine(AppContext.BaseDirectory, file));
     }
 
     [Fact]
@@ -117,16 +115,14 @@ public class CatalogTests
             await RowsAsync(host, "SELECT concat_ws('|', `Name`, `Price`, `StockQuantity`, `UseMultipleWarehouses`) FROM `Product` ORDER BY `Name`"));
 
         //Blue / M and its colour removed in Shopify: the combination stays, and so does the value it is made of
-        var data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "shop.json")))!;
-        data["products"]![0]!["variants"]!.AsArray().RemoveAt(2);
-        data["products"]![0]!["options"]![0]!["optionValues"]!.AsArray().RemoveAt(1);
-        var file = $"shop-{Guid.NewGuid():N}.json";
-        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, file), data.ToJsonString());
-        await using var changed = await TestShop.StartAsync($"--Shopify:DataFile={file}");
+        await using var changed = await TestShop.StartAsync(data =>
+        {
+            data["products"]![0]!["variants"]!.AsArray().RemoveAt(2);
+            data["products"]![0]!["options"]![0]!["optionValues"]!.AsArray().RemoveAt(1);
+        });
         await host.RestartAsync(changed);
         await host.ConfigureAsync(settings => settings.ShopDomain = changed.Domain);
         Assert.Equal(Completed, (await host.RunAsync(MigrationRunMode.Normal, Products)).Status);
-        File.Delete(Path.Combine(AppContext.BaseDirectory, file));
         Assert.Equal(["Color|Blue", "Color|Red", "Size|M", "Size|S"], await RowsAsync(host, values));
     }
 
@@ -150,11 +146,8 @@ public class CatalogTests
     public async Task MetafieldsOfTheChosenNamespacesBecomeSpecificationsAsync()
     {
         //the tee with a second metafield shown as "Material": the first value stays
-        var data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "shop.json")))!;
-        data["products"]![0]!["metafields"]!.AsArray().Add(JsonNode.Parse("""{"id":"gid://shopify/Metafield/10015","namespace":"custom","key":"fabric","type":"single_line_text_field","value":"Jersey","definition":{"name":"Material"}}"""));
-        var file = $"shop-{Guid.NewGuid():N}.json";
-        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, file), data.ToJsonString());
-        await using var shop = await TestShop.StartAsync($"--Shopify:DataFile={file}");
+        await using var shop = await TestShop.StartAsync(data => data["products"]![0]!["metafields"]!.AsArray().Add(
+            JsonNode.Parse("""{"id":"gid://shopify/Metafield/10015","namespace":"custom","key":"fabric","type":"single_line_text_field","value":"Jersey","definition":{"name":"Material"}}""")));
         await using var host = await NopHost.StartAsync(shop);
         await host.ConfigureAsync(settings => (settings.MetafieldNamespaces, settings.BulkThreshold) = ("custom", 0));
 
@@ -164,7 +157,6 @@ public class CatalogTests
         Assert.Equal(["Canvas Tote|Material|Cotton canvas", "Classic Tee|Care instructions|Machine wash cold.\nTumble dry low.", "Classic Tee|Material|100% organic cotton", "Wool Beanie|Material|Merino wool"],
             await RowsAsync(host, "SELECT concat_ws('|', p.`Name`, a.`Name`, s.`CustomValue`) FROM `ProductSpecificationAttribute` s JOIN `SpecificationAttributeOption` o ON o.`Id` = s.`SpecificationAttributeOptionId` JOIN `SpecificationAttribute` a ON a.`Id` = o.`SpecificationAttributeId` JOIN `Product` p ON p.`Id` = s.`ProductId` ORDER BY 1"));
         Assert.Equal("4", await StepAsync(host, run, Metafields, "`Skipped`"));
-        File.Delete(Path.Combine(AppContext.BaseDirectory, file));
     }
 
     [Fact]

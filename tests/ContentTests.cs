@@ -1,5 +1,4 @@
 using System.Net;
-using System.Text.Json.Nodes;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Jobs;
@@ -69,14 +68,13 @@ public class ContentTests
     public async Task ArticlesBecomeBlogPostsWithCommentsAndImageAndClearRemovesThemAsync()
     {
         //the sample shop with the second article in a second blog
-        var data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "shop.json")))!;
-        var journal = data["blogs"]![0]!.DeepClone();
-        (journal["id"], journal["handle"], journal["title"]) = ("gid://shopify/Blog/1502", "journal", "Our Journal");
-        data["blogs"]!.AsArray().Add(journal);
-        data["articles"]![1]!["blog"] = "gid://shopify/Blog/1502";
-        var file = Path.Combine(AppContext.BaseDirectory, $"shop-{Guid.NewGuid():N}.json");
-        File.WriteAllText(file, data.ToJsonString());
-        await using var shop = await TestShop.StartAsync($"--Shopify:DataFile={file}");
+        await using var shop = await TestShop.StartAsync(data =>
+        {
+            var journal = data["blogs"]![0]!.DeepClone();
+            (journal["id"], journal["handle"], journal["title"]) = ("gid://shopify/Blog/1502", "journal", "Our Journal");
+            data["blogs"]!.AsArray().Add(journal);
+            data["articles"]![1]!["blog"] = "gid://shopify/Blog/1502";
+        });
         await using var host = await NopHost.StartAsync(shop);
         var german = await AddGermanAsync(host);
         await host.ConfigureAsync(settings => settings.BlogLanguageId = german.Id);
@@ -94,7 +92,6 @@ public class ContentTests
         Assert.Equal(MigrationRunStatus.Completed, (await RemoveAsync(host, 0, true)).Status);
 
         Assert.Equal(["0|0|0"], await host.QueryAsync("SELECT concat((SELECT count(*) FROM \"BlogPost\"), '|', (SELECT count(*) FROM \"BlogComment\"), '|', (SELECT count(*) FROM \"Picture\"))"));
-        File.Delete(file);
     }
 
     [Fact]

@@ -162,11 +162,7 @@ public class CustomerOrderTests
     public async Task OrdersInBulkFollowFiltersNumberingTaxAndCurrencySettingsAsync()
     {
         //the sample shop with one of the two tees of test order #1003 removed after purchase
-        var data = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "shop.json")))!;
-        data["orders"]![2]!["lineItems"]![0]!["currentQuantity"] = 1;
-        var file = $"shop-{Guid.NewGuid():N}.json";
-        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, file), data.ToJsonString());
-        await using var shop = await TestShop.StartAsync($"--Shopify:DataFile={file}");
+        await using var shop = await TestShop.StartAsync(data => data["orders"]![2]!["lineItems"]![0]!["currentQuantity"] = 1);
         await using var host = await NopHost.StartAsync(shop);
         await host.ConfigureAsync(s =>
         {
@@ -192,6 +188,5 @@ public class CustomerOrderTests
         using var check = host.Services.CreateScope();
         var steps = await host.Resolve<MigrationRunService>(check).GetStepsAsync(blocked.Id);
         Assert.Equal(MigrationStepStatus.Skipped, steps.Single(step => step.StepType == MigrationStepType.Orders).Status);
-        File.Delete(Path.Combine(AppContext.BaseDirectory, file));
     }
 }

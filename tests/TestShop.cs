@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using ShopifyStandIn;
 
@@ -10,6 +11,7 @@ public sealed class TestShop : IAsyncDisposable
     public const string ClientSecret = "standin-client-secret";
 
     private WebApplication _app;
+    private string _dataFile;
 
     public string CertificateFile { get; private set; }
 
@@ -25,9 +27,23 @@ public sealed class TestShop : IAsyncDisposable
         return shop;
     }
 
+    /// <summary>Starts the stand-in on a copy of the sample shop that <paramref name="change"/> edits; the copy goes with the shop.</summary>
+    public static async Task<TestShop> StartAsync(Action<JsonNode> change, params string[] settings)
+    {
+        var data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "shop.json")))!;
+        change(data);
+        var file = $"shop-{Guid.NewGuid():N}.json";
+        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, file), data.ToJsonString());
+        var shop = await StartAsync([$"--Shopify:DataFile={file}", .. settings]);
+        shop._dataFile = file;
+        return shop;
+    }
+
     public async ValueTask DisposeAsync()
     {
         await _app.DisposeAsync();
         File.Delete(Path.Combine(AppContext.BaseDirectory, CertificateFile));
+        if (_dataFile != null)
+            File.Delete(Path.Combine(AppContext.BaseDirectory, _dataFile));
     }
 }

@@ -136,18 +136,16 @@ public class WholeMigrationTests
     [Fact]
     public async Task StepWhoseFailuresPassTheThresholdStopsWithItsMessageAsync()
     {
-        var data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "shop.json")))!;
-        for (var i = 0; i < 25; i++)
-            data["urlRedirects"]!.AsArray().Add(new JsonObject { ["id"] = $"gid://shopify/UrlRedirect/{9000 + i}", ["path"] = $"/broken\0{i}", ["target"] = "/" });
-        var file = Path.Combine(AppContext.BaseDirectory, $"shop-{Guid.NewGuid():N}.json");
-        File.WriteAllText(file, data.ToJsonString());
-        await using var shop = await TestShop.StartAsync($"--Shopify:DataFile={file}");
+        await using var shop = await TestShop.StartAsync(data =>
+        {
+            for (var i = 0; i < 25; i++)
+                data["urlRedirects"]!.AsArray().Add(new JsonObject { ["id"] = $"gid://shopify/UrlRedirect/{9000 + i}", ["path"] = $"/broken\0{i}", ["target"] = "/" });
+        });
         await using var host = await NopHost.StartAsync(shop);
         await host.ConfigureAsync(settings => settings.FailOnErrorThresholdPercent = 10);
 
         var run = await host.RunAsync(MigrationRunMode.Normal, MigrationStepType.Redirects);
 
-        File.Delete(file);
         Assert.Equal(MigrationRunStatus.CompletedWithErrors, run.Status);
         using var scope = host.Services.CreateScope();
         var step = (await host.Resolve<MigrationRunService>(scope).GetStepsAsync(run.Id)).Single(item => item.StepType == MigrationStepType.Redirects);

@@ -37,7 +37,7 @@ public class SettingsPageTests
     [Fact]
     public async Task CheckConnectionShowsTheShopAndReportsAWrongTokenAsync()
     {
-        await using var shop = await TestShop.StartAsync("--Shopify:Scopes=read_products,read_locations");
+        await using var shop = await TestShop.StartAsync(data => data["customers"]![0]!["email"] = "", "--Shopify:Scopes=read_products,read_locations,read_customers");
         await using var host = await NopHost.StartAsync(shop);
 
         var connected = await (await host.PostFormAsync(Configure, [("check-connection", ""), .. Valid, ("ImageDownloadParallelism", "4"), ("ShopDomain", shop.Domain),
@@ -46,7 +46,8 @@ public class SettingsPageTests
             ("AccessToken", "wrong-token")])).Content.ReadAsStringAsync();
 
         Assert.Contains("Connected to Demo Outfitters", connected);
-        Assert.Contains("<td>Granted scopes</td><td>read_locations, read_products</td>", connected);
+        Assert.Contains("<td>Granted scopes</td><td>read_customers, read_locations, read_products</td>", connected);
+        Assert.Contains("<tr><td>Customer data redacted</td><td>True</td></tr>", connected);
         Assert.Matches("<td>Missing required scopes</td><td>[^<]*read_gift_cards", connected);
         Assert.Contains("<tr><td>Locations</td><td>2</td></tr>", connected);
         Assert.Contains("The connection to Shopify failed", failed);

@@ -422,7 +422,7 @@ public class MigrationSettingsService
       var customerProbe = await _client.QueryAsync(settings, customerPiiQuery, cancellationToken: cancellationToken);
       var node = customerProbe.Data.ValueKind != JsonValueKind.Object
           ? default
-          : Shopify.ShopifyJson.Nodes(customerProbe.Data, "customers.edges").FirstOrDefault();
+          : Shopify.ShopifyJson.Nodes(customerProbe.Data, "customers").FirstOrDefault();
       if (node.ValueKind == JsonValueKind.Object && !string.IsNullOrEmpty(Shopify.ShopifyJson.Str(node, "id")) && string.IsNullOrEmpty(Shopify.ShopifyJson.Str(node, "email")))
         result.PiiRedacted = true;
 

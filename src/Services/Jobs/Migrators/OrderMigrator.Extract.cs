@@ -38,13 +38,13 @@ public partial class OrderMigrator : EntityMigratorBase
 
         await BeginExtractAsync(context);
         var filter = MigrationSettingsService.BuildOrdersFilter(context.Settings);
-        var n = await ExtractWithFallbackAsync(context, ShouldUseBulk(context, MigrationStepType.Orders),
+        var total = await ExtractWithFallbackAsync(context, ShouldUseBulk(context, MigrationStepType.Orders),
             () => ExtractBulkFilesAsync(context, filter),
             () => ExtractPagedAsync(context, ShopifyQueries.OrdersPaged, "orders", new Dictionary<string, object?> { ["query"] = string.IsNullOrEmpty(filter) ? null : filter }, 5,
-                (node, pos) => System.Threading.Tasks.Task.FromResult<IList<MigrationStaging>>(new List<MigrationStaging>
+                (node, position) => Task.FromResult<IList<MigrationStaging>>(new List<MigrationStaging>
                 {
-                    NewRow(context, ShopifyEntityType.Order, ShopifyJson.Str(node, "id"), null, pos, node.GetRawText())
+                    NewRow(context, ShopifyEntityType.Order, ShopifyJson.Str(node, "id"), null, position, node.GetRawText())
                 }), true));
-        await EndExtractAsync(context, n);
+        await EndExtractAsync(context, total);
     }
 }

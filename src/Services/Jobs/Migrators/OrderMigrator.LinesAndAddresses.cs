@@ -126,9 +126,9 @@ public partial class OrderMigrator : EntityMigratorBase
                 (Key: ShopifyJson.Str(attribute, "key") ?? string.Empty, Value: ShopifyJson.Str(attribute, "value") ?? string.Empty)).ToList();
 
             // A gift card line gets its recipient, sender and message from the line's custom attributes.
-            var spawnedCard = ShopifyJson.Bool(line, "isGiftCard", false) && product.IsGiftCard;
+            var isGiftCard = ShopifyJson.Bool(line, "isGiftCard", false) && product.IsGiftCard;
 
-            if (spawnedCard)
+            if (isGiftCard)
             {
                 attributesXml = _productAttributeParser.AddGiftCardAttribute(attributesXml,
                     customAttributes.FirstValue("recipient-name") ?? customAttributes.FirstValue("Recipient") ?? string.Empty,

@@ -118,10 +118,10 @@ public partial class OrderMigrator : EntityMigratorBase
                 (line.Str("title") ?? string.Empty).Contains("pickup", StringComparison.OrdinalIgnoreCase));
             var totalTax = json.Money("totalTaxSet");
             var taxLines = new List<string>();
-            foreach (var taxLine in json.Arr("taxLines").GroupBy(line => line.Dec("rate") * 100m ?? line.Dec("ratePercentage") ?? 0m))
+            foreach (var rateGroup in json.Arr("taxLines").GroupBy(line => line.Dec("rate") * 100m ?? line.Dec("ratePercentage") ?? 0m))
             {
-                var taxAmount = await ToPrimaryAsync(context, taxLine.Sum(line => line.Money("priceSet")));
-                taxLines.Add($"{taxLine.Key.ToString("0.0000", CultureInfo.InvariantCulture)}:{taxAmount.ToString("0.0000", CultureInfo.InvariantCulture)}");
+                var taxAmount = await ToPrimaryAsync(context, rateGroup.Sum(line => line.Money("priceSet")));
+                taxLines.Add($"{rateGroup.Key.ToString("0.0000", CultureInfo.InvariantCulture)}:{taxAmount.ToString("0.0000", CultureInfo.InvariantCulture)}");
             }
             var totalDiscounts = json.Money("totalDiscountsSet");
             var orderTotalSource = json.PresentmentMoney("totalPriceSet") ?? 0m;
@@ -292,18 +292,17 @@ public partial class OrderMigrator : EntityMigratorBase
         {
             foreach (var prepared in items.Where(item => insertedItems.Contains(item.LineGid ?? item.Item.OrderItemGuid.ToString()) && item.Product is not null && item.Product.ManageInventoryMethodId == (int)ManageInventoryMethod.ManageStock))
             {
-                var q = prepared.Line.Int("quantity") ?? 0;
-                if (q <= 0)
+                var quantity = prepared.Line.Int("quantity") ?? 0;
+                if (quantity <= 0)
                     continue;
 
-                await _productService.AdjustInventoryAsync(prepared.Product!, -q, prepared.Item.AttributesXml, $"Shopify order import {shopifyId}");
+                await _productService.AdjustInventoryAsync(prepared.Product!, -quantity, prepared.Item.AttributesXml, $"Shopify order import {shopifyId}");
             }
         }
 
-        // --- Surface for the Review step ------------------------------
         if (items.Any(item => item.IsPlaceholder))
             context.Bag["ordersWithPlaceholders"] = context.Bag.TryGetValue("ordersWithPlaceholders", out var n) && n is int c ? c + 1 : 1;
-        if ((!context.Bag.TryGetValue("runStartedAt", out var startObj) || startObj is not DateTime run || order.CreatedOnUtc < run))
+        if (!context.Bag.TryGetValue("runStartedAt", out var startObj) || startObj is not DateTime run || order.CreatedOnUtc < run)
             context.Bag["runStartedAt"] = order.CreatedOnUtc;
 
         var dataSnapshot = new System.Text.Json.Nodes.JsonObject {

@@ -104,8 +104,8 @@ public partial class OrderMigrator : EntityMigratorBase
         var customerGid = ShopifyJson.Str(order, "customer.id");
         if (!string.IsNullOrEmpty(customerGid))
         {
-            var links = await _services.MapService.GetNopIdAsync(context.StoreId, customerGid);
-            var byId = links > 0 ? await _customerService.GetCustomerByIdAsync(links) : null;
+            var customerId = await _services.MapService.GetNopIdAsync(context.StoreId, customerGid);
+            var byId = customerId > 0 ? await _customerService.GetCustomerByIdAsync(customerId) : null;
             if (byId is not null && !byId.Deleted)
             {
                 return byId;

@@ -51,7 +51,7 @@ public partial class OrderMigrator : EntityMigratorBase
                 return (ShopifyEntityType.OrderShippingLine, $"{parentGid}:{ShopifyJson.Str(line, "sku")}");
             }
 
-            return (default(ShopifyEntityType), gid);
+            return (ShopifyEntityType.Unknown, gid);
         }
 
         switch (ShopifyGid.TypeName(gid))
@@ -81,7 +81,7 @@ public partial class OrderMigrator : EntityMigratorBase
     {
         if (string.IsNullOrEmpty(parentGid))
         {
-            return (default(ShopifyEntityType), gid);
+            return (ShopifyEntityType.Unknown, gid);
         }
 
         return ShopifyGid.TypeName(gid) switch

@@ -64,7 +64,7 @@ public partial class ProductMigrator : EntityMigratorBase
                 foreach (var row in rows)
                 {
                     var json = ShopifyJson.Parse(row.Json);
-                    var levels = row.EntityType == ShopifyEntityType.InventoryLevel ? (IList<JsonElement>)new List<JsonElement> { json } : ShopifyJson.Nodes(json, "inventoryItem.inventoryLevels");
+                    var levels = row.EntityType == ShopifyEntityType.InventoryLevel ? new List<JsonElement> { json } : ShopifyJson.Nodes(json, "inventoryItem.inventoryLevels");
                     foreach (var level in levels)
                     {
                         var gid = ShopifyJson.Str(level, "location.id");

@@ -28,8 +28,8 @@ public partial class ProductMigrator : EntityMigratorBase
 
         var children = _children.TryGetValue(row.ShopifyGid, out var childRows) ? childRows : [];
         var variants = children.Where(child => child.EntityType == ShopifyEntityType.ProductVariant)
-            .Select(child => (child.ShopifyGid, _variants.TryGetValue(child.ShopifyGid, out var variant) ? variant : ShopifyJson.Parse(child.Json)))
-            .OrderBy(variant => ShopifyJson.Int(variant.Item2, "position") ?? int.MaxValue)
+            .Select(child => (Gid: child.ShopifyGid, Node: _variants.TryGetValue(child.ShopifyGid, out var variant) ? variant : ShopifyJson.Parse(child.Json)))
+            .OrderBy(variant => ShopifyJson.Int(variant.Node, "position") ?? int.MaxValue)
             .ToList();
         var mediaRows = children.Where(child => child.EntityType == ShopifyEntityType.ProductMedia).OrderBy(child => child.SortOrder).ToList();
 
@@ -84,18 +84,18 @@ public partial class ProductMigrator : EntityMigratorBase
                 await WarnAsync(context, $"SKU '{product.Sku}' for '{product.Name}' is already used by '{existing.Name}' ({existing.Id}).", ShopifyEntityType.Product, row.ShopifyGid, product.Id);
         }
 
-        var mediaGidToPictureUrl = await SaveMediaAsync(context, product, json, mediaRows);
+        var pictures = await SaveMediaAsync(context, product, json, mediaRows);
         if (ShopifyJson.Bool(json, "hasOnlyDefaultVariant") || variants.Count <= 1)
         {
             if (variants.Any())
             {
-                await SaveSingleStockAsync(context, product, variants[0].Item1, variants[0].Item2);
-                await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.ProductVariant, variants[0].Item1, nameof(Product), product.Id, context.Run.Id, createdByPlugin, null, product.Id, ShopifyJson.Date(variants[0].Item2, "updatedAt"), null, new System.Text.Json.Nodes.JsonObject { ["sku"] = ShopifyJson.Str(variants[0].Item2, "sku"), ["barcode"] = ShopifyJson.Str(variants[0].Item2, "barcode") }.ToJsonString());
+                await SaveSingleStockAsync(context, product, variants[0].Gid, variants[0].Node);
+                await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.ProductVariant, variants[0].Gid, nameof(Product), product.Id, context.Run.Id, createdByPlugin, null, product.Id, ShopifyJson.Date(variants[0].Node, "updatedAt"), null, new System.Text.Json.Nodes.JsonObject { ["sku"] = ShopifyJson.Str(variants[0].Node, "sku"), ["barcode"] = ShopifyJson.Str(variants[0].Node, "barcode") }.ToJsonString());
             }
         }
         else
         {
-            await MapProductOptionsAndVariantsAsync(context, json, product, variants, mediaGidToPictureUrl);
+            await MapProductOptionsAndVariantsAsync(context, json, product, variants, pictures);
             product.WarehouseId = await GetDefaultWarehouseIdAsync(context);
             product.UseMultipleWarehouses = false;
             product.StockQuantity = 0;

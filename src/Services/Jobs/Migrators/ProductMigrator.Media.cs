@@ -44,7 +44,7 @@ public partial class ProductMigrator : EntityMigratorBase
                     pictures[image.Staging.ShopifyGid] = picture.Id;
             }
 
-            var downloads = toDownload.Any() ? await DownloadImagesAsync(context, toDownload) : new Dictionary<string, (byte[]? Bytes, string? ContentType, string Message)>();
+            var downloads = toDownload.Any() ? await DownloadImagesAsync(context, toDownload) : new Dictionary<string, (byte[]? Data, string? MimeType, string? Error)>();
             var order = 1;
             foreach (var image in images)
             {
@@ -53,9 +53,9 @@ public partial class ProductMigrator : EntityMigratorBase
                 if (!pictures.TryGetValue(image.Staging.ShopifyGid, out var pictureId))
                 {
                     var download = downloads.TryGetValue(image.Url, out var item) ? item : (null, null, "Download was not attempted.");
-                    if (download.Item1 == null)
+                    if (download.Data == null)
                     {
-                        await WarnAsync(context, $"Product image {image.Url} was not attached to {product.Name}: {download.Item3}", ShopifyEntityType.ProductMedia, image.Staging.ShopifyGid, product.Id);
+                        await WarnAsync(context, $"Product image {image.Url} was not attached to {product.Name}: {download.Error}", ShopifyEntityType.ProductMedia, image.Staging.ShopifyGid, product.Id);
                         continue;
                     }
                     Picture picture;
@@ -63,8 +63,8 @@ public partial class ProductMigrator : EntityMigratorBase
                     {
                         var existingPicture = image.Map == null ? null : await _services.PictureService.GetPictureByIdAsync(image.Map.NopEntityId);
                         picture = existingPicture == null
-                            ? await InsertPictureAsync(download.Item1, download.Item2, product.Name, alt)
-                            : await _services.PictureService.UpdatePictureAsync(existingPicture.Id, download.Item1, download.Item2, await _services.PictureService.GetPictureSeNameAsync(product.Name), CommonHelper.EnsureMaximumLength(alt, 500), CommonHelper.EnsureMaximumLength(alt, 500), true, true);
+                            ? await InsertPictureAsync(download.Data, download.MimeType, product.Name, alt)
+                            : await _services.PictureService.UpdatePictureAsync(existingPicture.Id, download.Data, download.MimeType, await _services.PictureService.GetPictureSeNameAsync(product.Name), CommonHelper.EnsureMaximumLength(alt, 500), CommonHelper.EnsureMaximumLength(alt, 500), true, true);
                     }
                     catch (Exception exception) when (exception is not OperationCanceledException)
                     {

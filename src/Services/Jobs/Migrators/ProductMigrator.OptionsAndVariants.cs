@@ -29,7 +29,7 @@ public partial class ProductMigrator : EntityMigratorBase
         MigrationContext context,
         JsonElement json,
         NopProduct product,
-        IList<ValueTuple<string, JsonElement>> variants,
+        IList<(string Gid, JsonElement Node)> variants,
         IDictionary<string, int> pictures)
     {
         var settings = context.Settings;
@@ -325,9 +325,9 @@ public partial class ProductMigrator : EntityMigratorBase
                 !string.IsNullOrEmpty(imageId) &&
                 pictures.TryGetValue(imageId, out var pictureId))
             {
-                var map = (await _productAttributeService.GetProductAttributeCombinationPicturesAsync(combination.Id));
+                var combinationPictures = await _productAttributeService.GetProductAttributeCombinationPicturesAsync(combination.Id);
 
-                if (map.All(comboPicture => comboPicture.PictureId != pictureId))
+                if (combinationPictures.All(comboPicture => comboPicture.PictureId != pictureId))
                 {
                     await _productAttributeService.InsertProductAttributeCombinationPictureAsync(
                         new ProductAttributeCombinationPicture

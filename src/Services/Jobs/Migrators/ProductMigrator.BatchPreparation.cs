@@ -38,8 +38,8 @@ public partial class ProductMigrator : EntityMigratorBase
             .ToDictionary(group => group.Key, group => group.Select(row => ShopifyJson.Parse(row.Json)).ToList());
 
         // 4. Collection memberships with position, to pick each product's primary category.
-        var productChildren = await _services.StagingService.GetByGidsAsync(runId, productGids, ShopifyEntityType.CollectionProduct);
-        _collections = productChildren
+        var memberships = await _services.StagingService.GetByGidsAsync(runId, productGids, ShopifyEntityType.CollectionProduct);
+        _collections = memberships
             .GroupBy(row => row.ShopifyGid)
             .ToDictionary(
                 group => group.Key,
@@ -47,7 +47,7 @@ public partial class ProductMigrator : EntityMigratorBase
                     .GroupBy(row => row.ParentGid)
                     .Select(byCollection => (
                         CollectionGid: byCollection.Key,
-                        SortOrder: byCollection.Where(row => row.SortOrder != int.MaxValue)
+                        Position: byCollection.Where(row => row.SortOrder != int.MaxValue)
                                               .Select(row => row.SortOrder)
                                               .DefaultIfEmpty(0)
                                               .Min()))

@@ -169,10 +169,10 @@ public partial class ProductMigrator : EntityMigratorBase
             Dictionary<int, int> wanted = new();
 
             //Collection memberships gathered earlier, keyed by the product gid.
-            List<(string CategoryGid, int Position)> collections = _collections.TryGetValue(productGid, out List<(string CategoryGid, int Position)>? memberships) ? memberships : new List<(string CategoryGid, int Position)>();
-            foreach ((string categoryGid, int position) in collections)
+            List<(string CollectionGid, int Position)> collections = _collections.TryGetValue(productGid, out List<(string CollectionGid, int Position)>? memberships) ? memberships : new List<(string CollectionGid, int Position)>();
+            foreach ((string collectionGid, int position) in collections)
             {
-                int categoryId = await _services.MapService.GetNopIdAsync(context.StoreId, categoryGid);
+                int categoryId = await _services.MapService.GetNopIdAsync(context.StoreId, collectionGid);
                 if (categoryId > 0 && !wanted.ContainsKey(categoryId))
                 {
                     wanted[categoryId] = position;

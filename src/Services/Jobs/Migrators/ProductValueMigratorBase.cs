@@ -11,7 +11,7 @@ public abstract class ProductValueMigratorBase : EntityMigratorBase
 {
     protected abstract string GetValue(JsonElement product);
 
-    protected abstract System.Threading.Tasks.Task<LoadResult> LoadValueAsync(MigrationContext context, string value);
+    protected abstract Task<LoadResult> LoadValueAsync(MigrationContext context, string value);
 
     protected abstract bool IsActive(MigrationContext context);
 
@@ -19,15 +19,15 @@ public abstract class ProductValueMigratorBase : EntityMigratorBase
     {
     }
 
-    protected async System.Threading.Tasks.Task<System.Collections.Generic.IList<string>> GetDistinctValuesAsync(MigrationContext context)
+    protected async Task<IList<string>> GetDistinctValuesAsync(MigrationContext context)
     {
-        var values = new System.Collections.Generic.SortedSet<string>(System.StringComparer.OrdinalIgnoreCase);
+        var values = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
         var lastId = 0;
         while (true)
         {
             await CheckRequestsAsync(context);
-            var batch = await _services.StagingService.GetBatchAsync(context.Run.Id, Domain.MigrationStepType.Products,
-                new[] { Domain.ShopifyEntityType.Product }, lastId, 1000);
+            var batch = await _services.StagingService.GetBatchAsync(context.Run.Id, MigrationStepType.Products,
+                new[] { ShopifyEntityType.Product }, lastId, 1000);
             if (!batch.Any())
                 break;
 
@@ -44,7 +44,7 @@ public abstract class ProductValueMigratorBase : EntityMigratorBase
         return values.ToList();
     }
 
-    public override async System.Threading.Tasks.Task ExtractAsync(MigrationContext context)
+    public override async Task ExtractAsync(MigrationContext context)
     {
         await BeginExtractAsync(context);
         if (!IsActive(context))
@@ -53,13 +53,13 @@ public abstract class ProductValueMigratorBase : EntityMigratorBase
         await EndExtractAsync(context, (await GetDistinctValuesAsync(context)).Count);
     }
 
-    public override async System.Threading.Tasks.Task LoadAsync(MigrationContext context)
+    public override async Task LoadAsync(MigrationContext context)
     {
         if (!IsActive(context))
             throw new MigrationStepSkippedException("Product type creation mode is disabled.");
 
         var step = context.Step;
-        step.Status = Domain.MigrationStepStatus.Loading;
+        step.Status = MigrationStepStatus.Loading;
         step.Processed = 0;
         step.Succeeded = 0;
         step.Updated = 0;
@@ -78,10 +78,10 @@ public abstract class ProductValueMigratorBase : EntityMigratorBase
                     default: step.Skipped++; break;
                 }
             }
-            catch (System.Exception exception) when (exception is not System.OperationCanceledException)
+            catch (Exception exception) when (exception is not OperationCanceledException)
             {
                 step.Failed++;
-                await LogAsync(context, Domain.MigrationLogLevel.Error, value + ": " + exception.Message, exception.ToString());
+                await LogAsync(context, MigrationLogLevel.Error, value + ": " + exception.Message, exception.ToString());
             }
             step.Processed++;
             if (step.Processed % 50 == 0)

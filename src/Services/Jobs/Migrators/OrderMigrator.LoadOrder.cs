@@ -45,7 +45,7 @@ public partial class OrderMigrator : EntityMigratorBase
     protected async Task<LoadResult> LoadOrderAsync(MigrationContext context, MigrationStaging row, JsonElement json)
     {
         var settings = context.Settings;
-        var shopifyId = ShopifyJson.Str(json, "name") ?? row.ShopifyGid;
+        var orderName = ShopifyJson.Str(json, "name") ?? row.ShopifyGid;
 
         // Test orders are skipped unless explicitly opted in.
         if (ShopifyJson.Bool(json, "test") && !settings.ImportTestOrders)
@@ -68,7 +68,7 @@ public partial class OrderMigrator : EntityMigratorBase
                 return LoadResult.Skipped(null, existing!.Id);
             if (!string.IsNullOrEmpty(map!.ContentHash))
                 return await UpdateOrderAsync(context, existing, row, json);
-            await LogAsync(context, MigrationLogLevel.Info, $"Updating order {shopifyId} from an older migration run before catalogue sync.", null, ShopifyEntityType.Order, row.ShopifyGid, existing!.Id);
+            await LogAsync(context, MigrationLogLevel.Info, $"Updating order {orderName} from an older migration run before catalogue sync.", null, ShopifyEntityType.Order, row.ShopifyGid, existing!.Id);
         }
 
         // --- Per-store choices ------------------------------------------
@@ -131,7 +131,7 @@ public partial class OrderMigrator : EntityMigratorBase
             var gateway = json.Strings("paymentGatewayNames").FirstOrDefault() ?? transactionGateway ?? "Unknown";
             var customValues = new CustomValues
             {
-                new("shopify_order_name", shopifyId, CustomValueDisplayLocation.Payment, displayToCustomer: false),
+                new("shopify_order_name", orderName, CustomValueDisplayLocation.Payment, displayToCustomer: false),
                 new("shopify_order_id", (json.Long("legacyResourceId") ?? ShopifyGid.LegacyId(row.ShopifyGid)).ToString(CultureInfo.InvariantCulture), CustomValueDisplayLocation.Payment, displayToCustomer: false),
                 new("shopify_note", json.Str("note") ?? string.Empty, CustomValueDisplayLocation.Payment, displayToCustomer: false),
                 new("Shopify Tags", string.Join(", ", json.Strings("tags")), CustomValueDisplayLocation.Payment, displayToCustomer: false)
@@ -196,7 +196,7 @@ public partial class OrderMigrator : EntityMigratorBase
                 if (await _orderService.GetOrderByCustomOrderNumberAsync(customOrderNumber) is not null)
                 {
                     var safeNumber = $"{customOrderNumber}-SH{json.Long("legacyResourceId") ?? ShopifyGid.LegacyId(row.ShopifyGid)}";
-                    await WarnAsync(context, $"Shopify order number '{customOrderNumber}' already exists in nopCommerce; order {shopifyId} is saved as {safeNumber}", ShopifyEntityType.Order, row.ShopifyGid);
+                    await WarnAsync(context, $"Shopify order number '{customOrderNumber}' already exists in nopCommerce; order {orderName} is saved as {safeNumber}", ShopifyEntityType.Order, row.ShopifyGid);
                     customOrderNumber = safeNumber;
                 }
                 order.CustomOrderNumber = customOrderNumber;
@@ -211,7 +211,7 @@ public partial class OrderMigrator : EntityMigratorBase
 
             // Map the order right after the insert so a later failure still leaves a re-runnable map.
             await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Order, row.ShopifyGid, nameof(Order), order.Id, context.Run.Id, createdByPlugin: true,
-                handle: shopifyId, contentHash: string.Empty);
+                handle: orderName, contentHash: string.Empty);
 
             // Orders without a Shopify number get one from the nop number formatter.
             if (string.IsNullOrEmpty(order.CustomOrderNumber))
@@ -224,7 +224,7 @@ public partial class OrderMigrator : EntityMigratorBase
                 ? order.OrderSubtotalInclTax + order.OrderShippingInclTax
                 : order.OrderSubtotalExclTax + order.OrderShippingExclTax + order.OrderTax;
             if (Math.Abs(lineTotal - order.OrderTotal) > 0.05m)
-                await WarnAsync(context, $"Order '{shopifyId}' line items do not match Shopify's declared total ({(order.OrderTotal - lineTotal).ToString("0.00", CultureInfo.InvariantCulture)} difference; taxes{(pricesIncludeTax ? string.Empty : " not")} included; line total {lineTotal.ToString("0.00", CultureInfo.InvariantCulture)}; shop total {order.OrderTotal.ToString("0.00", CultureInfo.InvariantCulture)}).", ShopifyEntityType.Order, row.ShopifyGid, order.Id);
+                await WarnAsync(context, $"Order '{orderName}' line items do not match Shopify's declared total ({(order.OrderTotal - lineTotal).ToString("0.00", CultureInfo.InvariantCulture)} difference; taxes{(pricesIncludeTax ? string.Empty : " not")} included; line total {lineTotal.ToString("0.00", CultureInfo.InvariantCulture)}; shop total {order.OrderTotal.ToString("0.00", CultureInfo.InvariantCulture)}).", ShopifyEntityType.Order, row.ShopifyGid, order.Id);
         }
 
         var insertedItems = new HashSet<string>(StringComparer.Ordinal);
@@ -296,7 +296,7 @@ public partial class OrderMigrator : EntityMigratorBase
                 if (quantity <= 0)
                     continue;
 
-                await _productService.AdjustInventoryAsync(prepared.Product!, -quantity, prepared.Item.AttributesXml, $"Shopify order import {shopifyId}");
+                await _productService.AdjustInventoryAsync(prepared.Product!, -quantity, prepared.Item.AttributesXml, $"Shopify order import {orderName}");
             }
         }
 
@@ -306,12 +306,12 @@ public partial class OrderMigrator : EntityMigratorBase
             context.Bag["runStartedAt"] = order.CreatedOnUtc;
 
         var dataSnapshot = new System.Text.Json.Nodes.JsonObject {
-            ["name"]=shopifyId,
+            ["name"]=orderName,
             ["sourceOrderNumber"]=json.Long("legacyResourceId"),
             ["gateway"]=json.Strings("paymentGatewayNames").FirstOrDefault(),
             ["financialStatus"]=json.Str("displayFinancialStatus")
         };
-        await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Order, row.ShopifyGid, nameof(Order), order.Id, context.Run.Id, createdByPlugin: true, handle: shopifyId, updatedAt: updatedAt, contentHash: contentHash, extraJson: dataSnapshot.ToJsonString());
+        await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Order, row.ShopifyGid, nameof(Order), order.Id, context.Run.Id, createdByPlugin: true, handle: orderName, updatedAt: updatedAt, contentHash: contentHash, extraJson: dataSnapshot.ToJsonString());
         return update ? LoadResult.Updated(order.Id) : LoadResult.Inserted(order.Id);
     }
 }

@@ -23,7 +23,7 @@ using System.Threading.Tasks;
 namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Jobs.Migrators;
 
 /// <summary>
-/// Orders (REST or GraphQL bulk)
+/// Orders (GraphQL paged or bulk)
 /// </summary>
 public partial class OrderMigrator : EntityMigratorBase
 {

@@ -56,13 +56,13 @@ public partial class ProductMigrator
     /// Finds an existing product to import into, based on the selected match option (SKU by default, or URL slug).
     /// </summary>
     protected async Task<Product> FindExistingProductAsync(MigrationContext context, string productGid,
-        string handle, IList<(string gid, JsonElement json)> variants)
+        string handle, IList<(string Gid, JsonElement Node)> variants)
     {
         switch (context.Settings.MatchExistingProductsBy)
         {
             case MatchExistingProductsBy.Sku:
                 // A SKU can sit on a simple product or on a variant combination of a configurable product.
-                foreach (var sku in variants.Select(variant => HtmlHelper.Code(ShopifyJson.Str(variant.json, "sku")))
+                foreach (var sku in variants.Select(variant => HtmlHelper.Code(ShopifyJson.Str(variant.Node, "sku")))
                              .Where(sku => !string.IsNullOrEmpty(sku)))
                 {
                     var product = await _productService.GetProductBySkuAsync(sku);

@@ -85,17 +85,17 @@ public partial class ProductMigrator : EntityMigratorBase
         product.MetaKeywords = null;
 
         // Source references in AdminComment
-        var build = $"Migrated from Shopify ({ShopifyJson.Long(json, "legacyResourceId") ?? ShopifyGid.LegacyId(ShopifyJson.Str(json, "id"))}), status {status}";
+        var adminComment = $"Migrated from Shopify ({ShopifyJson.Long(json, "legacyResourceId") ?? ShopifyGid.LegacyId(ShopifyJson.Str(json, "id"))}), status {status}";
         if (status == "DRAFT")
-            build += " - originally Draft";
+            adminComment += " - originally Draft";
 
         if (!string.IsNullOrEmpty(ShopifyJson.Str(json, "vendor")))
-            build += $", vendor {ShopifyJson.Str(json, "vendor")}";
+            adminComment += $", vendor {ShopifyJson.Str(json, "vendor")}";
 
         if (!string.IsNullOrEmpty(ShopifyJson.Str(json, "productType")))
-            build += $", product type '{ShopifyJson.Str(json, "productType")}'";
+            adminComment += $", product type '{ShopifyJson.Str(json, "productType")}'";
 
-        product.AdminComment = build;
+        product.AdminComment = adminComment;
 
         // Publication (update sync leaves the admin's publish decision alone)
         if (isNew || settings.OverwriteAdminEditableFields)

@@ -98,10 +98,10 @@ public partial class ProductMigrator : EntityMigratorBase
         foreach (var child in ShopifyJson.Nodes(node, "variants"))
             rows.Add(NewRow(context, ShopifyEntityType.ProductVariant, ShopifyJson.Str(child, "id"), gid, ShopifyJson.Int(child, "position") ?? index++, child.GetRawText()));
 
-        var nextHas = ShopifyJson.Bool(node, "variants.pageInfo.hasNextPage", false);
+        var hasNextPage = ShopifyJson.Bool(node, "variants.pageInfo.hasNextPage", false);
         var nextCursor = ShopifyJson.Str(node, "variants.pageInfo.endCursor");
 
-        while (nextHas && !string.IsNullOrEmpty(nextCursor))
+        while (hasNextPage && !string.IsNullOrEmpty(nextCursor))
         {
             var variantPage = await _services.Client.QueryDataAsync(context.Settings, ShopifyQueries.ProductVariantsPaged, new Dictionary<string, object?>
             {
@@ -113,7 +113,7 @@ public partial class ProductMigrator : EntityMigratorBase
             foreach (var child in ShopifyJson.Nodes(variantPage, "product.variants"))
                 rows.Add(NewRow(context, ShopifyEntityType.ProductVariant, ShopifyJson.Str(child, "id"), gid, ShopifyJson.Int(child, "position") ?? index++, child.GetRawText()));
 
-            nextHas = ShopifyJson.Bool(variantPage, "product.variants.pageInfo.hasNextPage", false);
+            hasNextPage = ShopifyJson.Bool(variantPage, "product.variants.pageInfo.hasNextPage", false);
             nextCursor = ShopifyJson.Str(variantPage, "product.variants.pageInfo.endCursor");
         }
 

@@ -104,7 +104,7 @@ public partial class OrderMigrator : EntityMigratorBase
             var taxAmount = Sum(ShopifyJson.Arr(line, "taxLines"), "priceSet");
             var discountAmount = ShopifyJson.Arr(line, "discountAllocations").Sum(allocation => ShopifyJson.Money(allocation, "allocatedAmountSet"));
 
-            var lineAfterDiscountExcl = lineMoney - discountAmount;
+            var lineAfterDiscount = lineMoney - discountAmount;
             var unitTax = taxAmount / quantity;
 
             // When tax is included the unit price already contains it, and the excluded unit is the same unit
@@ -113,13 +113,13 @@ public partial class OrderMigrator : EntityMigratorBase
             var unitExcl = taxesIncluded ? unitMoney - unitTax : unitMoney;
 
             // The discount is scaled from the side the line's prices are given on to the other side.
-            var priceIncl = taxesIncluded ? lineAfterDiscountExcl : lineAfterDiscountExcl + taxAmount;
-            var priceExcl = taxesIncluded ? lineAfterDiscountExcl - taxAmount : lineAfterDiscountExcl;
+            var priceIncl = taxesIncluded ? lineAfterDiscount : lineAfterDiscount + taxAmount;
+            var priceExcl = taxesIncluded ? lineAfterDiscount - taxAmount : lineAfterDiscount;
 
             var discountIncl = taxesIncluded ? discountAmount
-                : lineAfterDiscountExcl != 0 ? discountAmount * (lineAfterDiscountExcl + taxAmount) / lineAfterDiscountExcl : discountAmount;
+                : lineAfterDiscount != 0 ? discountAmount * (lineAfterDiscount + taxAmount) / lineAfterDiscount : discountAmount;
             var discountExcl = taxesIncluded
-                ? lineAfterDiscountExcl != 0 ? discountAmount * (lineAfterDiscountExcl - taxAmount) / lineAfterDiscountExcl : discountAmount : discountAmount;
+                ? lineAfterDiscount != 0 ? discountAmount * (lineAfterDiscount - taxAmount) / lineAfterDiscount : discountAmount : discountAmount;
 
             var attributesXml = combination?.AttributesXml ?? string.Empty;
             var customAttributes = ShopifyJson.Arr(line, "customAttributes").Select(attribute =>

@@ -147,18 +147,18 @@ public class BlogMigrator : EntityMigratorBase
 		if (picture == null || imageMap!.ExtraJson != url)
 		{
 			// Download the image again when the picture is missing or its source URL changed.
-			var imageBytes = (await DownloadImagesAsync(context, [url]))[url];
+			var download = (await DownloadImagesAsync(context, [url]))[url];
 
-			if (imageBytes.Data == null)
+			if (download.Data == null)
 			{
-				await WarnAsync(context, $"Article image '{title}' was skipped: Picture download failed. {imageBytes.Error}", ShopifyEntityType.Article, row.ShopifyGid);
+				await WarnAsync(context, $"Article image '{title}' was skipped: Picture download failed. {download.Error}", ShopifyEntityType.Article, row.ShopifyGid);
 
 				return string.Empty;
 			}
 
 			picture = picture == null
-				? await InsertPictureAsync(imageBytes.Data, imageBytes.MimeType!, title, alt)
-				: await _services.PictureService.UpdatePictureAsync(picture.Id, imageBytes.Data, imageBytes.MimeType!, await _services.PictureService.GetPictureSeNameAsync(title), HtmlHelper.SingleLine(alt), HtmlHelper.SingleLine(alt), true);
+				? await InsertPictureAsync(download.Data, download.MimeType!, title, alt)
+				: await _services.PictureService.UpdatePictureAsync(picture.Id, download.Data, download.MimeType!, await _services.PictureService.GetPictureSeNameAsync(title), HtmlHelper.SingleLine(alt), HtmlHelper.SingleLine(alt), true);
 
 			await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Picture, imageGid, ShopifyMigrationDefaults.UrlRecord.Picture, picture.Id, context.Run.Id, true, null, parentNopEntityId: postId, extraJson: url);
 		}
@@ -308,7 +308,7 @@ public class BlogMigrator : EntityMigratorBase
 		var title = CommonHelper.EnsureMaximumLength(
 			HtmlHelper.SingleLine(ShopifyJson.Str(json, "title")) ?? handle ?? row.ShopifyGid, 400);
 
-		var summary = ShopifyJson.Date(json, "publishedAt");
+		var publishedAt = ShopifyJson.Date(json, "publishedAt");
 
 		var contentHash = MigrationMapService.GetContentHash(row.Json);
 		var map = await _services.MapService.GetAsync(context.StoreId, row.ShopifyGid);
@@ -316,7 +316,7 @@ public class BlogMigrator : EntityMigratorBase
 			? null
 			: await _blogService.GetBlogPostByIdAsync(map.NopEntityId);
 
-		if (post != null && !EntityMigratorBase.ShouldUpdate(context, map, summary, contentHash))
+		if (post != null && !ShouldUpdate(context, map, publishedAt, contentHash))
 		{
 			await LoadCommentsAsync(context, row.ShopifyGid, post);
 
@@ -349,7 +349,7 @@ public class BlogMigrator : EntityMigratorBase
 		if (inserted || settings.OverwriteAdminEditableFields)
 		{
 			post.StartDateUtc = visible ? ShopifyJson.Date(json, "publishedAt") : null;
-			post.EndDateUtc = visible ? null : BlogMigrator.HiddenPostEndDateUtc;
+			post.EndDateUtc = visible ? null : HiddenPostEndDateUtc;
 		}
 
 		post.Body = htmlContent;
@@ -385,7 +385,7 @@ public class BlogMigrator : EntityMigratorBase
 			["publishedAt"] = ShopifyJson.Str(json, "publishedAt"),
 		};
 
-		await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Article, row.ShopifyGid, ShopifyMigrationDefaults.BlogPostSlugKey, post.Id, context.Run.Id, map?.CreatedByPlugin ?? true, blogHandle + "/" + handle, updatedAt: summary, contentHash: contentHash, extraJson: extra.ToJsonString());
+		await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Article, row.ShopifyGid, ShopifyMigrationDefaults.BlogPostSlugKey, post.Id, context.Run.Id, map?.CreatedByPlugin ?? true, blogHandle + "/" + handle, updatedAt: publishedAt, contentHash: contentHash, extraJson: extra.ToJsonString());
 
 		await LoadCommentsAsync(context, row.ShopifyGid, post);
 

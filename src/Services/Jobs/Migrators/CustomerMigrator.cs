@@ -332,7 +332,7 @@ public class CustomerMigrator : EntityMigratorBase
             customer = null;
 
         // Skip untouched customers on a re-run
-        if (customer is not null && !customer.Deleted && !EntityMigratorBase.ShouldUpdate(context, map, updatedAt, contentHash))
+        if (customer is not null && !customer.Deleted && !ShouldUpdate(context, map, updatedAt, contentHash))
             return LoadResult.Skipped(entityId: customer.Id);
 
         var created = map?.CreatedByPlugin ?? true;

@@ -1,20 +1,26 @@
 using System.Linq;
+using System.Text.Json;
+using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Domain;
+using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Shopify;
+using Nop.Core;
+using Nop.Core.Domain.Catalog;
+using Nop.Services.Catalog;
 
 namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Jobs.Migrators;
 
 public class ProductTypeMigrator : ProductValueMigratorBase
 {
-    protected readonly Nop.Core.Domain.Catalog.CatalogSettings _catalogSettings;
-    protected readonly Nop.Services.Catalog.ICategoryService _categoryService;
-    protected readonly Nop.Services.Catalog.ICategoryTemplateService _categoryTemplateService;
-    protected readonly Nop.Services.Catalog.ISpecificationAttributeService _specificationAttributeService;
+    protected readonly CatalogSettings _catalogSettings;
+    protected readonly ICategoryService _categoryService;
+    protected readonly ICategoryTemplateService _categoryTemplateService;
+    protected readonly ISpecificationAttributeService _specificationAttributeService;
 
     public ProductTypeMigrator(
         MigrationServices services,
-        Nop.Core.Domain.Catalog.CatalogSettings catalogSettings,
-        Nop.Services.Catalog.ICategoryService categoryService,
-        Nop.Services.Catalog.ICategoryTemplateService categoryTemplateService,
-        Nop.Services.Catalog.ISpecificationAttributeService specificationAttributeService) : base(services)
+        CatalogSettings catalogSettings,
+        ICategoryService categoryService,
+        ICategoryTemplateService categoryTemplateService,
+        ISpecificationAttributeService specificationAttributeService) : base(services)
     {
         _catalogSettings = catalogSettings;
         _categoryService = categoryService;
@@ -22,13 +28,13 @@ public class ProductTypeMigrator : ProductValueMigratorBase
         _specificationAttributeService = specificationAttributeService;
     }
 
-    protected override string GetValue(System.Text.Json.JsonElement product) =>
-        Shopify.ShopifyJson.Str(product, "productType");
+    protected override string GetValue(JsonElement product) =>
+        ShopifyJson.Str(product, "productType");
 
     protected override bool IsActive(MigrationContext context) =>
-        context.Settings.ProductTypeMode != Domain.ProductTypeMode.Disabled;
+        context.Settings.ProductTypeMode != ProductTypeMode.Disabled;
 
-    protected async System.Threading.Tasks.Task<Nop.Core.Domain.Catalog.Category> GetParentCategoryAsync(MigrationContext context) =>
+    protected async Task<Category> GetParentCategoryAsync(MigrationContext context) =>
         await context.GetOrAddAsync(nameof(GetParentCategoryAsync), async () =>
         {
             var name = string.IsNullOrWhiteSpace(context.Settings.ProductTypeParentCategoryName)
@@ -43,21 +49,21 @@ public class ProductTypeMigrator : ProductValueMigratorBase
             var categories = await _categoryService.GetAllCategoriesAsync(name,
                 0, 0, int.MaxValue, true);
             category = categories.FirstOrDefault(item => item.ParentCategoryId == 0
-                && string.Equals(item.Name, name, System.StringComparison.OrdinalIgnoreCase));
+                && string.Equals(item.Name, name, StringComparison.OrdinalIgnoreCase));
             var createdByPlugin = category == null;
             category ??= await CreateCategoryAsync(context, name, 0, null);
-            await _services.MapService.SaveAsync(context.StoreId, Domain.ShopifyEntityType.ProductType,
-                gid, nameof(Nop.Core.Domain.Catalog.Category), category.Id,
+            await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.ProductType,
+                gid, nameof(Category), category.Id,
                 context.Run.Id, createdByPlugin);
             return category;
         });
 
-    protected async System.Threading.Tasks.Task<Nop.Core.Domain.Catalog.Category> CreateCategoryAsync(
+    protected async Task<Category> CreateCategoryAsync(
         MigrationContext context, string name, int parentCategoryId, string slug)
     {
-        var category = new Nop.Core.Domain.Catalog.Category
+        var category = new Category
         {
-            Name = Nop.Core.CommonHelper.EnsureMaximumLength(name, 400),
+            Name = CommonHelper.EnsureMaximumLength(name, 400),
             ParentCategoryId = parentCategoryId,
             CategoryTemplateId = (await _categoryTemplateService.GetAllCategoryTemplatesAsync()).FirstOrDefault()?.Id ?? 0,
             PageSize = _catalogSettings.DefaultCategoryPageSize > 0 ? _catalogSettings.DefaultCategoryPageSize : 6,
@@ -66,8 +72,8 @@ public class ProductTypeMigrator : ProductValueMigratorBase
                 ? "6, 3, 9, 18" : _catalogSettings.DefaultCategoryPageSizeOptions,
             Published = true,
             LimitedToStores = context.Settings.LimitToTargetStore,
-            CreatedOnUtc = System.DateTime.UtcNow,
-            UpdatedOnUtc = System.DateTime.UtcNow
+            CreatedOnUtc = DateTime.UtcNow,
+            UpdatedOnUtc = DateTime.UtcNow
         };
         await _categoryService.InsertCategoryAsync(category);
         await _services.SlugHelper.EnsureSlugAsync(category, slug, name);
@@ -75,7 +81,7 @@ public class ProductTypeMigrator : ProductValueMigratorBase
         return category;
     }
 
-    protected async System.Threading.Tasks.Task<Nop.Core.Domain.Catalog.SpecificationAttribute> GetSpecificationAttributeAsync(
+    protected async Task<SpecificationAttribute> GetSpecificationAttributeAsync(
         MigrationContext context) => await context.GetOrAddAsync(nameof(GetSpecificationAttributeAsync), async () =>
         {
             var name = ShopifyMigrationDefaults.ProductTypeSpecificationAttributeName;
@@ -87,11 +93,11 @@ public class ProductTypeMigrator : ProductValueMigratorBase
 
             var attributes = await _specificationAttributeService.GetSpecificationAttributesByNameAsync(name, 0, int.MaxValue);
             attribute = attributes.FirstOrDefault(item => string.Equals(item.Name, name,
-                System.StringComparison.OrdinalIgnoreCase));
+                StringComparison.OrdinalIgnoreCase));
             var createdByPlugin = attribute == null;
             if (attribute == null)
             {
-                attribute = new Nop.Core.Domain.Catalog.SpecificationAttribute
+                attribute = new SpecificationAttribute
                 {
                     Name = name,
                     DisplayOrder = 0
@@ -99,48 +105,48 @@ public class ProductTypeMigrator : ProductValueMigratorBase
                 await _specificationAttributeService.InsertSpecificationAttributeAsync(attribute);
             }
 
-            await _services.MapService.SaveAsync(context.StoreId, Domain.ShopifyEntityType.ProductType,
-                gid, nameof(Nop.Core.Domain.Catalog.SpecificationAttribute), attribute.Id,
+            await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.ProductType,
+                gid, nameof(SpecificationAttribute), attribute.Id,
                 context.Run.Id, createdByPlugin);
             return attribute;
         });
 
-    protected override async System.Threading.Tasks.Task<LoadResult> LoadValueAsync(
+    protected override async Task<LoadResult> LoadValueAsync(
         MigrationContext context, string value)
     {
         var slug = await _services.SlugHelper.ToSlugAsync(value);
         var gid = ShopifyMigrationDefaults.ProductTypeGidPrefix + slug;
         var map = await _services.MapService.GetAsync(context.StoreId, gid);
-        if (context.Settings.ProductTypeMode == Domain.ProductTypeMode.SpecificationAttribute)
+        if (context.Settings.ProductTypeMode == ProductTypeMode.SpecificationAttribute)
         {
             var attribute = await GetSpecificationAttributeAsync(context);
             var options = await _specificationAttributeService.GetSpecificationAttributeOptionsBySpecificationAttributeAsync(attribute.Id);
-            var mappedOption = map?.NopEntityName == nameof(Nop.Core.Domain.Catalog.SpecificationAttributeOption)
+            var mappedOption = map?.NopEntityName == nameof(SpecificationAttributeOption)
                 ? options.FirstOrDefault(item => item.Id == map.NopEntityId) : null;
             if (mappedOption != null)
                 return LoadResult.Skipped(entityId: mappedOption.Id);
 
             var option = options.FirstOrDefault(item => string.Equals(item.Name, value,
-                System.StringComparison.OrdinalIgnoreCase));
+                StringComparison.OrdinalIgnoreCase));
             var isCreated = option == null;
             if (option == null)
             {
-                option = new Nop.Core.Domain.Catalog.SpecificationAttributeOption
+                option = new SpecificationAttributeOption
                 {
                     SpecificationAttributeId = attribute.Id,
-                    Name = Nop.Core.CommonHelper.EnsureMaximumLength(value, 400),
+                    Name = CommonHelper.EnsureMaximumLength(value, 400),
                     DisplayOrder = options.Count
                 };
                 await _specificationAttributeService.InsertSpecificationAttributeOptionAsync(option);
             }
 
-            await _services.MapService.SaveAsync(context.StoreId, Domain.ShopifyEntityType.ProductType, gid,
-                nameof(Nop.Core.Domain.Catalog.SpecificationAttributeOption), option.Id, context.Run.Id,
+            await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.ProductType, gid,
+                nameof(SpecificationAttributeOption), option.Id, context.Run.Id,
                 isCreated, slug, attribute.Id);
             return isCreated ? LoadResult.Inserted(option.Id) : LoadResult.Updated(option.Id);
         }
 
-        var category = map?.NopEntityName == nameof(Nop.Core.Domain.Catalog.Category)
+        var category = map?.NopEntityName == nameof(Category)
             ? await _categoryService.GetCategoryByIdAsync(map.NopEntityId) : null;
         if (category is { Deleted: false })
             return LoadResult.Skipped(entityId: category.Id);
@@ -148,13 +154,13 @@ public class ProductTypeMigrator : ProductValueMigratorBase
         var parent = await GetParentCategoryAsync(context);
         var categories = await _categoryService.GetAllCategoriesByParentCategoryIdAsync(parent.Id, true);
         category = categories.FirstOrDefault(item => string.Equals(item.Name, value,
-            System.StringComparison.OrdinalIgnoreCase));
+            StringComparison.OrdinalIgnoreCase));
         var created = category == null;
         category ??= await CreateCategoryAsync(context, value, parent.Id, slug);
-        await _services.MapService.SaveAsync(context.StoreId, Domain.ShopifyEntityType.ProductType, gid,
-            nameof(Nop.Core.Domain.Catalog.Category), category.Id, context.Run.Id, created, slug, parent.Id);
+        await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.ProductType, gid,
+            nameof(Category), category.Id, context.Run.Id, created, slug, parent.Id);
         return created ? LoadResult.Inserted(category.Id) : LoadResult.Updated(category.Id);
     }
 
-    public override Domain.MigrationStepType StepType => Domain.MigrationStepType.ProductTypes;
+    public override MigrationStepType StepType => MigrationStepType.ProductTypes;
 }

@@ -375,7 +375,7 @@ public class TranslationMigrator : EntityMigratorBase
         return inserted ? LoadResult.Inserted(map.NopEntityId) : saved ? LoadResult.Updated(map.NopEntityId) : LoadResult.Skipped("Nothing translated", map.NopEntityId);
     }
 
-    public override ShopifyMigrationToolkit.Domain.MigrationStepType StepType => ShopifyMigrationToolkit.Domain.MigrationStepType.Translations;
+    public override MigrationStepType StepType => MigrationStepType.Translations;
 
     public override Task<int?> CountAsync(MigrationContext context)
         => Task.FromResult<int?>(context.Steps.TryGetValue(StepType, out var step) && step.Extracted > 0 ? step.Extracted : null);

@@ -14,7 +14,7 @@ namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Services.Jobs.Migrators;
 /// </summary>
 public class VendorMigrator : ProductValueMigratorBase
 {
-    protected readonly Nop.Core.Domain.Catalog.CatalogSettings _catalogSettings;
+    protected readonly CatalogSettings _catalogSettings;
     protected readonly IManufacturerService _manufacturerService;
     protected readonly IManufacturerTemplateService _manufacturerTemplateService;
     protected readonly IVendorService _vendorService;
@@ -22,7 +22,7 @@ public class VendorMigrator : ProductValueMigratorBase
 
     public VendorMigrator(
         MigrationServices services,
-        Nop.Core.Domain.Catalog.CatalogSettings catalogSettings,
+        CatalogSettings catalogSettings,
         IManufacturerService manufacturerService,
         IManufacturerTemplateService manufacturerTemplateService,
         IVendorService vendorService,
@@ -49,7 +49,7 @@ public class VendorMigrator : ProductValueMigratorBase
     protected override async Task<LoadResult> LoadValueAsync(MigrationContext context, string value)
     {
         var settings = context.Settings;
-        var name = Nop.Core.CommonHelper.EnsureMaximumLength(value, 400);
+        var name = CommonHelper.EnsureMaximumLength(value, 400);
         var slug = await _services.SlugHelper.ToSlugAsync(value);
         var gid = ShopifyMigrationDefaults.VendorGidPrefix + slug;
         var existing = await _services.MapService.GetAsync(context.StoreId, gid);

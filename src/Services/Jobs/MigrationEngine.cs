@@ -135,14 +135,14 @@ public class MigrationEngine
                         break;
                     }
 
-                    var responsibilities = _migrators
+                    var otherRootTypes = _migrators
                         .Where(item => item.StepType != step.StepType && item.SourceStepType == sourceStep && item.RootEntityTypes != null)
                         .SelectMany(item => item.RootEntityTypes)
                         .Distinct()
                         .ToArray();
 
                     var failedCount = await _stagingService.ResetFailedAsync(context.Run.Id, sourceStep,
-                        migrator?.RootEntityTypes, responsibilities);
+                        migrator?.RootEntityTypes, otherRootTypes);
 
                     step.Failed = Math.Max(0, step.Failed - failedCount);
                     step.Processed = Math.Max(0, step.Processed - failedCount);

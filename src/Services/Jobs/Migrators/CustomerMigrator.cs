@@ -335,7 +335,7 @@ public class CustomerMigrator : EntityMigratorBase
         if (customer is not null && !customer.Deleted && !ShouldUpdate(context, map, updatedAt, contentHash))
             return LoadResult.Skipped(entityId: customer.Id);
 
-        var created = map?.CreatedByPlugin ?? true;
+        var createdByPlugin = map?.CreatedByPlugin ?? true;
 
         // Shopify e-mails are case insensitive - reuse an existing account
         if (customer is null)
@@ -344,7 +344,7 @@ public class CustomerMigrator : EntityMigratorBase
 
             if (customer is not null && map is null)
             {
-                created = false;
+                createdByPlugin = false;
 
                 if (customer.Deleted)
                 {
@@ -400,7 +400,7 @@ public class CustomerMigrator : EntityMigratorBase
 
         var defaultAddress = addresses.FirstOrDefault(address => ShopifyJson.Str(address, "id") == defaultAddressId);
 
-        var allowUpdate = isNew || created || context.Settings.OverwriteExisting;
+        var allowUpdate = isNew || createdByPlugin || context.Settings.OverwriteExisting;
 
         if (allowUpdate)
         {
@@ -520,7 +520,7 @@ public class CustomerMigrator : EntityMigratorBase
         };
 
         await _services.MapService.SaveAsync(context.StoreId, ShopifyEntityType.Customer, row.ShopifyGid, nameof(Customer),
-            customer.Id, context.Run.Id, created, customer.Email, 0, updatedAt, contentHash, extra.ToJsonString());
+            customer.Id, context.Run.Id, createdByPlugin, customer.Email, 0, updatedAt, contentHash, extra.ToJsonString());
 
         return isNew ? LoadResult.Inserted(customer.Id) : LoadResult.Updated(customer.Id);
     }

@@ -137,13 +137,13 @@ public class GiftCardMigrator : EntityMigratorBase
     public override async Task ExtractAsync(MigrationContext context)
     {
         await BeginExtractAsync(context);
-        var inserted = await ExtractWithFallbackAsync(context,
+        var extracted = await ExtractWithFallbackAsync(context,
             useBulk: ShouldUseBulk(context, MigrationStepType.GiftCards),
             bulk: () => ExtractBulkAsync(context, ShopifyQueries.GiftCardsBulk, (_, gid, _) => (ShopifyEntityType.GiftCard, gid), "GiftCards"),
             paged: () => ExtractPagedAsync(context, ShopifyQueries.GiftCardsPaged, "giftCards", null, pageSize: ShopifyMigrationDefaults.PageSize,
                 flatten: (node, position) => Task.FromResult<IList<MigrationStaging>>(new[] { NewRow(context, ShopifyEntityType.GiftCard, ShopifyJson.Str(node, "id"), null, position, node.GetRawText()) }),
                 allowPartialErrors: false));
-        await EndExtractAsync(context, inserted);
+        await EndExtractAsync(context, extracted);
     }
 
     /// <inheritdoc />

@@ -92,7 +92,7 @@ public class MenuMigrator(MigrationServices services, IMenuService menuService, 
                 if (pluginScoped && await _menuHelper.IsEmptyStoreAsync(context.StoreId))
                 {
                     var existing = await _menuHelper.GetMenusAsync(context.StoreId, MenuType.TopMenu);
-                    foreach (var other in existing.Item1.Where(other => other.Id != menu.Id && other.Published))
+                    foreach (var other in existing.NopMenus.Where(other => other.Id != menu.Id && other.Published))
                     {
                         if (await _menuHelper.SetPublishedAsync(context.StoreId, context.Run.Id, other, false))
                             await LogAsync(context, MigrationLogLevel.Info, $"Unpublished plugin-shopify menu '{other.Name}' replaced by '{name}'.", null, ShopifyEntityType.Menu, row.ShopifyGid, other.Id);

@@ -146,7 +146,7 @@ public class RedirectMigrator : EntityMigratorBase
 
     public override async Task PostLoadAsync(MigrationContext context)
     {
-        // 1. Fixed Shopify paths.
+        // Fixed Shopify paths.
         var created = 0;
         foreach (var (path, target) in MigrationRedirectService.FixedPaths)
         {
@@ -156,7 +156,7 @@ public class RedirectMigrator : EntityMigratorBase
                 created++;
         }
 
-        // 1b. /blogs/{handle} (no article) goes to the blog list.
+        // /blogs/{handle} (no article) goes to the blog list.
         var blogMaps = await _services.MapService.GetByTypeAsync(context.StoreId, ShopifyEntityType.Blog);
         foreach (var map in blogMaps.Where(map => !string.IsNullOrEmpty(map.Handle)))
         {
@@ -166,12 +166,12 @@ public class RedirectMigrator : EntityMigratorBase
                 created++;
         }
 
-        // 2. Pages, policies and articles always.
+        // Pages, policies and articles always.
         created += await AddEntityRowsAsync(context, ShopifyEntityType.Page, RedirectKind.Page, "Topic", "/pages/{0}");
         created += await AddEntityRowsAsync(context, ShopifyEntityType.Policy, RedirectKind.Policy, "Topic", "/policies/{0}");
         created += await AddEntityRowsAsync(context, ShopifyEntityType.Article, RedirectKind.Article, "BlogPost", "/blogs/{0}");
 
-        // 3. Products and collections only when enabled in the settings.
+        // Products and collections only when enabled in the settings.
         if (context.Settings.MaterializeProductRedirects)
         {
             created += await AddEntityRowsAsync(context, ShopifyEntityType.Collection, RedirectKind.Collection, "Category", "/collections/{0}");

@@ -93,7 +93,7 @@ public class DiscountMigrator : EntityMigratorBase
         discount.VendorId = null;
         discount.AppliedToSubCategories = false;
 
-            var usageLimit = ShopifyJson.Int(discountJson, "usageLimit");
+        var usageLimit = ShopifyJson.Int(discountJson, "usageLimit");
         var appliesOncePerCustomer = ShopifyJson.Bool(discountJson, "appliesOncePerCustomer");
         if (usageLimit is > 0)
         {

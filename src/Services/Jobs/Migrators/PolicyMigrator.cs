@@ -29,13 +29,14 @@ public class PolicyMigrator : TopicMigratorBase
         ["PRIVACY_POLICY"] = "PrivacyInfo",
         ["TERMS_OF_SERVICE"] = "ConditionsOfUse",
     };
+
+    /// <param name="topicRepository">Topic repository.</param>
+    /// <param name="topicService">Topic service.</param>
+    /// <param name="topicTemplateService">Topic template service.</param>
     public PolicyMigrator(
         MigrationServices services,
-        /// <param name="topicRepository">Topic repository.</param>
         IRepository<Topic> topicRepository,
-        /// <param name="topicService">Topic service.</param>
         ITopicService topicService,
-        /// <param name="topicTemplateService">Topic template service.</param>
         ITopicTemplateService topicTemplateService)
         : base(services, topicRepository, topicService, topicTemplateService)
     {

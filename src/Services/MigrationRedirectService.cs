@@ -402,19 +402,19 @@ public class MigrationRedirectService
 
         if (rows.TryGetValue(hash, out var row))
         {
-            var row_TargetUrl = row.TargetUrl;
+            var targetUrl = row.TargetUrl;
 
             // Entity-kind rows point at a record; re-resolve the target at read time so a
             // renamed product or moved category auto-heals instead of sending customers to
             // a dead nopCommerce URL (TargetUrl is only the fallback).
             if (row.NopEntityId > 0 && !string.IsNullOrEmpty(row.NopEntityName))
-                row_TargetUrl = await GetEntityPathAsync(row.NopEntityName, row.NopEntityId) ?? row.TargetUrl;
+                targetUrl = await GetEntityPathAsync(row.NopEntityName, row.NopEntityId) ?? row.TargetUrl;
 
-            return !string.IsNullOrEmpty(row_TargetUrl)
+            return !string.IsNullOrEmpty(targetUrl)
                 ? new RedirectMatch
                 {
                     RedirectId = row.Id,
-                    TargetUrl = row_TargetUrl,
+                    TargetUrl = targetUrl,
                     StatusCode = row.StatusCode,
                     Kind = (RedirectKind)row.KindId,
                 }

@@ -344,7 +344,7 @@ public class ShopifyBulkOperationService(
     /// <param name="gid">Gid.</param>
     public static string StagingGid(string gid)
     {
-        return string.IsNullOrEmpty(gid) || gid.Length <= 255 ? gid : "gid-hash:" + ShopifyGraphQlClient.GetHash(gid);
+        return string.IsNullOrEmpty(gid) || gid.Length <= ShopifyMigrationDefaults.GidMaxLength ? gid : "gid-hash:" + ShopifyGraphQlClient.GetHash(gid);
     }
 }
 

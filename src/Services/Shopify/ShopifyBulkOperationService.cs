@@ -125,7 +125,7 @@ public class ShopifyBulkOperationService(
         if (elapsed < TimeSpan.FromMinutes(1))
             return ShopifyMigrationDefaults.BulkPollIntervalFast;
 
-        if (!(elapsed < TimeSpan.FromMinutes(10)))
+        if (elapsed >= TimeSpan.FromMinutes(10))
             return ShopifyMigrationDefaults.BulkPollIntervalLong;
 
         return ShopifyMigrationDefaults.BulkPollIntervalSlow;

@@ -325,7 +325,7 @@ public static class ShopifyQueries
     }
 
     /// <summary>GraphQL aliases are plain identifiers, so escape a locale tag (ru-RU -> ru_RU).</summary>
-    public static string LocaleAlias(string locale) => new(System.Linq.Enumerable.Select((IEnumerable<char>)locale, c => char.IsLetterOrDigit(c) ? c : '_').ToArray());
+    public static string LocaleAlias(string locale) => new(locale.Select(c => char.IsLetterOrDigit(c) ? c : '_').ToArray());
 
     /// <summary>"query: "..."" for a filtered bulk pass, escaping the quote characters the query shape requires; the caller adds the parentheses and commas.</summary>
     public static string FilterArgument(string filter)

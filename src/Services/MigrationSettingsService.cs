@@ -115,8 +115,8 @@ public class MigrationSettingsService
 
   /// <summary>
   /// Resolves the store that migration settings are saved against. The module shares one configuration,
-  /// so when nops is scoped to a store the settings are stored under that store; otherwise the first
-  /// store in the store list (nops' own base store choice) is used, or 0 when no stores exist.
+  /// so when nopCommerce is scoped to a store the settings are stored under that store; otherwise the first
+  /// store in the store list (nopCommerce's own base store choice) is used, or 0 when no stores exist.
   /// </summary>
   public virtual async Task<int> GetTargetStoreIdAsync(int storeScope)
   {

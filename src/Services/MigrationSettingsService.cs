@@ -399,8 +399,7 @@ public class MigrationSettingsService
             {
               ["query"] = "created_at:<" + DateTime.UtcNow.AddDays(-61).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)
             }, true, cancellationToken);
-        var total = Shopify.ShopifyJson.Nodes(probe, "orders.edges").Count;
-        if (total > 0 && Shopify.ShopifyJson.Nodes(probe, "orders.edges").Any())
+        if (Shopify.ShopifyJson.Nodes(probe, "orders.edges").Any())
           result.AllOrdersReadable = true;
         else if (!shop.HasScope(ShopifyMigrationDefaults.AllOrdersScope))
           result.AllOrdersReadable = false;

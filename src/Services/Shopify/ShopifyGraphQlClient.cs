@@ -149,7 +149,7 @@ public partial class ShopifyGraphQlClient
                 continue;
             }
 
-            if ((result.IsThrottled || result.StatusCode == 429) && ++throttled < ShopifyMigrationDefaults.MaxThrottledAttempts)
+            if ((result.IsThrottled || result.StatusCode == (int)HttpStatusCode.TooManyRequests) && ++throttled < ShopifyMigrationDefaults.MaxThrottledAttempts)
             {
                 var cost = result.Cost;
                 var wait = cost?.RestoreRate > 0 ? (cost.RequestedQueryCost - cost.CurrentlyAvailable) / cost.RestoreRate : 1;

@@ -61,15 +61,15 @@ public class ShopInfo
             CreatedAtUtc = ShopifyJson.Date(shop, "createdAt")
         };
 
-        foreach (var a in ShopifyJson.Arr(data, "currentAppInstallation.accessScopes"))
+        foreach (var scope in ShopifyJson.Arr(data, "currentAppInstallation.accessScopes"))
         {
-            var h = ShopifyJson.Str(a, "handle");
-            if (!string.IsNullOrEmpty(h))
-                info.GrantedScopes.Add(h);
+            var handle = ShopifyJson.Str(scope, "handle");
+            if (!string.IsNullOrEmpty(handle))
+                info.GrantedScopes.Add(handle);
         }
 
-        foreach (var v in ShopifyJson.Arr(data, "publicApiVersions"))
-            info.ApiVersions.Add((ShopifyJson.Str(v, "handle"), ShopifyJson.Bool(v, "supported")));
+        foreach (var version in ShopifyJson.Arr(data, "publicApiVersions"))
+            info.ApiVersions.Add((ShopifyJson.Str(version, "handle"), ShopifyJson.Bool(version, "supported")));
 
         return info;
     }

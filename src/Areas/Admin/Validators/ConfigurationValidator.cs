@@ -4,6 +4,7 @@ using FluentValidation;
 using Nop.Services.Localization;
 using Nop.Web.Framework.Validators;
 using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Areas.Admin.Models;
+using MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Domain;
 
 namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Areas.Admin.Validators;
 
@@ -72,7 +73,7 @@ public class ConfigurationValidator : BaseNopValidator<ConfigurationModel>
             .NotEmpty()
             .MinimumLength(6)
             .WithMessageAwait(localizationService.GetResourceAsync("Admin.Plugins.Misc.ShopifyMigrationToolkit.Configuration.Fields.FixedPassword.MinLength"))
-            .When(model => model.PasswordModeId == 20
+            .When(model => model.PasswordModeId == (int)PasswordMode.FixedPasswordFromSetting
                            && (model.ActiveStoreScopeConfiguration == 0 || model.FixedPassword_OverrideForStore));
 
         // ----- Order import window -----

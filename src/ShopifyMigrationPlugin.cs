@@ -216,7 +216,7 @@ public class ShopifyMigrationPlugin : BasePlugin, IMiscPlugin
         await _settingService.DeleteSettingAsync<ShopifyMigrationSettings>();
 
         // Schedule task
-        var watchdogTask = await _scheduleTaskService.GetTaskByTypeAsync(ShopifyMigrationDefaults.WatchdogTask.Item2);
+        var watchdogTask = await _scheduleTaskService.GetTaskByTypeAsync(ShopifyMigrationDefaults.WatchdogTask.Type);
         if (watchdogTask is not null)
             await _scheduleTaskService.DeleteTaskAsync(watchdogTask);
 

@@ -101,7 +101,7 @@ public class ShopifyMigrationDefaults
     /// descriptive one lets Shopify staff correlate traffic with the
     /// requesting application.
     /// </remarks>
-    public static string UserAgent => $"MelveVo-{"ShopifyMigrationToolkit"}/{SystemName}/{100}";
+    public static string UserAgent => $"MelveVo-ShopifyMigrationToolkit/{SystemName}/100";
 
     /// <summary>
     /// Gets the per-request timeout

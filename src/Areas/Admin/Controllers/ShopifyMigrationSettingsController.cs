@@ -27,7 +27,7 @@ namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Areas.Admin.Controllers
 {
     public partial class ShopifyMigrationSettingsController : BaseAdminController
     {
-        #region Constructors
+        #region Fields
         protected readonly FNSLogger _fnsLogger;
         protected readonly ICustomerService _customerService;
         protected readonly IDateTimeHelper _dateTimeHelper;
@@ -47,7 +47,7 @@ namespace MelveVo.Plugin.Misc.ShopifyMigrationToolkit.Areas.Admin.Controllers
         protected readonly MigrationSettingsService _migrationSettingsService;
         protected readonly MigrationRunService _runService;
         protected readonly MigrationJobRunner _jobRunner;
-        #endregion Constructors
+        #endregion Fields
 
         #region Private fields
         protected Models.ConnectionInfoModel _checkedConnection;
